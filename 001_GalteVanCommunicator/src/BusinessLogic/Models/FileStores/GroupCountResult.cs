@@ -1,0 +1,10 @@
+namespace GalteVan.Communicator.BusinessLogic.Models.FileStores
+{
+    /// <summary>
+    /// Number of items the server reports for a group.
+    /// </summary>
+    public class GroupCountResult
+    {
+        public int Count { get; init; }
+    }
+}

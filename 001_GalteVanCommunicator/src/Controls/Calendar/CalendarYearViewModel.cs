@@ -1,0 +1,87 @@
+using Microsoft.Maui.Controls;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+
+namespace GalteVan.Communicator.Controls.Calendar;
+public class CalendarYearViewModel : INotifyPropertyChanged
+{
+    private readonly Command<System.DateOnly> m_monthSelectedCommand;
+    private readonly Command m_changeViewCommand;
+    private System.DateOnly m_selectedDate;
+    private System.DateOnly m_viewDate;
+    private System.DateOnly m_today;
+    private List<CalendarCellViewModel> m_calendarCells;
+    private System.DateOnly m_maxDate;
+    private System.DateOnly m_minDate;
+
+    public CalendarYearViewModel(System.DateOnly selectedDate, System.DateOnly monthFirstDay, System.DateOnly today,
+        Command<DateOnly> mouthSelectedCommand, Command changeViewCommand, System.DateOnly minDate, System.DateOnly maxDate)
+    {
+        m_selectedDate = selectedDate;
+        m_viewDate = monthFirstDay;
+        m_today = today;
+        m_monthSelectedCommand = mouthSelectedCommand;
+        m_maxDate = maxDate;
+        m_minDate = minDate;
+        m_changeViewCommand = changeViewCommand;
+        NavigationViewModel = new CalendarYearNavigationViewModel(m_viewDate, SetViewDate, m_changeViewCommand, m_maxDate, m_minDate);
+        Update();
+    }
+
+    public List<CalendarCellViewModel> CalendarCells
+    {
+        get => m_calendarCells;
+        private set
+        {
+            if (m_calendarCells == value) return;
+            m_calendarCells = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CalendarCells)));
+        }
+    }
+    public CalendarYearNavigationViewModel NavigationViewModel { get; private init; }
+    public Command<System.DateOnly> MonthSelectedCommand => m_monthSelectedCommand;
+
+    public void SetViewDate(System.DateOnly date)
+    {
+        m_viewDate = date;
+        Update();
+    }
+
+    /// <summary>
+    /// Builds up to twelve month cells for the view date's year, keeping only months whose first
+    /// day lies within the min and max dates. Row is i / 3 and column is i % 3, so April (i = 3)
+    /// lands at row 1, column 0 of the 3x4 grid.
+    /// </summary>
+    private void Update()
+    {
+        // A default view date has no year to show, so the grid is cleared instead of showing year
+        // 1.
+        if (m_viewDate == default)
+        {
+            CalendarCells = new List<CalendarCellViewModel>();
+            return;
+        }
+
+        var year = new System.DateOnly(m_viewDate.Year, 1, 1);
+        var data = new List<CalendarCellViewModel>();
+
+        for (int i = 0; i < 12; i++)
+        {
+            // Only the first day of each month is compared, so a minDate of March 15 drops March,
+            // while a maxDate of March 15 keeps it.
+            if (year >= m_minDate && year <= m_maxDate)
+            {
+                var cellModel = new CalendarCellViewModel(year, BusinessLogic.Helpers.CalendarHelper.GetShortMonth(year.Month),
+                    year.Month == m_today.Month && year.Year == m_today.Year,
+                    year.Month == m_selectedDate.Month && year.Year == m_selectedDate.Year,
+                    true, i / 3, i % 3, MonthSelectedCommand);
+                data.Add(cellModel);
+            }
+            year = year.AddMonths(1);
+        }
+        CalendarCells = data;
+    }
+
+    public event PropertyChangedEventHandler PropertyChanged;
+}

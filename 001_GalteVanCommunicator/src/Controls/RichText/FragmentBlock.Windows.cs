@@ -1,0 +1,297 @@
+namespace GalteVan.Communicator.Controls.RichText
+{
+	using Microsoft.Maui.Platform;
+	using Microsoft.UI.Xaml;
+	using Microsoft.UI.Xaml.Controls;
+	using Microsoft.UI.Xaml.Documents;
+	using System;
+	using System.Collections.Generic;
+	using System.Linq;
+	using GalteVan.Communicator.BusinessLogic.Logging;
+
+	public class FragmentBlock : IDisposable
+	{
+		#region Fields
+		private readonly List<IBaseInlineFragment> m_inlineFragments = new List<IBaseInlineFragment>();
+		private FragmentBlock m_avatarImageBlock;
+		#endregion
+
+		#region Properties
+		public IReadOnlyList<IBaseInlineFragment> InlineFragments => m_inlineFragments;
+
+		public RichTextControl RichTextControl { get; private set; }
+
+		public string FontFamily { get; init; }
+
+		public double? FontSize { get; init; }
+
+		public Microsoft.Maui.Thickness Margin { get; init; }
+
+		public double LineHeight { get; init; }
+
+		public Microsoft.Maui.Graphics.Color TextColor { get; init; }
+
+		public InlineImage AvatarImage { get; init; }
+
+		public Microsoft.Maui.Controls.Command<bool> HoverCommand { get; init; }
+
+		public double RenderedHeight => GetRenderedHeight();
+		#endregion
+
+		#region Public methods
+		public void AddFragment(IBaseInlineFragment fragment)
+		{
+			try
+			{
+				m_inlineFragments.Add(fragment);
+				AddFragmentInternal(fragment);
+			}
+			catch (Exception exc)
+			{
+				UILogger.LogError(exc, $"Failed to add {fragment} into a block");
+			}
+		}
+
+		public void BeginBatchAdd()
+		{
+		}
+
+		public void EndBatchAdd()
+		{
+		}
+
+		public void Clear()
+		{
+			try
+			{
+				ClearInternal();
+				m_inlineFragments.Clear();
+			}
+			catch (Exception exc)
+			{
+				UILogger.LogError(exc, "Failed to clear a block");
+			}
+		}
+
+		public void Dispose()
+		{
+			try
+			{
+				foreach (var inlineFragment in m_inlineFragments)
+					inlineFragment.Dispose();
+			}
+			catch (Exception exc)
+			{
+				UILogger.LogError(exc, "Failed tp dispose a block");
+			}
+		}
+
+		public void Remove()
+		{
+			if (RichTextControl is not null)
+			{
+				RichTextControl.RemoveBlock(this);
+				return;
+			}
+
+			RemoveInternal();
+		}
+		#endregion
+
+		#region Protected methods
+		internal void RemoveFromRichTextControl()
+		{
+			RemoveInternal();
+		}
+		#endregion
+
+		#region Private methods
+		private double GetRenderedHeight()
+		{
+			double height = 0;
+			GetRenderedHeightInternal(ref height);
+			return height;
+		}
+
+		private void AddFragmentInternal(IBaseInlineFragment fragment)
+		{
+			// If the text is not being rendered (eg. when last conversation-member is left) then don't try to render the block
+			if (RichTextControl is null)
+				return;
+
+			try
+			{
+				switch (fragment)
+				{
+					case TextFragment textFragment:
+						textFragment.AddToBlock(this);
+						break;
+					case InlineImage inlineImage:
+						inlineImage.AddToBlock(this);
+						break;
+					case InlineBlock inlineBlock:
+						inlineBlock.AddToBlock(this);
+						break;
+					case LineBreak lineBreak:
+						lineBreak.AddToBlock(this);
+						break;
+				}
+			}
+			catch (Exception exc)
+			{
+				UILogger.LogError(exc, $"Failed to add FragmentBlock into RichTextBlock at {fragment}");
+			}
+		}
+
+		/// <summary>
+		/// Gets the fragment block height.
+		/// </summary>
+		/// <param name="height">Receives the paragraph height.</param>
+		private void GetRenderedHeightInternal(ref double height)
+		{
+			try
+			{
+				if (Paragraph is null || RichTextControl?.RichTextBlock is null)
+					return;
+
+				var paragraphStartRect = Paragraph.ElementStart.GetCharacterRect(LogicalDirection.Forward);
+				var paragraphEndRect = Paragraph.ElementEnd.GetCharacterRect(LogicalDirection.Backward);
+				double oneParagraphHeight = paragraphEndRect.Bottom - paragraphStartRect.Top;
+				if (oneParagraphHeight <= 0)
+					return;
+
+				height = Math.Max(0, oneParagraphHeight + Paragraph.Margin.Top + Paragraph.Margin.Bottom);
+			}
+			catch (Exception exc)
+			{
+				UILogger.LogError(exc, "Failed to get rendered height of FragmentBlock");
+			}
+		}
+
+		/// <summary>
+		/// Disposes the fragments and clears the paragraph contents.
+		/// </summary>
+		private void ClearInternal()
+		{
+			try
+			{
+				foreach (var inlineFragment in m_inlineFragments)
+					inlineFragment.Dispose();
+
+				Paragraph?.Inlines.Clear();
+			}
+			catch (Exception exc)
+			{
+				UILogger.LogError(exc, "Failed to clear FragmentBlock");
+			}
+		}
+
+		/// <summary>
+		/// Removes FragmentBlock from the RichTextBlock control.
+		/// </summary>
+		private void RemoveInternal()
+		{
+			try
+			{
+				if (Paragraph is not null)
+					RichTextControl?.RichTextBlock?.Blocks.Remove(Paragraph);
+
+				ClearInternal();
+			}
+			catch (Exception exc)
+			{
+				UILogger.LogError(exc, "Failed to remove FragmentBlock");
+			}
+		}
+		#endregion
+
+		#region Nested members
+		public Paragraph Paragraph { get; private set; }
+		#endregion
+
+#if WINDOWS
+		public void AddToRichTextControl(RichTextControl richTextControl)
+		{
+			try
+			{
+				if (richTextControl == null)
+					return;
+
+				AddToRichTextControlAt(richTextControl.RichTextBlock.Blocks.Count, richTextControl);
+			}
+			catch (Exception exc)
+			{
+				UILogger.LogError(exc, "Failed to add FragmentBlock into RichTextBlock at the end");
+			}
+		}
+#endif
+
+#if WINDOWS
+		public void AddToRichTextControlAt(int index, RichTextControl richTextControl)
+		{
+			try
+			{
+				if (richTextControl == null)
+					return;
+
+				RichTextControl = richTextControl;
+				int addIndex = index;
+
+				Paragraph = new Paragraph
+				{
+					Margin = Margin.ToPlatform(),
+					LineHeight = LineHeight,
+					LineStackingStrategy = LineStackingStrategy.MaxHeight,
+				};
+
+				if (AvatarImage is not null)
+				{
+					AvatarImage.IsAvatar = true;
+					AvatarImage.Margin = new Microsoft.Maui.Thickness(AvatarImage.Margin.Left, AvatarImage.Margin.Top - 1, AvatarImage.Margin.Right, -AvatarImage.Margin.VerticalThickness - AvatarImage.Height + 1);
+					m_avatarImageBlock = new FragmentBlock { LineHeight = Math.Max(0, Margin.Top - 1) };
+					m_avatarImageBlock.AddToRichTextControlAt(addIndex, RichTextControl);
+					m_avatarImageBlock.AddFragment(AvatarImage);
+					addIndex++;
+
+					double avatarOffset = AvatarImage.Margin.HorizontalThickness + AvatarImage.Width;
+					Paragraph.Margin = new Thickness(Paragraph.Margin.Left + avatarOffset, 1, Paragraph.Margin.Right, Paragraph.Margin.Bottom);
+				}
+
+				if (FontSize.HasValue)
+				{
+					Paragraph.FontSize = FontSize.Value;
+					if (!string.IsNullOrWhiteSpace(FontFamily))
+					{
+						var font = Microsoft.Maui.Font.OfSize(FontFamily, FontSize.Value);
+						var fontFamily = RichTextControl.FontManager.GetFontFamily(font);
+						Paragraph.FontFamily = fontFamily;
+					}
+				}
+				if (TextColor is not null)
+				{
+					Paragraph.Foreground = TextColor.ToPlatform();
+				}
+
+				RichTextControl.RichTextBlock.Blocks.Insert(addIndex, Paragraph);
+
+				foreach (var inlineFragment in InlineFragments)
+					AddFragmentInternal(inlineFragment);
+
+				if (HoverCommand is not null)
+				{
+					RichTextControl.RegisterHover(Paragraph, OnHoverCommand);
+				}
+			}
+			catch (Exception exc)
+			{
+				UILogger.LogError(exc, $"Failed to add FragmentBlock into RichTextBlock at {index}");
+			}
+		}
+
+		private void OnHoverCommand(Paragraph paragraph, bool hover)
+		{
+			HoverCommand?.Execute(hover);
+		}
+#endif
+	}
+}

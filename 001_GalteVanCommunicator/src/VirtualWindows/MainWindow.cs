@@ -1,0 +1,125 @@
+using Windows.Graphics;
+using Microsoft.Extensions.Logging;
+using Microsoft.UI;
+using Microsoft.UI.Windowing;
+using Microsoft.Win32;
+using GalteVan.Communicator.BusinessLogic.Constants;
+using GalteVan.Communicator.BusinessLogic.Extensions;
+using GalteVan.Communicator.BusinessLogic.Helpers;
+using GalteVan.Communicator.BusinessLogic.Logging;
+using GalteVan.Communicator.BusinessLogic.Models.Settings;
+using GalteVan.Communicator.BusinessLogic.Services;
+using Window = Microsoft.Maui.Controls.Window;
+using Settings = GalteVan.Communicator.BusinessLogic.Models.Settings.Settings;
+
+using UIWindow = Microsoft.UI.Xaml.Window;
+
+namespace GalteVan.Communicator.VirtualWindows
+{
+    public partial class MainWindow : BaseWindow
+    {
+        #region Constants
+
+        /// <summary>
+        /// Minimum width for the main window, in the units the window size uses; Initialize applies
+        /// it together with HEIGHT_MIN.
+        /// </summary>
+        private const int WIDTH_MIN = 270;
+        /// <summary>
+        /// Width is capped at this value while the maximum height is int.MaxValue, so only width
+        /// has an upper bound.
+        /// </summary>
+        private const int WIDTH_MAX = 500;
+        private const int HEIGHT_MIN = 600;
+
+        #endregion
+
+        #region Fields
+
+        private SettingsService m_settingsService;
+
+        public const string TITLE = "GalteVan";
+
+        #endregion
+
+        #region Properties
+
+        public bool IsMinimized { get; set; }
+
+        public WindowPosition DefaultPosition { get; set; }
+
+        public WindowSize DefaultSize { get; set; }
+
+        public bool IsDpiChanged { get; set; }
+
+        public bool IsRestoring { get; set; }
+
+        #endregion
+
+        public ulong GetDisplayId()
+        {
+            // Handler is null until the platform window exists, so the display id is 0 before
+            // then.
+            var mauiPlatformWindow = (MauiWinUIWindow)Handler?.PlatformView;
+            if (mauiPlatformWindow == null)
+            {
+                return 0;
+            }
+            var windowId = Microsoft.UI.Win32Interop.GetWindowIdFromWindow(WinRT.Interop.WindowNative.GetWindowHandle(mauiPlatformWindow));
+            // Nearest fallback always gives a display area, even when the window lies off every
+            // monitor.
+            var displayArea = DisplayArea.GetFromWindowId(windowId, DisplayAreaFallback.Nearest);
+            return displayArea.DisplayId.Value;
+        }
+
+        public void RestoreFromSettings()
+        {
+            // The saved bounds are written to both the Default properties and the live Position
+            // and Size.
+            var (position, size) = GetMainWindowBounds();
+            DefaultPosition = position;
+            Position = DefaultPosition;
+            DefaultSize = size;
+            Size = size;
+        }
+
+        /// <summary>
+        /// The saved bounds are used only when both position and size are present; if either is
+        /// null, both come from the defaults.
+        /// </summary>
+        public (WindowPosition, WindowSize) GetMainWindowBounds()
+        {
+            if ((m_settingsService.ApplicationSettings.MainWindowPosition != null) && (m_settingsService.ApplicationSettings.MainWindowSize != null))
+            {
+                return GetMainWindowBounds(m_settingsService.ApplicationSettings.MainWindowPosition.Value, m_settingsService.ApplicationSettings.MainWindowSize.Value);
+            }
+            return GetDefaultSizeAndPosition();
+        }
+
+        public MainWindow(Microsoft.Maui.Controls.Page page, SettingsService settingsService, ILogger logger)
+            :base(page, logger)
+        {
+            Page = page;
+            Title = TITLE;
+            // Initialize has to run before IsMaximizable is set, because it stores the settings
+            // service that GetMainWindowBounds reads.
+            Initialize(settingsService);
+            IsMaximizable = false;
+        }
+
+        private void Initialize(SettingsService settingsService)
+        {
+            Logger?.LogInformation("Application settings: {0}", settingsService.ApplicationSettings.ToString());
+            // Height has only a lower bound here; the maximum set next leaves height unbounded.
+            MinimumSize = new WindowSize(WIDTH_MIN, HEIGHT_MIN, 1, 0, 0);
+            MaximumSize = new WindowSize(WIDTH_MAX, int.MaxValue, 1, 0, 0);
+            // The settings service must be assigned before GetMainWindowBounds, which reads it.
+            m_settingsService = settingsService;
+            var (position, size) = GetMainWindowBounds();
+            DefaultSize = size;
+            Size = DefaultSize;
+            DefaultPosition = position;
+            Position = DefaultPosition;
+        }
+    }
+}

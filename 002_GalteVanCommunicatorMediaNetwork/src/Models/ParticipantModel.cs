@@ -1,0 +1,7 @@
+namespace GalteVan.Communicator.MediaNetwork.Telephony.Models;
+
+public class ParticipantModel
+{
+    public string Name { get; set; }
+    public long Id { get; set; }
+}

@@ -1,0 +1,45 @@
+using GalteVan.Communicator.MediaNetwork.Telephony.Abstractions;
+using GalteVan.Communicator.MediaNetwork.Telephony.NetMessages.Enums;
+
+namespace GalteVan.Communicator.MediaNetwork.Telephony.NetMessages;
+
+/// <summary>
+/// Ответ на приглашение нового участника в существующее соединение.
+/// </summary>
+public class NetParticipantAddResponse : INetMessage
+{
+    /// <summary>
+    /// Конструктор.
+    /// </summary>
+    public NetParticipantAddResponse()
+    {
+        // Reserved is fixed at 16 bytes. The reply carries both a NetResult code and a close
+        // reason.
+        Reserved = new byte[16];
+    }
+
+    /// <summary>
+    /// Информация о соединении.
+    /// </summary>
+    public NetConnectionInfo ConnectionInfo { get; set; }
+
+    /// <summary>
+    /// Зарезервировано.
+    /// </summary>
+    public byte[] Reserved { get; private init; }
+
+    /// <summary>
+    /// Идентификатор запроса.
+    /// </summary>
+    public long RequestId { get; set; }
+
+    /// <summary>
+    /// Код результата.
+    /// </summary>
+    public EnTelephonyCloseResult CloseResult { get; set; }
+
+    /// <summary>
+    /// Результат операции.
+    /// </summary>
+    public NetResult Code { get; set; }
+}

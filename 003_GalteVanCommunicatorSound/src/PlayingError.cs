@@ -1,0 +1,9 @@
+using System;
+
+namespace GalteVan.Communicator.Sound
+{
+    /// <summary>
+    /// Message defaults to null, so consumers must handle its absence.
+    /// </summary>
+    public record PlayingError(Exception Exception, string InputId, bool IsStopped, string Message = null);
+}
