@@ -115,7 +115,7 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony
 					return false;
 				}
 
-				if (sessionAuthorizeServerResponse.ResultCode != NetResult.Success)
+				if (sessionAuthorizeServerResponse.ResultCode != NetResult.Ok)
 				{
 					m_logger?.LogError($"Received message 'SESSION AUTHORIZE RESPONSE' from GalteVan Telephony connection with result error #{sessionAuthorizeServerResponse.ResultCode}");
 					return false;

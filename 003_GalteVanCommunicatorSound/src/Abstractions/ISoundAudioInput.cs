@@ -4,57 +4,33 @@ using System.Buffers;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using GalteVan.Communicator.Sound.Buffers;
-using GalteVan.Communicator.Sound.Pcm;
 
 namespace GalteVan.Communicator.Sound.Abstractions;
 
 /// <summary>
-/// When using the Start method, invoked <see cref="ISoundAudioInput.DataAvailable"/> or any variants, such as <see cref="ISoundAudioInput.ReadAsync"/>, <see cref="ISoundAudioInput.Read(Span{byte})"/> etc.
+/// One input of a player: the buffer that it plays, started and stopped with the player.
 /// </summary>
-public interface ISoundAudioInput : IAsyncDisposable
+public interface ISoundAudioInput : IDisposable
 {
     /// <summary>
-    /// Gets the underlying devices friendly name.
+    /// Gets the buffer whose PCM this input plays.
     /// </summary>
-    string FriendlyName { get; }
+    IMediaBuffer Buffer { get; }
 
     /// <summary>
-    /// Position has no contract beyond its type here.
+    /// Method to start playing the buffer.
     /// </summary>
-    long Position { get; }
+    ActionResult Play();
 
     /// <summary>
-    /// Gets the underlying device ID for the given audio device.
+    /// Method to stop playing the buffer.
     /// </summary>
-    string DeviceId { get; }
+    ActionResult Stop();
 
     /// <summary>
-    /// Gets the Wave format
+    /// Sets the processor that is told of each read of the buffer.
     /// </summary>
-    IPcmFormatInfo WaveFormat { get; }
-
-    /// <summary>
-    /// Gets the enabled state of the audio device.
-    /// </summary>
-    bool IsEnabled { get; }
-
-    /// <summary>
-    /// Uses the DataAvailable events and writes the data to Stream
-    /// </summary>
-    Task CopyToAsync(System.IO.Stream outputStream, System.Threading.CancellationToken token);
-
-    /// <summary>
-    /// Method to start recording audio.
-    /// </summary>
-    /// <returns>The state of starting a recoding device.</returns>
-    InputStartResult Start();
-
-    /// <summary>
-    /// Method to stop recording audio.
-    /// </summary>
-    /// <returns>The state of stopping a recording device.</returns>
-    InputStopResult Stop();
-
+    void SetErrorProcessor(IInputErrorProcessor errorProcessor);
 }
 
 /// <summary>

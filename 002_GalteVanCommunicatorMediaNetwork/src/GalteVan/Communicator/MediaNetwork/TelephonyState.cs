@@ -11,5 +11,6 @@ public enum TelephonyState
     Unavailable,
     AccessDenied,
     ConnectionCancelled,
-    Disconnected
+    Disconnected,
+    ConnectionFailed = Unavailable
 }
