@@ -148,7 +148,7 @@ public ref struct Serializer(Span<byte> bytes)
             // This call writes only the characters; the bytes after them in the reserved area are
             // not written here.
             Encoding.Unicode.GetBytes(value).CopyTo(m_bytes[m_index..]);
-            m_index += length;
+            m_index += length - 1;
         }
 
         return this;
