@@ -1,0 +1,92 @@
+// Stand-in server: what the users make, kept in memory: sessions and the history that the long poll hands out.
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+
+namespace GalteVan.Server;
+
+public class Session(string cookie, SeedUser user)
+{
+    public string Cookie { get; } = cookie;
+    public SeedUser User { get; } = user;
+    public DateTime CreatedAt { get; } = DateTime.UtcNow;
+    public string TelephonyKey { get; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+}
+
+/// <summary>One history entry: which users see it (null: everyone) and the JSON object the poll returns.</summary>
+public record HistoryEntry(long Tid, long[]? UserIds, Dictionary<string, object?> Item);
+
+public class ServerState(Seed seed)
+{
+    private readonly ConcurrentDictionary<string, Session> m_sessions = new();
+    private readonly List<HistoryEntry> m_history = [];
+    private TaskCompletionSource m_changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private long m_lastTid = 1000;
+
+    public Seed Seed { get; } = seed;
+
+    public Session Open(SeedUser user)
+    {
+        var session = new Session(Convert.ToHexString(RandomNumberGenerator.GetBytes(24)), user);
+        m_sessions[session.Cookie] = session;
+        return session;
+    }
+
+    public void Close(string cookie) => m_sessions.TryRemove(cookie, out _);
+
+    /// <summary>The live session of a cookie; a session older than the seed's lifetime is forgotten.</summary>
+    public Session? Find(string? cookie)
+    {
+        if (cookie == null || !m_sessions.TryGetValue(cookie, out var session))
+            return null;
+        if (DateTime.UtcNow - session.CreatedAt > TimeSpan.FromSeconds(Seed.SessionLifetimeSeconds))
+        {
+            Close(cookie);
+            return null;
+        }
+        return session;
+    }
+
+    public long LastTid => Interlocked.Read(ref m_lastTid);
+
+    /// <summary>Adds a history item (module, type, record, data) and wakes the long polls.</summary>
+    public long AddHistory(long[]? userIds, int moduleId, string typeId, string recordId, Dictionary<string, object?> data, int flags = 0)
+    {
+        TaskCompletionSource changed;
+        long tid;
+        lock (m_history)
+        {
+            tid = ++m_lastTid;
+            m_history.Add(new HistoryEntry(tid, userIds, new()
+            {
+                ["tid"] = tid, ["date"] = DateTime.UtcNow.Ticks.ToString(), ["flags"] = flags, ["module_id"] = moduleId,
+                ["type_id"] = typeId, ["record_id"] = recordId, ["data"] = data
+            }));
+            changed = m_changed;
+            m_changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        }
+        changed.TrySetResult();
+        return tid;
+    }
+
+    /// <summary>Wakes the long polls without a history item (a chat changed: module 19 is read per poll).</summary>
+    public long Touch()
+    {
+        TaskCompletionSource changed;
+        long tid;
+        lock (m_history)
+        {
+            tid = ++m_lastTid;
+            changed = m_changed;
+            m_changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        }
+        changed.TrySetResult();
+        return tid;
+    }
+
+    public (List<Dictionary<string, object?>> Items, Task Changed) HistorySince(long tid, long userId)
+    {
+        lock (m_history)
+            return (m_history.Where(h => h.Tid > tid && (h.UserIds == null || h.UserIds.Contains(userId))).Select(h => h.Item).ToList(),
+                m_changed.Task);
+    }
+}
