@@ -228,6 +228,82 @@ namespace GalteVan.Communicator.Sound.Codecs
         }
 
         /// <summary>
+        ///     <para>
+        /// The Encode() method compresses the PCM frame by frame into one Speex packet.
+        ///     </para>
+        ///     <para>
+        /// The PCM is cut into frames of the mode's frame size (640 samples, 1280 bytes, for
+        /// ultra-wideband); a trailing part shorter than a frame is not encoded. Each frame has
+        /// its echo cancelled and is preprocessed in place when those are on.
+        ///     </para>
+        /// </summary>
+        /// <param name="pcm">16-bit mono PCM, a whole number of frames.</param>
+        /// <param name="output">Receives the encoded bits.</param>
+        /// <returns>The number of bytes written to <paramref name="output"/>.</returns>
+        public unsafe int Encode(Span<byte> pcm, byte[] output)
+        {
+            if (m_disposed)
+            {
+                throw new ObjectDisposedException(nameof(SpeexEncoder));
+            }
+
+            // The bits gather every frame of this call, so they start empty.
+            SpeexWrapper.speex_bits_reset(ref m_bits);
+
+            for (int offset = 0; m_frameSizeInBytes > 0 && offset + m_frameSizeInBytes <= pcm.Length; offset += m_frameSizeInBytes)
+            {
+                var frame = pcm.Slice(offset, m_frameSizeInBytes);
+
+                if (Aec && m_echoCancellation != null)
+                {
+                    CancelEcho(frame);
+                }
+
+                m_speexPreprocess?.ProcessFrame(frame);
+
+                fixed (byte* pFrame = &frame.GetPinnableReference())
+                {
+                    SpeexWrapper.speex_encode_int(m_encoder!.Ptr, (short*)pFrame, ref m_bits);
+                }
+            }
+
+            fixed (byte* pOutput = output)
+            {
+                return SpeexWrapper.speex_bits_write(ref m_bits, pOutput, output.Length);
+            }
+        }
+
+        /// <summary>
+        /// Removes from the recorded frame the echo of the last echo length of played audio handed
+        /// in through AddEcho. Until that much has been played the frame is left as it is.
+        /// </summary>
+        private void CancelEcho(Span<byte> frame)
+        {
+            lock (m_echoBuffer!)
+            {
+                if (m_echoOffset < m_echoLengthInBytes)
+                {
+                    return;
+                }
+
+                var play = m_echoBuffer.AsSpan(m_echoOffset - m_echoLengthInBytes, m_echoLengthInBytes);
+                var cancelled = System.Buffers.ArrayPool<byte>.Shared.Rent(frame.Length);
+                try
+                {
+                    var output = cancelled.AsSpan(0, frame.Length);
+                    if (m_echoCancellation!.Process(frame, play, output))
+                    {
+                        output.CopyTo(frame);
+                    }
+                }
+                finally
+                {
+                    System.Buffers.ArrayPool<byte>.Shared.Return(cancelled);
+                }
+            }
+        }
+
+        /// <summary>
         /// Method to control the level of complexity on the encoder.
         /// </summary>
         /// <param name="complexity">Between 0 - 10</param>
