@@ -8,7 +8,7 @@ public static class Endpoints
     private const string CookieName = "LLT";
 
     // The app's UserType values.
-    private const int UserTypeUser = 1, UserTypeGroup = 2, UserTypeDepartment = 3;
+    private const int UserTypeUser = 0, UserTypeGroup = 1, UserTypeDepartment = 2;
 
     public static void Map(WebApplication app, ServerState state)
     {

@@ -3,12 +3,16 @@ using System.ComponentModel;
 using GalteVan.Communicator.BusinessLogic.Logging;
 using GalteVan.Communicator.BusinessLogic.Models.Settings;
 using GalteVan.Communicator.Pages;
+#if WINDOWS
 using GalteVan.Communicator.Platforms.Windows.WinApi;
+#endif
 
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Platform;
 
+#if WINDOWS
 using Point = Windows.Graphics.PointInt32;
+#endif
 
 namespace GalteVan.Communicator.Behaviors;
 
@@ -86,11 +90,13 @@ internal class DraggableWindowBehavior : Behavior<WindowPage>
 
 	private void Initialize()
 	{
+#if WINDOWS
 		// The delegates are stored so the same instances can be passed to RemoveHandler; new
 		// delegates would not match.
 		m_pointerMovedHandler    = OnPointerMoved;
 		m_pointerPressedHandler  = OnPointerPressed;
 		m_pointerReleasedHandler = OnPointerReleased;
+#endif
 
 		SetEventHandlers();
 	}
@@ -111,6 +117,7 @@ internal class DraggableWindowBehavior : Behavior<WindowPage>
 		RemoveEventHandlers();
 	}
 
+#if WINDOWS
 	private void OnPointerReleased(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
 	{
 		try
@@ -197,6 +204,7 @@ internal class DraggableWindowBehavior : Behavior<WindowPage>
 			UILogger.LogError(ex, $"Failed on pointer moved in {nameof(DraggableWindowBehavior)}");
 		}
 	}
+#endif
 
 	private void SetPosition(Microsoft.Maui.Graphics.Point point)
 	{
@@ -250,6 +258,7 @@ internal class DraggableWindowBehavior : Behavior<WindowPage>
 
 	private void RemoveEventHandlers()
 	{
+#if WINDOWS
 		if (m_platformWindow is not null)
 		{
 			m_platformWindow.Content?.RemoveHandler(Microsoft.UI.Xaml.UIElement.PointerPressedEvent, m_pointerPressedHandler);
@@ -258,10 +267,12 @@ internal class DraggableWindowBehavior : Behavior<WindowPage>
 		// Clearing the platform window stops release handling from reaching a destroyed or
 		// replaced window.
 		m_platformWindow = null;
+#endif
 	}
 
 	private void SetEventHandlers()
 	{
+#if WINDOWS
 		// The window can be null if set when a page is changed
 		// and will be set later when the window property changes.
 		if (m_window is null || m_window.Handler is null)
@@ -277,15 +288,18 @@ internal class DraggableWindowBehavior : Behavior<WindowPage>
 			m_platformWindow.Content.AddHandler(Microsoft.UI.Xaml.UIElement.PointerPressedEvent, m_pointerPressedHandler, handledEventsToo: true);
 			m_platformWindow.Content.AddHandler(Microsoft.UI.Xaml.UIElement.PointerReleasedEvent, m_pointerReleasedHandler, handledEventsToo: true);
 		}
+#endif
 	}
 
 	private WindowPage            m_page;
 	private Window m_window;
 
+#if WINDOWS
 	private Microsoft.UI.Xaml.Input.PointerEventHandler m_pointerMovedHandler;
 	private Microsoft.UI.Xaml.Input.PointerEventHandler m_pointerPressedHandler;
 	private Microsoft.UI.Xaml.Input.PointerEventHandler m_pointerReleasedHandler;
 	private Microsoft.UI.Xaml.Window                    m_platformWindow;
 	private Point                                       m_previousPoint;
 	private bool                                        m_positionWasChanged;
+#endif
 }

@@ -84,6 +84,7 @@ public class KeyboardAcceleratorBehavior : Behavior<View>
 
 	private void InitializePlatformView(object sender)
 	{
+#if WINDOWS
 		MauiKeyboardAccelerator mauiAccelerator = KeyboardAccelerator;
 		if (mauiAccelerator is not null)
 		{
@@ -104,8 +105,10 @@ public class KeyboardAcceleratorBehavior : Behavior<View>
 				platformView.KeyboardAcceleratorPlacementMode = Microsoft.UI.Xaml.Input.KeyboardAcceleratorPlacementMode.Hidden;
 			}
 		}
+#endif
 	}
 
+#if WINDOWS
 	private void OnKeyboardAcceleratorInvoked(Microsoft.UI.Xaml.Input.KeyboardAccelerator sender, Microsoft.UI.Xaml.Input.KeyboardAcceleratorInvokedEventArgs args)
 	{
 		try
@@ -123,4 +126,5 @@ public class KeyboardAcceleratorBehavior : Behavior<View>
 	}
 
 	private Microsoft.UI.Xaml.Input.KeyboardAccelerator m_keyboardAccelerator;
+#endif
 }

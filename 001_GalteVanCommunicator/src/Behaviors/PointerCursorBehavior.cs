@@ -1,6 +1,8 @@
 using Microsoft.Maui.Controls;
 using GalteVan.Communicator.BusinessLogic.Logging;
+#if WINDOWS
 using GalteVan.Communicator.Platforms.Windows.Extensions;
+#endif
 
 namespace GalteVan.Communicator.Behaviors;
 
@@ -56,6 +58,7 @@ internal class PointerCursorBehavior : Behavior<View>
 
 	private void TrySetCursor(View view)
 	{
+#if WINDOWS
 		// Until the view has a WinUI element there is nothing to set, and the next handler change
 		// retries.
 		Microsoft.UI.Xaml.UIElement platformView = view?.Handler?.PlatformView as Microsoft.UI.Xaml.UIElement;
@@ -76,10 +79,12 @@ internal class PointerCursorBehavior : Behavior<View>
 		m_originalCursor = m_platformView.GetCursor();
 		m_platformView.SetHandCursor();
 		m_cursorSet      = true;
+#endif
 	}
 
 	private void RestoreCursor()
 	{
+#if WINDOWS
 		// Restoring runs at most once per set, since the state is cleared right after.
 		if (!m_cursorSet || m_platformView is null)
 			return;
@@ -90,9 +95,12 @@ internal class PointerCursorBehavior : Behavior<View>
 		m_platformView = null;
 		m_originalCursor = null;
 		m_cursorSet      = false;
+#endif
 	}
 
+#if WINDOWS
 	private Microsoft.UI.Xaml.UIElement  m_platformView;
 	private Microsoft.UI.Input.InputCursor m_originalCursor;
 	private bool                           m_cursorSet;
+#endif
 }

@@ -1,12 +1,15 @@
 using GalteVan.Communicator.BusinessLogic.Logging;
 using LabelHandler = Microsoft.Maui.Handlers.LabelHandler;
+#if WINDOWS
 using GalteVan.Communicator.Platforms.Windows.Extensions;
 using Microsoft.UI.Xaml.Controls;
+#endif
 
 namespace GalteVan.Communicator.Controls;
 
 public class LinkLabelHandler : LabelHandler
 {
+#if WINDOWS
     protected override TextBlock CreatePlatformView()
     {
         TextBlock textBlock = base.CreatePlatformView();
@@ -24,4 +27,5 @@ public class LinkLabelHandler : LabelHandler
 
         return textBlock;
     }
+#endif
 }

@@ -26,6 +26,7 @@ public class OverriddenImageButtonHandler : ImageButtonHandler
     public static void MapCornerRadiusOverridden(IImageButtonHandler handler,
         Microsoft.Maui.IButtonStroke buttonStroke)
     {
+#if WINDOWS
         try
         {
             // Other platform view types are left unchanged and no radius is applied to them.
@@ -45,5 +46,6 @@ public class OverriddenImageButtonHandler : ImageButtonHandler
         {
             UILogger.LogError(ex, "Failed to map button's CornerRadius");
         }
+#endif
     }
 }

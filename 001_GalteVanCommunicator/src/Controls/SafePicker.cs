@@ -6,7 +6,7 @@ using GalteVan.Communicator.Controls.BackgroundFrames;
 using Microsoft.Maui.Controls.Shapes;
 using ContentView = Microsoft.Maui.Controls.ContentView;
 
-namespace GalteVan.Communicator.Controls
+namespace GalteVan.Communicator.Controls.Settings
 {
     [ContentProperty(nameof(Items))]
     public class SafePicker : ContentView

@@ -1,15 +1,17 @@
 using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Platform;
 using GalteVan.Communicator.BusinessLogic.Logging;
-using GalteVan.Communicator.UI.Platform;
 using MauiFont = Microsoft.Maui.Font;
 using MenuFlyoutItemHandler = Microsoft.Maui.Handlers.MenuFlyoutItemHandler;
+#if WINDOWS
 using WindowsMenuFlyoutItem = Microsoft.UI.Xaml.Controls.MenuFlyoutItem;
+#endif
 
 namespace GalteVan.Communicator.Controls;
 
 internal class TwMenuFlyoutItemHandler : MenuFlyoutItemHandler
 {
+#if WINDOWS
     protected override void ConnectHandler(WindowsMenuFlyoutItem PlatformView)
     {
         // The base call must come first so the platform item is set up before its font is
@@ -29,4 +31,5 @@ internal class TwMenuFlyoutItemHandler : MenuFlyoutItemHandler
             UILogger.LogError(ex, "Failed to set font in TwMenuFlyoutItemHandler");
         }
     }
+#endif
 }

@@ -9,7 +9,6 @@ using GalteVan.Communicator.Behaviors;
 using GalteVan.Communicator.Controls.BackgroundFrames;
 using GalteVan.Communicator.Controls.Chats;
 using GalteVan.Communicator.VirtualWindows;
-using GalteVan.Communicator.ViewModels.Chat;
 
 namespace GalteVan.Communicator.Pages;
 

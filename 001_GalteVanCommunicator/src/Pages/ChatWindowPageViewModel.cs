@@ -2,7 +2,6 @@ using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Helpers;
 using GalteVan.Communicator.BusinessLogic.Logging;
 using GalteVan.Communicator.BusinessLogic.Models.Chats;
-using GalteVan.Communicator.BusinessLogic.Models.News;
 using GalteVan.Communicator.BusinessLogic.Models.Settings;
 using GalteVan.Communicator.BusinessLogic.Services;
 using GalteVan.Communicator.Controls.Chats;
@@ -474,7 +473,7 @@ public class ChatWindowPageViewModel : INotifyPropertyChanged, IDisposable
 			// active chat's participants, which assumes an active chat exists.
 			if (IsCreatingChat)
 			{
-				await m_chatService.StartNewChatAsync(assigned, waitForChat: true).ConfigureAwait(false);
+				await m_chatService.StartNewChatAsync(assigned, forceNew: true).ConfigureAwait(false);
 				DesktopAddChatParticipantsViewModel.ChatAddParticipantsViewModel.CloseCommand?.Execute(null);
 				return true;
 			}

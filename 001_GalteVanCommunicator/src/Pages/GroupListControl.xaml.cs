@@ -1,13 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using GalteVan.Communicator.BusinessLogic;
-using GalteVan.Communicator.BusinessLogic.Controllers;
-using GalteVan.Communicator.BusinessLogic.Identity;
 using GalteVan.Communicator.BusinessLogic.Logging;
-using GalteVan.Communicator.Controls.Commands;
-using GalteVan.Communicator.Controls.Editors.ContextList;
-using GalteVan.Communicator.ViewModels;
-using GalteVan.Communicator.ViewModels.Entities;
 
 namespace GalteVan.Communicator.Pages;
 

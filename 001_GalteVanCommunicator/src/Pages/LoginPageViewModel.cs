@@ -17,7 +17,6 @@ using GalteVan.Communicator.BusinessLogic.Models.Settings;
 using GalteVan.Communicator.BusinessLogic.NetworkClients;
 using System.Web;
 using GalteVan.Communicator.BusinessLogic.Services;
-using GalteVan.Communicator.BusinessLogic.Services.Interfaces;
 using GalteVan.Communicator.BusinessLogic.Helpers;
 using GalteVan.Communicator.Controls.Menu;
 using Microsoft.Maui.Devices;

@@ -11,7 +11,9 @@ using GalteVan.Communicator.Controls.BackgroundFrames;
 using GalteVan.Communicator.Controls.Headers;
 
 using GlobalStopwatch = GalteVan.Communicator.BusinessLogic.GlobalStopwatch;
+#if WINDOWS
 using TextBox = Microsoft.UI.Xaml.Controls.TextBox;
+#endif
 
 namespace GalteVan.Communicator.Pages;
 
@@ -225,19 +227,23 @@ public class MainPage : ContentPage
 	{
 		// Focus is queued only when the filter entry already has a WinUI TextBox behind it. The
 		// dispatched call checks again, because the handler can change before it runs.
+#if WINDOWS
 		if (m_filterPanelView.FilterEntry?.Handler?.PlatformView is TextBox)
 		{
 			Dispatcher.Dispatch(FocusAndSelectAll);
 		}
+#endif
 	}
 
 	private void FocusAndSelectAll()
 	{
+#if WINDOWS
 		if (m_filterPanelView.FilterEntry?.Handler?.PlatformView is TextBox textBox)
 		{
 			textBox.Focus(Microsoft.UI.Xaml.FocusState.Programmatic);
 			textBox.SelectAll();
 		}
+#endif
 	}
 
 	private void OnSizeChanged(object? sender, EventArgs e)

@@ -5,9 +5,13 @@ using GalteVan.Communicator.BusinessLogic.Extensions;
 using GalteVan.Communicator.BusinessLogic.Helpers;
 using GalteVan.Communicator.BusinessLogic.Logging;
 using GalteVan.Communicator.BusinessLogic.Models.Settings;
+#if WINDOWS
 using GalteVan.Communicator.Platforms.Windows;
+#endif
 using GalteVan.Communicator.VirtualWindows;
+#if WINDOWS
 using WinRT.Interop;
+#endif
 
 namespace GalteVan.Communicator.Pages;
 
@@ -401,17 +405,23 @@ public class WindowPage : ContentPage
 		}
 		finally
 		{
+#if WINDOWS
 			(m_window.Handler as ModalWindowHandler)?.RestoreActivationAfterOpen();
+#endif
 		}
 
 		if (m_window.MinimizeOnOpen)
 		{
 			// Hiding before the real position is restored keeps the window from showing at that
 			// position for a moment before it is minimized.
+#if WINDOWS
 			var platformWindow = m_window.Handler?.PlatformView as Microsoft.UI.Xaml.Window;
 			platformWindow?.AppWindow.Hide();
+#endif
 			m_window.Position = viewPosition;
+#if WINDOWS
 			(platformWindow?.AppWindow.Presenter as Microsoft.UI.Windowing.OverlappedPresenter)?.Minimize();
+#endif
 		}
 
 		// A window that opens minimized, or that should not take focus, is marked inactive even if
@@ -717,10 +727,15 @@ public class WindowPage : ContentPage
 			// Dropping the guard before activating lets the window take activation.
 			m_activationGuard?.Dispose();
 			m_activationGuard = null;
+#if WINDOWS
 			if (m_window?.Handler?.PlatformView is Microsoft.UI.Xaml.Window window)
 			{
 				window.Activate();
 			}
+#else
+			if (m_window is not null)
+				Microsoft.Maui.Controls.Application.Current?.ActivateWindow(m_window);
+#endif
 		}
 		catch (Exception ex)
 		{
@@ -741,6 +756,7 @@ public class WindowPage : ContentPage
 			{
 				return;
 			}
+#if WINDOWS
 			var hWnd = WindowNative.GetWindowHandle(m_window!.Handler.PlatformView);
 			var info = new WinApi.FLASHWINFO
 			{
@@ -749,6 +765,7 @@ public class WindowPage : ContentPage
 				dwFlags = WinApi.FlashwFlags.FLASHW_TRAY | WinApi.FlashwFlags.FLASHW_TIMERNOFG
 			};
 			WinApi.User32.FlashWindowEx(ref info);
+#endif
 		}
 		catch (Exception ex)
 		{

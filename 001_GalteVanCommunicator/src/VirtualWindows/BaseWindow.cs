@@ -172,11 +172,13 @@ namespace GalteVan.Communicator.VirtualWindows
             // Saving is allowed only for a WinUI window with an overlapped presenter in the
             // restored state. Maximized, minimized, unhandled or other presenter windows return
             // false.
+#if WINDOWS
             if (Handler?.PlatformView is Microsoft.UI.Xaml.Window nativeWindow &&
                 nativeWindow.AppWindow?.Presenter is Microsoft.UI.Windowing.OverlappedPresenter presenter)
             {
                 return presenter.State == Microsoft.UI.Windowing.OverlappedPresenterState.Restored;
             }
+#endif
             return false;
         }
 

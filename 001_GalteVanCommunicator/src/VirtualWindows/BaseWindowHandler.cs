@@ -1,3 +1,4 @@
+#if WINDOWS
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -227,3 +228,4 @@ namespace GalteVan.Communicator.VirtualWindows
         }
     }
 }
+#endif

@@ -1,18 +1,22 @@
+#if WINDOWS
 using Windows.Graphics;
+#endif
 using Microsoft.Extensions.Logging;
+#if WINDOWS
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
+#endif
 using Microsoft.Win32;
-using GalteVan.Communicator.BusinessLogic.Constants;
 using GalteVan.Communicator.BusinessLogic.Extensions;
 using GalteVan.Communicator.BusinessLogic.Helpers;
 using GalteVan.Communicator.BusinessLogic.Logging;
 using GalteVan.Communicator.BusinessLogic.Models.Settings;
 using GalteVan.Communicator.BusinessLogic.Services;
 using Window = Microsoft.Maui.Controls.Window;
-using Settings = GalteVan.Communicator.BusinessLogic.Models.Settings.Settings;
 
+#if WINDOWS
 using UIWindow = Microsoft.UI.Xaml.Window;
+#endif
 
 namespace GalteVan.Communicator.VirtualWindows
 {
@@ -31,6 +35,10 @@ namespace GalteVan.Communicator.VirtualWindows
         /// </summary>
         private const int WIDTH_MAX = 500;
         private const int HEIGHT_MIN = 600;
+        /// <summary>
+        /// Width of the main window when no size is saved.
+        /// </summary>
+        private const int WIDTH_DEFAULT = 320;
 
         #endregion
 
@@ -56,6 +64,7 @@ namespace GalteVan.Communicator.VirtualWindows
 
         #endregion
 
+#if WINDOWS
         public ulong GetDisplayId()
         {
             // Handler is null until the platform window exists, so the display id is 0 before
@@ -71,6 +80,7 @@ namespace GalteVan.Communicator.VirtualWindows
             var displayArea = DisplayArea.GetFromWindowId(windowId, DisplayAreaFallback.Nearest);
             return displayArea.DisplayId.Value;
         }
+#endif
 
         public void RestoreFromSettings()
         {
@@ -94,6 +104,28 @@ namespace GalteVan.Communicator.VirtualWindows
                 return GetMainWindowBounds(m_settingsService.ApplicationSettings.MainWindowPosition.Value, m_settingsService.ApplicationSettings.MainWindowSize.Value);
             }
             return GetDefaultSizeAndPosition();
+        }
+
+        /// <summary>
+        /// The saved bounds, brought onto the visible monitors.
+        /// </summary>
+        public (WindowPosition, WindowSize) GetMainWindowBounds(WindowPosition position, WindowSize size)
+        {
+            return GetBounds(position, size, "main window");
+        }
+
+        /// <summary>
+        /// With no saved bounds the main window stands at the right edge of the main monitor, as high
+        /// as the monitor and at least HEIGHT_MIN.
+        /// </summary>
+        public (WindowPosition, WindowSize) GetDefaultSizeAndPosition()
+        {
+            MonitorInfo monitor = DisplayHelper.GetInfo().MainMonitor;
+            double density = monitor.Scale > 0 ? monitor.Scale : 1;
+            int width = (int)Math.Round(WIDTH_DEFAULT * density);
+            int height = Math.Max((int)Math.Round(HEIGHT_MIN * density), (int)monitor.Bounds.Height);
+            var position = new WindowPosition(monitor.Bounds.Right - width, monitor.Bounds.Top);
+            return GetBounds(position, new WindowSize(width, height, density, (int)position.X, (int)position.Y), "default main window");
         }
 
         public MainWindow(Microsoft.Maui.Controls.Page page, SettingsService settingsService, ILogger logger)

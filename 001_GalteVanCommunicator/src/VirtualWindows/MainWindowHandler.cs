@@ -1,3 +1,4 @@
+#if WINDOWS
 using System;
 using System.Threading;
 using Microsoft.Extensions.DependencyInjection;
@@ -634,3 +635,4 @@ internal class MainWindowHandler : BaseWindowHandler
         }
     }
 }
+#endif

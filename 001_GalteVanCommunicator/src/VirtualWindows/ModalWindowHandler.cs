@@ -1,3 +1,4 @@
+#if WINDOWS
 using CoreHandler = Microsoft.UI.Xaml.Window;
 using CoreWindowsWindow = Microsoft.UI.Xaml.Window;
 using GalteVan.Communicator.Platforms.Windows;
@@ -180,3 +181,4 @@ namespace GalteVan.Communicator.VirtualWindows
         }
     }
 }
+#endif

@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.ApplicationModel;
-using GalteVan.Communicator.Analytics;
 using GalteVan.Communicator.BusinessLogic.Logging;
 using GalteVan.Communicator.BusinessLogic.NetworkClients;
 using GalteVan.Communicator.BusinessLogic.Services;

@@ -3,8 +3,10 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Maui.Hosting;
 using Microsoft.Maui.LifecycleEvents;
 using Microsoft.Maui.Platform;
+#if WINDOWS
 using GalteVan.Communicator.Platforms.Windows.VirtualWindows;
 using GalteVan.Communicator.VirtualWindows;
+#endif
 
 namespace GalteVan.Communicator.BusinessLogic.Execution
 {
@@ -17,6 +19,7 @@ namespace GalteVan.Communicator.BusinessLogic.Execution
         {
             builder.Services.AddSingleton<ApplicationTokens>();
             builder.Services.AddSingleton<ApplicationLifetime>();
+#if WINDOWS
             // TryAdd keeps any ILifecycleEventService that is already registered. The service
             // gathers every LifecycleEventRegistration, including the one added below.
             builder.Services.TryAddSingleton<ILifecycleEventService>
@@ -27,9 +30,11 @@ namespace GalteVan.Communicator.BusinessLogic.Execution
                     // registration time.
                     RegisterEvents(sp.GetService<ApplicationLifetime>(), sp.GetService<WindowMessageReceiver>(), events);
                 }));
+#endif
             return builder;
         }
 
+#if WINDOWS
         private static void RegisterEvents(ApplicationLifetime applicationLifetime, WindowMessageReceiver windowMessageReceiver, ILifecycleBuilder events)
         {
             events.AddWindows(windows =>
@@ -52,5 +57,6 @@ namespace GalteVan.Communicator.BusinessLogic.Execution
                 windows.OnPlatformMessage(windowMessageReceiver.OnMessage);
             });
         }
+#endif
     }
 }

@@ -1,14 +1,20 @@
 using Microsoft.Maui.Graphics;
+#if WINDOWS
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.Win32;
+#endif
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+#if WINDOWS
 using Windows.Graphics;
+#endif
 using GalteVan.Communicator.BusinessLogic.Logging;
 using GalteVan.Communicator.BusinessLogic.Models.Settings;
+#if WINDOWS
 using GalteVan.Communicator.Platforms.Windows.WinApi;
+#endif
 using UILogger = GalteVan.Communicator.BusinessLogic.Logging.UILogger;
 
 namespace GalteVan.Communicator.BusinessLogic.Helpers;
@@ -42,6 +48,7 @@ public static class DisplayHelper
          box.Value = info;
          return;
       }
+#if WINDOWS
       int minX = int.MaxValue;
       int maxX = int.MinValue;
       int minY = int.MaxValue;
@@ -111,6 +118,12 @@ public static class DisplayHelper
          return;
       }
       DisplayInfo displayInfo = new DisplayInfo(new Rect(minX, minY, maxX - minX, maxY - minY), monitors, mainMonitor);
+#else
+      // Off Windows the main display that MAUI reports stands for the whole screen.
+      Microsoft.Maui.Devices.DisplayInfo display = Microsoft.Maui.Devices.DeviceDisplay.Current.MainDisplayInfo;
+      var mainMonitor = new MonitorInfo(new Rect(0.0, 0.0, display.Width, display.Height), display.Density, 0);
+      DisplayInfo displayInfo = new DisplayInfo(mainMonitor.Bounds, [mainMonitor], mainMonitor);
+#endif
       Info = displayInfo;
       box.Value = displayInfo;
       UILogger.LogDebug(string.Format("Monitors bounds: left={0}, right={1}, top={2}, bottom={3}", new object[4]
@@ -122,6 +135,7 @@ public static class DisplayHelper
       }));
    }
 
+#if WINDOWS
    public static ulong GetDisplayIdAtPoint(WindowPosition windowPosition)
    {
       return GetDisplayIdAtPoint((int)windowPosition.X, (int)windowPosition.Y);
@@ -187,6 +201,8 @@ public static class DisplayHelper
    private static void SystemEvents_UserPreferenceChanging(object sender, UserPreferenceChangingEventArgs e)
    {
    }
+
+#endif
 
    private static void SystemEvents_DisplaySettingsChanging(object sender, EventArgs e)
    {

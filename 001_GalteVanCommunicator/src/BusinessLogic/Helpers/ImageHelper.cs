@@ -1,6 +1,8 @@
+#if WINDOWS
 using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
+#endif
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Graphics;
 using SkiaSharp;
@@ -23,6 +25,7 @@ public static class ImageHelper
    {
       try
       {
+#if WINDOWS
          using var bmpStream = new InMemoryRandomAccessStream();
          await bmpStream.WriteAsync(bitmapBytes.AsBuffer(index, count)).AsTask().ConfigureAwait(false);
          // The stream must be rewound after writing or the decoder would start reading at its end.
@@ -36,6 +39,12 @@ public static class ImageHelper
          await encoder.FlushAsync().AsTask().ConfigureAwait(false);
          outputStream.Seek(0);
          await outputStream.AsStream().CopyToAsync(pngStream).ConfigureAwait(false);
+#else
+         // Off Windows SkiaSharp decodes the bitmap (BMP, PNG, JPEG...) and encodes it as PNG.
+         using SKBitmap bitmap = SKBitmap.Decode(bitmapBytes.AsSpan(index, count)) ?? throw new InvalidDataException("Unknown bitmap format");
+         using SKData data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+         await pngStream.WriteAsync(data.ToArray()).ConfigureAwait(false);
+#endif
       }
       catch (Exception ex)
       {

@@ -3,9 +3,13 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using GalteVan.Communicator.BusinessLogic.Extensions;
 using GalteVan.Communicator.BusinessLogic.Models.Settings;
+#if WINDOWS
 using GalteVan.Communicator.Platforms.Windows;
+#endif
 using GalteVan.Communicator.VirtualWindows;
+#if WINDOWS
 using WinRT.Interop;
+#endif
 
 namespace GalteVan.Communicator.BusinessLogic.Helpers;
 
@@ -114,6 +118,7 @@ public static class PositionHelper
 				x -= scrollView.ScrollX;
 				y -= scrollView.ScrollY;
 			}
+#if WINDOWS
 			if (!(parent is Window window) || !(window.Handler?.PlatformView is MauiWinUIWindow nativeWindow))
 			{
 				continue;
@@ -133,6 +138,7 @@ public static class PositionHelper
 			// When AppWindow is null, the nullable sum is null and GetValueOrDefault gives 0, so y
 			// gains neither the client origin nor the title bar height.
 			y += (lpPoint.Y + nativeWindow.AppWindow?.TitleBar.Height).GetValueOrDefault();
+#endif
 		}
 		return new Rect(x, y, width, height);
 	}
@@ -143,6 +149,7 @@ public static class PositionHelper
 	/// </summary>
 	public static Boolean IsMouseOverElement(Element element)
 	{
+#if WINDOWS
 		Rect bounds = GetBounds(element);
 		WinApi.User32.GetCursorPos(out var point);
 		Double density = DisplayHelper.GetInfo().GetDensity(new Point(bounds.X, bounds.Y));
@@ -151,5 +158,9 @@ public static class PositionHelper
 			return (Double)point.Y < bounds.Y + (Double)bounds.Height * density;
 		}
 		return false;
+#else
+		// Off Windows the pointer position is not tracked, so no element is under the mouse.
+		return false;
+#endif
 	}
 }

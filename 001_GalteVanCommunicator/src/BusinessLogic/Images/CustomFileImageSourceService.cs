@@ -27,6 +27,7 @@ namespace GalteVan.Communicator.BusinessLogic.Images
             m_svgSourceService = new SvgSourceService(services.GetService<ILogger<SvgSourceService>>()!);
         }
 
+#if WINDOWS
         public override Task<IImageSourceServiceResult<Microsoft.UI.Xaml.Media.ImageSource>?> GetImageSourceAsync(Microsoft.Maui.IImageSource imageSource, float scale = 1, CancellationToken cancellationToken = default)
         {
             if (imageSource is Microsoft.Maui.Controls.FileImageSource fileImageSourceService)
@@ -48,6 +49,7 @@ namespace GalteVan.Communicator.BusinessLogic.Images
 
             return Task.FromResult<IImageSourceServiceResult<Microsoft.UI.Xaml.Media.ImageSource>?>(null);
         }
+#endif
     }
 #pragma warning restore IL2026
 }

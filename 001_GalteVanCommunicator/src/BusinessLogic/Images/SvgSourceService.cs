@@ -30,6 +30,7 @@ namespace GalteVan.Communicator.BusinessLogic.Images
             m_logger = logger;
         }
 
+#if WINDOWS
         public override Task<IImageSourceServiceResult<Microsoft.UI.Xaml.Media.ImageSource>?> GetImageSourceAsync(Microsoft.Maui.IImageSource imageSource, float scale = 1, CancellationToken cancellationToken = default)
         {
             if (imageSource is not Microsoft.Maui.Controls.FileImageSource fileImageSource)
@@ -61,6 +62,7 @@ namespace GalteVan.Communicator.BusinessLogic.Images
                 return Task.FromResult<IImageSourceServiceResult<Microsoft.UI.Xaml.Media.ImageSource>?>(null);
             }
         }
+#endif
     }
 #pragma warning restore IL2026
 }

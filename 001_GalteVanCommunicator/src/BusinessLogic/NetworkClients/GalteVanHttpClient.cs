@@ -14,7 +14,7 @@ using GalteVan.Communicator.BusinessLogic.Models.Notifications;
 using GalteVan.Communicator.BusinessLogic.Models.Settings;
 using GalteVan.Communicator.BusinessLogic.Services;
 using GalteVan.Communicator.BusinessLogic.Streams;
-using ILogger = Microsoft.Extensions.Logging.ILogger;
+using Microsoft.Extensions.Logging;
 
 namespace GalteVan.Communicator.BusinessLogic.NetworkClients;
 

@@ -1,8 +1,10 @@
 using Microsoft.Extensions.Logging;
 using GalteVan.Communicator.BusinessLogic.Models;
+#if WINDOWS
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
 using Windows.Storage.Streams;
+#endif
 
 namespace GalteVan.Communicator.BusinessLogic.Services;
 
@@ -45,9 +47,11 @@ public class ClipboardService
 		// returned instead.
 		try
 		{
+#if WINDOWS
 			DataPackageView dataPackageView = Clipboard.GetContent();
 
 			return dataPackageView.Contains(StandardDataFormats.Bitmap);
+#endif
 		}
 		catch (Exception ex)
 		{
@@ -61,9 +65,11 @@ public class ClipboardService
 	{
 		try
 		{
+#if WINDOWS
 			DataPackageView dataPackageView = Clipboard.GetContent();
 
 			return dataPackageView.Contains(StandardDataFormats.StorageItems);
+#endif
 		}
 		catch (Exception ex)
 		{
@@ -81,6 +87,7 @@ public class ClipboardService
 	{
 		try
 		{
+#if WINDOWS
 			DataPackageView dataPackageView = Clipboard.GetContent();
 			if (dataPackageView.Contains(StandardDataFormats.Bitmap))
 			{
@@ -92,6 +99,9 @@ public class ClipboardService
 					return storageRandomStream.AsStream();
 				}
 			}
+#else
+			await Task.CompletedTask.ConfigureAwait(false);
+#endif
 		}
 		catch (Exception ex)
 		{
@@ -109,6 +119,7 @@ public class ClipboardService
 	{
 		try
 		{
+#if WINDOWS
 			DataPackageView dataPackageView = Clipboard.GetContent();
 			if (dataPackageView.Contains(StandardDataFormats.StorageItems))
 			{
@@ -123,6 +134,9 @@ public class ClipboardService
 					}).ToArray();
 				}
 			}
+#else
+			await Task.CompletedTask.ConfigureAwait(false);
+#endif
 		}
 		catch (Exception ex)
 		{
@@ -139,12 +153,21 @@ public class ClipboardService
 	{
 		try
 		{
+#if WINDOWS
 			DataPackageView dataPackageView = Clipboard.GetContent();
 			if (dataPackageView.Contains(StandardDataFormats.Text))
 			{
 				string text = await dataPackageView.GetTextAsync();
 				return text;
 			}
+#else
+			// Off Windows, text is read through MAUI's clipboard, as SetTextAsync writes it.
+			string text = await Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard.GetTextAsync().ConfigureAwait(false);
+			if (text != null)
+			{
+				return text;
+			}
+#endif
 		}
 		catch (Exception ex)
 		{

@@ -1,6 +1,10 @@
+#if WINDOWS
 using Microsoft.UI.Xaml;
+#endif
 using System.Runtime.ExceptionServices;
+#if WINDOWS
 using Application = Microsoft.UI.Xaml.Application;
+#endif
 using GalteVan.Communicator.BusinessLogic.Logging;
 using GalteVan.Communicator.BusinessLogic.Helpers;
 using System.Collections.Concurrent;
@@ -280,6 +284,7 @@ public class CrashService
             m_lastFirstChanceException = args.Exception;
         };
 
+#if WINDOWS
         Application.Current.UnhandledException += (_, args) =>
         {
             var exception = args.Exception;
@@ -291,5 +296,6 @@ public class CrashService
             args.Handled = true;
             OnUnhandledException(exception);
         };
+#endif
     }
 }

@@ -95,6 +95,7 @@ public class CryptoService(IServiceProvider serviceProvider, ILogger<CryptoServi
     {
         var initialSalt = System.Text.Encoding.UTF8.GetBytes(DirectoryHelper.AppDataDirectory);
         var sid = Array.Empty<byte>();
+#if WINDOWS
         var systemProductName = Array.Empty<byte>();
         var systemManufacturer = Array.Empty<byte>();
 
@@ -123,5 +124,9 @@ public class CryptoService(IServiceProvider serviceProvider, ILogger<CryptoServi
         catch { m_logger?.LogError("Failed to get the device manufacturer"); }
 
         return [.. sid, .. systemProductName, .. systemManufacturer, .. initialSalt];
+#else
+        // The user SID and the device information exist only on Windows.
+        return [.. sid, .. initialSalt];
+#endif
     }
 }

@@ -4,8 +4,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using GalteVan.Communicator.BusinessLogic.Models;
+#if WINDOWS
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
+#endif
 
 namespace GalteVan.Communicator.BusinessLogic.Services
 {
@@ -40,6 +42,7 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 		private async Task<IReadOnlyCollection<ClipboardFile>> GetDroppedFileAsync(
 			Microsoft.Maui.Controls.PlatformDropEventArgs dropEventArgs)
 		{
+#if WINDOWS
 			// A drop without a data view, such as one from another app with no storage items,
 			// yields no files rather than an error.
 			if (dropEventArgs?.DragEventArgs?.DataView == default)
@@ -64,6 +67,10 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 			{
 				m_logger?.LogError(ex, "Error getting dropped files in 'DragAndDropService': " + ex.Message);
 			}
+#else
+			// Off Windows the platform drop arguments carry no files.
+			await Task.CompletedTask.ConfigureAwait(false);
+#endif
 
 			return Array.Empty<ClipboardFile>();
 		}

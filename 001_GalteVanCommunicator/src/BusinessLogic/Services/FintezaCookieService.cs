@@ -181,6 +181,7 @@ public sealed class FintezaCookieService
 
     private ValueTask<string> GetStoredUniqueUserIdAsync()
     {
+#if WINDOWS
         string uniqueUserId = GetRegistryValue(Registry.LocalMachine);
         if (IsValidUniqCookie(uniqueUserId))
         {
@@ -198,14 +199,18 @@ public sealed class FintezaCookieService
             SetRegistryValue(Registry.LocalMachine, uniqueUserId);
             return ValueTask.FromResult(uniqueUserId);
         }
+#endif
 
+        // Off Windows there is no registry: the identifier lives only as long as the process.
         return ValueTask.FromResult<string>(null);
     }
 
     private ValueTask StoreUniqueUserIdAsync(string uniqueUserId)
     {
+#if WINDOWS
         SetRegistryValue(Registry.LocalMachine, uniqueUserId);
         SetRegistryValue(Registry.CurrentUser, uniqueUserId);
+#endif
         return ValueTask.CompletedTask;
     }
 

@@ -2,6 +2,7 @@ using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Models.History;
 using GalteVan.Communicator.BusinessLogic.Models.Notifications;
 using GalteVan.Communicator.BusinessLogic.NetworkClients;
+using Microsoft.Extensions.Logging;
 
 namespace GalteVan.Communicator.BusinessLogic.Services;
 

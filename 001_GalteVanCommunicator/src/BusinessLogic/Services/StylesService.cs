@@ -24,6 +24,10 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 
         public double IconSize { get; private set; }
 
+        public double MobileChatMenuParticipantHeight { get; private set; }
+
+        public double MobileChatMenuParticipantPreviewHeight { get; private set; }
+
 
         public Color MainBlack { get; private set; }
 

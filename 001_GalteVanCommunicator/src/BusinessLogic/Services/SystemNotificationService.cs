@@ -1,14 +1,18 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.ApplicationModel;
+#if WINDOWS
 using Microsoft.Windows.AppNotifications;
 using Microsoft.Windows.AppNotifications.Builder;
+#endif
 using SkiaSharp;
 using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Extensions;
 using GalteVan.Communicator.BusinessLogic.Helpers;
 using GalteVan.Communicator.Controls.Converters;
+#if WINDOWS
 using GalteVan.Communicator.Pages;
 using GalteVan.Communicator.Platforms.Windows.VirtualWindows;
+#endif
 
 namespace GalteVan.Communicator.BusinessLogic.Services;
 
@@ -24,8 +28,10 @@ public sealed class SystemNotificationService : IDisposable
     private const int LOGO_ICON_SIZE = 45;
     private const int LOGO_CORNER_RADIUS = 14;
 
+#if WINDOWS
     private AppNotificationManager? m_manager;
     private readonly PageNavigator m_pageNavigator;
+#endif
     private readonly CancellationToken m_stopping;
     private readonly ILogger m_logger;
     private readonly object m_notificationLock = new();
@@ -35,11 +41,15 @@ public sealed class SystemNotificationService : IDisposable
 
     public SystemNotificationService(
         ApplicationTokens applicationTokens,
+#if WINDOWS
         PageNavigator pageNavigator,
+#endif
         ILogger<SystemNotificationService> logger)
     {
         m_stopping = applicationTokens.Stopping;
+#if WINDOWS
         m_pageNavigator = pageNavigator;
+#endif
         m_logger = logger;
     }
 
@@ -58,11 +68,14 @@ public sealed class SystemNotificationService : IDisposable
 
                 // On an unsupported system m_registered stays false, so every later
                 // ShowUpdateNotification call returns false.
+#if WINDOWS
                 if (!AppNotificationManager.IsSupported())
+#endif
                 {
                     m_logger?.LogWarning("Windows app notifications are not supported");
                     return;
                 }
+#if WINDOWS
 
                 m_manager = AppNotificationManager.Default;
                 // The icon is rendered at physical pixel size for the main monitor. At a scale of
@@ -84,13 +97,16 @@ public sealed class SystemNotificationService : IDisposable
                 m_manager.Register("GalteVan", new Uri(senderIconPath));
                 m_registered = true;
                 m_logger?.LogInformation("Windows app notifications registered. Setting={Setting}", m_manager.Setting);
+#endif
             }
             catch (Exception ex)
             {
+#if WINDOWS
                 // Detaches the handler on failure so a later Initialize retry does not subscribe
                 // it twice.
                 if (m_manager is not null)
                     m_manager.NotificationInvoked -= OnNotificationInvoked;
+#endif
 
                 m_logger?.LogWarning(ex, "Failed to register Windows app notifications");
             }
@@ -113,6 +129,7 @@ public sealed class SystemNotificationService : IDisposable
 
             try
             {
+#if WINDOWS
                 // m_manager is non-null here because m_registered is only set after m_manager is
                 // assigned.
                 m_logger?.LogInformation("Showing Windows update notification. Setting={Setting}", m_manager.Setting);
@@ -137,6 +154,7 @@ public sealed class SystemNotificationService : IDisposable
                 }
 
                 m_logger?.LogWarning("Windows did not accept the update notification. Setting={Setting}", m_manager.Setting);
+#endif
             }
             catch (Exception ex)
             {
@@ -191,6 +209,7 @@ public sealed class SystemNotificationService : IDisposable
         return m_logo = new Uri(logoPath);
     }
 
+#if WINDOWS
     /// <summary>
     /// This runs on a notification callback thread, not the UI thread, so the UI work is marshalled
     /// through MainThread.
@@ -239,6 +258,7 @@ public sealed class SystemNotificationService : IDisposable
             m_logger?.LogError(ex, "Failed to open About from the update notification");
         }
     }
+#endif
 
     public void Dispose()
     {
@@ -251,6 +271,7 @@ public sealed class SystemNotificationService : IDisposable
             // gone even if Unregister throws.
             m_disposed = true;
             m_registered = false;
+#if WINDOWS
             if (m_manager is null)
                 return;
 
@@ -267,6 +288,7 @@ public sealed class SystemNotificationService : IDisposable
                 // The handler is detached in finally so it goes away even when Unregister fails.
                 m_manager.NotificationInvoked -= OnNotificationInvoked;
             }
+#endif
         }
     }
 }

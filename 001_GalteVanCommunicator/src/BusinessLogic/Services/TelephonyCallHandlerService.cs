@@ -3,6 +3,7 @@ using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Models.Calls;
 using GalteVan.Communicator.MediaNetwork.Telephony.Abstractions;
 using GalteVan.Communicator.MediaNetwork.Telephony.NetMessages;
+using Enums = GalteVan.Communicator.MediaNetwork.Telephony.NetMessages.Enums;
 using BaseCall = GalteVan.Communicator.BusinessLogic.Models.Calls.BaseCall;
 
 namespace GalteVan.Communicator.BusinessLogic.Services;
@@ -65,12 +66,12 @@ public class TelephonyCallHandlerService : ITelephonyCallHandler
 			return Task.CompletedTask;
 		}
 
-		// Ok, Acd_NoOperators, Forbidden and Failed end the call at once through a background job.
+		// ByUser, NotAble, OutboundLimit and Error end the call at once through a background job.
 		// Every other close result goes through FinishWithDelay, which receives that result.
-		if (message.CloseResult == Enums.EnTelephonyCloseResult.Ok
-			|| message.CloseResult == Enums.EnTelephonyCloseResult.Acd_NoOperators
-			|| message.CloseResult == Enums.EnTelephonyCloseResult.Forbidden
-			|| message.CloseResult == Enums.EnTelephonyCloseResult.Failed)
+		if (message.CloseResult == Enums.EnTelephonyCloseResult.ByUser
+			|| message.CloseResult == Enums.EnTelephonyCloseResult.NotAble
+			|| message.CloseResult == Enums.EnTelephonyCloseResult.OutboundLimit
+			|| message.CloseResult == Enums.EnTelephonyCloseResult.Error)
 		{
 			m_jobs.Add("FinishCallAsync", call.FinishCallAsync());
 		}
@@ -136,7 +137,7 @@ public class TelephonyCallHandlerService : ITelephonyCallHandler
 		{
 			// A Disconnected participant is removed by connection id, id and number. Any other
 			// state replaces the participant's data with the mapped one.
-			if (message.Participant.State == Enums.NetConnState.Disconnected)
+			if (message.Participant.State == Enums.NetConnState.Closed)
 			{
 				await call.RemoveParticipantAsync(
 					message.Participant.ConnectionId,
@@ -173,7 +174,7 @@ public class TelephonyCallHandlerService : ITelephonyCallHandler
 		{
 			// A Disconnected state removes the participant. Otherwise only the connected flag and
 			// audio state change, and connected means the state is exactly Connected.
-			if (message.State == Enums.NetConnState.Disconnected)
+			if (message.State == Enums.NetConnState.Closed)
 			{
 				await call.RemoveParticipantAsync(message.ParticipantConnectionId)
 					.ConfigureAwait(false);
@@ -183,7 +184,7 @@ public class TelephonyCallHandlerService : ITelephonyCallHandler
 
 			await call.UpdateParticipantStateAsync(
 				message.ParticipantConnectionId,
-				message.State == Enums.NetConnState.Connected,
+				message.State == Enums.NetConnState.Active,
 				message.IsAudioOff)
 				.ConfigureAwait(false);
 		}
@@ -395,7 +396,7 @@ public class TelephonyCallHandlerService : ITelephonyCallHandler
 					continue;
 				}
 
-				call.FinishWithDelay(Enums.EnTelephonyCloseResult.Failed);
+				call.FinishWithDelay(Enums.EnTelephonyCloseResult.Error);
 			}
 		}
 		catch (Exception exception)
@@ -420,7 +421,7 @@ public class TelephonyCallHandlerService : ITelephonyCallHandler
 		var participant = new CallParticipant
 		{
 			ConnectionId = netParticipant.ConnectionId,
-			IsAccepted = isAccepted ?? (netParticipant.State == Enums.NetConnState.Connected),
+			IsAccepted = isAccepted ?? (netParticipant.State == Enums.NetConnState.Active),
 			IsAudioOff = netParticipant.AudioOff,
 			Name = netParticipant.Name,
 			PhoneNumber = netParticipant.Number,

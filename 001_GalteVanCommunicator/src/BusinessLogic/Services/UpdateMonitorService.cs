@@ -129,7 +129,7 @@ public sealed class UpdateMonitorService : IDisposable
                 return;
 
             RefreshAvailableUpdate();
-            await m_updateService.DownloadUpdatesAsync().ConfigureAwait(false);
+            await m_updateService.DownloadUpdatesAsync(null).ConfigureAwait(false);
             ShowUpdateNotification();
         }
         catch (Exception ex)

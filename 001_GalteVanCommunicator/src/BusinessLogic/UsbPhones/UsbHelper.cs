@@ -48,6 +48,14 @@ public static class UsbHelper
 
     public static IReadOnlyList<UsbPhoneHid> DeviceSelectors { get; }
 
+    /// <summary>
+    /// HID usage pages that tell a phone's interfaces apart.
+    /// </summary>
+    public enum HID_USAGE_PAGE : ushort
+    {
+        HID_USAGE_PAGE_TELEPHONY = 0x0B
+    }
+
     public static UsbPhoneType GetPhoneType(UsbPhoneHid hid)
     {
         if (hid == null)

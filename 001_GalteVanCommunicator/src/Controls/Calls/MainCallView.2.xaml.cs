@@ -1,3 +1,4 @@
+using GalteVan.Communicator.BusinessLogic.Logging;
 using GalteVan.Communicator.BusinessLogic.Models;
 using GalteVan.Communicator.Controls.Primitives;
 
@@ -16,6 +17,28 @@ namespace GalteVan.Communicator.Controls.Calls
 		public MainCallView()
 		{
 			InitializeComponent();
+		}
+
+		/// <summary>
+		/// Ends the call from the end-call button (brought here from MainCallView.xaml.cs, which stays
+		/// out of the build: it repeats this file's constructor).
+		/// </summary>
+		private void OnEndCallIconClicked(object sender, EventArgs e)
+		{
+			try
+			{
+				// Does nothing when the binding context is not a MainCallViewModel, so the tap is
+				// ignored.
+				if (BindingContext is MainCallViewModel viewModel)
+				{
+					viewModel.FinishCallCommand.Execute(null);
+				}
+			}
+			catch (Exception ex)
+			{
+				// Failures are logged and swallowed so a broken hang-up cannot crash the app.
+				UILogger.LogError(ex, "Failed on end call icon clicked in main call view");
+			}
 		}
 
 		private static bool IsMobilePlatform =>

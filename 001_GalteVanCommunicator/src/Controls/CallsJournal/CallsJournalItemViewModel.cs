@@ -5,7 +5,6 @@ using Microsoft.Maui.Graphics;
 using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Models.CallsJournal;
 using GalteVan.Communicator.BusinessLogic.Services;
-using GalteVan.Communicator.BusinessLogic.Utilities;
 
 namespace GalteVan.Communicator.Controls.CallsJournal
 {

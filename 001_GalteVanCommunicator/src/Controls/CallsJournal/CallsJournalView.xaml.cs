@@ -4,7 +4,6 @@ using GalteVan.Communicator.BusinessLogic.Extensions;
 using GalteVan.Communicator.Controls.BackgroundFrames;
 using GalteVan.Communicator.Controls.Menu;
 using GalteVan.Communicator.Controls.Models;
-using GalteVan.Communicator.UI.Extensions;
 using GalteVan.Communicator.Controls.Primitives;
 using System.Runtime.CompilerServices;
 using Microsoft.Maui.Controls.Xaml;

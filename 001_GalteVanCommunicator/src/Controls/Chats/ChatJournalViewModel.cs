@@ -645,7 +645,7 @@ namespace GalteVan.Communicator.Controls.Chats
         private void OnOpenChatCommand(long chatId)
         {
             Jobs.Add("OpenChatAsync",
-                m_chatService.OpenChatAsync(chatId, jobInBackground: true));
+                m_chatService.OpenChatAsync(chatId, openedByUser: true));
         }
 
         private ChatJournalItemViewModel ToChatJournalItemViewModel(ChatInfo chatInfo)

@@ -9,7 +9,6 @@ using GalteVan.Communicator.BusinessLogic;
 using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Models;
 using GalteVan.Communicator.BusinessLogic.Models.Calls;
-using GalteVan.Communicator.BusinessLogic.Param;
 using GalteVan.Communicator.BusinessLogic.Services;
 using GalteVan.Communicator.Controls.Filters;
 using GalteVan.Communicator.Controls.Menu;

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows.Input;
 
 namespace GalteVan.Communicator.Controls.Menu;

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using GalteVan.Communicator.Behaviors;
 using GalteVan.Communicator.BusinessLogic.Extensions;
 using GalteVan.Communicator.BusinessLogic.Logging;

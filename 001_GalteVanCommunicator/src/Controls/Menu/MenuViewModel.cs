@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows.Input;
 using GalteVan.Communicator.BusinessLogic.Extensions;
 using GalteVan.Communicator.BusinessLogic.Services;

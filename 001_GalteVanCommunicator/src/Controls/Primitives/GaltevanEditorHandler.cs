@@ -1,8 +1,10 @@
 using Microsoft.Maui;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Handlers;
+#if WINDOWS
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+#endif
 using GalteVan.Communicator.BusinessLogic.Logging;
 
 namespace GalteVan.Communicator.Controls.Primitives;
@@ -11,6 +13,7 @@ internal class GaltevanEditorHandler : EditorHandler
 {
     public override Size GetDesiredSize(double widthConstraint, double heightConstraint)
     {
+#if WINDOWS
         try
         {
             if (PlatformView is not null)
@@ -31,6 +34,7 @@ internal class GaltevanEditorHandler : EditorHandler
         {
             UILogger.LogError(ex, "Failed to get desired size in Galtevan editor handler");
         }
+#endif
 
         // Runs even if the workaround failed, so measuring never depends on it.
         return base.GetDesiredSize(widthConstraint, heightConstraint);
@@ -40,6 +44,7 @@ internal class GaltevanEditorHandler : EditorHandler
     {
     }
 
+#if WINDOWS
     protected override void ConnectHandler(TextBox platformView)
     {
         base.ConnectHandler(platformView);
@@ -86,4 +91,5 @@ internal class GaltevanEditorHandler : EditorHandler
             UILogger.LogError(ex, "Failed on GaltevanEditor selection change");
         }
     }
+#endif
 }

@@ -1,12 +1,16 @@
 using Microsoft.Maui;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Handlers;
+#if WINDOWS
 using Microsoft.Maui.Platform;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+#endif
 using GalteVan.Communicator.BusinessLogic.Logging;
+#if WINDOWS
 using CornerRadius = Microsoft.UI.Xaml.CornerRadius;
 using Thickness = Microsoft.UI.Xaml.Thickness;
+#endif
 
 namespace GalteVan.Communicator.Controls.Primitives;
 
@@ -22,6 +26,7 @@ internal class GaltevanEntryHandler : EntryHandler
 
     private static void MapBorderWidth(GaltevanEntryHandler handler, GaltevanEntry galtevanEntry)
     {
+#if WINDOWS
         try
         {
             if (handler?.PlatformView is TextBox platformView)
@@ -36,10 +41,12 @@ internal class GaltevanEntryHandler : EntryHandler
         {
             UILogger.LogError(ex, "Failed to map GaltevanEntry.BorderWidth");
         }
+#endif
     }
 
     private static void MapBorderColor(GaltevanEntryHandler handler, GaltevanEntry galtevanEntry)
     {
+#if WINDOWS
         try
         {
             if (handler?.PlatformView is TextBox platformView)
@@ -55,10 +62,12 @@ internal class GaltevanEntryHandler : EntryHandler
         {
             UILogger.LogError(ex, "Failed to map GaltevanEntry.BorderColor");
         }
+#endif
     }
 
     private static void MapPadding(GaltevanEntryHandler handler, GaltevanEntry galtevanEntry)
     {
+#if WINDOWS
         try
         {
             if (handler?.PlatformView is TextBox platformView)
@@ -70,10 +79,12 @@ internal class GaltevanEntryHandler : EntryHandler
         {
             UILogger.LogError(ex, "Failed to map GaltevanEntry.Padding");
         }
+#endif
     }
 
     private static void MapCornerRadius(GaltevanEntryHandler handler, GaltevanEntry galtevanEntry)
     {
+#if WINDOWS
         try
         {
             if (handler?.PlatformView is TextBox platformView)
@@ -102,6 +113,7 @@ internal class GaltevanEntryHandler : EntryHandler
         {
             UILogger.LogError(ex, "Failed to map GaltevanEntry.CornerRadius");
         }
+#endif
     }
 
     /// <summary>

@@ -2,8 +2,10 @@ using System.Reflection;
 using System.Windows.Input;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
+#if WINDOWS
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
+#endif
 using GalteVan.Communicator.BusinessLogic.Logging;
 
 namespace GalteVan.Communicator.Controls.Primitives;
@@ -252,6 +254,7 @@ public class GaltevanImageButton : Border
     /// </summary>
     private void TrySetPointerCursor()
     {
+#if WINDOWS
         try
         {
             if (Handler?.PlatformView is UIElement platformView)
@@ -265,6 +268,7 @@ public class GaltevanImageButton : Border
         {
             UILogger.LogError(ex, "Failed to set pointer cursor in Galtevan image button");
         }
+#endif
     }
 
     /// <summary>

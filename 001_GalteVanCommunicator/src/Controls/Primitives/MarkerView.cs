@@ -45,7 +45,7 @@ public class MarkerView : Border
 
         // The inner circle's fill follows MarkerColor; with the transparent default only the white
         // ring shows.
-        border.SetBinding(Border.BackgroundColorProperty, (MarkerView marker) => marker.MarkerColor, BindingMode.TwoWay, source: this);
+        border.SetBinding(Border.BackgroundColorProperty, static (MarkerView marker) => marker.MarkerColor, BindingMode.TwoWay, source: this);
 
         Content = border;
     }

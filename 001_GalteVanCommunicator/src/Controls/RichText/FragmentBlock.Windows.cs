@@ -9,111 +9,15 @@ namespace GalteVan.Communicator.Controls.RichText
 	using System.Linq;
 	using GalteVan.Communicator.BusinessLogic.Logging;
 
-	public class FragmentBlock : IDisposable
+	public partial class FragmentBlock : IDisposable
 	{
 		#region Fields
-		private readonly List<IBaseInlineFragment> m_inlineFragments = new List<IBaseInlineFragment>();
 		private FragmentBlock m_avatarImageBlock;
 		#endregion
 
-		#region Properties
-		public IReadOnlyList<IBaseInlineFragment> InlineFragments => m_inlineFragments;
-
-		public RichTextControl RichTextControl { get; private set; }
-
-		public string FontFamily { get; init; }
-
-		public double? FontSize { get; init; }
-
-		public Microsoft.Maui.Thickness Margin { get; init; }
-
-		public double LineHeight { get; init; }
-
-		public Microsoft.Maui.Graphics.Color TextColor { get; init; }
-
-		public InlineImage AvatarImage { get; init; }
-
-		public Microsoft.Maui.Controls.Command<bool> HoverCommand { get; init; }
-
-		public double RenderedHeight => GetRenderedHeight();
-		#endregion
-
-		#region Public methods
-		public void AddFragment(IBaseInlineFragment fragment)
-		{
-			try
-			{
-				m_inlineFragments.Add(fragment);
-				AddFragmentInternal(fragment);
-			}
-			catch (Exception exc)
-			{
-				UILogger.LogError(exc, $"Failed to add {fragment} into a block");
-			}
-		}
-
-		public void BeginBatchAdd()
-		{
-		}
-
-		public void EndBatchAdd()
-		{
-		}
-
-		public void Clear()
-		{
-			try
-			{
-				ClearInternal();
-				m_inlineFragments.Clear();
-			}
-			catch (Exception exc)
-			{
-				UILogger.LogError(exc, "Failed to clear a block");
-			}
-		}
-
-		public void Dispose()
-		{
-			try
-			{
-				foreach (var inlineFragment in m_inlineFragments)
-					inlineFragment.Dispose();
-			}
-			catch (Exception exc)
-			{
-				UILogger.LogError(exc, "Failed tp dispose a block");
-			}
-		}
-
-		public void Remove()
-		{
-			if (RichTextControl is not null)
-			{
-				RichTextControl.RemoveBlock(this);
-				return;
-			}
-
-			RemoveInternal();
-		}
-		#endregion
-
-		#region Protected methods
-		internal void RemoveFromRichTextControl()
-		{
-			RemoveInternal();
-		}
-		#endregion
-
 		#region Private methods
-		private double GetRenderedHeight()
-		{
-			double height = 0;
-			GetRenderedHeightInternal(ref height);
-			return height;
-		}
 
-		private void AddFragmentInternal(IBaseInlineFragment fragment)
+		partial void AddFragmentInternal(IBaseInlineFragment fragment)
 		{
 			// If the text is not being rendered (eg. when last conversation-member is left) then don't try to render the block
 			if (RichTextControl is null)
@@ -147,7 +51,7 @@ namespace GalteVan.Communicator.Controls.RichText
 		/// Gets the fragment block height.
 		/// </summary>
 		/// <param name="height">Receives the paragraph height.</param>
-		private void GetRenderedHeightInternal(ref double height)
+		partial void GetRenderedHeightInternal(ref double height)
 		{
 			try
 			{
@@ -171,7 +75,7 @@ namespace GalteVan.Communicator.Controls.RichText
 		/// <summary>
 		/// Disposes the fragments and clears the paragraph contents.
 		/// </summary>
-		private void ClearInternal()
+		partial void ClearInternal()
 		{
 			try
 			{
@@ -189,7 +93,7 @@ namespace GalteVan.Communicator.Controls.RichText
 		/// <summary>
 		/// Removes FragmentBlock from the RichTextBlock control.
 		/// </summary>
-		private void RemoveInternal()
+		partial void RemoveInternal()
 		{
 			try
 			{

@@ -2,18 +2,24 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Threading.Tasks;
+#if WINDOWS
 using Microsoft.Maui.Platform;
+#endif
 using GalteVan.Communicator.BusinessLogic.Logging;
+#if WINDOWS
 using GalteVan.Communicator.Controls.Converters;
 using GalteVan.Communicator.Platforms.Windows.Extensions;
 using GalteVan.Communicator.Platforms.Windows.Images;
+#endif
 using MauiControls = Microsoft.Maui.Controls;
+#if WINDOWS
 using UIDocuments = Microsoft.UI.Xaml.Documents;
 using UIMedia = Microsoft.UI.Xaml.Media;
 using UIMediaImaging = Microsoft.UI.Xaml.Media.Imaging;
 using UITasks = global::System.Threading.Tasks;
 using UIXaml = Microsoft.UI.Xaml;
 using UIXamlControls = Microsoft.UI.Xaml.Controls;
+#endif
 
 namespace GalteVan.Communicator.Controls.RichText;
 
@@ -24,6 +30,7 @@ public class InlineImage : IBaseInlineFragment
 {
 	private MauiControls.ImageSource? m_imageSource;
 	private bool m_isVisible;
+#if WINDOWS
 	private bool m_cursorChanged;
 
     private UIDocuments.InlineUIContainer? m_inlineUIContainer;
@@ -31,6 +38,7 @@ public class InlineImage : IBaseInlineFragment
     private UIXaml.FrameworkElement? m_imageContainer;
     private UIMediaImaging.BitmapImage? m_bitmapImage;
 	private PhotoThumbnail? m_photoThumbnail;
+#endif
 
 	public InlineImage()
 	{
@@ -87,32 +95,32 @@ public class InlineImage : IBaseInlineFragment
     /// <summary>
     /// Gets a border radius of the image.
     /// </summary>
-    public required double BorderRadius { get; init; }
+    public double BorderRadius { get; init; }
 
     /// <summary>
     /// Gets a border width of the image.
     /// </summary>
-    public required double BorderWidth { get; init; }
+    public double BorderWidth { get; init; }
 
     /// <summary>
     /// Gets a border color of the image.
     /// </summary>
-    public required Microsoft.Maui.Graphics.Color BorderColor { get; init; }
+    public Microsoft.Maui.Graphics.Color BorderColor { get; init; }
 
     /// <summary>
     /// Gets a delegate that is called when the mouse pointer enters the item.
     /// </summary>
-    public required Action<InlineImage>? PointerEntered { get; init; }
+    public Action<InlineImage>? PointerEntered { get; init; }
 
     /// <summary>
     /// Gets a delegate that is called when the mouse pointer exits from the item.
     /// </summary>
-    public required Action<InlineImage>? PointerExited { get; init; }
+    public Action<InlineImage>? PointerExited { get; init; }
 
     /// <summary>
     /// Gets a delegate that is called when the item is clicked.
     /// </summary>
-    public required Action<InlineImage>? Clicked { get; init; }
+    public Action<InlineImage>? Clicked { get; init; }
 
     public FragmentBlock? ParentBlock { get; private set; }
 
@@ -125,6 +133,7 @@ public class InlineImage : IBaseInlineFragment
 
 	private void UpdateImageSourceInternal()
 	{
+#if WINDOWS
 		try
 		{
 			// Setting ImageSource may happen on any thread, so the reload is moved to the main
@@ -135,10 +144,12 @@ public class InlineImage : IBaseInlineFragment
 		{
 			UILogger.LogError(ex, "Failed to update ImageSource for InlineImage");
 		}
+#endif
 	}
 
     private void UpdateIsVisibleInternal()
     {
+#if WINDOWS
         try
         {
             // Before AddToBlock there is no container yet; AddToBlock applies the stored value
@@ -150,10 +161,12 @@ public class InlineImage : IBaseInlineFragment
         {
             UILogger.LogError(ex, "Failed to update IsVisible for InlineImage");
         }
+#endif
     }
 
     private void DisposeInternal()
 	{
+#if WINDOWS
 		try
 		{
 			UIXaml.FrameworkElement? imageContainer = m_imageContainer;
@@ -172,8 +185,10 @@ public class InlineImage : IBaseInlineFragment
 		{
 			UILogger.LogError(ex, "Failed to dispose InlineImage");
 		}
+#endif
 	}
 
+#if WINDOWS
     public void AddToBlock(FragmentBlock fragmentBlock)
     {
         try
@@ -397,4 +412,5 @@ public class InlineImage : IBaseInlineFragment
             UILogger.LogError(ex, "Failed on pointer pressed for InlineImage");
         }
     }
+#endif
 }

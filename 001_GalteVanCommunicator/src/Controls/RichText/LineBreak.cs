@@ -1,5 +1,7 @@
 using GalteVan.Communicator.BusinessLogic.Logging;
+#if WINDOWS
 using UIDocuments = Microsoft.UI.Xaml.Documents;
+#endif
 
 namespace GalteVan.Communicator.Controls.RichText;
 
@@ -17,6 +19,7 @@ public class LineBreak : IBaseInlineFragment
 	{
 	}
 
+#if WINDOWS
 	/// <summary>
 	/// Each call appends a new line break to the given block's paragraph and makes that block the
 	/// parent.
@@ -26,4 +29,5 @@ public class LineBreak : IBaseInlineFragment
 		ParentBlock = fragmentBlock;
         ParentBlock.Paragraph.Inlines.Add(new UIDocuments.LineBreak());
 	}
+#endif
 }

@@ -1,18 +1,24 @@
 #nullable enable
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+#if WINDOWS
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Shapes;
+#endif
 using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Logging;
+#if WINDOWS
 using GalteVan.Communicator.Platforms.Windows.Extensions;
 using Paragraph = Microsoft.UI.Xaml.Documents.Paragraph;
+#endif
 using Point = Microsoft.Maui.Graphics.Point;
+#if WINDOWS
 using Run = Microsoft.UI.Xaml.Documents.Run;
+#endif
 
 namespace GalteVan.Communicator.Controls.RichText;
 
@@ -23,11 +29,13 @@ namespace GalteVan.Communicator.Controls.RichText;
 public class RichTextControl : ContentView
 {
     private readonly List<FragmentBlock> m_fragmentBlocks;
+#if WINDOWS
     private Dictionary<Run, (Action<Run, Point> action, bool isLink)>? m_runToClickHandlerMap;
     private Dictionary<Paragraph, Action<Paragraph, bool>>? m_paragraphToHoverHandlerMap;
     private Windows.Foundation.Point? m_clickPosition;
     private Paragraph? m_hoverParagraph;
     private bool m_cursorChanged;
+#endif
 
     public IFontManager? FontManager { get; set; }
 
@@ -178,16 +186,19 @@ public class RichTextControl : ContentView
 
     private void AddBlockInternal(FragmentBlock fragmentBlock)
     {
+#if WINDOWS
         if (RichTextBlock is null)
         {
             return;
         }
 
         fragmentBlock.AddToRichTextControl(this);
+#endif
     }
 
     private void AddBlockAfterInternal(FragmentBlock afterBlock, FragmentBlock addingBlock)
     {
+#if WINDOWS
         if (RichTextBlock is null)
         {
             return;
@@ -202,10 +213,12 @@ public class RichTextControl : ContentView
         {
             addingBlock.AddToRichTextControl(this);
         }
+#endif
     }
 
     private void InsertBlockAtInternal(int index, FragmentBlock fragmentBlock)
     {
+#if WINDOWS
         if (RichTextBlock is null)
         {
             return;
@@ -219,6 +232,7 @@ public class RichTextControl : ContentView
         {
             fragmentBlock.AddToRichTextControlAt(index, this);
         }
+#endif
     }
 
     private void ClearInternal()
@@ -230,6 +244,7 @@ public class RichTextControl : ContentView
 
         m_fragmentBlocks.Clear();
 
+#if WINDOWS
         if (RichTextBlock is not null)
         {
             RichTextBlock.Blocks.Clear();
@@ -238,10 +253,12 @@ public class RichTextControl : ContentView
 
         m_runToClickHandlerMap?.Clear();
         m_paragraphToHoverHandlerMap?.Clear();
+#endif
     }
 
     private void RefreshLayoutInternal()
     {
+#if WINDOWS
         if (RichTextBlock is null)
         {
             return;
@@ -249,10 +266,12 @@ public class RichTextControl : ContentView
 
         RichTextBlock.InvalidateMeasure();
         RichTextBlock.UpdateLayout();
+#endif
     }
 
     private void OnHandlerChangedInternal()
     {
+#if WINDOWS
         try
         {
             m_runToClickHandlerMap ??= new Dictionary<Run, (Action<Run, Point>, bool)>();
@@ -301,8 +320,10 @@ public class RichTextControl : ContentView
         {
             UILogger.LogError(ex, "Failed on handler changed in RichTextControl");
         }
+#endif
     }
 
+#if WINDOWS
     public RichTextBlock? RichTextBlock { get; private set; }
 
     public RoutedEvent? OnPointerEnteredEvent { get; private set; }
@@ -509,4 +530,5 @@ public class RichTextControl : ContentView
             m_hoverParagraph = null;
         }
     }
+#endif
 }

@@ -1,14 +1,18 @@
+#if WINDOWS
 using Microsoft.Maui.Platform;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Shapes;
+#endif
 using GalteVan.Communicator.BusinessLogic.Logging;
+#if WINDOWS
 using GalteVan.Communicator.Platforms.Windows.Extensions;
 using Windows.Foundation;
 using Block = Microsoft.UI.Xaml.Documents.Block;
 using FontFamily = Microsoft.UI.Xaml.Media.FontFamily;
 using Run = Microsoft.UI.Xaml.Documents.Run;
 using Thickness = Microsoft.UI.Xaml.Thickness;
+#endif
 
 namespace GalteVan.Communicator.Controls.RichText;
 
@@ -20,11 +24,13 @@ public class TextFragment : IBaseInlineFragment, IDisposable
 {
     private string m_text = null!;
     private Color m_textColor = null!;
+#if WINDOWS
     private InlineUIContainer m_inlineUIContainer = null!;
     private Rectangle m_rectangle = null!;
     private Run m_run = null!;
     private TextElement? m_previousTextElement;
     private double m_richTextBlockWidth;
+#endif
 
     public string Text
     {
@@ -72,6 +78,13 @@ public class TextFragment : IBaseInlineFragment, IDisposable
         init;
     }
 
+#if WINDOWS
+    /// <summary>
+    /// Font weight of the run; when not set, the run keeps the paragraph's weight.
+    /// </summary>
+    public Windows.UI.Text.FontWeight? FontWeight { get; init; }
+#endif
+
     public void Dispose()
     {
         DisposeInternal();
@@ -79,6 +92,7 @@ public class TextFragment : IBaseInlineFragment, IDisposable
 
     private void UpdateInternal(string propertyName)
     {
+#if WINDOWS
         try
         {
             if (m_run is not null)
@@ -91,10 +105,12 @@ public class TextFragment : IBaseInlineFragment, IDisposable
         {
             UILogger.LogError(ex, "Failed to update a view for TextFragment");
         }
+#endif
     }
 
     private void DisposeInternal()
     {
+#if WINDOWS
         try
         {
             Microsoft.UI.Xaml.Controls.RichTextBlock? richTextBlock = ParentBlock?.RichTextControl?.RichTextBlock;
@@ -107,8 +123,10 @@ public class TextFragment : IBaseInlineFragment, IDisposable
         {
             UILogger.LogError(ex, "Failed to dispose TextFragment");
         }
+#endif
     }
 
+#if WINDOWS
     public void AddToBlock(FragmentBlock fragmentBlock)
     {
         try
@@ -145,6 +163,11 @@ public class TextFragment : IBaseInlineFragment, IDisposable
             if (TextColor is not null)
             {
                 inline.Foreground = TextColor.ToPlatform();
+            }
+
+            if (FontWeight is not null)
+            {
+                inline.FontWeight = FontWeight.Value;
             }
 
             // Right alignment puts a spacer rectangle in front of the run instead of aligning the
@@ -245,4 +268,5 @@ public class TextFragment : IBaseInlineFragment, IDisposable
             UILogger.LogError(ex, "Failed click in text fragment");
         }
     }
+#endif
 }

@@ -1,4 +1,3 @@
-using GalteVan.Communicator.UI.Platform;
 using GalteVan.Communicator.BusinessLogic.Extensions;
 using GalteVan.Communicator.BusinessLogic.Logging;
 using Color = Microsoft.Maui.Graphics.Color;

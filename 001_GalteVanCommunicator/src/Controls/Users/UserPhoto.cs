@@ -1,4 +1,3 @@
-using GalteVan.Communicator.UI.Platform;
 using GalteVan.Communicator.BusinessLogic.Extensions;
 using GalteVan.Communicator.BusinessLogic.Logging;
 using Rectangle = Microsoft.Maui.Controls.Shapes.Rectangle;

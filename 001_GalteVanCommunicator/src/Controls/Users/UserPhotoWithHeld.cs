@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using GalteVan.Communicator.UI.Platform;
 using GalteVan.Communicator.BusinessLogic.Logging;
 
 namespace GalteVan.Communicator.Controls.Users;

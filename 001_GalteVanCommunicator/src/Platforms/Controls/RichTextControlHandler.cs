@@ -1,3 +1,5 @@
+// WinUI handler: the Windows build alone compiles it (MauiProgram registers it under #if WINDOWS).
+#if WINDOWS
 using Microsoft.Maui.Handlers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
@@ -25,3 +27,4 @@ namespace GalteVan.Communicator.Platforms.Controls
         }
     }
 }
+#endif

@@ -1,3 +1,5 @@
+// WinUI handler: the Windows build alone compiles it (MauiProgram registers it under #if WINDOWS).
+#if WINDOWS
 using Microsoft.Maui.Handlers;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -269,3 +271,4 @@ public class Header
     public required Microsoft.UI.Xaml.Documents.Run DateRun { get; init; }
     public required Microsoft.UI.Xaml.Documents.Paragraph Paragraph { get; init; }
 }
+#endif

@@ -12,9 +12,9 @@ namespace GalteVan.Communicator.BusinessLogic.Converters.Json
 	// so serializing any other type through this context fails at runtime instead of falling back
 	// to reflection. Arrays and nullable forms are separate entries, which is why both
 	// WindowPosition and WindowPosition? are listed. CamelCase naming means a property such as
-	// UserId is written and read as "userId", so server replies and stored settings must use
-	// camelCase keys or those properties are left at their defaults.
-	[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+	// UserId is written as "userId"; reading ignores case, so Default reads the PascalCase files
+	// that Formatted writes.
+	[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, PropertyNameCaseInsensitive = true)]
 	[JsonSerializable(typeof(HistoryResult))] //AOT
 	[JsonSerializable(typeof(HistoryItemData))] //AOT
 	[JsonSerializable(typeof(CommonSettings))] //AOT
@@ -26,6 +26,8 @@ namespace GalteVan.Communicator.BusinessLogic.Converters.Json
 	[JsonSerializable(typeof(ChatMessageAttachment))] //AOT
 	[JsonSerializable(typeof(ChatMessageAttachmentPreview))] //AOT
 	[JsonSerializable(typeof(ChatMessageUser))] //AOT
+	[JsonSerializable(typeof(ChatMessageAttachment[]))]
+	[JsonSerializable(typeof(ChatMessageUser[]))]
 	[JsonSerializable(typeof(ChatCommandResponse))] //AOT
 	[JsonSerializable(typeof(ChatReceiveMessagesResponse[]))] //AOT
 	[JsonSerializable(typeof(StartChatResponse))] //AOT

@@ -391,43 +391,43 @@ public class CallSoundProcessor : IDisposable
   }
 
   public async Task<bool> UpdateAudioAsync(
-    bool   isPlaying,
-    bool   isRecording,
-    bool?  isHoldRingtonePlaying,
-    bool?  isBusyRingtonePlaying,
-    bool?  isOutgoingRingtonePlaying)
+    bool   canPlay,
+    bool   canReadMic,
+    bool?  playBeeps,
+    bool?  playBusy,
+    bool?  playCallWaiting)
   {
-    m_logger?.LogDebug("Update audio: {}, {}, {}, {}, {}", isPlaying, isRecording, isHoldRingtonePlaying, isBusyRingtonePlaying, isOutgoingRingtonePlaying);
+    m_logger?.LogDebug("Update audio: {}, {}, {}, {}, {}", canPlay, canReadMic, playBeeps, playBusy, playCallWaiting);
 
     // While only the outgoing ringtone plays in a known call, capture is started early with
     // sending off, and the recording state is left alone until the call connects.
     var keepCaptureWarm = m_callInfo != default
-        && !isPlaying
-        && isOutgoingRingtonePlaying == true;
+        && !canPlay
+        && playCallWaiting == true;
     if (keepCaptureWarm && !await PrepareAsync().ConfigureAwait(false))
       return false;
 
-    var playingTask = isPlaying ? StartPlayingAsync() : StopPlayingSoundAsync();
+    var playingTask = canPlay ? StartPlayingAsync() : StopPlayingSoundAsync();
     var recordingTask = keepCaptureWarm
         ? Task.FromResult(ActionResult.Success())
-        : (isRecording ? StartRecordingAsync() : StopRecordingAsync());
+        : (canReadMic ? StartRecordingAsync() : StopRecordingAsync());
     var selectedDevices = await GetSelectedDevicesAsync().ConfigureAwait(false);
     var speakerId = selectedDevices.SpeakerId;
-    var holdRingtoneTask = !isHoldRingtonePlaying.HasValue
+    var holdRingtoneTask = !playBeeps.HasValue
         ? Task.FromResult(true)
-        : (isHoldRingtonePlaying.Value
+        : (playBeeps.Value
           ? m_ringtoneService.StartPlayingAsync(RingtoneType.CallHoldRingtone, speakerId)
           : m_ringtoneService.StopPlayingAsync(RingtoneType.CallHoldRingtone));
 
-    var outgoingRingtoneTask = !isOutgoingRingtonePlaying.HasValue
+    var outgoingRingtoneTask = !playCallWaiting.HasValue
         ? Task.FromResult(true)
-        : (isOutgoingRingtonePlaying.Value
+        : (playCallWaiting.Value
           ? m_ringtoneService.StartPlayingAsync(RingtoneType.WaitAnswerRingtone, speakerId)
           : m_ringtoneService.StopPlayingAsync(RingtoneType.WaitAnswerRingtone));
 
-    var busyRingtoneTask = !isBusyRingtonePlaying.HasValue
+    var busyRingtoneTask = !playBusy.HasValue
         ? Task.FromResult(true)
-        : (isBusyRingtonePlaying.Value
+        : (playBusy.Value
           ? m_ringtoneService.StartPlayingAsync(RingtoneType.CallBusyRingtone, speakerId)
           : m_ringtoneService.StopPlayingAsync(RingtoneType.CallBusyRingtone));
 

@@ -147,7 +147,7 @@ public class OutgoingCall : BaseCall
         catch (Exception ex)
         {
             m_logger?.LogError(ex, $"Error while setting CallInfo '{callInfo}' for outgoing call with RequestId={RequestId}");
-            FinishWithDelay(EnTelephonyCloseResult.InternalError);
+            FinishWithDelay(EnTelephonyCloseResult.Error);
         }
     }
 

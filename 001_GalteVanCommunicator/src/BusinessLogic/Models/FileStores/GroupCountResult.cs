@@ -1,4 +1,4 @@
-namespace GalteVan.Communicator.BusinessLogic.Models.FileStores
+namespace GalteVan.Communicator.BusinessLogic.Models
 {
     /// <summary>
     /// Number of items the server reports for a group.

@@ -3,7 +3,7 @@ namespace GalteVan.Communicator.BusinessLogic.Models.Settings
     /// <summary>
     /// Настройки уведомлений о календаре.
     /// </summary>
-    public readonly record struct CalendarNotificationSettings
+    public readonly record struct CalendarNotificationSettings()
     {
         /// <summary>
         /// События.

@@ -3,7 +3,7 @@ namespace GalteVan.Communicator.BusinessLogic.Models.Settings
     /// <summary>
     /// Настройки уведомлений о чатах.
     /// </summary>
-    public readonly record struct ChatNotificationSettings
+    public readonly record struct ChatNotificationSettings()
     {
         /// <summary>
         /// Настройки уведомлений о персональных чатах.
@@ -19,7 +19,7 @@ namespace GalteVan.Communicator.BusinessLogic.Models.Settings
     /// <summary>
     /// Настройки уведомлений о персональных чатах.
     /// </summary>
-    public readonly record struct ChatPersonalNotificationSettings
+    public readonly record struct ChatPersonalNotificationSettings()
     {
         /// <summary>
         /// Новый.
@@ -35,7 +35,7 @@ namespace GalteVan.Communicator.BusinessLogic.Models.Settings
     /// <summary>
     /// Настройки уведомлений о публичных чатах.
     /// </summary>
-    public readonly record struct ChatPublicNotificationSettings
+    public readonly record struct ChatPublicNotificationSettings()
     {
         /// <summary>
         /// Новый.

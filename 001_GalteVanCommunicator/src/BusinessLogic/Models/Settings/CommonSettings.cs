@@ -9,7 +9,7 @@ public record CommonSettings
 	/// type's property defaults.
 	/// </summary>
 	public ApplicationSettings Application { get; init; } = new();
-	public AudioSettings Audio { get; init; } = new();
+	public AudioSettings Audio { get; set; } = new();
 	public EventsSettings Events { get; init; } = new();
 	public ContactListSettings ContactList { get; init; } = new();
 	public NotificationSettings NotificationSettings { get; init; } = new();

@@ -3,7 +3,7 @@ namespace GalteVan.Communicator.BusinessLogic.Models.Settings
     /// <summary>
     /// Настройки уведомлений о службе оперативной поддержки.
     /// </summary>
-    public readonly record struct ServiceDeskNotificationSettings
+    public readonly record struct ServiceDeskNotificationSettings()
     {
         /// <summary>
         /// Личное.

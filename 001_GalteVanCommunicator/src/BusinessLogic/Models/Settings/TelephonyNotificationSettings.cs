@@ -3,7 +3,7 @@ namespace GalteVan.Communicator.BusinessLogic.Models.Settings
     /// <summary>
     /// Настройки уведомлений о телефонии.
     /// </summary>
-    public readonly record struct TelephonyNotificationSettings
+    public readonly record struct TelephonyNotificationSettings()
     {
         /// <summary>
         /// Входящий.

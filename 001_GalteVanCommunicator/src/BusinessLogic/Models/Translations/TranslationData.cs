@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace GalteVan.Communicator.BusinessLogic.Models.Translations
+namespace GalteVan.Communicator.BusinessLogic.Models
 {
     /// <summary>
     /// Request body for translating Text between two server language ids.

@@ -1,0 +1,66 @@
+using Microsoft.Extensions.Logging;
+using GalteVan.Communicator.BusinessLogic.Models.Settings;
+using GalteVan.Communicator.BusinessLogic.NetworkClients;
+
+namespace GalteVan.Communicator.BusinessLogic.Services;
+
+/// <summary>
+/// Keeps the favourite contacts in step with the user's settings on the server
+/// (server/users/settings and server/users/settings/update).
+/// </summary>
+public class ServerSettingsService
+{
+	private readonly GalteVanHttpClient m_galteVanHttpClient;
+	private readonly SettingsService m_settingsService;
+	private readonly ILogger<ServerSettingsService> m_logger;
+
+	public ServerSettingsService(GalteVanHttpClient galteVanHttpClient, SettingsService settingsService, ILogger<ServerSettingsService> logger)
+	{
+		m_galteVanHttpClient = galteVanHttpClient;
+		m_settingsService = settingsService;
+		m_logger = logger;
+	}
+
+	public async Task SendSettingsToServerAsync(CancellationToken cancellationToken)
+	{
+		try
+		{
+			var favoriteUserIds = m_settingsService.ContactListSettings.FavoriteUserIds ?? [];
+			await m_galteVanHttpClient.SendUserSettingsAsync(favoriteUserIds, cancellationToken).ConfigureAwait(false);
+			m_logger?.LogDebug($"Sent settings to server: favorites [{string.Join(',', favoriteUserIds)}]");
+		}
+		catch (Exception ex)
+		{
+			m_logger?.LogError(ex, "Failed to send settings to server");
+		}
+	}
+
+	/// <summary>
+	/// Returns the server's settings. Unless onlyServerSettings is set, their favourites also replace
+	/// the local ones.
+	/// </summary>
+	public async Task<ServerUserSettings> LoadSettingsFromServerAsync(CancellationToken cancellationToken, bool onlyServerSettings = false)
+	{
+		try
+		{
+			var serverUserSettings = await m_galteVanHttpClient.GetUserSettings(cancellationToken).ConfigureAwait(false);
+			var favoriteUserIds = serverUserSettings.Favorites ?? [];
+			if (!onlyServerSettings && !favoriteUserIds.SequenceEqual(m_settingsService.ContactListSettings.FavoriteUserIds ?? []))
+			{
+				m_settingsService.UpdateCommonSettings(settings => settings with
+				{
+					ContactList = settings.ContactList with { FavoriteUserIds = [.. favoriteUserIds] }
+				});
+				m_logger?.LogDebug($"Loaded settings from server: favorites [{string.Join(',', favoriteUserIds)}]");
+			}
+
+			return serverUserSettings;
+		}
+		catch (Exception ex)
+		{
+			m_logger?.LogError(ex, "Failed to load settings from server");
+		}
+
+		return null;
+	}
+}

@@ -1,0 +1,168 @@
+// Stand-in for the WinUI host (Platforms/Windows/Program.Main, WinUI/App as MauiWinUIApplication, and MAUI's Windows
+// application and window handlers): on its own main thread it builds the app with MauiProgram.CreateMauiApp(), runs
+// what the Windows lifecycle events run (launching: ApplicationLifetime.Start; main window closed:
+// ApplicationLifetime.Stop), creates the App's windows as MAUI's window creation does and activates them, so pages
+// appear. It renders nothing: it writes to the console which page each window shows.
+using System.ComponentModel;
+using System.Reflection;
+using GalteVan.Communicator.BusinessLogic.Execution;
+using GalteVan.Communicator.VirtualWindows;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Dispatching;
+using Window = Microsoft.Maui.Controls.Window;
+
+namespace GalteVan.Communicator.Host;
+
+/// <summary>
+/// Starts and stops the app in-process as the WinUI host does; the console program and the tests use it.
+/// </summary>
+public sealed class HostedApp : IPlatformApplication, IElementHandler
+{
+    private readonly HostDispatcher m_dispatcher = new();
+    private IMauiContext? m_mauiContext;
+    private Microsoft.Maui.Controls.Application? m_application;
+
+    public IServiceProvider Services => m_mauiContext?.Services ?? throw new InvalidOperationException("The app is not started.");
+
+    public IApplication Application => m_application ?? throw new InvalidOperationException("The app is not started.");
+
+    /// <summary>The page that each open window shows, main window first.</summary>
+    public IReadOnlyList<Page?> Pages => m_application?.Windows.Select(window => window.Page).ToArray() ?? [];
+
+    /// <summary>Raised on the main thread whenever a window is given a page.</summary>
+    public event Action<Window, Page?>? PageShown;
+
+    public HostDispatcher Dispatcher => m_dispatcher;
+
+    /// <summary>
+    /// Program.Main and MauiWinUIApplication.OnLaunched: the main thread and its dispatcher, the Essentials, the app
+    /// built, the launching event, the App and its main window. Returns once the main window is activated.
+    /// </summary>
+    public void Start()
+    {
+        DispatcherProvider.SetCurrent(m_dispatcher);
+        typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
+            .Invoke(null, [() => !m_dispatcher.IsDispatchRequired, (Action<Action>)(action => m_dispatcher.Dispatch(action))]);
+        HostEssentials.Install(typeof(MauiProgram).Assembly);
+        IPlatformApplication.Current = this;
+
+        RunOnMainThread(() =>
+        {
+            var mauiApp = MauiProgram.CreateMauiApp();
+            m_mauiContext = new MauiContext(mauiApp.Services);
+            // WindowsLifecycle.OnLaunching, which ApplicationLifetimeRegistration hooks on Windows.
+            Services.GetRequiredService<ApplicationLifetime>().Start();
+            m_application = (Microsoft.Maui.Controls.Application)Services.GetRequiredService<IApplication>();
+            m_application.Handler = this;
+            CreateWindow(null);
+            return Task.CompletedTask;
+        }).GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// Ctrl+C or the end of input: the main window closes (ApplicationLifetime.Stop, then the App closes the other
+    /// windows), and the main thread ends once its queued work has run.
+    /// </summary>
+    public void Stop()
+    {
+        if (!m_dispatcher.Exited.IsCompleted)
+        {
+            RunOnMainThread(() =>
+            {
+                if (m_application?.Windows.FirstOrDefault() is { } mainWindow)
+                {
+                    CloseWindow(mainWindow);
+                }
+                return Task.CompletedTask;
+            }).GetAwaiter().GetResult();
+        }
+        m_dispatcher.Shutdown();
+    }
+
+    public Task RunOnMainThread(Func<Task> work) => MainThread.InvokeOnMainThreadAsync(work);
+
+    public Task<T> RunOnMainThread<T>(Func<Task<T>> work) => MainThread.InvokeOnMainThreadAsync(work);
+
+    /// <summary>
+    /// MAUI's CreatePlatformWindow: the App creates (or hands over the requested) window through
+    /// IApplication.CreateWindow, which adds it to the App's windows; the platform window is then created and activated.
+    /// </summary>
+    private void CreateWindow(IPersistedState? state)
+    {
+        var activationState = state is null ? new ActivationState(m_mauiContext!) : new ActivationState(m_mauiContext!, state);
+        var window = (Window)Application.CreateWindow(activationState);
+        Console.WriteLine($"host: window {Describe(window)} opens showing {window.Page?.GetType().Name ?? "no page"}");
+        window.PropertyChanged += OnWindowPropertyChanged;
+        ((IWindow)window).Created();
+        ((IWindow)window).Activated();
+    }
+
+    /// <summary>
+    /// The platform window's Closed: WindowsLifecycle.OnClosed (ApplicationLifetime.Stop for the main window, as
+    /// ApplicationLifetimeRegistration hooks it on Windows), then MAUI's window destruction.
+    /// </summary>
+    private void CloseWindow(Window window)
+    {
+        if (!m_application!.Windows.Contains(window))
+        {
+            return;
+        }
+        Console.WriteLine($"host: window {Describe(window)} closes");
+        window.PropertyChanged -= OnWindowPropertyChanged;
+        if (window is MainWindow)
+        {
+            Services.GetRequiredService<ApplicationLifetime>().Stop();
+        }
+        ((IWindow)window).Destroying();
+    }
+
+    private void OnWindowPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(Window.Page) && sender is Window window)
+        {
+            Console.WriteLine($"host: window {Describe(window)} shows {window.Page?.GetType().Name ?? "no page"}");
+            PageShown?.Invoke(window, window.Page);
+        }
+    }
+
+    private static string Describe(Window window) => $"{window.GetType().Name} '{window.Title}'";
+
+    #region IElementHandler: the App's handler, as MAUI's ApplicationHandler on Windows answers the App's requests
+
+    object? IElementHandler.PlatformView => this;
+
+    IElement? IElementHandler.VirtualView => m_application;
+
+    IMauiContext? IElementHandler.MauiContext => m_mauiContext;
+
+    void IElementHandler.SetMauiContext(IMauiContext mauiContext) => m_mauiContext = mauiContext;
+
+    void IElementHandler.SetVirtualView(IElement view) { }
+
+    void IElementHandler.UpdateValue(string property) { }
+
+    void IElementHandler.Invoke(string command, object? args)
+    {
+        switch (command)
+        {
+            case nameof(IApplication.OpenWindow):
+                CreateWindow((args as OpenWindowRequest)?.State);
+                break;
+            case nameof(IApplication.CloseWindow) when args is Window window:
+                CloseWindow(window);
+                break;
+            case nameof(IApplication.ActivateWindow) when args is Window window:
+                Console.WriteLine($"host: window {Describe(window)} activated");
+                break;
+            case "Terminate":
+                // Application.Exit: the main thread ends once its queued work has run.
+                m_dispatcher.Shutdown();
+                break;
+        }
+    }
+
+    void IElementHandler.DisconnectHandler() { }
+
+    #endregion
+}
