@@ -9,7 +9,9 @@ using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.VirtualWindows;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Devices;
 using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Handlers;
 using Window = Microsoft.Maui.Controls.Window;
 
 namespace GalteVan.Communicator.Host;
@@ -92,6 +94,7 @@ public sealed class HostedApp : IPlatformApplication, IElementHandler
     {
         var activationState = state is null ? new ActivationState(m_mauiContext!) : new ActivationState(m_mauiContext!, state);
         var window = (Window)Application.CreateWindow(activationState);
+        window.Handler = new HostWindowHandler(window, m_mauiContext!);
         Console.WriteLine($"host: window {Describe(window)} opens showing {window.Page?.GetType().Name ?? "no page"}");
         window.PropertyChanged += OnWindowPropertyChanged;
         ((IWindow)window).Created();
@@ -152,9 +155,6 @@ public sealed class HostedApp : IPlatformApplication, IElementHandler
             case nameof(IApplication.CloseWindow) when args is Window window:
                 CloseWindow(window);
                 break;
-            case nameof(IApplication.ActivateWindow) when args is Window window:
-                Console.WriteLine($"host: window {Describe(window)} activated");
-                break;
             case "Terminate":
                 // Application.Exit: the main thread ends once its queued work has run.
                 m_dispatcher.Shutdown();
@@ -165,4 +165,27 @@ public sealed class HostedApp : IPlatformApplication, IElementHandler
     void IElementHandler.DisconnectHandler() { }
 
     #endregion
+
+    /// <summary>
+    /// A window's handler, as MAUI's WindowHandler on Windows with its platform window: it renders nothing and answers
+    /// the display density from DeviceDisplay.
+    /// </summary>
+    private sealed class HostWindowHandler(Window window, IMauiContext mauiContext) : IElementHandler
+    {
+        public object? PlatformView => this;
+        public IElement? VirtualView => window;
+        public IMauiContext? MauiContext => mauiContext;
+        public void SetMauiContext(IMauiContext context) { }
+        public void SetVirtualView(IElement view) { }
+        public void UpdateValue(string property) { }
+        public void DisconnectHandler() { }
+
+        public void Invoke(string command, object? args)
+        {
+            if (args is RetrievePlatformValueRequest<float> density)
+            {
+                density.TrySetResult((float)DeviceDisplay.Current.MainDisplayInfo.Density);
+            }
+        }
+    }
 }

@@ -2,22 +2,13 @@
 // 127.0.0.1 (port 443 unless GALTEVAN_SERVER_PORT says otherwise), with the certificate that setup.sh makes.
 // Seed data (users, departments, groups, phrase groups, session lifetime) comes from seed.json; what users make is kept
 // in memory and shared between the logged-in users.
-using System.Net;
-using System.Security.Cryptography.X509Certificates;
 using GalteVan.Server;
 
 var here = AppContext.BaseDirectory;
 var certs = Environment.GetEnvironmentVariable("GALTEVAN_SERVER_CERTS") ?? Path.Combine(here, "..", "..", "..", "certs");
 var port = int.TryParse(Environment.GetEnvironmentVariable("GALTEVAN_SERVER_PORT"), out var p) ? p : 443;
-var state = new ServerState(Seed.Load(Environment.GetEnvironmentVariable("GALTEVAN_SERVER_SEED") ?? Path.Combine(here, "seed.json")));
+var seed = Environment.GetEnvironmentVariable("GALTEVAN_SERVER_SEED") ?? Path.Combine(here, "seed.json");
 
-var builder = WebApplication.CreateSlimBuilder(args);
-builder.Logging.SetMinimumLevel(LogLevel.Warning);
-builder.Services.AddSingleton(state);
-builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen =>
-    listen.UseHttps(X509Certificate2.CreateFromPemFile(Path.Combine(certs, "server.crt"), Path.Combine(certs, "server.key")))));
-
-var app = builder.Build();
-Endpoints.Map(app, state);
+var app = ServerHost.Start(port, certs, seed, args);
 Console.WriteLine($"GalteVan stand-in server on https://localhost:{port}/");
-app.Run();
+app.WaitForShutdown();

@@ -24,6 +24,9 @@ public class ServerState(Seed seed)
 
     public Seed Seed { get; } = seed;
 
+    /// <summary>The open sessions (the telephony gateway finds a user's key among them).</summary>
+    public IEnumerable<Session> Sessions => m_sessions.Values;
+
     public Session Open(SeedUser user)
     {
         var session = new Session(Convert.ToHexString(RandomNumberGenerator.GetBytes(24)), user);

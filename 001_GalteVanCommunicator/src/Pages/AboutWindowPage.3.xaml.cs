@@ -314,7 +314,7 @@ public class AboutWindowPageViewModel : GalteVan.Communicator.Controls.ModalWind
 
 	private void OnDownloadStateChanged(GalteVan.Communicator.BusinessLogic.Services.UpdateDownloadingState state)
 	{
-		if (state == GalteVan.Communicator.BusinessLogic.Services.UpdateDownloadingState.Download)
+		if (state == GalteVan.Communicator.BusinessLogic.Services.UpdateDownloadingState.Downloading)
 		{
 			SetUpdateState(AboutPageUpdateState.Checking, "loading...");
 			return;

@@ -23,7 +23,7 @@ public partial class IncomingCallPage : WindowPage
 
         // Binds BindingContext to itself so the XAML bindings resolve against the view model even
         // before the window is attached to a parent that could supply another context.
-        SetBinding(BindingContextProperty, static (IncomingCallListViewModel viewModel) => viewModel);
+        this.SetBinding(BindingContextProperty, static (IncomingCallListViewModel viewModel) => viewModel);
     }
 
     private void OnMoved(object? sender, System.EventArgs e)

@@ -462,7 +462,7 @@ namespace GalteVan.Communicator.Pages
             var userInfo = m_userService.GetCurrentUser();
 
             m_settingsService.SaveAuthenticationSettings(
-                new()
+                new AuthenticationSettings()
                 {
                     GaltevanHost = GaltevanHost!,
                     Login       = Login!,

@@ -107,6 +107,17 @@ namespace GalteVan.Communicator.VirtualWindows
         }
 
         /// <summary>
+        /// The window's size carried to the density of the display it has moved to (the main window's
+        /// handler resizes it with this when it crosses to a display of another scale).
+        /// </summary>
+        public WindowSize GetMainWindowSizeForCrossingDisplays(ulong displayId)
+        {
+            MonitorInfo monitor = DisplayHelper.GetInfo().Monitors.FirstOrDefault(m => m.DisplayId == displayId);
+            double density = monitor.Scale > 0 ? monitor.Scale : Size.Density;
+            return new WindowSize(Size.GetWidth(density), Size.GetHeight(density), density, (int)Position.X, (int)Position.Y);
+        }
+
+        /// <summary>
         /// The saved bounds, brought onto the visible monitors.
         /// </summary>
         public (WindowPosition, WindowSize) GetMainWindowBounds(WindowPosition position, WindowSize size)

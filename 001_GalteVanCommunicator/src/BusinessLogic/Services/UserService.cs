@@ -263,7 +263,7 @@ public class UserService
 
 	public IReadOnlyList<User> GetUsers()
 	{
-		return m_users ?? Array.Empty<User>();
+		return m_users ?? (IReadOnlyList<User>)Array.Empty<User>();
 	}
 
 	public User? GetCurrentUser()

@@ -6,9 +6,9 @@ using Microsoft.Extensions.Logging;
 using Windows.Devices.HumanInterfaceDevice;
 using Windows.Storage.Streams;
 using GalteVan.Communicator.BusinessLogic.Execution;
-using GalteVan.Communicator.BusinessLogic.Logger;
+using GalteVan.Communicator.BusinessLogic.Logging;
 using GalteVan.Communicator.Platforms.Windows.UsbPhones.Devices;
-using static GalteVan.Communicator.BusinessLogic.Logger.Log;
+using static GalteVan.Communicator.BusinessLogic.Logging.UILogger;
 
 namespace GalteVan.Communicator.BusinessLogic.UsbPhones;
 

@@ -351,26 +351,26 @@ public class CallAvatarViewModel : INotifyPropertyChanged, IDisposable
       {
         switch (m_baseCall?.CloseServerResult)
         {
-          case EnTelephonyCloseResult.TimedOut:
+          case EnTelephonyCloseResult.Timeout:
             SetNoUserImage("call_timeout.svg");
             break;
-          case EnTelephonyCloseResult.Transfered:
+          case EnTelephonyCloseResult.Transferred:
             SetNoUserImage("call_transferred.svg");
             break;
           case EnTelephonyCloseResult.Busy:
-          case EnTelephonyCloseResult.AllLinesBusy:
+          case EnTelephonyCloseResult.OutboundLimit:
             SetNoUserImage("call_busy.svg");
             break;
-          case EnTelephonyCloseResult.CanceledByInit:
+          case EnTelephonyCloseResult.Cancel:
           case EnTelephonyCloseResult.Decline:
             SetNoUserImage("call_cancelled.svg");
             break;
-          case EnTelephonyCloseResult.CannotAccept:
-          case EnTelephonyCloseResult.NoProvider:
+          case EnTelephonyCloseResult.NotAble:
+          case EnTelephonyCloseResult.NotFound:
           case EnTelephonyCloseResult.Error:
             SetNoUserImage("call_error.svg");
             break;
-          case EnTelephonyCloseResult.VoiceMail:
+          case EnTelephonyCloseResult.Voicemail:
             SetNoUserImage("call_record.svg");
             break;
         }
@@ -412,17 +412,17 @@ public class CallAvatarViewModel : INotifyPropertyChanged, IDisposable
     return closeResult switch
     {
       EnTelephonyCloseResult.Busy => "Busy",
-      EnTelephonyCloseResult.CanceledByInit => "Call canceled",
+      EnTelephonyCloseResult.Cancel => "Call canceled",
       EnTelephonyCloseResult.Decline => "Decline",
       EnTelephonyCloseResult.Error => "Error",
-      EnTelephonyCloseResult.CannotAccept => "Cannot accept call",
-      EnTelephonyCloseResult.NoProvider => "No subscriber or provider",
+      EnTelephonyCloseResult.NotAble => "Cannot accept call",
+      EnTelephonyCloseResult.NotFound => "No subscriber or provider",
       EnTelephonyCloseResult.Offline => "Offline",
-      EnTelephonyCloseResult.AllLinesBusy => "All lines busy",
-      EnTelephonyCloseResult.TimedOut => "Call timeout",
-      EnTelephonyCloseResult.Transfered => "Transferred",
-      EnTelephonyCloseResult.VoiceMail => "Voice mail",
-      EnTelephonyCloseResult.EndWhileConnect => "Connection closed",
+      EnTelephonyCloseResult.OutboundLimit => "All lines busy",
+      EnTelephonyCloseResult.Timeout => "Call timeout",
+      EnTelephonyCloseResult.Transferred => "Transferred",
+      EnTelephonyCloseResult.Voicemail => "Voice mail",
+      EnTelephonyCloseResult.ConnectionClose => "Connection closed",
       _ => "",
     };
   }

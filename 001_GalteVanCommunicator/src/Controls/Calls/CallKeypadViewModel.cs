@@ -20,7 +20,7 @@ public class CallKeypadViewModel : INotifyPropertyChanged, IDisposable
     ILogger logger,
     Action<string> onCall,
     Action<string> onTextChanged,
-    Action<char> onKeyPressed)
+    Action<char> onKeyPressed = null)
   {
     AddDigitCommand = new Command<char>(OnAddDigitCommand);
     CallCommand = new Command(OnCallCommand);

@@ -105,7 +105,7 @@ namespace GalteVan.Communicator.Controls.Calls
 
 					// Lists outgoing calls and incoming calls past the connecting state, excluding
 					// the main call. Connecting incoming calls never get a row here.
-					BaseCall[] calls = [.. m_callsService.GetCalls().Where(c => c is OutgoingCall || (c is IncomingCall incomingCall && incomingCall.State != IncomingCall.CallState.Connecting))
+					BaseCall[] calls = [.. m_callsService.GetCalls().Where(c => c is OutgoingCall || (c is IncomingCall incomingCall && incomingCall.State != CallState.Connecting))
 						.Where(c => c != m_callsService.MainCall)];
 
 					// Removes rows whose call is no longer listed and disposes their view models.

@@ -4,7 +4,6 @@ using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Models;
 using GalteVan.Communicator.BusinessLogic.Models.Chats;
 using GalteVan.Communicator.Controls.Contacts;
-using GalteVan.Communicator.Core;
 
 namespace GalteVan.Communicator.Controls.Chats;
 

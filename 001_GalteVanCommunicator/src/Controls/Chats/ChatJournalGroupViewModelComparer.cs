@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using GalteVan.Communicator.Chats;
 
 namespace GalteVan.Communicator.Controls.Chats;
 

@@ -1,15 +1,9 @@
-using GalteVan.Communicator.Models.SortDescriptions.Jobs;
-using GalteVan.Communicator.BusinessLogic.Application;
 using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Extensions;
 using GalteVan.Communicator.Behaviors;
 using GalteVan.Communicator.Controls.BackgroundFrames;
 using GalteVan.Communicator.Controls.Menu;
 using GalteVan.Communicator.Controls.Models;
-using GalteVan.Communicator.MediaNetwork.Chats;
-using GalteVan.Communicator.MediaNetwork.Chats.Filters;
-using GalteVan.Communicator.Primitives;
-using GalteVan.Communicator.Primitives.Css;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
@@ -22,7 +16,6 @@ using GalteVan.Communicator.Controls.Primitives.RangeObservable;
 using Color = Microsoft.Maui.Graphics.Color;
 using Colors = Microsoft.Maui.Graphics.Colors;
 using Point = Microsoft.Maui.Graphics.Point;
-using GalteVan.Communicator.BusinessLogic.Base;
 
 namespace GalteVan.Communicator.Controls.Chats;
 
@@ -268,7 +261,7 @@ internal class ChatJournalView : Grid
         
         this.SetBinding(
             IsVisibleProperty,
-            (ChatJournalViewModel viewModel) => viewModel.IsVisible);
+            static (ChatJournalViewModel viewModel) => viewModel.IsVisible);
 
         // The list is added before the context menu layer so the menu can draw over it.
         AddGaltevanCollectionView();
@@ -281,12 +274,12 @@ internal class ChatJournalView : Grid
         var backgroundClickableLayoutSource = new ClickableLayoutSource();
         backgroundClickableLayoutSource.SetBinding(
             ClickableLayoutSource.IsShownProperty,
-            (ChatJournalViewModel viewModel) => viewModel.ContextMenuViewModel.IsMenuOpened,
+            static (ChatJournalViewModel viewModel) => viewModel.ContextMenuViewModel.IsMenuOpened,
             mode: BindingMode.OneWay);
      
         backgroundClickableLayoutSource.SetBinding(
             ClickableLayoutSource.ClickedCommandProperty,
-            (ChatJournalViewModel viewModel) => viewModel.ContextMenuViewModel.BackgroundClickedCommand,
+            static (ChatJournalViewModel viewModel) => viewModel.ContextMenuViewModel.BackgroundClickedCommand,
             mode: BindingMode.OneTime);
 
         var menuView = new MenuView();
@@ -295,7 +288,7 @@ internal class ChatJournalView : Grid
         // context.
         menuView.SetBinding(
             BindingContextProperty,
-            (ChatJournalView view) => (view.BindingContext as ChatJournalViewModel)?.ContextMenuViewModel,
+            static (ChatJournalView view) => (view.BindingContext as ChatJournalViewModel)?.ContextMenuViewModel,
             mode: BindingMode.OneWay,
             source: this);
 
@@ -307,12 +300,12 @@ internal class ChatJournalView : Grid
         var absolutePositionBehavior = new AbsolutePositionBehavior();
         absolutePositionBehavior.SetBinding(
             BindingContextProperty,
-            (ChatJournalView view) => view.BindingContext,
+            static (ChatJournalView view) => view.BindingContext,
             mode: BindingMode.OneWay,
             source: this);
         absolutePositionBehavior.SetBinding(
             AbsolutePositionBehavior.AbsolutePositionProperty,
-            (ChatJournalViewModel viewModel) => viewModel?.ContextMenuViewModel.MenuPosition,
+            static (ChatJournalViewModel viewModel) => viewModel?.ContextMenuViewModel.MenuPosition,
             mode: BindingMode.OneWay,
             converter: Application.Current.Resources.TryGetOrDefault<IValueConverter>("DefaultForNullConverter"),
             converterParameter: new NullablePoint(null, null));
@@ -341,22 +334,22 @@ internal class ChatJournalView : Grid
         // list.
         galtevanCollectionView.SetBinding(
             GaltevanCollectionView.JobsProperty,
-            (ChatJournalViewModel vm) => vm.Jobs,
+            static (ChatJournalViewModel vm) => vm.Jobs,
             BindingMode.OneTime);
 
         galtevanCollectionView.SetBinding(
             GaltevanCollectionView.LoggerFactoryProperty,
-            (ChatJournalViewModel vm) => vm.LoggerFactory,
+            static (ChatJournalViewModel vm) => vm.LoggerFactory,
             BindingMode.OneTime);
 
         galtevanCollectionView.SetBinding(
             GaltevanCollectionView.ItemsSourceProperty,
-            (ChatJournalViewModel vm) => vm.ChatJournalGroups,
+            static (ChatJournalViewModel vm) => vm.ChatJournalGroups,
             BindingMode.OneTime);
 
         galtevanCollectionView.SetBinding(
             GaltevanCollectionView.LoadCommandProperty,
-            (ChatJournalViewModel vm) => vm.LoadDataCommand,
+            static (ChatJournalViewModel vm) => vm.LoadDataCommand,
             BindingMode.OneTime);
 
         galtevanCollectionView.HeaderTemplate = new DataTemplate(() =>
@@ -364,7 +357,7 @@ internal class ChatJournalView : Grid
             var chatJournalGroupView = new ChatJournalGroupView();
             chatJournalGroupView.SetBinding(
                 BindingContextProperty,
-                (ChatJournalGroupViewModel viewModel) => viewModel,
+                static (ChatJournalGroupViewModel viewModel) => viewModel,
                 BindingMode.OneTime);
 
             return chatJournalGroupView;
@@ -380,7 +373,7 @@ internal class ChatJournalView : Grid
             // realized item is bound to a single view model.
             chatJournalItemView.SetBinding(
                 BindingContextProperty,
-                (ChatJournalItemViewModel viewModel) => viewModel,
+                static (ChatJournalItemViewModel viewModel) => viewModel,
                 BindingMode.OneTime);
 
             return chatJournalItemView;

@@ -12,7 +12,6 @@ using GalteVan.Communicator.BusinessLogic.Models.Calls;
 using GalteVan.Communicator.BusinessLogic.Models.Chats;
 using GalteVan.Communicator.BusinessLogic.Services;
 using GalteVan.Communicator.Controls.Models;
-using GalteVan.Communicator.Controls.QwebSvg;
 using GalteVan.Communicator.Controls.RichText;
 using GalteVan.Communicator.Controls.Users;
 

@@ -2,12 +2,16 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
+#if WINDOWS
 using Microsoft.UI.Xaml.Controls;
+#endif
 using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Extensions;
 using GalteVan.Communicator.BusinessLogic.Logging;
 using GalteVan.Communicator.Controls.Converters;
+#if WINDOWS
 using GalteVan.Communicator.Platforms.Windows.Extensions;
+#endif
 
 namespace GalteVan.Communicator.Controls.Chats;
 
@@ -150,8 +154,10 @@ public class ChatOrganizationView : Label
 
             // Cursor changes need the WinUI TextBlock behind the label; on other platforms only
             // the color changes.
+#if WINDOWS
             if (Handler?.PlatformView is TextBlock textBlock)
                 textBlock.SetHandCursor();
+#endif
         }
         catch (Exception ex)
         {
@@ -166,8 +172,10 @@ public class ChatOrganizationView : Label
             m_isLinkHighlighted = false;
             TextColor = Application.Current.Resources.TryGetOrDefault<Color>("MainBlack");
 
+#if WINDOWS
             if (Handler?.PlatformView is TextBlock textBlock)
                 textBlock.SetCursor(null);
+#endif
         }
         catch (Exception ex)
         {

@@ -2,7 +2,6 @@ using System.CodeDom.Compiler;
 using System.Runtime.CompilerServices;
 using Microsoft.Maui.Controls;
 using GalteVan.Communicator.Behaviors;
-using GalteVan.Communicator.Controls.Database;
 using GalteVan.Communicator.Controls.Primitives;
 using GalteVan.Communicator.Controls.Users;
 

@@ -2,7 +2,6 @@ using System.Windows.Input;
 using Microsoft.Extensions.Logging;
 using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Models.Chats;
-using GalteVan.Communicator.BusinessLogic.Models.EventArguments;
 using GalteVan.Communicator.BusinessLogic.Services;
 using GalteVan.Communicator.Controls.Models;
 

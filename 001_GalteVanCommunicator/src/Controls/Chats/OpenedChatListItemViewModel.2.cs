@@ -9,7 +9,6 @@ using GalteVan.Communicator.BusinessLogic.Models;
 using GalteVan.Communicator.BusinessLogic.Models.Chats;
 using GalteVan.Communicator.BusinessLogic.Services;
 using GalteVan.Communicator.Controls.Users;
-using GalteVan.Communicator.Extensions;
 using Microsoft.Maui.Controls;
 
 namespace GalteVan.Communicator.Controls.Chats

@@ -1,5 +1,4 @@
 using GalteVan.Communicator.BusinessLogic;
-using GalteVan.Communicator.BusinessLogic.Contacts;
 using GalteVan.Communicator.BusinessLogic.Search;
 using GalteVan.Communicator.BusinessLogic.Extensions;
 using GalteVan.Communicator.Controls.Converters;

@@ -7,7 +7,6 @@ using Microsoft.Extensions.Logging;
 using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Models;
 using GalteVan.Communicator.BusinessLogic.Models.Chats;
-using GalteVan.Communicator.BusinessLogic.Models.Entities;
 using GalteVan.Communicator.BusinessLogic.Services;
 using GalteVan.Communicator.Controls.Primitives.RangeObservable;
 using GalteVan.Communicator.Controls.Users;

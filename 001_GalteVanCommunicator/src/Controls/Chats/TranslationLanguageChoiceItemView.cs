@@ -1,9 +1,13 @@
 using System.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
+#if WINDOWS
 using Microsoft.UI.Xaml.Controls;
+#endif
 using GalteVan.Communicator.BusinessLogic.Extensions;
 using GalteVan.Communicator.BusinessLogic.Logging;
+#if WINDOWS
 using GalteVan.Communicator.Platforms.Windows.Extensions;
+#endif
 
 namespace GalteVan.Communicator.Controls.Chats;
 
@@ -117,20 +121,24 @@ public class TranslationLanguageChoiceItemView : Label
 	{
 		// The cursor is only changed when the platform view is a WinUI TextBlock; other platform
 		// views are left alone.
+#if WINDOWS
 		if (Handler!.PlatformView is not TextBlock textBlock)
 			return;
 
 		textBlock.SetHandCursor();
+#endif
 	}
 
 	private void OnPointerExitedCommand(object? obj)
 	{
 		try
 		{
+#if WINDOWS
 			if (Handler!.PlatformView is not TextBlock textBlock)
 				return;
 
-			textBlock.SetCursor();
+			textBlock.SetCursor(null);
+#endif
 		}
 		catch (Exception exception)
 		{

@@ -157,7 +157,7 @@ public class ContactGroupView : Grid
         checkBox.SetBinding(IsVisibleProperty, nameof(ContactGroupViewModel.IsCheckboxVisible));
 
         checkboxContainer.Content = checkBox;
-        Add(checkboxContainer, column: 0);
+        this.Add(checkboxContainer, column: 0);
     }
 
     private void AddImage()
@@ -199,7 +199,7 @@ public class ContactGroupView : Grid
             },
             Margin = new Thickness(8, 0, 4, 0)
         };
-        Add(collapseImage, column: 1);
+        this.Add(collapseImage, column: 1);
     }
 
     private void AddLabel()
@@ -241,7 +241,7 @@ public class ContactGroupView : Grid
             }
         };
         groupName.SetBinding(Label.TextProperty, nameof(ContactGroupViewModel.GroupName));
-        Add(groupName, column: 2);
+        this.Add(groupName, column: 2);
     }
 
     private void AddCallButton()
@@ -253,7 +253,7 @@ public class ContactGroupView : Grid
         };
         callButton.Clicked += OnCallButtonClicked;
         callButton.SetBinding(IsVisibleProperty, nameof(ContactGroupViewModel.IsCommonButtonsVisible));
-        Add(callButton, column: 3);
+        this.Add(callButton, column: 3);
         // The button spans two rows, but the grid defines no rows, so it takes the single default
         // row.
         Grid.SetRowSpan(callButton, 2);
@@ -269,7 +269,7 @@ public class ContactGroupView : Grid
         };
         chatButton.Clicked += OnChatButtonClicked;
         chatButton.SetBinding(IsVisibleProperty, nameof(ContactGroupViewModel.IsCommonButtonsVisible));
-        Add(chatButton, column: 4);
+        this.Add(chatButton, column: 4);
         Grid.SetRowSpan(chatButton, 2);
     }
 
@@ -285,7 +285,7 @@ public class ContactGroupView : Grid
         addToCallButton.SetBinding(IsVisibleProperty, nameof(ContactGroupViewModel.IsAddToCallButtonVisible));
         // This button shares column 4 with the chat button and the transfer button. They stack in
         // the same cell, so which one shows depends on their visibility bindings.
-        Add(addToCallButton, column: 4);
+        this.Add(addToCallButton, column: 4);
         Grid.SetRowSpan(addToCallButton, 2);
     }
 
@@ -306,7 +306,7 @@ public class ContactGroupView : Grid
 
 
         // This is the third button placed in column 4.
-        Add(transferCallButton, column: 4);
+        this.Add(transferCallButton, column: 4);
         Grid.SetRowSpan(transferCallButton, 2);
     }
 
@@ -394,7 +394,7 @@ public class ContactGroupView : Grid
         // No column is given, so the separator starts in column 0.
         Add(borderView);
         // The separator spans all five columns so it crosses the full row width.
-        SetColumnSpan(borderView, 5);
+        Grid.SetColumnSpan(borderView, 5);
     }
 
     public override string ToString()

@@ -55,7 +55,7 @@ public class ContactView : Grid
         };
 
         this.SetDynamicResource(HeightRequestProperty, "ContactItemHeight");
-        SetBinding(IsVisibleProperty, static (ContactViewModel viewModel) => viewModel.IsVisible,
+        this.SetBinding(IsVisibleProperty, static (ContactViewModel viewModel) => viewModel.IsVisible,
             mode: BindingMode.OneWay);
     }
 

@@ -4,7 +4,7 @@ using GalteVan.Communicator.Controls.Models;
 
 namespace GalteVan.Communicator.Controls.Contacts;
 
-public partial class ContactsListView
+public partial class ContactsListView : ContentView
 {
     public ContactsListView()
     {
@@ -26,13 +26,10 @@ public partial class ContactsListView
             BindingMode.OneWay,
             source: this);
         absolutePositionBehavior.SetBinding(
-            Behaviors.AbsolutePositionBehavior.AbsolutePositionProperty,
-            static (ContactsListViewModel viewModel) =>
-            {
-                // A null view model gives null here, which the converter maps to an empty
-                // NullablePoint.
-                return viewModel?.ContextMenuViewModel.MenuPosition;
-            },
+            GalteVan.Communicator.Behaviors.AbsolutePositionBehavior.AbsolutePositionProperty,
+            // A null view model gives null here, which the converter maps to an empty
+            // NullablePoint.
+            static (ContactsListViewModel viewModel) => viewModel?.ContextMenuViewModel.MenuPosition,
             BindingMode.OneWay,
             ResourcesExtensions.TryGetOrDefault<IValueConverter>(Application.Current.Resources, "DefaultForNullConverter"),
             new NullablePoint(null, null));

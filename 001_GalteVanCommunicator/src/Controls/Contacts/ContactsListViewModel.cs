@@ -929,7 +929,7 @@ namespace GalteVan.Communicator.Controls.Contacts
             groupViewModels.Insert(
                 0,
                 new ContactGroupViewModel(
-                    nameof(Properties.Resources.Favorites),
+                    "Favorites",
                     groupId: -1,
                     m_isChatModeEnabled,
                     m_switchParticipantCommand,

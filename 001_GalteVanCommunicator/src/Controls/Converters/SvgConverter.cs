@@ -6,6 +6,7 @@ using SkiaSharp;
 using Svg.Skia;
 using GalteVan.Communicator.BusinessLogic.Helpers;
 using GalteVan.Communicator.BusinessLogic.Logging;
+using DisplayInfo = GalteVan.Communicator.BusinessLogic.Helpers.DisplayInfo;
 
 namespace GalteVan.Communicator.Controls.Converters;
 

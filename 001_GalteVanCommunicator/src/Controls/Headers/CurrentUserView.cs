@@ -42,7 +42,7 @@ public class CurrentUserView : Grid
 		};
 		userStatusLabel.SetBinding(Label.TextProperty, static (CurrentUserViewModel viewModel) => viewModel.Status);
 
-		Add(userStatusLabel, 1, 1);
+		this.Add(userStatusLabel, 1, 1);
 	}
 
 	private void AddUserNameLabel()
@@ -53,7 +53,7 @@ public class CurrentUserView : Grid
 		};
 		userNameLabel.SetBinding(Label.TextProperty, static (CurrentUserViewModel viewModel) => viewModel.Name);
 
-		Add(userNameLabel, 1, 0);
+		this.Add(userNameLabel, 1, 0);
 	}
 
 	private void AddUserPhoto()
@@ -68,7 +68,7 @@ public class CurrentUserView : Grid
 		// The photo gets its own view model instead of the header's.
 		currentUserPhoto.SetBinding(BindingContextProperty, static (CurrentUserViewModel viewModel) => viewModel.UserPhotoViewModel);
 
-		Add(currentUserPhoto, 0, 0);
+		this.Add(currentUserPhoto, 0, 0);
 		// The photo spans both rows, with the name on top and the status below it.
 		Grid.SetRowSpan(currentUserPhoto, 2);
 	}

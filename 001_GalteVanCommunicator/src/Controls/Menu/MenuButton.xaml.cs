@@ -4,7 +4,7 @@ using GalteVan.Communicator.Controls.Extensions;
 
 namespace GalteVan.Communicator.Controls.Menu;
 
-public partial class MenuButton
+public partial class MenuButton : Grid
 {
     public MenuButton()
     {

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using Microsoft.Maui.Controls.Shapes;
 using GalteVan.Communicator.Behaviors;
 using GalteVan.Communicator.BusinessLogic.Extensions;
 using GalteVan.Communicator.BusinessLogic.Logging;

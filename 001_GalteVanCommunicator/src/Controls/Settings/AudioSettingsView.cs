@@ -50,7 +50,7 @@ public partial class AudioSettingsView
 		}
 		catch (Exception exc)
 		{
-			Logging.UILogger.LogError(exc, "Failed on binding context change in AudioSettingsView");
+			BusinessLogic.Logging.UILogger.LogError(exc, "Failed on binding context change in AudioSettingsView");
 		}
 	}
 

@@ -378,9 +378,9 @@ public class AudioSettingsViewModel
         // put in the result.
         var audioSettings = await m_deviceService.ToAudioSettingsAsync(id, selectedDevices, true).ConfigureAwait(false);
 
-        audioSettings.UseDeepNoiseSuppression = UseDeepNoiseSuppression;
-        audioSettings.UseWasapi = UseWasapi;
-        audioSettings.UsePhoneSharedMode = UsePhoneSharedMode;
+        audioSettings = audioSettings with { UseDeepNoiseSuppression = UseDeepNoiseSuppression,
+        UseWasapi = UseWasapi,
+        UsePhoneSharedMode = UsePhoneSharedMode };
 
         return audioSettings;
     }

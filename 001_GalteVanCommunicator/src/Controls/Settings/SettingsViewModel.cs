@@ -39,7 +39,7 @@ public class SettingsViewModel
 		m_logger = logger;
 
 		// Common is the tab selected by default; every tab calls SelectTab when clicked.
-		CommonTab = new TabsButtonViewModel("Common", null, null, SelectTab, SelectByDefault: true);
+		CommonTab = new TabsButtonViewModel("Common", null, null, SelectTab, selected: true);
 		AudioTab = new TabsButtonViewModel("Audio", null, null, SelectTab);
 		EventsTab = new TabsButtonViewModel("Events", null, null, SelectTab);
 		TabViewModels = new[] { CommonTab, AudioTab, EventsTab };
@@ -121,10 +121,10 @@ public class SettingsViewModel
 				// Application is read, modified and assigned back so the change also holds if
 				// Application is a value type.
 				var application = settings.Application;
-				application.AutoStart = AuthenticationSettingsViewModel.AutoStart;
-				application.DownloadFolder = AuthenticationSettingsViewModel.DownloadFolderViewModel.GetSelectedFolder();
-				application.ShowTitle = AuthenticationSettingsViewModel.ShowTitle;
-				settings.Application = application;
+				application = application with { AutoStart = AuthenticationSettingsViewModel.AutoStart,
+				DownloadFolder = AuthenticationSettingsViewModel.DownloadFolderViewModel.GetSelectedFolder(),
+				ShowTitle = AuthenticationSettingsViewModel.ShowTitle };
+				settings = settings with { Application = application };
 				return settings;
 			});
 

@@ -35,7 +35,7 @@ namespace GalteVan.Communicator.Controls.Tabs
                 HeightRequest = 1
             };
             Add(line);
-            SetColumnSpan(line, 10);
+            Grid.SetColumnSpan(line, 10);
             AddTabsButton(0, new Binding("ContactsViewModel", BindingMode.OneWay));
             AddSpan(1);
             AddSpan(2);

@@ -35,36 +35,28 @@ namespace GalteVan.Communicator.Controls.Tabs
                 "contacts_gray.svg",
                 SelectTab,
                 selected: true,
-                clicable: false,
-                double_clicable: true,
-                updating_icon: false);
+                isRedMarker: false);
             CallsViewModel = new TabsButtonViewModel(
                 "Calls",
                 "call_blue.svg",
                 "call_gray.svg",
                 SelectTab,
                 selected: false,
-                clicable: false,
-                double_clicable: true,
-                updating_icon: true);
+                isRedMarker: true);
             ChatsViewModel = new TabsButtonViewModel(
                 "Chats",
                 "chat_blue.svg",
                 "chat_gray.svg",
                 SelectTab,
                 selected: false,
-                clicable: false,
-                double_clicable: false,
-                updating_icon: false);
+                isRedMarker: false);
             EventsViewModel = new TabsButtonViewModel(
                 "Events",
                 "events.svg",
                 "events_gray.svg",
                 SelectTab,
                 selected: false,
-                clicable: false,
-                double_clicable: true,
-                updating_icon: false);
+                isRedMarker: false);
             PointerEnteredCommand = new Command<int>(OnPointerEnteredCommand);
             PointerExitedCommand = new Command<int>(OnPointerExitedCommand);
             SpanClickCommand = new Command<int>(OnSpanClickCommand);
