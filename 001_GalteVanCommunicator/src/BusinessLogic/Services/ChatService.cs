@@ -574,7 +574,7 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 				// Public chat check
 				if (chatInfo.IsPublic)
 				{
-					var messages = chatInfo.GetMessages();
+					IEnumerable<ChatMessage> messages = chatInfo.GetMessages();
 					if (fromHistory)
 					{
 						// For history events the newest message is left out, so hasUserMessages

@@ -128,7 +128,7 @@ public class CrashService
         };
         InitializeOnPlatform();
         m_logger.LogInformation($"Subscribed to unhandled exceptions (from start: {GlobalStopwatch.Stopwatch.ElapsedMilliseconds})");
-        _ = m_jobs.Add(
+        m_jobs.Add(
                     $"{nameof(CrashService)}.{nameof(StartCrashLogProcessingAsync)}",
                     Task.Run(StartCrashLogProcessingAsync, m_applicationTokens.Stopping)
                 );
