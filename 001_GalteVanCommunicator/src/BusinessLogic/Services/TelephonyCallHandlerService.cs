@@ -176,7 +176,7 @@ public class TelephonyCallHandlerService : ITelephonyCallHandler
 			// audio state change, and connected means the state is exactly Connected.
 			if (message.State == Enums.NetConnState.Closed)
 			{
-				await call.RemoveParticipantAsync(message.ParticipantConnectionId)
+				await call.RemoveParticipantAsync(message.ParticipantConnectionId, 0, string.Empty)
 					.ConfigureAwait(false);
 
 				return;
