@@ -66,11 +66,11 @@ public class TelephonyCallHandlerService : ITelephonyCallHandler
 			return Task.CompletedTask;
 		}
 
-		// ByUser, NotAble, OutboundLimit and Error end the call at once through a background job.
+		// ByUser, NotFound, NotAble and Error end the call at once through a background job.
 		// Every other close result goes through FinishWithDelay, which receives that result.
 		if (message.CloseResult == Enums.EnTelephonyCloseResult.ByUser
+			|| message.CloseResult == Enums.EnTelephonyCloseResult.NotFound
 			|| message.CloseResult == Enums.EnTelephonyCloseResult.NotAble
-			|| message.CloseResult == Enums.EnTelephonyCloseResult.OutboundLimit
 			|| message.CloseResult == Enums.EnTelephonyCloseResult.Error)
 		{
 			m_jobs.Add("FinishCallAsync", call.FinishCallAsync());
