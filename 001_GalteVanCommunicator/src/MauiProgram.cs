@@ -110,8 +110,9 @@ public static class MauiProgram
         builder.Services.AddSingleton<ITelephonyMessageHandler, TelephonyMessageHandlerService>();
         builder.Services.AddSingleton<TelephonyMessageHandlerService>();
 
-        // Same split: ICallNetworkService and TelephonyCallService are two distinct singletons.
-        builder.Services.AddSingleton<ICallNetworkService, TelephonyCallService>();
+        // ICallNetworkService resolves to the TelephonyCallService singleton: the calls and ApplicationLifetime's
+        // OnLogin/OnLogout share one instance and its state.
+        builder.Services.AddSingleton<ICallNetworkService>(services => services.GetRequiredService<TelephonyCallService>());
         builder.Services.AddSingleton<TelephonyCallService>();
         builder.Services.AddSingleton<DeviceService>();
 
