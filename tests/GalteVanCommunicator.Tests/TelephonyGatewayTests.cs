@@ -4,6 +4,8 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading.Channels;
+using GalteVan.Communicator.BusinessLogic.Models.Calls;
+using GalteVan.Communicator.BusinessLogic.Services;
 using GalteVan.Communicator.MediaNetwork;
 using GalteVan.Communicator.MediaNetwork.Telephony;
 using GalteVan.Communicator.MediaNetwork.Telephony.Abstractions;
@@ -44,6 +46,31 @@ public class TelephonyGatewayTests
         await anna.Manager.RejectCallAsync(call.CallId, call.ConnectionId, EnTelephonyCloseResult.ByUser, 0);
         var finish = await boris.Next<NetFinish>();
         Assert.Equal((ringing.ConnectionInfo, EnTelephonyCloseResult.ByUser), (finish.ConnectionInfo, finish.CloseResult));
+    }
+
+    [Fact]
+    public async Task CallServiceTurnsACallIntoTheGatewaysMessages()
+    {
+        var port = FreePort();
+        await using var server = ServerHost.Start(port, Path.Combine(ServerDirectory(), "certs"), Path.Combine(ServerDirectory(), "seed.json"));
+        using var anna = await Client.ConnectAsync(port, 1, "anna");
+        using var boris = await Client.ConnectAsync(port, 2, "boris");
+        var annaCalls = new TelephonyCallService(anna.Manager, NullLogger<TelephonyCallService>.Instance);
+        var borisCalls = new TelephonyCallService(boris.Manager, NullLogger<TelephonyCallService>.Instance);
+
+        Assert.True((await annaCalls.StartCallAsync(1, [2])).IsSuccess);
+        var ringing = (await boris.Next<NetParticipantInvite>()).ConnectionInfo;
+        var borisCall = new CallInfo(ringing.CallId, ringing.ConnectionId);
+        Assert.True((await borisCalls.AcceptIncomingCallAsync(borisCall)).IsSuccess);
+        Assert.Equal(ringing.ConnectionId, (await anna.Next<NetParticipantAccept>()).ParticipantConnectionId);
+        await borisCalls.FinishCallAsync(borisCall, true, CallState.Active);
+        Assert.Equal(EnTelephonyCloseResult.ByUser, (await anna.Next<NetFinish>()).CloseResult);
+
+        // An incoming call put down while it rings is declined.
+        await annaCalls.StartCallAsync(2, [2]);
+        ringing = (await boris.Next<NetParticipantInvite>()).ConnectionInfo;
+        await borisCalls.FinishCallAsync(new CallInfo(ringing.CallId, ringing.ConnectionId), true, CallState.RingingIn);
+        Assert.Equal(EnTelephonyCloseResult.Decline, (await anna.Next<NetFinish>()).CloseResult);
     }
 
     private static int FreePort()
