@@ -22,6 +22,9 @@ public static class ServerHost
         var app = builder.Build();
         Endpoints.Map(app, state);
         TelephonyEndpoints.Map(app, state);
+        UpdateEndpoints.Map(app, seedPath);
+        CrashEndpoints.Map(app);
+        SeedEvents.Start(state, seedPath);
         app.StartAsync().GetAwaiter().GetResult();
         return app;
     }

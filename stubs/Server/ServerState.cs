@@ -20,7 +20,8 @@ public class ServerState(Seed seed)
     private readonly ConcurrentDictionary<string, Session> m_sessions = new();
     private readonly List<HistoryEntry> m_history = [];
     private TaskCompletionSource m_changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    private long m_lastTid = 1000;
+    // From the clock, so that a client which keeps its last tid across a server restart still sees what is new.
+    private long m_lastTid = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
 
     public Seed Seed { get; } = seed;
 

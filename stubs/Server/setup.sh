@@ -16,7 +16,8 @@ if [ ! -f server.crt ]; then
     openssl x509 -req -in server.csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 3650 -extfile server.ext \
         -out server.crt 2>/dev/null
 fi
-cp ca.crt /usr/local/share/ca-certificates/galtevan-stand-in-ca.crt
+# Named by the CA's hash, so the CAs of several checkouts are trusted side by side.
+cp ca.crt "/usr/local/share/ca-certificates/galtevan-stand-in-ca-$(openssl x509 -in ca.crt -noout -hash).crt"
 update-ca-certificates >/dev/null 2>&1 || true
 for name in "${names[@]:1}"; do
     awk -v n="$name" '$1 == "127.0.0.1" { for (i = 2; i <= NF; i++) if ($i == n) found = 1 } END { exit !found }' /etc/hosts \
