@@ -70,16 +70,21 @@ public static class Endpoints
                 return Results.StatusCode(401);
             var form = await context.Request.ReadFormAsync();
             long.TryParse(form["tid"], out var tid);
+            // next_tid is read before the answer is made, so that what changes meanwhile comes with the next poll.
+            var nextTid = state.LastTid;
             var (items, changed) = state.HistorySince(tid, session.User.Id);
-            if (items.Count == 0 && context.Request.Headers["X-Suspending-Request"] == "true")
+            var chats = state.Chats.ModuleItems(session.User.Id, form["module_19"], tid);
+            if (items.Count == 0 && chats.Count == 0 && context.Request.Headers["X-Suspending-Request"] == "true")
             {
                 // The long poll: wait until something happens or the time runs out.
                 await Task.WhenAny(changed, Task.Delay(TimeSpan.FromSeconds(state.Seed.HistoryPollSeconds), context.RequestAborted));
                 if (state.Find(CookieOf(context)) == null)
                     return Results.StatusCode(401);
+                nextTid = state.LastTid;
                 items = state.HistorySince(tid, session.User.Id).Items;
+                chats = state.Chats.ModuleItems(session.User.Id, form["module_19"], tid);
             }
-            return Results.Json(new { history = items, next_tid = state.LastTid, modules = new Dictionary<string, object>() });
+            return Results.Json(new { history = items, next_tid = nextTid, modules = new Dictionary<string, object> { ["19"] = chats } });
         });
 
         app.MapGet("/telephony/request_session", (HttpContext context) =>

@@ -22,6 +22,8 @@ public static class ServerHost
         var app = builder.Build();
         Endpoints.Map(app, state);
         TelephonyEndpoints.Map(app, state);
+        ChatEndpoints.Map(app, state);
+        UserSettingsEndpoints.Map(app, state);
         UpdateEndpoints.Map(app, seedPath);
         CrashEndpoints.Map(app);
         SeedEvents.Start(state, seedPath);

@@ -25,6 +25,10 @@ public class ServerState(Seed seed)
 
     public Seed Seed { get; } = seed;
 
+    /// <summary>The chats, their messages and attachments (ChatStore.cs).</summary>
+    public ChatStore Chats => m_chats ??= new ChatStore(this);
+    private ChatStore? m_chats;
+
     /// <summary>The open sessions (the telephony gateway finds a user's key among them).</summary>
     public IEnumerable<Session> Sessions => m_sessions.Values;
 
