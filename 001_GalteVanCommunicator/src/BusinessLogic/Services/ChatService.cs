@@ -166,7 +166,7 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 				}
 				else
 				{
-					UpdateChat(chatInfo, chat.Status, chat.Topic, chat.DateCreatedAt.ToFileTimeUtc(), null, null, chat.Joined);
+					UpdateChat(chatInfo, chat.Status, chat.Topic, chat.LastTid, null, null, chat.Joined);
 				}
 				resultChatList.Add(chatInfo);
 
