@@ -1,7 +1,8 @@
 // Stands in for the Windows API (Windows.Devices.Enumeration) on net10.0, doing only what UsbPhonesManager,
-// the USB phone search services and DeviceService need. The devices are those in DeviceInformation.Attached,
-// which is empty: nothing is attached here, so every search finds none and a DeviceWatcher enumerates
-// nothing and completes. A device's properties carry the Windows property keys that the AQS filters name.
+// the USB phone search services and DeviceService need. The devices are those in DeviceInformation.Attached:
+// none, unless a ScriptedHeadset is plugged in (with GALTEVAN_USB_HEADSET=1 one is at start). A device's
+// properties carry the Windows property keys that the AQS filters name. Plugging a device in or out raises
+// the started DeviceWatchers' Added, Updated and Removed events, as Windows does.
 #nullable disable
 using System.Collections.ObjectModel;
 using Windows.Foundation;
@@ -36,9 +37,14 @@ public enum DeviceWatcherStatus
 public class DeviceInformation
 {
     /// <summary>
-    /// The devices attached to this machine: none.
+    /// The device interfaces attached to this machine (lock it to read it); an unplugged one stays, disabled.
     /// </summary>
     internal static readonly List<DeviceInformation> Attached = new();
+
+    static DeviceInformation()
+    {
+        GalteVan.Communicator.Platforms.Windows.UsbPhones.Devices.ScriptedHeadset.PlugInFromEnvironment();
+    }
 
     public string Id { get; init; }
 
@@ -64,17 +70,44 @@ public class DeviceInformation
     public static IAsyncOperation<DeviceInformationCollection> FindAllAsync(string aqsFilter, IEnumerable<string> additionalProperties) =>
         new AsyncOperation<DeviceInformationCollection>(Task.FromResult(new DeviceInformationCollection(Find(aqsFilter))));
 
-    public static IAsyncOperation<DeviceInformation> CreateFromIdAsync(string deviceId) =>
-        new AsyncOperation<DeviceInformation>(Task.FromResult(Attached.FirstOrDefault(d => d.Id == deviceId)));
+    public static IAsyncOperation<DeviceInformation> CreateFromIdAsync(string deviceId)
+    {
+        lock (Attached)
+            return new AsyncOperation<DeviceInformation>(Task.FromResult(Attached.FirstOrDefault(d => d.Id == deviceId)));
+    }
 
     public static DeviceWatcher CreateWatcher(string aqsFilter) => new(aqsFilter);
 
     public static DeviceWatcher CreateWatcher(DeviceClass deviceClass) => new(GetSelector(deviceClass));
 
-    internal static List<DeviceInformation> Find(string aqsFilter) =>
-        Attached.Where(device => aqsFilter.Split(" AND ").All(term => Matches(device, term))).ToList();
+    internal static List<DeviceInformation> Find(string aqsFilter)
+    {
+        lock (Attached)
+            return Attached.Where(device => Matches(device, aqsFilter)).ToList();
+    }
 
-    private static bool Matches(DeviceInformation device, string term)
+    internal static bool Matches(DeviceInformation device, string aqsFilter) =>
+        aqsFilter.Split(" AND ").All(term => MatchesTerm(device, term));
+
+    /// <summary>
+    /// Puts the device in place of the interface with its id (plugged in, or enabled or disabled) and tells the
+    /// started watchers: Added where it now matches the filter, Removed where it no longer does, else Updated.
+    /// </summary>
+    internal static void Update(DeviceInformation device)
+    {
+        lock (Attached)
+        {
+            var index = Attached.FindIndex(d => d.Id == device.Id);
+            var previous = index >= 0 ? Attached[index] : null;
+            if (index >= 0)
+                Attached[index] = device;
+            else
+                Attached.Add(device);
+            DeviceWatcher.OnDeviceChanged(previous, device);
+        }
+    }
+
+    private static bool MatchesTerm(DeviceInformation device, string term)
     {
         var keyValue = term.Split(":=", 2);
         var value = keyValue[1].Trim().Trim('"').Replace("System.StructuredQueryType.Boolean#", "");
@@ -109,10 +142,21 @@ public class DeviceInformationUpdate
 }
 
 /// <summary>
-/// Reports the attached devices that match its filter (Added), then EnumerationCompleted.
+/// Reports the attached devices that match its filter (Added), then EnumerationCompleted, then the changes of
+/// the devices until it is stopped.
 /// </summary>
 public class DeviceWatcher
 {
+    /// <summary>
+    /// The started watchers (under the lock of DeviceInformation.Attached).
+    /// </summary>
+    private static readonly List<DeviceWatcher> m_started = new();
+
+    /// <summary>
+    /// The events of all watchers, raised in order on a thread of their own, as Windows raises them on its callback thread.
+    /// </summary>
+    private static Task m_events = Task.CompletedTask;
+
     private readonly string m_aqsFilter;
 
     internal DeviceWatcher(string aqsFilter)
@@ -127,28 +171,60 @@ public class DeviceWatcher
 
     public DeviceWatcherStatus Status { get; private set; } = DeviceWatcherStatus.Created;
 
-    /// <summary>
-    /// Enumerates on a thread of its own, as Windows raises the events on its callback thread.
-    /// </summary>
     public void Start()
     {
         Status = DeviceWatcherStatus.Started;
-        Task.Run(() =>
+        lock (DeviceInformation.Attached)
         {
-            foreach (var device in DeviceInformation.Find(m_aqsFilter))
+            var devices = DeviceInformation.Find(m_aqsFilter);
+            m_started.Add(this);
+            Raise(() =>
             {
-                if (Status == DeviceWatcherStatus.Started)
-                    Added?.Invoke(this, device);
-            }
-            if (Status != DeviceWatcherStatus.Started)
-                return;
-            Status = DeviceWatcherStatus.EnumerationCompleted;
-            EnumerationCompleted?.Invoke(this, null);
-        });
+                foreach (var device in devices)
+                {
+                    if (Status == DeviceWatcherStatus.Started)
+                        Added?.Invoke(this, device);
+                }
+                if (Status != DeviceWatcherStatus.Started)
+                    return;
+                Status = DeviceWatcherStatus.EnumerationCompleted;
+                EnumerationCompleted?.Invoke(this, null);
+            });
+        }
     }
 
     public void Stop()
     {
         Status = DeviceWatcherStatus.Stopped;
+        lock (DeviceInformation.Attached)
+            m_started.Remove(this);
     }
+
+    /// <summary>
+    /// Called under the lock of DeviceInformation.Attached when a device is put in place of previous (null: new).
+    /// </summary>
+    internal static void OnDeviceChanged(DeviceInformation previous, DeviceInformation device)
+    {
+        foreach (var watcher in m_started)
+        {
+            var matched = previous != null && DeviceInformation.Matches(previous, watcher.m_aqsFilter);
+            var matches = DeviceInformation.Matches(device, watcher.m_aqsFilter);
+            var update = new DeviceInformationUpdate { Id = device.Id, Kind = device.Kind, Properties = device.Properties };
+            if (matches || matched)
+                Raise(() =>
+                {
+                    if (watcher.Status is not (DeviceWatcherStatus.Started or DeviceWatcherStatus.EnumerationCompleted))
+                        return;
+                    if (!matched)
+                        watcher.Added?.Invoke(watcher, device);
+                    else if (!matches)
+                        watcher.Removed?.Invoke(watcher, update);
+                    else
+                        watcher.Updated?.Invoke(watcher, update);
+                });
+        }
+    }
+
+    private static void Raise(Action raise) =>
+        m_events = m_events.ContinueWith(_ => raise(), TaskScheduler.Default);
 }

@@ -1,7 +1,7 @@
 // Stands in for the Windows API (kernel32's CreateFile and CloseHandle, hid.dll's HidD_SetFeature and
 // HidD_SetOutputReport, which HidHandleCommandService declares under #if WINDOWS) on net10.0, doing only what
 // HidHandleCommandService needs: a handle is an attached HID interface opened as a HidDevice for reading and
-// writing, and the reports go to it. Nothing is attached here, so CreateFile fails with ERROR_FILE_NOT_FOUND.
+// writing, and the reports go to it. With no such device attached, CreateFile fails with ERROR_FILE_NOT_FOUND.
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.WindowsRuntime;

@@ -1,8 +1,7 @@
 // Stands in for the Windows API (Windows.Devices.HumanInterfaceDevice, and the Windows.Devices.Usb and
 // Windows.Devices.DevicesLowLevel namespaces that UsbPhoneSkype imports) on net10.0, doing only what the USB
-// phone code needs. A HidDevice is opened from an attached device (DeviceInformation.Attached); nothing is
-// attached here, so FromIdAsync returns null. What a device answers is left to the device that derives from
-// HidDevice.
+// phone code needs. A HidDevice is opened from an attached device (DeviceInformation.Attached): none, unless a
+// ScriptedHeadset is plugged in, whose opened interfaces (ScriptedHidDevice) answer the reports.
 #nullable disable
 using Windows.Devices.Enumeration;
 using Windows.Foundation;
@@ -43,9 +42,13 @@ namespace Windows.Devices.HumanInterfaceDevice
         /// <summary>
         /// Opens the enabled attached HID interface with that id; null when there is none.
         /// </summary>
-        public static IAsyncOperation<HidDevice> FromIdAsync(string deviceId, FileAccessMode accessMode) =>
-            new AsyncOperation<HidDevice>(Task.FromResult(DeviceInformation.Attached
-                .FirstOrDefault(d => d.Id == deviceId && d.IsEnabled)?.OpenHidDevice?.Invoke(accessMode)));
+        public static IAsyncOperation<HidDevice> FromIdAsync(string deviceId, FileAccessMode accessMode)
+        {
+            DeviceInformation device;
+            lock (DeviceInformation.Attached)
+                device = DeviceInformation.Attached.FirstOrDefault(d => d.Id == deviceId && d.IsEnabled);
+            return new AsyncOperation<HidDevice>(Task.FromResult(device?.OpenHidDevice?.Invoke(accessMode)));
+        }
 
         public abstract HidOutputReport CreateOutputReport();
 
@@ -65,6 +68,12 @@ namespace Windows.Devices.HumanInterfaceDevice
         {
             InputReportReceived = null;
         }
+
+        /// <summary>
+        /// Raises InputReportReceived: the device sent an input report.
+        /// </summary>
+        protected void OnInputReportReceived(HidInputReport report) =>
+            InputReportReceived?.Invoke(this, new HidInputReportReceivedEventArgs { Report = report });
     }
 
     public class HidOutputReport

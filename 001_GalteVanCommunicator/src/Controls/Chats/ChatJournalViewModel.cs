@@ -661,7 +661,7 @@ namespace GalteVan.Communicator.Controls.Chats
 
             var (title, subtitle, secondLineText) = GetTitles(chatInfo);
             result.Update(title, subtitle, secondLineText, isActive: !chatInfo.IsClosed,
-                waiting: chatInfo.Status == ChatStatus.Waiting, date: chatInfo.LastTimeModified);
+                isWaiting: chatInfo.Status == ChatStatus.Waiting, sortDate: chatInfo.LastTimeModified);
             return result;
         }
 
@@ -670,7 +670,7 @@ namespace GalteVan.Communicator.Controls.Chats
             var (title, subtitle, secondLineText) = GetTitles(chatInfo);
             existingChat.ParticipantIds = chatInfo.ParticipantIds;
             existingChat.Update(title, subtitle, secondLineText, isActive: !chatInfo.IsClosed,
-                waiting: chatInfo.Status == ChatStatus.Waiting, date: chatInfo.LastTimeModified);
+                isWaiting: chatInfo.Status == ChatStatus.Waiting, sortDate: chatInfo.LastTimeModified);
         }
 
         private void OpenContextMenu(ChatJournalItemViewModel chatJournalItemViewModel, Microsoft.Maui.Graphics.Point? point)

@@ -30,6 +30,7 @@ public partial class ChatMessageFormView : Grid
 	{
 		// Does nothing until the editor has a WinUI TextBox, so before the handler is attached or
 		// on other platforms the paste is dropped.
+#if WINDOWS
 		if (messageEditor?.Handler?.PlatformView is not Microsoft.UI.Xaml.Controls.TextBox textBox)
 			return;
 
@@ -39,6 +40,7 @@ public partial class ChatMessageFormView : Grid
 		int selectionStart = textBox.SelectionStart;
 		textBox.Text = textBox.Text.Insert(selectionStart, text);
 		textBox.SelectionStart = selectionStart + text.Length;
+#endif
 	}
 
 	#endregion

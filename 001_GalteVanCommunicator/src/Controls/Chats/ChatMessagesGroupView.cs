@@ -524,7 +524,7 @@ internal class ChatMessagesGroupView : IDisposable
     /// </summary>
     private void OnUserPhotoViewModelChanged(object sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(ChatUserPhotoViewModel.ImageSource) && m_avatarImage != null)
+        if (e.PropertyName == nameof(Users.UserPhotoViewModel.ImageSource) && m_avatarImage != null)
         {
             // Подгружаем аватар асинхронно, сначала добавляем группу без него, а после загрузки аватара обновляем блок.
             MainThread.BeginInvokeOnMainThread(UpdateAvatarImageSource);

@@ -43,7 +43,7 @@ public class ChatMessagesGroupViewModel : INotifyPropertyChanged
     }
 
     /// <summary>Sender photo view model.</summary>
-    public required UserPhotoViewModel UserPhotoViewModel { get; init; }
+    public UserPhotoViewModel UserPhotoViewModel { get; set; }
 
     /// <summary>Sender user id.</summary>
     public long UserId { get; init; }
@@ -58,10 +58,10 @@ public class ChatMessagesGroupViewModel : INotifyPropertyChanged
     public bool IsTitleVisible { get; set; }
 
     /// <summary>True when the sender is the current user.</summary>
-    public bool IsCurrentUser { get; init; }
+    public bool IsCurrentUser { get; set; }
 
     /// <summary>Invoked on title click with <see cref="UserId"/> and the click point.</summary>
-    public Action<(long userId, Point messagePoint)>? OnTitleClicked { get; init; }
+    public Action<(long userId, Point messagePoint)>? OnTitleClicked { get; set; }
 
     /// <summary>Command bound to the title click.</summary>
     public Command<ClickArgs> TitleClickedCommand { get; }

@@ -12,7 +12,7 @@ using GalteVan.Communicator.Controls.RichText;
 
 namespace GalteVan.Communicator.Controls.Chats;
 
-public partial class ChatMessagesView
+public partial class ChatMessagesView : Grid
 {
   private readonly List<ChatMessagesGroupView> m_groupViews;
   private ChatMessagesViewModel? m_chatMessagesViewModel;

@@ -396,8 +396,7 @@ public class ChatMessagesViewModel : IDisposable
         newGroup.UserPhotoViewModel = new UserPhotoViewModel(jobs,
                                                              m_logger,
                                                              m_photoService,
-                                                             userId,
-                                                             isCurrentUser: isCurrentUserPhoto);
+                                                             isCurrentUserPhoto ? m_userService.CurrentUserId : userId);
         // System messages get a title only when they carry a user id.
         newGroup.IsTitleVisible = userId > 0 ||
                                   !messageItemViewModel.IsSystemMessage;
@@ -567,7 +566,7 @@ public class ChatMessagesViewModel : IDisposable
                 return $"{messageTime:HH:mm}";
             }
 
-            return $"{messageTime.GetLongDateEnglishString()} {messageTime:HH:mm}";
+            return $"{CalendarHelper.GetLongDateEnglishString(messageTime)} {messageTime:HH:mm}";
         }
 
         return $"{messageTime:HH:mm}";

@@ -377,13 +377,13 @@ namespace GalteVan.Communicator.Controls.Chats
 					{
 						await SecondUserPhotoViewModel.InitializeAsync(
 							secondPhotoUserId,
-							useDefaultAvatarIfNotFound: false)
+							isExternalUser: false)
 								.ConfigureAwait(false);
 					}
 				}
 
 				await UserPhotoViewModel
-					.InitializeAsync(photoUserId, useDefaultAvatarIfNotFound: isExternalUser)
+					.InitializeAsync(photoUserId, isExternalUser: isExternalUser)
 						.ConfigureAwait(false);
 			}
 			catch (Exception ex)
@@ -415,7 +415,7 @@ namespace GalteVan.Communicator.Controls.Chats
 				{
 					await SecondUserPhotoViewModel.InitializeAsync(
 						userId,
-						useDefaultAvatarIfNotFound: false)
+						isExternalUser: false)
 							.ConfigureAwait(false);
 				}
 			}

@@ -7,13 +7,13 @@ namespace GalteVan.Communicator.Controls.Chats;
 
 /// <summary>
 /// Public chat header: organization row, then a row of clickable e-mail and phone plus the
-/// visitor's IP address. Expects a ChatHeaderViewModel as BindingContext.
+/// visitor's IP address. Expects a PublicChatHeaderViewModel as BindingContext.
 /// </summary>
 public class PublicChatHeaderView : VerticalStackLayout
 {
     public PublicChatHeaderView()
     {
-        SetBinding(IsVisibleProperty, nameof(ChatHeaderViewModel.IsVisible));
+        SetBinding(IsVisibleProperty, nameof(PublicChatHeaderViewModel.IsVisible));
 
         var chatOrganizationView = new ChatOrganizationView();
         // Bound by string path; the nested organization view gets ChatOrganizationViewModel as its
@@ -38,9 +38,9 @@ public class PublicChatHeaderView : VerticalStackLayout
         Add(organizationLayout);
 
         var emailTapGestureRecognizer = new TapGestureRecognizer();
-        emailTapGestureRecognizer.SetBinding(TapGestureRecognizer.CommandProperty, nameof(ChatHeaderViewModel.EmailClickedCommand));
+        emailTapGestureRecognizer.SetBinding(TapGestureRecognizer.CommandProperty, nameof(PublicChatHeaderViewModel.EmailClickedCommand));
         var phoneTapGestureRecognizer = new TapGestureRecognizer();
-        phoneTapGestureRecognizer.SetBinding(TapGestureRecognizer.CommandProperty, nameof(ChatHeaderViewModel.PhoneClickedCommand));
+        phoneTapGestureRecognizer.SetBinding(TapGestureRecognizer.CommandProperty, nameof(PublicChatHeaderViewModel.PhoneClickedCommand));
 
         var emailImage = new Image
         {
@@ -50,7 +50,7 @@ public class PublicChatHeaderView : VerticalStackLayout
         };
         // Only the icons are bound to visibility; each label stays in the row and simply shows no
         // text when its value is null.
-        emailImage.SetBinding(IsVisibleProperty, nameof(ChatHeaderViewModel.Email), converter: new NotNullValueConverter());
+        emailImage.SetBinding(IsVisibleProperty, nameof(PublicChatHeaderViewModel.Email), converter: new NotNullValueConverter());
 
         // The tap recognizer makes the label the clickable target, and the blue colour marks it as
         // a link.
@@ -61,7 +61,7 @@ public class PublicChatHeaderView : VerticalStackLayout
             Margin = new Thickness(0, 0, 8, 0),
             GestureRecognizers = { emailTapGestureRecognizer }
         };
-        emailLabel.SetBinding(Label.TextProperty, nameof(ChatHeaderViewModel.Email));
+        emailLabel.SetBinding(Label.TextProperty, nameof(PublicChatHeaderViewModel.Email));
 
         var phoneImage = new Image
         {
@@ -69,7 +69,7 @@ public class PublicChatHeaderView : VerticalStackLayout
             Style = Application.Current.Resources.TryGetOrDefault<Style>("Icon_Base"),
             Margin = new Thickness(0, 0, 4, 0)
         };
-        phoneImage.SetBinding(IsVisibleProperty, nameof(ChatHeaderViewModel.Phone), converter: new NotNullValueConverter());
+        phoneImage.SetBinding(IsVisibleProperty, nameof(PublicChatHeaderViewModel.Phone), converter: new NotNullValueConverter());
 
         var phoneLabel = new Label
         {
@@ -78,7 +78,7 @@ public class PublicChatHeaderView : VerticalStackLayout
             Margin = new Thickness(0, 0, 8, 0),
             GestureRecognizers = { phoneTapGestureRecognizer }
         };
-        phoneLabel.SetBinding(Label.TextProperty, nameof(ChatHeaderViewModel.Phone));
+        phoneLabel.SetBinding(Label.TextProperty, nameof(PublicChatHeaderViewModel.Phone));
 
         var ipAddressImage = new Image
         {
@@ -86,14 +86,14 @@ public class PublicChatHeaderView : VerticalStackLayout
             Style = Application.Current.Resources.TryGetOrDefault<Style>("Icon_Base"),
             Margin = new Thickness(0, 0, 4, 0)
         };
-        ipAddressImage.SetBinding(IsVisibleProperty, nameof(ChatHeaderViewModel.IpAddress), converter: new NotNullValueConverter());
+        ipAddressImage.SetBinding(IsVisibleProperty, nameof(PublicChatHeaderViewModel.IpAddress), converter: new NotNullValueConverter());
 
         // The IP label has no tap handler and no link colour, so it is display-only.
         var ipAddressLabel = new Label
         {
             Style = Application.Current.Resources.TryGetOrDefault<Style>("Default_Label")
         };
-        ipAddressLabel.SetBinding(Label.TextProperty, nameof(ChatHeaderViewModel.IpAddress));
+        ipAddressLabel.SetBinding(Label.TextProperty, nameof(PublicChatHeaderViewModel.IpAddress));
 
         Add(new HorizontalStackLayout
         {

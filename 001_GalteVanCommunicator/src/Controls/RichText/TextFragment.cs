@@ -53,7 +53,7 @@ public class TextFragment : IBaseInlineFragment, IDisposable
 
     public TextFragmentHorizontalAlignment? HorizontalAlignment { get; init; }
 
-    public TextFragment? PreviousTextFragment { get; init; }
+    public TextFragment? PreviousTextFragment { get; set; }
 
     public FragmentBlock ParentBlock { get; private set; } = null!;
 
