@@ -60,10 +60,10 @@ public sealed class ScriptedHeadset
     private bool m_isFlashOn;
     private bool m_isPluggedIn;
 
-    public ScriptedHeadset(string name = "Scripted USB Headset", string outputPath = null)
+    public ScriptedHeadset(string name = "Scripted USB Headset", Guid? containerId = null, string outputPath = null)
     {
         Name = name;
-        ContainerId = Guid.NewGuid();
+        ContainerId = containerId ?? Guid.NewGuid();
         Id = $@"\\?\HID#VID_{VendorId:X4}&PID_{ProductId:X4}#{ContainerId:N}#{{4d1e55b2-f16f-11cf-88cb-001111000030}}";
         m_outputPath = outputPath;
     }
@@ -161,13 +161,15 @@ public sealed class ScriptedHeadset
     }
 
     /// <summary>
-    /// With GALTEVAN_USB_HEADSET=1, plugs a headset in and presses what GALTEVAN_USB_HEADSET_INPUT's lines say.
+    /// With GALTEVAN_USB_HEADSET=1, plugs a headset in (the same container id, so the phone id, on every run) and
+    /// presses what GALTEVAN_USB_HEADSET_INPUT's lines say.
     /// </summary>
     internal static void PlugInFromEnvironment()
     {
         if (Environment.GetEnvironmentVariable("GALTEVAN_USB_HEADSET") != "1")
             return;
-        var headset = new ScriptedHeadset(outputPath: Environment.GetEnvironmentVariable("GALTEVAN_USB_HEADSET_OUTPUT"));
+        var headset = new ScriptedHeadset(containerId: new Guid("12090001-5c4e-4d1e-a5e7-000000000001"),
+            outputPath: Environment.GetEnvironmentVariable("GALTEVAN_USB_HEADSET_OUTPUT"));
         headset.PlugIn();
         var inputPath = Environment.GetEnvironmentVariable("GALTEVAN_USB_HEADSET_INPUT");
         if (!string.IsNullOrEmpty(inputPath))

@@ -220,7 +220,7 @@ public class ChatAddParticipantsView : Grid
         FilterEntry.SetBinding(Entry.TextProperty, static (ChatAddParticipantsViewModel viewModel) => viewModel.FilterPanelViewModel.Text, BindingMode.Default);
         FilterEntry.SetBinding(GaltevanEntry.TextChangedCommandProperty, static (ChatAddParticipantsViewModel viewModel) => viewModel.FilterPanelViewModel.TextChangedCommand, BindingMode.OneTime);
 
-        Add(FilterEntry, 0, 1);
+        this.Add(FilterEntry, 0, 1);
     }
     
     /// <summary>
@@ -250,6 +250,6 @@ public class ChatAddParticipantsView : Grid
         // list shows the participants of the first context only.
         chatParticipantListView.SetBinding(BindingContextProperty, static (ChatAddParticipantsViewModel viewModel) => viewModel.ParticipantListViewModel, BindingMode.OneTime);
         
-        Add(chatParticipantListView, 0, 2);
+        this.Add(chatParticipantListView, 0, 2);
     }
 }

@@ -82,7 +82,7 @@ public class ChatAddParticipantsWithContactsView : Grid
 
       Add(separator);
       // Added after both views so it draws over them across the full height.
-      SetRowSpan(separator, 2);
+      Grid.SetRowSpan(separator, 2);
   }
 
   #endregion

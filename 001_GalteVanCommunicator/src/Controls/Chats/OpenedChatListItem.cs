@@ -28,10 +28,10 @@ public class OpenedChatListItem : Grid
             base.RowDefinitions = new RowDefinitionCollection { new RowDefinition() { Height = GridLength.Star }, new RowDefinition() { Height = GridLength.Star } };
 
             m_topGrid = new Grid { ColumnDefinitions = new ColumnDefinitionCollection { new ColumnDefinition() { Width = GridLength.Star }, new ColumnDefinition() { Width = GridLength.Auto } } };
-            Add(m_topGrid, column: 1, row: 0);
+            this.Add(m_topGrid, column: 1, row: 0);
 
             m_bottomGrid = new Grid { ColumnDefinitions = new ColumnDefinitionCollection { new ColumnDefinition() { Width = GridLength.Auto }, new ColumnDefinition() { Width = GridLength.Star }, new ColumnDefinition() { Width = GridLength.Auto } } };
-            Add(m_bottomGrid, column: 1, row: 1);
+            this.Add(m_bottomGrid, column: 1, row: 1);
 
             HeightRequest = 54;
             Padding = new Thickness(8);
@@ -123,7 +123,7 @@ public class OpenedChatListItem : Grid
         // match, so exactly one of the five triggers applies per status.
         return new DataTrigger(typeof(Label))
         {
-            Binding = new Binding(static (OpenedChatListItemViewModel viewModel) => viewModel.ChatStatus, converter: Application.Current!.Resources.TryGetOrDefault<IValueConverter>("IsEqualValueConverter"), converterParameter: chatStatus),
+            Binding = Binding.Create(static (OpenedChatListItemViewModel viewModel) => viewModel.ChatStatus, converter: Application.Current!.Resources.TryGetOrDefault<IValueConverter>("IsEqualValueConverter"), converterParameter: chatStatus),
             Value = true,
             Setters =
             {
@@ -159,7 +159,7 @@ public class OpenedChatListItem : Grid
         Add(secondUserPhoto);
         // Spanning both rows keeps the photo beside the title and the last message rather than
         // only the title.
-        SetRowSpan(secondUserPhoto, 2);
+        Grid.SetRowSpan(secondUserPhoto, 2);
     }
 
     private void AddPhoto()
@@ -175,7 +175,7 @@ public class OpenedChatListItem : Grid
                     // Both triggers bind through this view rather than the row's context, so a
                     // context that is not an OpenedChatListItemViewModel yields null, which the
                     // converter turns into false and the 38-unit single-photo size applies.
-                    Binding = new Binding(static (OpenedChatListItem view) => (view.BindingContext as OpenedChatListItemViewModel)?.IsSecondUserPhotoVisible, converter: Application.Current!.Resources.TryGetOrDefault<IValueConverter>("DefaultForNullConverter")!, converterParameter: false, source: this),
+                    Binding = Binding.Create(static (OpenedChatListItem view) => (view.BindingContext as OpenedChatListItemViewModel)?.IsSecondUserPhotoVisible, converter: Application.Current!.Resources.TryGetOrDefault<IValueConverter>("DefaultForNullConverter")!, converterParameter: false, source: this),
                     Value = false,
                     Setters =
                     {
@@ -185,7 +185,7 @@ public class OpenedChatListItem : Grid
                 },
                 new DataTrigger(typeof(UserPhoto))
                 {
-                    Binding = new Binding(static (OpenedChatListItem view) => (view.BindingContext as OpenedChatListItemViewModel)?.IsSecondUserPhotoVisible, converter: Application.Current!.Resources.TryGetOrDefault<IValueConverter>("DefaultForNullConverter")!, converterParameter: false, source: this),
+                    Binding = Binding.Create(static (OpenedChatListItem view) => (view.BindingContext as OpenedChatListItemViewModel)?.IsSecondUserPhotoVisible, converter: Application.Current!.Resources.TryGetOrDefault<IValueConverter>("DefaultForNullConverter")!, converterParameter: false, source: this),
                     Value = true,
                     Setters =
                     {
@@ -200,7 +200,7 @@ public class OpenedChatListItem : Grid
         userPhoto.SetBinding(BindingContextProperty, static (OpenedChatListItemViewModel viewModel) => viewModel.UserPhotoViewModel);
 
         Add(userPhoto);
-        SetRowSpan(userPhoto, 2);
+        Grid.SetRowSpan(userPhoto, 2);
     }
 
     private void AddIsLightedTriggers()
@@ -209,7 +209,7 @@ public class OpenedChatListItem : Grid
         // when the highlight is cleared instead of keeping the selected colour.
         Triggers.Add(new DataTrigger(typeof(Grid))
         {
-            Binding = new Binding(static (OpenedChatListItemViewModel viewModel) => viewModel.IsLighted),
+            Binding = Binding.Create(static (OpenedChatListItemViewModel viewModel) => viewModel.IsLighted),
             Value = true,
             Setters =
             {
@@ -222,7 +222,7 @@ public class OpenedChatListItem : Grid
         });
         Triggers.Add(new DataTrigger(typeof(Grid))
         {
-            Binding = new Binding(static (OpenedChatListItemViewModel viewModel) => viewModel.IsLighted),
+            Binding = Binding.Create(static (OpenedChatListItemViewModel viewModel) => viewModel.IsLighted),
             Value = false,
             Setters =
             {

@@ -33,7 +33,7 @@ public class OpenedChatListView : Grid
         AddTitleBlock();
         AddFilterEntry();
         AddClearFilterButton();
-        Add(new ChatTypeFilterView(OpenedChatListViewModel.ChatTypeFilter), 0, 1);
+        this.Add(new ChatTypeFilterView(OpenedChatListViewModel.ChatTypeFilter), 0, 1);
         AddChatTabs();
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;
@@ -57,7 +57,7 @@ public class OpenedChatListView : Grid
                 Margin = new Thickness(8, 1, 8, 0)
             };
             editButton.SetBinding(GaltevanImageButton.CommandProperty, nameof(OpenedChatListViewModel.OpenCreatingChatFormCommand));
-            Add(editButton, 0, 0);
+            this.Add(editButton, 0, 0);
         }
         catch (Exception ex)
         {
@@ -120,7 +120,7 @@ public class OpenedChatListView : Grid
             };
             filterEntry.SetBinding(Entry.TextProperty, nameof(OpenedChatListViewModel.FilterText));
 
-            Add(filterEntry, 0, 0);
+            this.Add(filterEntry, 0, 0);
         }
         catch (Exception ex)
         {
@@ -145,7 +145,7 @@ public class OpenedChatListView : Grid
             // to an empty string rather than null, the button stays visible.
             clearFilterButton.SetBinding(IsVisibleProperty, nameof(OpenedChatListViewModel.FilterText), converter: Application.Current.Resources.TryGetOrDefault<IValueConverter>("NotNullValueConverter"));
 
-            Add(clearFilterButton, 0, 0);
+            this.Add(clearFilterButton, 0, 0);
         }
         catch (Exception ex)
         {
@@ -167,7 +167,7 @@ public class OpenedChatListView : Grid
             BindableLayout.SetItemTemplate(m_chatListLayout, new DataTemplate(GetGroupTemplate));
 
             m_scrollView.Content = m_chatListLayout;
-            Add(m_scrollView, 0, 2);
+            this.Add(m_scrollView, 0, 2);
         }
         catch (Exception ex)
         {

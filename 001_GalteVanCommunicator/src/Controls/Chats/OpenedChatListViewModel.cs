@@ -166,8 +166,8 @@ namespace GalteVan.Communicator.Controls.Chats
                 // yesterday and 8:00 today produce groups today [10:00, 8:00], then yesterday
                 // [9:00].
                 var chatGroups = openedChats
-                    .OrderByDescending(c => c.LastMessageDate)
-                    .GroupBy(c => c.LastMessageDate.Date)
+                    .OrderByDescending(c => c.LastTimeModified)
+                    .GroupBy(c => c.LastTimeModified.Date)
                     .Select(g =>
                         new OpenedChatListGroupViewModel(
                             DateOnly.FromDateTime(g.Key),

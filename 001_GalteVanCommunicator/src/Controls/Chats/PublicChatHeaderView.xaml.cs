@@ -13,7 +13,7 @@ public class PublicChatHeaderView : VerticalStackLayout
 {
     public PublicChatHeaderView()
     {
-        SetBinding(IsVisibleProperty, nameof(PublicChatHeaderViewModel.IsVisible));
+        this.SetBinding(IsVisibleProperty, nameof(PublicChatHeaderViewModel.IsVisible));
 
         var chatOrganizationView = new ChatOrganizationView();
         // Bound by string path; the nested organization view gets ChatOrganizationViewModel as its
