@@ -29,9 +29,11 @@ using GalteVan.Communicator.Controls;
 using GalteVan.Communicator.Controls.Tabs;
 using GalteVan.Communicator.BusinessLogic.Models.Calls;
 using GalteVan.Communicator.Controls.Primitives;
+#if WINDOWS
 using GalteVan.Communicator.Platforms.Controls;
 using GalteVan.Communicator.Platforms.Windows.Controls;
 using GalteVan.Communicator.Platforms.Windows.Extensions;
+#endif
 using GalteVan.Communicator.Platforms.Windows.UsbPhones.Devices;
 using GalteVan.Communicator.Sound.Codecs.Abstractions;
 using GalteVan.Communicator.Sound;
@@ -49,6 +51,7 @@ public static class MauiProgram
             .UseMauiApp<App>()
             .ConfigureMauiHandlers(handlers =>
             {
+#if WINDOWS
                 // Each custom control is mapped to its own handler. A control without a mapping
                 // here is rendered by whatever handler its base type resolves to.
                 handlers.AddHandler<GaltevanEntry, GaltevanEntryHandler>();
@@ -56,6 +59,7 @@ public static class MauiProgram
                 handlers.AddHandler<MainWindow, MainWindowHandler>();
                 handlers.AddHandler<RichTextControl, RichTextControlHandler>();
                 handlers.AddHandler<TestSelectableChatContentView, TestSelectableChatContentViewHandler>();
+#endif
             });
 
         // This is registered before the services that follow.
@@ -269,7 +273,9 @@ public static class MauiProgram
 
         // This must run after Build, because app.Services only exists from here on. It must also
         // run before any title bar resolves services through this static.
+#if WINDOWS
         TitleBar.Services = app.Services;
+#endif
 
         // The result is discarded. The call only forces the ApplicationLifetime singleton to be
         // constructed now, instead of on its first use elsewhere.
