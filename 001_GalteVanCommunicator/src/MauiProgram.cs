@@ -15,6 +15,7 @@ using GalteVan.Communicator.Controls.Chats;
 using GalteVan.Communicator.Controls.Contacts;
 using GalteVan.Communicator.Controls.Events;
 using GalteVan.Communicator.Controls.Filters;
+using GalteVan.Communicator.Controls.Headers;
 using GalteVan.Communicator.Controls.Menu;
 using GalteVan.Communicator.Controls.Notifications;
 using GalteVan.Communicator.Controls.Primitives.GaltevanCollection;
@@ -93,6 +94,9 @@ public static class MauiProgram
         builder.Services.AddSingleton<ClipboardService>();
 
         builder.Services.AddSingleton<UpdateService>();
+        builder.Services.AddSingleton<UpdateMonitorService>();
+        builder.Services.AddSingleton<ApplicationAutoStartService>();
+        builder.Services.AddSingleton<SystemNotificationService>();
 
         builder.Services.AddSingleton<CryptoService>();
         builder.Services.AddSingleton<ExplorerService>();
@@ -161,9 +165,15 @@ public static class MauiProgram
         // provider makes them behave as a single shared instance.
         builder.Services.AddScoped<MainPage>();
         builder.Services.AddScoped<LoginPage>();
+        builder.Services.AddScoped<AboutWindowPage>();
+        builder.Services.AddScoped<SettingsWindowPage>();
 
         builder.Services.AddScoped<MainPageViewModel>();
         builder.Services.AddScoped<LoginPageViewModel>();
+        builder.Services.AddScoped<AboutWindowPageViewModel>();
+        builder.Services.AddScoped<SettingsWindowPageViewModel>();
+        builder.Services.AddScoped<NotificationsPageViewModel>();
+        builder.Services.AddScoped<ChatWindowPageViewModel>();
 
         builder.Services.AddScoped<AlertMessageListViewModel>();
 
@@ -209,6 +219,8 @@ public static class MauiProgram
         builder.Services.AddSingleton<AudioSettingsViewModel>();
 
         builder.Services.AddScoped<LoginPageMenuViewModel>();
+        builder.Services.AddScoped<CommonMenuViewModel>();
+        builder.Services.AddScoped<CurrentUserViewModel>();
 
         builder.Services.AddScoped<UserPreviewViewModel>();
         builder.Services.AddScoped<UserPhotoViewModel>();
@@ -224,6 +236,9 @@ public static class MauiProgram
         builder.Services.AddScoped<ChatMenuViewModel>();
         builder.Services.AddScoped<ChatParticipantListViewModel>();
         builder.Services.AddScoped<ChatAddParticipantsViewModel>();
+        builder.Services.AddScoped<ChatAddParticipantsWithContactsViewModel>();
+        builder.Services.AddScoped<OpenedChatListViewModel>();
+        builder.Services.AddScoped<PublicChatOnlineStatusSwitcherViewModel>();
         builder.Services.AddScoped<ChatViewModel>();
 
         builder.Services.AddScoped<ChatJournalContextMenuViewModel>();
