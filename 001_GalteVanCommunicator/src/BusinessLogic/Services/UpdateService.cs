@@ -76,6 +76,8 @@ public class UpdateService
             return;
         }
 
+#if WINDOWS
+        // The Windows SDK's own version: an app built on an old one updates at once.
         if (IsOldSdk())
         {
             DownloadUpdatesAsync(null).Wait();
@@ -84,6 +86,7 @@ public class UpdateService
                 RunUpdates(packagesPath, updatesPath, lastDownloadedBuild);
             }
         }
+#endif
     }
 
     public bool HasDownloadedUpdate()
