@@ -160,6 +160,7 @@ public static class MauiProgram
         builder.Services.AddSingleton<IWindowCreator, WindowCreator>();
         builder.Services.AddSingleton<SoundDeviceManager>();
         builder.Services.AddSingleton<Jobs>();
+        builder.Services.AddKeyedSingleton<Jobs>(Constants.ServicesKeys.UIJobs);
 
         // Scoped registrations give one instance per service scope. Resolving them from the root
         // provider makes them behave as a single shared instance.

@@ -22,6 +22,7 @@ namespace GalteVan.Communicator.Host;
 public sealed class HostedApp : IPlatformApplication, IElementHandler
 {
     private readonly HostDispatcher m_dispatcher = new();
+    private readonly HashSet<Window> m_openWindows = new();
     private IMauiContext? m_mauiContext;
     private Microsoft.Maui.Controls.Application? m_application;
 
@@ -95,7 +96,9 @@ public sealed class HostedApp : IPlatformApplication, IElementHandler
         var activationState = state is null ? new ActivationState(m_mauiContext!) : new ActivationState(m_mauiContext!, state);
         var window = (Window)Application.CreateWindow(activationState);
         window.Handler = new HostWindowHandler(window, m_mauiContext!);
+        m_openWindows.Add(window);
         Console.WriteLine($"host: window {Describe(window)} opens showing {window.Page?.GetType().Name ?? "no page"}");
+        PageShown?.Invoke(window, window.Page);
         window.PropertyChanged += OnWindowPropertyChanged;
         ((IWindow)window).Created();
         ((IWindow)window).Activated();
@@ -107,7 +110,8 @@ public sealed class HostedApp : IPlatformApplication, IElementHandler
     /// </summary>
     private void CloseWindow(Window window)
     {
-        if (!m_application!.Windows.Contains(window))
+        // As closing a closed platform window, a second close while the window is destroyed does nothing.
+        if (!m_openWindows.Remove(window))
         {
             return;
         }
@@ -139,7 +143,7 @@ public sealed class HostedApp : IPlatformApplication, IElementHandler
 
     IMauiContext? IElementHandler.MauiContext => m_mauiContext;
 
-    void IElementHandler.SetMauiContext(IMauiContext mauiContext) => m_mauiContext = mauiContext;
+    void IElementHandler.SetMauiContext(IMauiContext mauiContext) { }
 
     void IElementHandler.SetVirtualView(IElement view) { }
 
