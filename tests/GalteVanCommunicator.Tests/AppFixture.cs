@@ -43,7 +43,7 @@ public sealed class AppFixture : IDisposable
         while (!await App.RunOnMainThread(() => Task.FromResult(condition())))
         {
             if (DateTime.UtcNow > until)
-                throw new TimeoutException($"Not within {seconds} s: {what}");
+                throw new TimeoutException($"Not within {seconds} s: {what}", App.Dispatcher.UnhandledExceptions.LastOrDefault());
             await Task.Delay(100);
         }
     }

@@ -522,5 +522,5 @@ public class ChatWindowPageViewModel : INotifyPropertyChanged, IDisposable
 	private bool m_isCreatingChat = true;
 	private ChatInfo? m_activeChat;
 	private WindowPosition m_windowPosition;
-	private WindowSize m_windowSize;
+	private WindowSize m_windowSize = new(0, 0, 1, 0, 0);
 }
