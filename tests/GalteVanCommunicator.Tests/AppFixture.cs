@@ -9,7 +9,7 @@ namespace GalteVan.Communicator.Tests;
 
 /// <summary>
 /// The app as the host starts it (one per process: MAUI's statics are process-wide), against the server stand-in on
-/// 127.0.0.1:443, with its data, sound devices and files in a fresh folder.
+/// 127.0.0.1 (see <see cref="Port"/>), with its data, sound devices and files in a fresh folder.
 /// </summary>
 public sealed class AppFixture : IDisposable
 {
@@ -20,11 +20,18 @@ public sealed class AppFixture : IDisposable
         Environment.SetEnvironmentVariable("GALTEVAN_SOUND_DIR", Path.Combine(Root, "sound"));
         Environment.SetEnvironmentVariable("GALTEVAN_HOST_DIR", Path.Combine(Root, "host"));
         BindingDiagnostics.BindingFailed += (_, e) => BindingErrors.Add(e.Message);
-        Server = ServerHost.Start(443, Path.Combine(ServerDirectory(), "certs"), Path.Combine(ServerDirectory(), "seed.json"));
+        Port = int.TryParse(Environment.GetEnvironmentVariable("GALTEVAN_TEST_SERVER_PORT"), out var port) ? port : 443;
+        Server = ServerHost.Start(Port, Path.Combine(ServerDirectory(), "certs"), Path.Combine(ServerDirectory(), "seed.json"));
         App.Start();
     }
 
     public string Root { get; }
+
+    /// <summary>The server's port: 443 unless GALTEVAN_TEST_SERVER_PORT says otherwise (the telephony gateway needs 443).</summary>
+    public int Port { get; }
+
+    /// <summary>The host name that a user types in to log in to the server.</summary>
+    public string Host => Port == 443 ? "localhost" : $"localhost:{Port}";
 
     public WebApplication Server { get; }
 
