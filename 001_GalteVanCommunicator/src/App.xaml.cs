@@ -145,7 +145,8 @@ namespace GalteVan.Communicator
 		{
 			try
 			{
-				if (m_historyService.Status == HistoryServiceStatus.Unauthorized)
+				// A 401 while logging out (the log-out has already ended the session) is not the server dropping it.
+				if (m_historyService.Status == HistoryServiceStatus.Unauthorized && m_authenticationService.IsAuthenticated())
 				{
 					// Dispatched because StatusChanged may be raised off the UI thread, and
 					// navigation needs the UI thread.

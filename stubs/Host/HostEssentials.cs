@@ -119,16 +119,28 @@ public static class HostEssentials
         public Task<string?> GetTextAsync() => Task.FromResult(m_text);
     }
 
-    /// <summary>Picks the existing files listed in GALTEVAN_PICK_FILES (separated by the path separator); none when it is unset.</summary>
+    /// <summary>
+    /// Picks the existing files listed in GALTEVAN_PICK_FILES (separated by the path separator); none when it is unset.
+    /// Each has its content type, as the Windows picker's StorageFile gives it: here from the system's /etc/mime.types.
+    /// </summary>
     private sealed class HostFilePicker : IFilePicker
     {
+        private static readonly Lazy<Dictionary<string, string>> s_contentTypes = new(() => (File.Exists("/etc/mime.types") ? File.ReadLines("/etc/mime.types") : [])
+            .Select(line => line.Split((char[])['\t', ' '], StringSplitOptions.RemoveEmptyEntries))
+            .Where(parts => parts.Length > 1 && !parts[0].StartsWith('#'))
+            .SelectMany(parts => parts.Skip(1).Select(extension => (Extension: extension, Type: parts[0])))
+            .DistinctBy(e => e.Extension, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(e => e.Extension, e => e.Type, StringComparer.OrdinalIgnoreCase));
+
+
         public async Task<FileResult?> PickAsync(PickOptions? options) => (await PickMultipleAsync(options))!.FirstOrDefault();
 
         public Task<IEnumerable<FileResult>?> PickMultipleAsync(PickOptions? options) => Task.FromResult<IEnumerable<FileResult>?>(
             (Environment.GetEnvironmentVariable("GALTEVAN_PICK_FILES") ?? string.Empty)
                 .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
                 .Where(File.Exists)
-                .Select(path => new FileResult(Path.GetFullPath(path)))
+                .Select(path => new FileResult(Path.GetFullPath(path),
+                    s_contentTypes.Value.GetValueOrDefault(Path.GetExtension(path).TrimStart('.'), "application/octet-stream")))
                 .ToList());
     }
 

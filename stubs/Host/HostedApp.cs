@@ -23,6 +23,7 @@ public sealed class HostedApp : IPlatformApplication, IElementHandler
 {
     private readonly HostDispatcher m_dispatcher = new();
     private readonly HashSet<Window> m_openWindows = new();
+    private Window? m_activeWindow;
     private IMauiContext? m_mauiContext;
     private Microsoft.Maui.Controls.Application? m_application;
 
@@ -98,10 +99,11 @@ public sealed class HostedApp : IPlatformApplication, IElementHandler
         window.Handler = new HostWindowHandler(window, m_mauiContext!);
         m_openWindows.Add(window);
         Console.WriteLine($"host: window {Describe(window)} opens showing {window.Page?.GetType().Name ?? "no page"}");
+        Arrange(window);
         PageShown?.Invoke(window, window.Page);
         window.PropertyChanged += OnWindowPropertyChanged;
         ((IWindow)window).Created();
-        ((IWindow)window).Activated();
+        Activate(window);
     }
 
     /// <summary>
@@ -124,13 +126,60 @@ public sealed class HostedApp : IPlatformApplication, IElementHandler
         ((IWindow)window).Destroying();
     }
 
+    /// <summary>
+    /// A click on the window: the platform window's activation, which MAUI's window and BaseWindowHandler (IsActive) are
+    /// told of; the window active before is deactivated.
+    /// </summary>
+    public void Activate(Window window)
+    {
+        if (m_activeWindow != null && m_activeWindow != window)
+        {
+            Deactivate(m_activeWindow);
+        }
+        m_activeWindow = window;
+        ((IWindow)window).Activated();
+        SetIsActive(window, true);
+    }
+
+    /// <summary>A click outside the window: its deactivation, as <see cref="Activate"/> tells of it.</summary>
+    public void Deactivate(Window window)
+    {
+        if (m_activeWindow == window)
+        {
+            m_activeWindow = null;
+        }
+        ((IWindow)window).Deactivated();
+        SetIsActive(window, false);
+    }
+
+    private static void SetIsActive(Window window, bool isActive)
+    {
+        if (window is BaseWindow)
+        {
+            typeof(BaseWindow).GetMethod("SetIsActive", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(window, [isActive]);
+        }
+    }
+
     private void OnWindowPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == nameof(Window.Page) && sender is Window window)
         {
             Console.WriteLine($"host: window {Describe(window)} shows {window.Page?.GetType().Name ?? "no page"}");
+            Arrange(window);
             PageShown?.Invoke(window, window.Page);
         }
+        else if (e.PropertyName is nameof(Window.Width) or nameof(Window.Height) && sender is Window resized)
+        {
+            Arrange(resized);
+        }
+    }
+
+    /// <summary>The platform window's layout pass: the page gets the window's size (the display's until the window has one).</summary>
+    private static void Arrange(Window window)
+    {
+        var display = DeviceDisplay.Current.MainDisplayInfo;
+        window.Page?.Layout(new Rect(0, 0, window.Width > 0 ? window.Width : display.Width / display.Density,
+            window.Height > 0 ? window.Height : display.Height / display.Density));
     }
 
     private static string Describe(Window window) => $"{window.GetType().Name} '{window.Title}'";
@@ -158,6 +207,9 @@ public sealed class HostedApp : IPlatformApplication, IElementHandler
                 break;
             case nameof(IApplication.CloseWindow) when args is Window window:
                 CloseWindow(window);
+                break;
+            case nameof(IApplication.ActivateWindow) when args is Window window:
+                Activate(window);
                 break;
             case "Terminate":
                 // Application.Exit: the main thread ends once its queued work has run.

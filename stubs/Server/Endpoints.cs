@@ -60,7 +60,8 @@ public static class Endpoints
         app.MapGet("/server/users/photo/{userId:long}/{photoId:long}", (HttpContext context, long userId, long photoId) => Authorized(context, state, _ =>
         {
             var user = state.Seed.Users.FirstOrDefault(u => u.Id == userId);
-            return user?.Photo == null ? Results.NotFound() : Results.Bytes(Convert.FromBase64String(user.Photo), "image/png");
+            var photo = user == null ? null : PhotoOf(state, user);
+            return photo == null ? Results.NotFound() : Results.Bytes(Convert.FromBase64String(photo), "image/png");
         }));
 
         app.MapPost("/server/history", async (HttpContext context) =>
@@ -105,9 +106,13 @@ public static class Endpoints
     {
         ["id"] = user.Id, ["type"] = UserTypeUser, ["name"] = user.Name, ["status"] = false, ["position"] = user.Position,
         ["department"] = user.Department, ["department_name"] = state.Seed.Departments.FirstOrDefault(d => d.Id == user.Department)?.Name ?? "",
-        ["sex"] = false, ["use_photo"] = user.Photo != null, ["photo_id"] = user.Photo != null ? 1 : 0, ["email"] = user.Email,
-        ["work_state"] = 0, ["phone_mobile"] = user.Phone
+        ["sex"] = false, ["use_photo"] = PhotoOf(state, user) != null, ["email"] = user.Email, ["work_state"] = 0, ["phone_mobile"] = user.Phone,
+        // Photo ids are unique (the app caches photos by id): the user's id, a changed photo a new one.
+        ["photo_id"] = PhotoOf(state, user) == null ? 0 : state.Profiles.GetValueOrDefault(user.Id)?.PhotoId ?? user.Id,
+        ["status_message"] = state.Profiles.GetValueOrDefault(user.Id)?.StatusMessage
     };
+
+    private static string? PhotoOf(ServerState state, SeedUser user) => state.Profiles.GetValueOrDefault(user.Id)?.Photo ?? user.Photo;
 
     private static Dictionary<string, object?> UnitJson(SeedUnit unit, int type) => new()
     {

@@ -1,5 +1,7 @@
 // Stand-in server: builds and starts the server, so that Program and the tests start the same one.
 using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using GalteVan.Server.Telephony;
 
@@ -16,10 +18,18 @@ public static class ServerHost
         var builder = WebApplication.CreateSlimBuilder(args ?? []);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.Services.AddSingleton(state);
-        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen =>
-            listen.UseHttps(X509Certificate2.CreateFromPemFile(Path.Combine(certs, "server.crt"), Path.Combine(certs, "server.key")))));
+        // The app checks the certificate's revocation (CheckCertificateRevocationList), which needs a CRL that the
+        // certificate names and that is served over plain HTTP: here on a second port, free at start.
+        var crlPort = FreePort();
+        var (certificate, crl) = Certificate(certs, $"http://127.0.0.1:{crlPort}/ca.crl");
+        builder.WebHost.ConfigureKestrel(kestrel =>
+        {
+            kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate));
+            kestrel.Listen(IPAddress.Loopback, crlPort);
+        });
 
         var app = builder.Build();
+        app.MapGet("/ca.crl", () => Results.Bytes(crl, "application/pkix-crl"));
         Endpoints.Map(app, state);
         TelephonyEndpoints.Map(app, state);
         ChatEndpoints.Map(app, state);
@@ -29,5 +39,30 @@ public static class ServerHost
         SeedEvents.Start(state, seedPath);
         app.StartAsync().GetAwaiter().GetResult();
         return app;
+    }
+
+    /// <summary>
+    /// The server certificate (setup.sh's, with its names) issued again by setup.sh's CA with the CRL's address in it,
+    /// and that CA's empty CRL.
+    /// </summary>
+    private static (X509Certificate2, byte[]) Certificate(string certs, string crlUrl)
+    {
+        using var ca = X509Certificate2.CreateFromPemFile(Path.Combine(certs, "ca.crt"), Path.Combine(certs, "ca.key"));
+        using var setupCertificate = X509Certificate2.CreateFromPemFile(Path.Combine(certs, "server.crt"), Path.Combine(certs, "server.key"));
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest(setupCertificate.SubjectName, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        foreach (var extension in setupCertificate.Extensions.Where(e => e is X509SubjectAlternativeNameExtension or X509EnhancedKeyUsageExtension))
+            request.CertificateExtensions.Add(extension);
+        request.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension([crlUrl]));
+        using var issued = request.Create(ca, setupCertificate.NotBefore, setupCertificate.NotAfter, RandomNumberGenerator.GetBytes(16));
+        var crl = new CertificateRevocationListBuilder().Build(ca, 1, setupCertificate.NotAfter, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        return (issued.CopyWithPrivateKey(key), crl);
+    }
+
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }

@@ -12,6 +12,9 @@ public class Session(string cookie, SeedUser user)
     public string TelephonyKey { get; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
 }
 
+/// <summary>A user's status message and photo (base64 PNG) with its id, as the user set them.</summary>
+public record UserProfile(string? StatusMessage, string? Photo, long PhotoId);
+
 /// <summary>One history entry: which users see it (null: everyone) and the JSON object the poll returns.</summary>
 public record HistoryEntry(long Tid, long[]? UserIds, Dictionary<string, object?> Item);
 
@@ -29,6 +32,9 @@ public class ServerState(Seed seed)
     public ChatStore Chats => m_chats ??= new ChatStore(this);
     private ChatStore? m_chats;
 
+    /// <summary>What users changed in their profiles (server/users/profile/update), by user id.</summary>
+    public ConcurrentDictionary<long, UserProfile> Profiles { get; } = new();
+
     /// <summary>The open sessions (the telephony gateway finds a user's key among them).</summary>
     public IEnumerable<Session> Sessions => m_sessions.Values;
 
@@ -40,6 +46,14 @@ public class ServerState(Seed seed)
     }
 
     public void Close(string cookie) => m_sessions.TryRemove(cookie, out _);
+
+    /// <summary>Drops a user's sessions, as the end of their lifetime does, and wakes the long polls (which then answer 401).</summary>
+    public void Expire(long userId)
+    {
+        foreach (var session in Sessions.Where(s => s.User.Id == userId))
+            Close(session.Cookie);
+        Touch();
+    }
 
     /// <summary>The live session of a cookie; a session older than the seed's lifetime is forgotten.</summary>
     public Session? Find(string? cookie)

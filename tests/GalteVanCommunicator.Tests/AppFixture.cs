@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
+using GalteVan.Communicator.BusinessLogic.Models;
+using GalteVan.Communicator.BusinessLogic.Services;
 using GalteVan.Communicator.Host;
+using GalteVan.Communicator.Pages;
 using GalteVan.Server;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -56,6 +59,45 @@ public sealed class AppFixture : IDisposable
     }
 
     public Task OnMainThread(Action action) => App.RunOnMainThread(() => { action(); return Task.CompletedTask; });
+
+    /// <summary>Logs in through LoginPage as a user types and clicks ("remember me" on), waiting for MainPage.</summary>
+    public async Task<MainPageViewModel> LogInAsync(string login, string password)
+    {
+        var vm = await LoginPageViewModel();
+        await OnMainThread(() =>
+        {
+            (vm.GaltevanHost, vm.Login, vm.Password) = (Host, login, password);
+            if (!vm.RememberMe)
+                vm.SwitchRememberMeCommand.Execute(null);
+            vm.ConnectCommand.Execute(null);
+        });
+        return await MainPageStarted();
+    }
+
+    /// <summary>
+    /// Waits for MainPage and the end of its start-up, the history poll's start (a log-out before that would leave the
+    /// poll to start logged out).
+    /// </summary>
+    public async Task<MainPageViewModel> MainPageStarted()
+    {
+        await WaitFor(() => MainWindowPage is MainPage && Get<HistoryService>().Status == HistoryServiceStatus.Connected);
+        return (MainPageViewModel)MainWindowPage!.BindingContext;
+    }
+
+    /// <summary>The shown LoginPage's view model, once the page has filled it from the saved settings.</summary>
+    public async Task<LoginPageViewModel> LoginPageViewModel()
+    {
+        await WaitFor(() => MainWindowPage is LoginPage { BindingContext: LoginPageViewModel { AvatarTitle: not null } });
+        return (LoginPageViewModel)MainWindowPage!.BindingContext;
+    }
+
+    /// <summary>Logs out through the main menu's "Logout" item, waiting for LoginPage.</summary>
+    public async Task LogOutAsync()
+    {
+        await OnMainThread(() => ((MainPageViewModel)MainWindowPage!.BindingContext).FilterPanelViewModel.CommonMenuViewModel
+            .MenuItemViewModels.First(i => i.Text == "Logout").ClickedCommand.Execute(null));
+        await WaitFor(() => MainWindowPage is LoginPage);
+    }
 
     public void Dispose()
     {

@@ -379,6 +379,7 @@ public class UserService
 					Email = cachedUser.Email,
 					Id = cachedUser.Id,
 					LastActivity = cachedUser.LastActivity,
+					MobileNumber = cachedUser.MobileNumber,
 					Name = cachedUser.Name,
 					Photo = notification.Photo ?? cachedUser.Photo,
 					PhotoId = notification.PhotoId ?? cachedUser.PhotoId,

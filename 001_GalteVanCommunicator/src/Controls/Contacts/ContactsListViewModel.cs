@@ -357,12 +357,13 @@ namespace GalteVan.Communicator.Controls.Contacts
                 contactVm.UserPreviewViewModel.SetStatusMessage(user.StatusMessage);
             }
 
-            // All matching contacts reinitialize together as one job, so one failing contact does
-            // not stop the others from being started.
+            // All matching contacts reload their photos together as one job, so one failing contact
+            // does not stop the others from being started. (InitializeAsync runs once per contact,
+            // so it would keep the old photo.)
             m_jobs.Add(
                 nameof(OnUserChanged),
                 Task.WhenAll(
-                    contactVms.Select(contactViewModel => contactViewModel.InitializeAsync())));
+                    contactVms.Select(contactViewModel => contactViewModel.UserPreviewViewModel.UserPhotoViewModel.ReloadAsync())));
         }
 
         private void UpdateView()

@@ -24,8 +24,7 @@ public class SubMenuViewModel : IDisposable
             Text = "Hide Offline",
             ItemCommand = contactCommandsViewModel.HideOfflineCommand
         };
-        // Starts hidden, matching the assumption that all contacts show initially; only a Changed
-        // event corrects the pair.
+        // Starts hidden; the constructor's end sets the pair from the saved offline filter.
         m_showOfflineMenuItem = new MenuItemViewModel
         {
             Image = "hide.svg",
@@ -53,6 +52,7 @@ public class SubMenuViewModel : IDisposable
         // Subscribes to a longer-lived object; Dispose must run or this instance stays referenced
         // by the event.
         contactCommandsViewModel.Changed += OnContactCommandsViewModelChanged;
+        OnContactCommandsViewModelChanged();
     }
 
     public void Dispose()

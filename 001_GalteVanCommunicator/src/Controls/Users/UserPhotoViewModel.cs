@@ -103,6 +103,9 @@ public class UserPhotoViewModel : INotifyPropertyChanged
         }
     }
 
+    /// <summary>Loads the photo again, for a user whose photo changed.</summary>
+    public Task ReloadAsync() => UpdateImageAsync();
+
     private async Task UpdateImageAsync()
     {
         if (m_participantType == BusinessLogic.Models.Calls.ParticipantType.Unknown)
