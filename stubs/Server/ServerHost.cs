@@ -54,8 +54,9 @@ public static class ServerHost
         foreach (var extension in setupCertificate.Extensions.Where(e => e is X509SubjectAlternativeNameExtension or X509EnhancedKeyUsageExtension))
             request.CertificateExtensions.Add(extension);
         request.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension([crlUrl]));
-        using var issued = request.Create(ca, setupCertificate.NotBefore, setupCertificate.NotAfter, RandomNumberGenerator.GetBytes(16));
-        var crl = new CertificateRevocationListBuilder().Build(ca, 1, setupCertificate.NotAfter, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var notAfter = setupCertificate.NotAfter < ca.NotAfter ? setupCertificate.NotAfter : ca.NotAfter;
+        using var issued = request.Create(ca, setupCertificate.NotBefore, notAfter, RandomNumberGenerator.GetBytes(16));
+        var crl = new CertificateRevocationListBuilder().Build(ca, 1, notAfter, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         return (issued.CopyWithPrivateKey(key), crl);
     }
 
