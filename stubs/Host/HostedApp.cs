@@ -119,6 +119,7 @@ public sealed class HostedApp : IPlatformApplication, IElementHandler
         }
         Console.WriteLine($"host: window {Describe(window)} closes");
         window.PropertyChanged -= OnWindowPropertyChanged;
+        Deactivate(window);
         if (window is MainWindow)
         {
             Services.GetRequiredService<ApplicationLifetime>().Stop();
@@ -132,24 +133,30 @@ public sealed class HostedApp : IPlatformApplication, IElementHandler
     /// </summary>
     public void Activate(Window window)
     {
-        if (m_activeWindow != null && m_activeWindow != window)
+        if (m_activeWindow == window)
+        {
+            return;
+        }
+        if (m_activeWindow != null)
         {
             Deactivate(m_activeWindow);
         }
+        // The state first: a handler of the activation may give it to another window.
         m_activeWindow = window;
-        ((IWindow)window).Activated();
         SetIsActive(window, true);
+        ((IWindow)window).Activated();
     }
 
-    /// <summary>A click outside the window: its deactivation, as <see cref="Activate"/> tells of it.</summary>
+    /// <summary>A click outside the active window: its deactivation, as <see cref="Activate"/> tells of it.</summary>
     public void Deactivate(Window window)
     {
-        if (m_activeWindow == window)
+        if (m_activeWindow != window)
         {
-            m_activeWindow = null;
+            return;
         }
-        ((IWindow)window).Deactivated();
+        m_activeWindow = null;
         SetIsActive(window, false);
+        ((IWindow)window).Deactivated();
     }
 
     private static void SetIsActive(Window window, bool isActive)

@@ -91,6 +91,8 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 			m_hasNewMessagesDictionary.Clear();
 			TriggerHasNewMessagesChanged();
 			m_chatStorageService.Update(Array.Empty<long>());
+			// The last opened chat too, which RestoreChatsAsync would open as if by the user.
+			m_chatStorageService.SetOpened(null);
 			m_sendingChats.Clear();
 		}
 		/// <summary>
