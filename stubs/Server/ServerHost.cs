@@ -17,6 +17,8 @@ public static class ServerHost
 
         var builder = WebApplication.CreateSlimBuilder(args ?? []);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        // The telephony gateway's routing (who calls whom, how calls end, DTMF keys) is logged too.
+        builder.Logging.AddFilter("GalteVan.Server.Telephony", LogLevel.Information);
         builder.Services.AddSingleton(state);
         // The app checks the certificate's revocation (CheckCertificateRevocationList), which needs a CRL that the
         // certificate names and that is served over plain HTTP: here on a second port, free at start.

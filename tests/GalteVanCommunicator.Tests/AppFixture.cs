@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using GalteVan.Communicator.BusinessLogic.Models;
 using GalteVan.Communicator.BusinessLogic.Services;
+using GalteVan.Communicator.Controls.Events;
 using GalteVan.Communicator.Host;
 using GalteVan.Communicator.Pages;
 using GalteVan.Server;
@@ -16,19 +17,30 @@ namespace GalteVan.Communicator.Tests;
 /// </summary>
 public sealed class AppFixture : IDisposable
 {
+    private static string s_root = "";
+
+    /// <summary>
+    /// Sets the folders before any test runs: the app's DirectoryHelper and the host read them once, when first touched,
+    /// and tests outside the App collection (run first) touch them; else the app's data would be the user's, kept across runs.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void UseFreshFolders()
+    {
+        s_root = Directory.CreateTempSubdirectory("galtevan-app-").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(s_root, "config")).FullName);
+        Environment.SetEnvironmentVariable("GALTEVAN_SOUND_DIR", Path.Combine(s_root, "sound"));
+        Environment.SetEnvironmentVariable("GALTEVAN_HOST_DIR", Path.Combine(s_root, "host"));
+    }
+
     public AppFixture()
     {
-        Root = Directory.CreateTempSubdirectory("galtevan-app-").FullName;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
-        Environment.SetEnvironmentVariable("GALTEVAN_SOUND_DIR", Path.Combine(Root, "sound"));
-        Environment.SetEnvironmentVariable("GALTEVAN_HOST_DIR", Path.Combine(Root, "host"));
         BindingDiagnostics.BindingFailed += (_, e) => BindingErrors.Add(e.Message);
         Port = int.TryParse(Environment.GetEnvironmentVariable("GALTEVAN_TEST_SERVER_PORT"), out var port) ? port : 443;
         Server = ServerHost.Start(Port, Path.Combine(ServerDirectory(), "certs"), Path.Combine(ServerDirectory(), "seed.json"));
         App.Start();
     }
 
-    public string Root { get; }
+    public string Root => s_root;
 
     /// <summary>The server's port: 443 unless GALTEVAN_TEST_SERVER_PORT says otherwise (the telephony gateway needs 443).</summary>
     public int Port { get; }
@@ -84,9 +96,13 @@ public sealed class AppFixture : IDisposable
         return (MainPageViewModel)MainWindowPage!.BindingContext;
     }
 
-    /// <summary>The shown LoginPage's view model, once the page has filled it from the saved settings.</summary>
+    /// <summary>
+    /// The shown LoginPage's view model, once the page has filled it from the saved settings (after <see cref="ResetAsync"/>,
+    /// so a test that starts here starts logged out whatever the last one left).
+    /// </summary>
     public async Task<LoginPageViewModel> LoginPageViewModel()
     {
+        await ResetAsync();
         await WaitFor(() => MainWindowPage is LoginPage { BindingContext: LoginPageViewModel { AvatarTitle: not null } });
         return (LoginPageViewModel)MainWindowPage!.BindingContext;
     }
@@ -97,6 +113,19 @@ public sealed class AppFixture : IDisposable
         await OnMainThread(() => ((MainPageViewModel)MainWindowPage!.BindingContext).FilterPanelViewModel.CommonMenuViewModel
             .MenuItemViewModels.First(i => i.Text == "Logout").ClickedCommand.Execute(null));
         await WaitFor(() => MainWindowPage is LoginPage);
+    }
+
+    /// <summary>
+    /// Brings the app back to LoginPage, logging out through the main menu if MainPage is shown, once MainPage's start-up
+    /// (which also starts the history poll) has ended with the journals' views.
+    /// </summary>
+    public async Task ResetAsync()
+    {
+        await WaitFor(() => MainWindowPage is LoginPage or MainPage);
+        if (MainWindowPage is not MainPage page)
+            return;
+        await WaitFor(() => page.GetVisualTreeDescendants().OfType<EventsView>().Any());
+        await LogOutAsync();
     }
 
     public void Dispose()

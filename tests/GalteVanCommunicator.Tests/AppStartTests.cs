@@ -10,7 +10,8 @@ public class AppStartTests(AppFixture app)
     [Fact]
     public async Task StartsOnLoginPageAndOpensEveryPageAJobUses()
     {
-        await app.WaitFor(() => app.MainWindowPage is LoginPage);
+        await app.ResetAsync();
+        var (exceptions, bindingErrors) = (app.App.Dispatcher.UnhandledExceptions.Count, app.BindingErrors.Count);
 
         var navigator = app.Get<PageNavigator>();
         await app.OnMainThread(navigator.OpenMainPage);
@@ -21,11 +22,11 @@ public class AppStartTests(AppFixture app)
         await app.OnMainThread(navigator.OpenAbout);
         await app.WaitFor(() => app.App.Pages.OfType<SettingsWindowPage>().Any() && app.App.Pages.OfType<AboutWindowPage>().Any());
 
-        Assert.Empty(app.App.Dispatcher.UnhandledExceptions);
-        Assert.Empty(app.BindingErrors);
+        Assert.Empty(app.App.Dispatcher.UnhandledExceptions.Skip(exceptions));
+        Assert.Empty(app.BindingErrors.Skip(bindingErrors));
 
-        await app.OnMainThread(navigator.OpenLoginPage);
-        await app.WaitFor(() => app.MainWindowPage is LoginPage);
+        // Logs out through the menu, which also closes the windows and ends the pages' scope, for the next test.
+        await app.ResetAsync();
     }
 
     private object? DesktopPage(string field) =>

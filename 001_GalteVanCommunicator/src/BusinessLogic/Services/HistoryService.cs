@@ -194,6 +194,8 @@ public class HistoryService
                 if (response.StatusCode == 401)
                 {
                     m_logger.LogWarning("Unauthorized access when getting history");
+                    // The poll ends here: a later Start (the next log-in) starts it again, also when this 401 came after a log-out.
+                    m_isInitialized = 0;
                     SetStatus(HistoryServiceStatus.Unauthorized);
                     return;
                 }

@@ -13,6 +13,8 @@ public class ServerSettingsService
 	private readonly GalteVanHttpClient m_galteVanHttpClient;
 	private readonly SettingsService m_settingsService;
 	private readonly ILogger<ServerSettingsService> m_logger;
+	// The favourites last sent to or taken from the server.
+	private IReadOnlyList<long> m_serverFavoriteUserIds;
 
 	public ServerSettingsService(GalteVanHttpClient galteVanHttpClient, SettingsService settingsService, ILogger<ServerSettingsService> logger)
 	{
@@ -27,6 +29,7 @@ public class ServerSettingsService
 		{
 			var favoriteUserIds = m_settingsService.ContactListSettings.FavoriteUserIds ?? [];
 			await m_galteVanHttpClient.SendUserSettingsAsync(favoriteUserIds, cancellationToken).ConfigureAwait(false);
+			m_serverFavoriteUserIds = favoriteUserIds;
 			m_logger?.LogDebug($"Sent settings to server: favorites [{string.Join(',', favoriteUserIds)}]");
 		}
 		catch (Exception ex)
@@ -37,7 +40,8 @@ public class ServerSettingsService
 
 	/// <summary>
 	/// Returns the server's settings. Unless onlyServerSettings is set, their favourites also replace
-	/// the local ones.
+	/// the local ones, but not a local change not yet sent (a reload that overtook its push): the
+	/// push's own notification brings the reload.
 	/// </summary>
 	public async Task<ServerUserSettings> LoadSettingsFromServerAsync(CancellationToken cancellationToken, bool onlyServerSettings = false)
 	{
@@ -45,7 +49,8 @@ public class ServerSettingsService
 		{
 			var serverUserSettings = await m_galteVanHttpClient.GetUserSettings(cancellationToken).ConfigureAwait(false);
 			var favoriteUserIds = serverUserSettings.Favorites ?? [];
-			if (!onlyServerSettings && !favoriteUserIds.SequenceEqual(m_settingsService.ContactListSettings.FavoriteUserIds ?? []))
+			var localFavoriteUserIds = m_settingsService.ContactListSettings.FavoriteUserIds ?? [];
+			if (!onlyServerSettings && !favoriteUserIds.SequenceEqual(localFavoriteUserIds) && localFavoriteUserIds.SequenceEqual(m_serverFavoriteUserIds ?? localFavoriteUserIds))
 			{
 				m_settingsService.UpdateCommonSettings(settings => settings with
 				{
@@ -54,6 +59,7 @@ public class ServerSettingsService
 				m_logger?.LogDebug($"Loaded settings from server: favorites [{string.Join(',', favoriteUserIds)}]");
 			}
 
+			m_serverFavoriteUserIds = favoriteUserIds;
 			return serverUserSettings;
 		}
 		catch (Exception ex)

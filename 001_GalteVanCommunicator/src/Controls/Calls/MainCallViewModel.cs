@@ -133,7 +133,7 @@ public class MainCallViewModel : INotifyPropertyChanged, IDisposable
 
 	public ICommand TransferCallToNumberCommand { get; }
 
-	public string? Number { get; private set; }
+	public string? Number { get; set; }
 	public string Placeholder => "Enter a phone number";
 
 	public event PropertyChangedEventHandler? PropertyChanged;

@@ -37,7 +37,7 @@ namespace GalteVan.Communicator.Controls.Filters
         BindingContextProperty,
         static (FilterPanelView view) => view.BindingContext,
         source: this,
-        mode: BindingMode.TwoWay);
+        mode: BindingMode.OneWay);
       // Two-way so the menu position set on open flows to the behavior; a null position becomes a
       // NullablePoint with both coordinates null.
       absolutePositionBehavior.SetBinding(

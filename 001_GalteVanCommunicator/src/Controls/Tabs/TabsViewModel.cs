@@ -236,7 +236,7 @@ namespace GalteVan.Communicator.Controls.Tabs
             {
                 // Only missed calls raise the flag, and only while the calls tab is not visible.
                 // Calls that arrive while it is shown leave the flag as it is.
-                if (m_callsJournalService.FilterMissedCalls(items).Any() && !CallsViewModel.IsVisible)
+                if (m_callsJournalService.FilterMissedCalls(items).Any() && !CallsViewModel.Selected)
                 {
                     CallsViewModel.HasUpdates = true;
                 }
