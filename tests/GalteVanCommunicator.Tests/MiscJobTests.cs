@@ -10,6 +10,8 @@ using GalteVan.Communicator.BusinessLogic.Models.Settings;
 using GalteVan.Communicator.BusinessLogic.Services;
 using GalteVan.Communicator.Host;
 using GalteVan.Communicator.Pages;
+using GalteVan.Server;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace GalteVan.Communicator.Tests;
 
@@ -47,9 +49,12 @@ public class MiscJobTests(AppFixture app)
         await app.WaitFor(() => DesktopPage("m_notificationsPage") != null);
         var popup = (NotificationsPageViewModel)DesktopPage("m_notificationsPage")!.BindingContext;
         var rows = popup.NotificationItems.First();
-        await app.WaitFor(() => popup.IsVisible && rows.Any(r => r.Title == "Team meeting at 10:00"));
-        await app.OnMainThread(() => rows.First(r => r.Title == "Team meeting at 10:00").ClickedCommand.Execute(null));
-        await app.WaitFor(() => HostEssentials.Opened.Contains($"https://{app.Host}/calendar/view/301"));
+        // A calendar event that the server makes now, so it is new whatever earlier tests have seen.
+        app.Server.Services.GetRequiredService<ServerState>().AddHistory([1], 12, "1", "302",
+            new() { ["title"] = "Planning at 14:00", ["url"] = "calendar/view/302" });
+        await app.WaitFor(() => popup.IsVisible && rows.Any(r => r.Title == "Planning at 14:00"));
+        await app.OnMainThread(() => rows.First(r => r.Title == "Planning at 14:00").ClickedCommand.Execute(null));
+        await app.WaitFor(() => HostEssentials.Opened.Contains($"https://{app.Host}/calendar/view/302"));
 
         // Notifications off in the settings' events tab: the popup drops its events.
         await SaveSettingsAsync(await OpenSettingsAsync(main), s => s.EventsSettingsViewModel.Notifications = (int)NotificationsType.None);
