@@ -21,9 +21,11 @@ public static class ServerHost
         builder.Logging.AddFilter("GalteVan.Server.Telephony", LogLevel.Information);
         builder.Services.AddSingleton(state);
         // The app checks the certificate's revocation (CheckCertificateRevocationList), which needs a CRL that the
-        // certificate names and that is served over plain HTTP: here on a second port, free at start.
-        var crlPort = FreePort();
-        var (certificate, crl) = Certificate(certs, $"http://127.0.0.1:{crlPort}/ca.crl");
+        // certificate names and that is served over plain HTTP: here on a second port, free at start, under a new name,
+        // since .NET keeps CRLs on disk by issuer and address (an earlier start's, of a CA that setup.sh made again in a
+        // fresh clone, would fail the check).
+        var (crlPort, crlPath) = (FreePort(), $"/ca-{Guid.NewGuid():N}.crl");
+        var (certificate, crl) = Certificate(certs, $"http://127.0.0.1:{crlPort}{crlPath}");
         builder.WebHost.ConfigureKestrel(kestrel =>
         {
             kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate));
@@ -31,7 +33,7 @@ public static class ServerHost
         });
 
         var app = builder.Build();
-        app.MapGet("/ca.crl", () => Results.Bytes(crl, "application/pkix-crl"));
+        app.MapGet(crlPath, () => Results.Bytes(crl, "application/pkix-crl"));
         Endpoints.Map(app, state);
         TelephonyEndpoints.Map(app, state);
         ChatEndpoints.Map(app, state);

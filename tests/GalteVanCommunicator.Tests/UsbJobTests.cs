@@ -1,6 +1,7 @@
 using GalteVan.Communicator.BusinessLogic.Models.Calls;
 using GalteVan.Communicator.BusinessLogic.Services;
 using GalteVan.Communicator.BusinessLogic.UsbPhones;
+using GalteVan.Communicator.Controls.Calls;
 using GalteVan.Communicator.Pages;
 using GalteVan.Communicator.Platforms.Windows.UsbPhones.Devices;
 
@@ -29,6 +30,8 @@ public class UsbJobTests(AppFixture app)
             var dialed = new List<string?>();
             var calls = app.Get<CallsService>();
             calls.MainCallChanged += () => dialed.Add(calls.MainCall?.GetParticipants().FirstOrDefault()?.PhoneNumber);
+            // The keypad's view comes with the main page's minor views, a moment after the page shows.
+            await app.WaitFor(() => ((IVisualTreeElement)app.MainWindowPage!).GetVisualTreeDescendants().OfType<DesktopCallKeypadView>().Any());
             headset.Press(UsbPhoneButton.HookOn); // the handset taken up: its keys dial
             headset.Key("5551239");
             foreach (var button in new[] { UsbPhoneButton.Mute, UsbPhoneButton.Flash, UsbPhoneButton.Redial, UsbPhoneButton.Speaker, UsbPhoneButton.Flash, UsbPhoneButton.Clear })
