@@ -33,7 +33,13 @@ public class UsbJobTests(AppFixture app)
             // The keypad's view comes with the main page's minor views, a moment after the page shows.
             await app.WaitFor(() => ((IVisualTreeElement)app.MainWindowPage!).GetVisualTreeDescendants().OfType<DesktopCallKeypadView>().Any());
             headset.Press(UsbPhoneButton.HookOn); // the handset taken up: its keys dial
-            headset.Key("5551239");
+            // Key by key as a user sees each digit (the keypad's entry writes its text back on the main thread: keys faster
+            // than that lose digits).
+            for (var i = 1; i <= 7; i++)
+            {
+                headset.Key("5551239"[(i - 1)..i]);
+                await app.WaitFor(() => main.CallKeypadViewModel.Number == "5551239"[..i]);
+            }
             foreach (var button in new[] { UsbPhoneButton.Mute, UsbPhoneButton.Flash, UsbPhoneButton.Redial, UsbPhoneButton.Speaker, UsbPhoneButton.Flash, UsbPhoneButton.Clear })
                 headset.Press(button);
             await app.WaitFor(() => main.CallKeypadViewModel is { IsOpened: true, Number: "555123" });
