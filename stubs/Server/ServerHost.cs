@@ -1,6 +1,5 @@
 // Stand-in server: builds and starts the server, so that Program and the tests start the same one.
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using GalteVan.Server.Telephony;
@@ -21,15 +20,15 @@ public static class ServerHost
         builder.Logging.AddFilter("GalteVan.Server.Telephony", LogLevel.Information);
         builder.Services.AddSingleton(state);
         // The app checks the certificate's revocation (CheckCertificateRevocationList), which needs a CRL that the
-        // certificate names and that is served over plain HTTP: here on a second port, free at start, under a new name,
-        // since .NET keeps CRLs on disk by issuer and address (an earlier start's, of a CA that setup.sh made again in a
-        // fresh clone, would fail the check).
-        var (crlPort, crlPath) = (FreePort(), $"/ca-{Guid.NewGuid():N}.crl");
-        var (certificate, crl) = Certificate(certs, $"http://127.0.0.1:{crlPort}{crlPath}");
+        // certificate names and that is served over plain HTTP: here on a second port, the one the system gives at the
+        // start (the certificate is made then), under a new name, since .NET keeps CRLs on disk by issuer and address
+        // (an earlier start's, of a CA that setup.sh made again in a fresh clone, would fail the check).
+        var crlPath = $"/ca-{Guid.NewGuid():N}.crl";
+        (X509Certificate2? certificate, byte[] crl) = (null, []);
         builder.WebHost.ConfigureKestrel(kestrel =>
         {
-            kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate));
-            kestrel.Listen(IPAddress.Loopback, crlPort);
+            kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(https => https.ServerCertificateSelector = (_, _) => certificate));
+            kestrel.Listen(IPAddress.Loopback, 0);
         });
 
         var app = builder.Build();
@@ -42,6 +41,7 @@ public static class ServerHost
         CrashEndpoints.Map(app);
         SeedEvents.Start(state, seedPath);
         app.StartAsync().GetAwaiter().GetResult();
+        (certificate, crl) = Certificate(certs, $"http://127.0.0.1:{new Uri(app.Urls.First(url => url.StartsWith("http:"))).Port}{crlPath}");
         return app;
     }
 
@@ -62,12 +62,5 @@ public static class ServerHost
         using var issued = request.Create(ca, setupCertificate.NotBefore, notAfter, RandomNumberGenerator.GetBytes(16));
         var crl = new CertificateRevocationListBuilder().Build(ca, 1, notAfter, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         return (issued.CopyWithPrivateKey(key), crl);
-    }
-
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }
