@@ -2,6 +2,9 @@ using GalteVan.Communicator.BusinessLogic.Models.Calls;
 using GalteVan.Communicator.BusinessLogic.Services;
 using GalteVan.Communicator.BusinessLogic.UsbPhones;
 using GalteVan.Communicator.Controls.Calls;
+using GalteVan.Communicator.MediaNetwork.Telephony.Models;
+using GalteVan.Communicator.MediaNetwork.Telephony.NetMessages;
+using GalteVan.Communicator.MediaNetwork.Telephony.NetMessages.Enums;
 using GalteVan.Communicator.Pages;
 using GalteVan.Communicator.Platforms.Windows.UsbPhones.Devices;
 
@@ -25,7 +28,6 @@ public class UsbJobTests(AppFixture app)
             await ChooseAsync(p => p.ContainerId == headset.ContainerId);
             await app.WaitFor(() => manager.HasActivePhone && headset.Screen == "Home"
                 && headset.Texts.Values.Any(t => t.StartsWith("Anna Berg\n")));
-            Assert.False(headset.IsMailIconOn); // an empty calls journal: no missed calls
 
             var dialed = new List<string?>();
             var calls = app.Get<CallsService>();
@@ -54,6 +56,53 @@ public class UsbJobTests(AppFixture app)
             var sent = headset.Reports.Count;
             headset.PlugIn();
             await app.WaitFor(() => manager.HasActivePhone && headset.Reports.Count > sent && headset.Screen == "Home", 30);
+        }
+        finally
+        {
+            await ChooseAsync(p => p.Id == "none");
+            await app.LogOutAsync();
+            headset.Unplug();
+        }
+    }
+
+    [Fact]
+    public async Task AnIncomingCallRingsOnTheHeadsetItsHookAnswersAndEndsItAndAMissedOneLightsTheMailIcon()
+    {
+        var headset = new ScriptedHeadset();
+        headset.PlugIn();
+        var main = await app.LogInAsync("anna", "anna-pass");
+        using var boris = await TelephonyClient.ConnectAsync(app.Port, 2, "boris");
+        var calls = app.Get<CallsService>();
+        try
+        {
+            await ChooseAsync(p => p.ContainerId == headset.ContainerId);
+            // DeviceService refreshes the devices 1 s after the device list last changed, and the phone shows Home again.
+            await Task.Delay(1500);
+            // Boris shows online once the app is on the gateway (002's reconnect delay is 2 s or more).
+            await app.WaitFor(() => app.Get<UsbPhonesManager>().HasActivePhone && headset.Screen == "Home"
+                && main.ContactsListViewModel.ContactGroupViewModels.SelectMany(g => g).Any(c => c is { UserId: 2, UserPreviewViewModel.IsOnline: true }), 40);
+            await boris.Manager.StartCallAsync(1, [new ParticipantModel { Id = 1 }], false);
+            var call = (await boris.Next<NetInviteResponse>()).ConnectionInfo;
+            await app.WaitFor(() => headset.IsRinging && headset.Texts.Values.Any(t => t.Contains("Boris Lind")));
+
+            headset.Press(UsbPhoneButton.HookOn);
+            await boris.Next<NetParticipantAccept>();
+            await app.WaitFor(() => headset.Screen == "Call" && main.CallsContainerViewModel.MainCallViewModel.IsActionsEnabled);
+            headset.Press(UsbPhoneButton.HookOff);
+            Assert.Equal(call.CallId, (await boris.Next<NetFinish>()).ConnectionInfo.CallId);
+            await app.WaitFor(() => headset.Screen == "Home" && calls.GetCalls().Count == 0);
+            // Viewing the calls journal clears the missed calls of the tests before.
+            var tabs = main.TabsViewModel;
+            await app.OnMainThread(() => tabs.CallsViewModel.TabsClickedCommand.Execute(tabs.CallsViewModel));
+            await app.WaitFor(() => main.CallsJournalViewModel.IsVisible && !headset.IsMailIconOn);
+            await app.OnMainThread(() => tabs.ContactsViewModel.TabsClickedCommand.Execute(tabs.ContactsViewModel));
+
+            // Boris gives up before Anna answers: the journal's missed call lights the mail icon.
+            await boris.Manager.StartCallAsync(1, [new ParticipantModel { Id = 1 }], false);
+            call = (await boris.Next<NetInviteResponse>()).ConnectionInfo;
+            await app.WaitFor(() => headset.IsRinging);
+            await boris.Manager.RejectCallAsync(call.CallId, call.ConnectionId, EnTelephonyCloseResult.Cancel, 0);
+            await app.WaitFor(() => headset.IsMailIconOn && headset.Screen == "Home");
         }
         finally
         {
