@@ -8,8 +8,9 @@ namespace GalteVan.Server;
 
 /// <summary>
 /// Serves cdn.txt (lines name|build|size) and the main package of the newest build that seed.json's updateBuild names (0 or
-/// absent: none). The package is made at start: a 689-byte prefix, then a zip holding one text file, scrambled as
-/// UpdateService.ExtractFile unscrambles it (XorHelper with MD5 of the name without .png in UTF-16 and "QuasaVo").
+/// absent: none), or that <see cref="Publish"/> names later. The package is made then: a 689-byte prefix, then a zip holding
+/// one text file, scrambled as UpdateService.ExtractFile unscrambles it (XorHelper with MD5 of the name without .png in
+/// UTF-16 and "QuasaVo").
 /// </summary>
 public static class UpdateEndpoints
 {
@@ -18,18 +19,26 @@ public static class UpdateEndpoints
 
     private record UpdateSeed(int UpdateBuild);
 
+    private record Published(int Build, byte[]? Package);
+
+    private static Published s_published = new(0, null);
+
     public static void Map(WebApplication app, string seedPath)
     {
-        var build = JsonSerializer.Deserialize<UpdateSeed>(File.ReadAllText(seedPath), new JsonSerializerOptions(JsonSerializerDefaults.Web))!.UpdateBuild;
-        var package = build > 0 ? MakePackage(build) : null;
+        Publish(JsonSerializer.Deserialize<UpdateSeed>(File.ReadAllText(seedPath), new JsonSerializerOptions(JsonSerializerDefaults.Web))!.UpdateBuild);
 
-        app.MapGet("/cdn/files/twx4com/cdn.txt", () => package == null
-            ? Results.NotFound()
-            : Results.Text($"{PackageName}|{build}|{package.Length - PrefixLength}\n"));
+        app.MapGet("/cdn/files/twx4com/cdn.txt", () => s_published is { Package: { } package } published
+            ? Results.Text($"{PackageName}|{published.Build}|{package.Length - PrefixLength}\n")
+            : Results.NotFound());
 
         app.MapGet("/cdn/files/twx4com/{packageBuild:int}/{file}", (int packageBuild, string file) =>
-            package != null && packageBuild == build && file == PackageName ? Results.Bytes(package, "image/png") : Results.NotFound());
+            s_published is { Package: { } package } published && packageBuild == published.Build && file == PackageName
+                ? Results.Bytes(package, "image/png")
+                : Results.NotFound());
     }
+
+    /// <summary>Makes the build the newest that the CDN serves (0: none).</summary>
+    public static void Publish(int build) => s_published = new(build, build > 0 ? MakePackage(build) : null);
 
     private static byte[] MakePackage(int build)
     {

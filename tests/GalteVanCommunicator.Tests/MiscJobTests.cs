@@ -17,7 +17,7 @@ namespace GalteVan.Communicator.Tests;
 
 /// <summary>
 /// Events, the notifications popup, settings, about and updates, crash reports, twx:/tel: links and logs, from the app's
-/// start against the server stand-in (seed.json's events; no newer build on its update CDN).
+/// start against the server stand-in (seed.json's events; no newer build on its update CDN until a test publishes one).
 /// </summary>
 [Collection("App")]
 public class MiscJobTests(AppFixture app)
@@ -112,7 +112,7 @@ public class MiscJobTests(AppFixture app)
     }
 
     [Fact]
-    public async Task AboutWindowShowsVersionAndBuildAndIsUpToDateWithNoNewerBuild()
+    public async Task AboutWindowShowsVersionAndBuildIsUpToDateAndDownloadsAndUnpacksANewerBuild()
     {
         var main = await app.LogInAsync("anna", "anna-pass");
         const string noUpdates = "Windows update check returned no usable package information";
@@ -126,6 +126,35 @@ public class MiscJobTests(AppFixture app)
         await app.WaitFor(() => about.IsVisible && about.IsShownUpToDate);
         Assert.False(app.Get<UpdateService>().HasDownloadedUpdate());
         await app.OnMainThread(() => about.CloseCommand.Execute(null));
+
+        // The CDN serves a newer build: showing the window again downloads it, checks and unpacks it, and the background
+        // monitor marks the menu's About item.
+        var updates = Path.Combine(DirectoryHelper.AppDataDirectory, "updates");
+        UpdateEndpoints.Publish(info.Build + 1);
+        try
+        {
+            await app.WaitFor(() => !about.IsVisible);
+            await ClickMenu(main, "About");
+            await app.WaitFor(() => about.IsVisible && about.IsShownUpdateLink && about.UpdateText == $"New build {info.Build + 1}");
+            var unpacked = Path.Combine(updates, $"{info.Build + 1}", "temp", "update.txt");
+            Assert.StartsWith($"GalteVan Communicator update, build {info.Build + 1}", File.ReadAllText(unpacked));
+            Assert.True(app.Get<UpdateMonitorService>().HasAvailableUpdate);
+            var menu = main.FilterPanelViewModel.CommonMenuViewModel;
+            await app.OnMainThread(() => menu.OpenMenu(null));
+            Assert.True(menu.MenuItemViewModels.Single(i => i.Text == "About").HasUpdate);
+            await app.OnMainThread(menu.CloseMenu);
+
+            // The Update button writes the script that moves the unpacked files into the app's folder (run on Windows only).
+            await app.OnMainThread(() => about.UpdateLink.Execute(null));
+            Assert.Contains($"move \"{Path.GetDirectoryName(unpacked)}\\*.*\" \"{DirectoryHelper.BinaryDirectory}\"",
+                File.ReadAllText(Path.Combine(updates, "update.bat")));
+            await app.OnMainThread(() => about.CloseCommand.Execute(null));
+        }
+        finally
+        {
+            UpdateEndpoints.Publish(0);
+            Directory.Delete(updates, true);
+        }
         await app.LogOutAsync();
     }
 

@@ -628,10 +628,14 @@ public class UpdateService
             string scriptPath = Path.Combine(m_updatesPath, "update.bat");
             File.WriteAllText(scriptPath, scriptBuilder.ToString());
 
+#if WINDOWS
             RunScript(scriptPath);
 
             m_applicationLifetime?.StopAsync(500).Wait(1000);
             System.Environment.Exit(0);
+#else
+            m_logger?.LogWarning("The update script and the restart are Windows-only: {ScriptPath} is not run", scriptPath);
+#endif
         }
         catch (Exception ex)
         {
