@@ -9,6 +9,9 @@ using GalteVan.Communicator.BusinessLogic.Models;
 using GalteVan.Communicator.BusinessLogic.Models.Settings;
 using GalteVan.Communicator.BusinessLogic.Services;
 using GalteVan.Communicator.Host;
+using GalteVan.Communicator.MediaNetwork.Telephony.Models;
+using GalteVan.Communicator.MediaNetwork.Telephony.NetMessages;
+using GalteVan.Communicator.MediaNetwork.Telephony.NetMessages.Enums;
 using GalteVan.Communicator.Pages;
 using GalteVan.Server;
 using Microsoft.Extensions.DependencyInjection;
@@ -43,7 +46,7 @@ public class MiscJobTests(AppFixture app)
     }
 
     [Fact]
-    public async Task NotificationsPopupShowsNewEventsAsTheEventsSettingsSay()
+    public async Task NotificationsPopupShowsNewEventsAndMissedCallsAsTheEventsSettingsSayAndItsRowsOpenTheirTabs()
     {
         var main = await app.LogInAsync("anna", "anna-pass");
         await app.WaitFor(() => DesktopPage("m_notificationsPage") != null);
@@ -55,6 +58,28 @@ public class MiscJobTests(AppFixture app)
         await app.WaitFor(() => popup.IsVisible && rows.Any(r => r.Title == "Planning at 14:00"));
         await app.OnMainThread(() => rows.First(r => r.Title == "Planning at 14:00").ClickedCommand.Execute(null));
         await app.WaitFor(() => HostEssentials.Opened.Contains($"https://{app.Host}/calendar/view/302"));
+
+        // More than three new events: the "more..." row opens the events tab, and the popup drops its events.
+        for (var i = 1; i <= 3; i++)
+            app.Server.Services.GetRequiredService<ServerState>().AddHistory([1], 12, "1", $"{302 + i}",
+                new() { ["title"] = $"Review {i}", ["url"] = $"calendar/view/{302 + i}" });
+        await app.WaitFor(() => popup.IsVisible && rows.Any(r => r.Title == "more..."));
+        await app.OnMainThread(() => rows.First(r => r.Title == "more...").ClickedCommand.Execute(null));
+        await app.WaitFor(() => main.TabsViewModel.EventsViewModel.Selected && (!popup.IsVisible || rows.All(r => r.EventItem == null)));
+
+        // A call that Boris gives up before Anna answers: its row opens the calls tab, and with nothing left the popup closes.
+        using (var boris = await TelephonyClient.ConnectAsync(app.Port, 2, "boris"))
+        {
+            await app.WaitFor(() => main.ContactsListViewModel.ContactGroupViewModels.SelectMany(g => g).Any(c => c is { UserId: 2, UserPreviewViewModel.IsOnline: true }), 40);
+            await boris.Manager.StartCallAsync(1, [new ParticipantModel { Id = 1 }], false);
+            var call = (await boris.Next<NetInviteResponse>()).ConnectionInfo;
+            await app.WaitFor(() => main.CallsContainerViewModel.IncomingCallListViewModel.IncomingCalls.Length == 1);
+            await boris.Manager.RejectCallAsync(call.CallId, call.ConnectionId, EnTelephonyCloseResult.Cancel, 0);
+        }
+        await app.WaitFor(() => popup.IsVisible && rows.Any(r => r is { CallsJournalItem: not null, Title: "Boris Lind" }));
+        await app.OnMainThread(() => rows.First(r => r.CallsJournalItem != null).ClickedCommand.Execute(null));
+        await app.WaitFor(() => main.TabsViewModel.CallsViewModel.Selected && !popup.IsVisible);
+        await app.OnMainThread(() => main.TabsViewModel.ContactsViewModel.TabsClickedCommand.Execute(main.TabsViewModel.ContactsViewModel));
 
         // Notifications off in the settings' events tab: the popup drops its events.
         await SaveSettingsAsync(await OpenSettingsAsync(main), s => s.EventsSettingsViewModel.Notifications = (int)NotificationsType.None);

@@ -591,7 +591,9 @@ public class NotificationsPageViewModel : INotifyPropertyChanged, IDisposable
     {
         try
         {
-            await Task.Delay(MUTE_TIMEOUT, m_applicationTokens.Stopping).ConfigureAwait(false);
+            // The timer's clock counts whole milliseconds and can end a hair before DateTime.Now shows the full mute; the
+            // update held back would then be muted again with no later check, so this waits a little past the mute.
+            await Task.Delay(MUTE_TIMEOUT + 20, m_applicationTokens.Stopping).ConfigureAwait(false);
             if (m_openAfterMute)
             {
                 await UpdateVisibilityAsync().ConfigureAwait(false);
