@@ -128,6 +128,19 @@ public sealed class AppFixture : IDisposable
         await LogOutAsync();
     }
 
+    /// <summary>
+    /// Whether the newest sound played into the speaker's folder (the sound stand-in's wave-*.wav) begins with the PCM of the
+    /// app's sound <paramref name="name"/> (Resources/Raw: placeholders of a pitch each).
+    /// </summary>
+    public static bool Played(string speakerFolder, string name, [CallerFilePath] string file = "")
+    {
+        var sound = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(file)!, "..", "..", "001_GalteVanCommunicator", "src", "Resources", "Raw", name))[44..];
+        var played = new DirectoryInfo(speakerFolder).GetFiles("wave-*.wav").MaxBy(f => f.Name);
+        using var stream = new FileStream(played!.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        var data = new byte[44 + sound.Length];
+        return stream.ReadAtLeast(data, data.Length, false) == data.Length && data.AsSpan(44).SequenceEqual(sound);
+    }
+
     public void Dispose()
     {
         App.Stop();

@@ -78,8 +78,9 @@ public class CallJobTests(AppFixture app)
         await boris.Manager.StartCallAsync(1, [new ParticipantModel { Id = 1 }], false);
         var call = (await boris.Next<NetInviteResponse>()).ConnectionInfo;
         var incoming = main.CallsContainerViewModel.IncomingCallListViewModel;
+        // The ringtone is the settings' call ringtone (call.wav unless chosen otherwise).
         await app.WaitFor(() => app.App.Pages.OfType<IncomingCallPage>().Any() && incoming.IncomingCalls is [{ CallAvatarViewModel.Title: "Boris Lind" }]
-            && Waves() > rings);
+            && Waves() > rings && AppFixture.Played(Path.Combine(app.Root, "sound", "speakers", "speaker"), "call.wav"));
         await app.OnMainThread(() => incoming.IncomingCalls[0].FinishCallCommand.Execute(null));
         var finish = await boris.Next<NetFinish>();
         Assert.Equal((call.CallId, EnTelephonyCloseResult.Decline), (finish.ConnectionInfo.CallId, finish.CloseResult));

@@ -121,9 +121,10 @@ public class MiscJobTests(AppFixture app)
         Assert.False((bool)config["Audio"]!["UseWasapi"]!);
         Assert.Equal((int)WaveFileType.Busy, (int)config["Events"]!["ChatMessageRingtone"]!);
 
-        // A chat message's sound plays into the chosen ringing device.
+        // A chat message plays the chosen sound into the chosen ringing device.
         await app.Get<NotificationSoundService>().PlayChatMessageAsync();
-        await app.WaitFor(() => Directory.Exists(Path.ChangeExtension(Headset("speakers"), null)));
+        await app.WaitFor(() => Directory.Exists(Path.ChangeExtension(Headset("speakers"), null))
+            && AppFixture.Played(Path.ChangeExtension(Headset("speakers"), null), "busy.wav"));
 
         await SaveSettingsAsync(await OpenSettingsAsync(main), s =>
         {
