@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Runtime.InteropServices;
+using GalteVan.Communicator.Behaviors;
 using GalteVan.Communicator.BusinessLogic.Models;
 using GalteVan.Communicator.BusinessLogic.Models.Chats;
 using GalteVan.Communicator.BusinessLogic.Services;
@@ -113,7 +114,7 @@ public class CallJobTests(AppFixture app)
     }
 
     [Fact]
-    public async Task TheJournalListsTheCallsMarksTheMissedOneFiltersAndItsMenuCallsBackAndStartsAChat()
+    public async Task TheJournalListsTheCallsMarksTheMissedOneFiltersByTextAndDateAndItsMenuCallsBackAndStartsAChat()
     {
         var (main, boris) = await LogInWithBorisOnlineAsync();
         using var _ = boris;
@@ -155,7 +156,17 @@ public class CallJobTests(AppFixture app)
         await app.OnMainThread(() => main.FilterPanelViewModel.Text = "clara");
         await app.WaitFor(() => Journal(journal).StartsWith($"{DateTime.Now:dd.MM.yyyy}: Clara Holm OutgoingRejected") && !Journal(journal).Contains("Boris"));
         Assert.False(tabs.CallsViewModel.HasUpdates);
-        await app.OnMainThread(() => { main.FilterPanelViewModel.Text = ""; tabs.ContactsViewModel.TabsClickedCommand.Execute(tabs.ContactsViewModel); });
+
+        // The newest day's header opens the calendar: the day before lists none of today's calls, today lists them again.
+        await app.OnMainThread(() => main.FilterPanelViewModel.Text = "");
+        await app.WaitFor(() => Journal(journal).Contains("Boris"));
+        await app.OnMainThread(() => journal.CallsJournalGroups[0].OpenCalendarCommand.Execute(new ClickWithPositionArgument { Parameter = journal.CallsJournalGroups[0].Date }));
+        Assert.True(journal.IsCalendarOpened);
+        await app.OnMainThread(() => journal.DateSelectedCommand.Execute(DateOnly.FromDateTime(DateTime.Now.AddDays(-1))));
+        await app.WaitFor(() => !journal.IsCalendarOpened && journal.CallsJournalGroups.Count == 0);
+        await app.OnMainThread(() => journal.DateSelectedCommand.Execute(DateOnly.FromDateTime(DateTime.Now)));
+        await app.WaitFor(() => Journal(journal).StartsWith($"{DateTime.Now:dd.MM.yyyy}: Boris Lind IncomingRejected, Boris Lind OutgoingTimeout"));
+        await app.OnMainThread(() => tabs.ContactsViewModel.TabsClickedCommand.Execute(tabs.ContactsViewModel));
         await app.LogOutAsync();
     }
 
