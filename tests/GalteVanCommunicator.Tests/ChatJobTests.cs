@@ -93,7 +93,7 @@ public class ChatJobTests(AppFixture app)
     }
 
     [Fact]
-    public async Task AnOnlineOperatorGetsAVisitorsPublicChatWithItsOrganizationAndEmail()
+    public async Task AnOnlineOperatorGetsAVisitorsPublicChatWithItsOrganizationEmailAndPhone()
     {
         await LogIn();
         await OpenVisitorChat();
@@ -101,6 +101,7 @@ public class ChatJobTests(AppFixture app)
         await app.WaitFor(() => header.IsVisible && header.Phone == "+15559999" && header.ChatOrganizationViewModel.Organization == "Client Ltd");
         await app.OnMainThread(() => header.EmailClickedCommand.Execute(null));
         await app.WaitFor(() => HostEssentials.Opened.Any(o => o.Contains("eva@client.example")));
+        Assert.Contains("15559999", await CallStartedBy(() => header.PhoneClickedCommand.Execute(null)));
         await SwitchOnline(false);
         await app.LogOutAsync();
     }
@@ -169,7 +170,7 @@ public class ChatJobTests(AppFixture app)
     }
 
     [Fact]
-    public async Task CopiesAndOpensTheChatsLinkAndClosesTheDialog()
+    public async Task CopiesAndOpensTheChatsLinkCallsItsParticipantsAndClosesTheDialog()
     {
         var main = await LogIn();
         var boris = await Peer.LogInAsync(app, "boris");
@@ -180,6 +181,7 @@ public class ChatJobTests(AppFixture app)
         await app.WaitFor(() => Clipboard.Default.GetTextAsync().Result == link);
         await app.OnMainThread(() => ChatWindow().ActiveChatViewModel.ChatHeaderViewModel.OpenChatLink.Execute(null));
         await app.WaitFor(() => HostEssentials.Opened.Contains(link));
+        Assert.Equal("#2", await CallStartedBy(() => menu.First(i => i.Text == "Conference call").ItemCommand.Execute(null)));
 
         await app.OnMainThread(() => ChatWindow().ActiveChatViewModel.ChatHeaderViewModel.CompleteChatCommand.Execute(null));
         await app.WaitFor(() => chat.IsClosed && !ChatWindow().ActiveChatViewModel.ChatMessageFormViewModel.IsEnabled);
@@ -246,6 +248,31 @@ public class ChatJobTests(AppFixture app)
         await app.WaitFor(() => ChatWindow().IsVisible && ChatWindow().ActiveChatViewModel.ActiveChat?.ParticipantIds.SequenceEqual([userId]) == true
             && ChatWindow().ActiveChatViewModel.ChatHeaderViewModel.UsersString != null);
         return ChatWindow().ActiveChatViewModel.ActiveChat!;
+    }
+
+    /// <summary>Clicks as a user does; the participants of the call that CallsService starts (numbers, else #user id), then ends it.</summary>
+    private async Task<string> CallStartedBy(Action click)
+    {
+        var calls = app.Get<CallsService>();
+        var started = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        void Changed()
+        {
+            if (calls.MainCall?.GetParticipants() is { Length: > 0 } participants)
+                started.TrySetResult(string.Join(", ", participants.Select(p => p.PhoneNumber is { Length: > 0 } number ? number : $"#{p.ParticipantId}")));
+        }
+        calls.MainCallChanged += Changed;
+        try
+        {
+            await app.OnMainThread(click);
+            return await started.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        }
+        finally
+        {
+            calls.MainCallChanged -= Changed;
+            if (calls.MainCall is { } call)
+                await call.FinishCallAsync();
+            await app.WaitFor(() => calls.GetCalls().Count == 0);
+        }
     }
 
     private int Sounds() => Directory.Exists(Path.Combine(app.Root, "sound", "speakers", "speaker"))
