@@ -89,6 +89,25 @@ public class MiscJobTests(AppFixture app)
     }
 
     [Fact]
+    public async Task ANewEventPlaysTheEventSoundChosenInTheSettings()
+    {
+        var main = await app.LogInAsync("boris", "boris-pass");
+        await SaveSettingsAsync(await OpenSettingsAsync(main), s =>
+        {
+            s.EventsSettingsViewModel.SoundsEnabled = true;
+            s.EventsSettingsViewModel.EventRingtoneSettingsViewModel.RingtoneType = (int)WaveFileType.Hold;
+        });
+        var speaker = Path.ChangeExtension((await app.Get<DeviceService>().GetSelectedDevicesAsync()).RingingId, null);
+        // A task event that the server makes now, for Boris.
+        app.Server.Services.GetRequiredService<ServerState>().AddHistory([2], 4, "1", "205",
+            new() { ["title"] = "Check the new price list", ["url"] = "tasks/view/205" });
+        await app.WaitFor(() => Directory.Exists(speaker) && AppFixture.Played(speaker, "hold.wav"));
+
+        await SaveSettingsAsync(await OpenSettingsAsync(main), s => s.EventsSettingsViewModel.EventRingtoneSettingsViewModel.RingtoneType = (int)WaveFileType.Event);
+        await app.LogOutAsync();
+    }
+
+    [Fact]
     public async Task SettingsTabsAreSavedInConfigAndTheRunningAppUsesThem()
     {
         var main = await app.LogInAsync("anna", "anna-pass");

@@ -222,6 +222,7 @@ namespace GalteVan.Communicator.BusinessLogic.Execution
             m_settingsService.Initialize();
             m_collectionLayoutMetricsService.Refresh();
             m_applicationAutoStartService.Initialize();
+            m_twxSchemaService.Register();
             m_deviceService.Initialize();
             m_authenticationService.Initialize(this);
             m_ringtoneService.Initialize();

@@ -34,6 +34,7 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 		private readonly ApplicationTokens m_applicationTokens;
 		private readonly CryptoService m_cryptoService;
 		private readonly HistoryService m_historyService;
+		private readonly NotificationSoundService m_notificationSoundService;
 		private readonly Jobs m_jobs;
 		private readonly ILogger m_logger;
 		private readonly SettingsService m_settingsService;
@@ -56,6 +57,7 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 			ApplicationTokens applicationTokens,
 			CryptoService cryptoService,
 			HistoryService historyService,
+			NotificationSoundService notificationSoundService,
 			Jobs jobs,
 			ILogger<EventsService> logger,
 			SettingsService settingsService)
@@ -63,6 +65,7 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 			m_applicationTokens = applicationTokens;
 			m_cryptoService = cryptoService;
 			m_historyService = historyService;
+			m_notificationSoundService = notificationSoundService;
 			m_jobs = jobs;
 			m_logger = logger;
 			m_settingsService = settingsService;
@@ -226,6 +229,7 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 				if (newEventItems.Count > 0)
 				{
 					EventsReceived?.Invoke(newEventItems.ToArray());
+					m_jobs.Add("EventsService.PlayEventAsync", m_notificationSoundService.PlayEventAsync());
 					// The save runs in the background on each non-empty batch and writes only the
 					// latest ITEMS_SAVE_COUNT items.
 					m_jobs.Add("EventsService.OnHistoryUpdated", SaveEventItemsToCacheAsync());

@@ -29,7 +29,14 @@ public class UrlSchemaService
 
 	public void Register()
 	{
-		RegisterOnPlatform();
+		try
+		{
+			RegisterOnPlatform();
+		}
+		catch (Exception e)
+		{
+			m_logger.LogError(e, "Failed to register link schemas");
+		}
 	}
 
 	private void RegisterOnPlatform()
