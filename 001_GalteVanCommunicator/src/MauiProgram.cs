@@ -33,6 +33,7 @@ using GalteVan.Communicator.Controls.Primitives;
 #if WINDOWS
 using GalteVan.Communicator.Platforms.Controls;
 using GalteVan.Communicator.Platforms.Windows.Controls;
+using TitleBar = GalteVan.Communicator.Platforms.Windows.Controls.TitleBar;
 using GalteVan.Communicator.Platforms.Windows.Extensions;
 #endif
 using GalteVan.Communicator.Platforms.Windows.UsbPhones.Devices;

@@ -1,5 +1,5 @@
-// Stands in for the Windows API (Windows.Devices.HumanInterfaceDevice, and the Windows.Devices.Usb and
-// Windows.Devices.DevicesLowLevel namespaces that UsbPhoneSkype imports) on net10.0, doing only what the USB
+// Stands in for the Windows API (Windows.Devices.HumanInterfaceDevice, and the Windows.Devices.Usb namespace that
+// UsbPhoneSkype imports) on net10.0, doing only what the USB
 // phone code needs. A HidDevice is opened from an attached device (DeviceInformation.Attached): none, unless a
 // ScriptedHeadset is plugged in, whose opened interfaces (ScriptedHidDevice) answer the reports.
 #nullable disable
@@ -132,9 +132,5 @@ namespace Windows.Devices.HumanInterfaceDevice
 }
 
 namespace Windows.Devices.Usb
-{
-}
-
-namespace Windows.Devices.DevicesLowLevel
 {
 }

@@ -7,6 +7,7 @@ using GalteVan.Communicator.BusinessLogic.Logging;
 using GalteVan.Communicator.BusinessLogic.Models.Settings;
 #if WINDOWS
 using GalteVan.Communicator.Platforms.Windows;
+using WinApi = GalteVan.Communicator.Platforms.Windows.WinApi;
 #endif
 using GalteVan.Communicator.VirtualWindows;
 #if WINDOWS

@@ -2,6 +2,7 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
+using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Platform;
 using UIColors = Microsoft.UI.Colors;
 using Window = Microsoft.UI.Xaml.Window;

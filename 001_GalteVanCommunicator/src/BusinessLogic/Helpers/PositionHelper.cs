@@ -5,6 +5,7 @@ using GalteVan.Communicator.BusinessLogic.Extensions;
 using GalteVan.Communicator.BusinessLogic.Models.Settings;
 #if WINDOWS
 using GalteVan.Communicator.Platforms.Windows;
+using WinApi = GalteVan.Communicator.Platforms.Windows.WinApi;
 #endif
 using GalteVan.Communicator.VirtualWindows;
 #if WINDOWS

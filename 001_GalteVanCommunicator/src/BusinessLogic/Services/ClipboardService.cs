@@ -2,6 +2,8 @@ using Microsoft.Extensions.Logging;
 using GalteVan.Communicator.BusinessLogic.Models;
 #if WINDOWS
 using Windows.ApplicationModel.DataTransfer;
+using Clipboard = Windows.ApplicationModel.DataTransfer.Clipboard;
+using DataPackageView = Windows.ApplicationModel.DataTransfer.DataPackageView;
 using Windows.Storage;
 using Windows.Storage.Streams;
 #endif

@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices.WindowsRuntime;
 using GalteVan.Communicator.BusinessLogic.Execution;
 using Microsoft.Extensions.Logging;
-using Windows.Devices.DevicesLowLevel;
 using Windows.Devices.Enumeration;
 using Windows.Devices.HumanInterfaceDevice;
 using Windows.Devices.Usb;

@@ -248,7 +248,7 @@ internal class ChatMessagesGroupView : IDisposable
 #if WINDOWS
             // В MAUI WindowsSettings.DefaultFontWeight не работает.
             // На Windows нужно оставить увеличенный вес шрифта, на остальных он меньше из-за системных различий.
-            FontWeight = FontWeight.Normal
+            FontWeight = Microsoft.UI.Text.FontWeights.Normal
 #endif
         };
         timeFragment.PreviousTextFragment = m_titleFragmentBlock?.InlineFragments

@@ -5,6 +5,7 @@ using Microsoft.Maui.Controls.Shapes;
 #if WINDOWS
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
+using TappedEventArgs = Microsoft.Maui.Controls.TappedEventArgs;
 #endif
 using GalteVan.Communicator.BusinessLogic.Logging;
 

@@ -42,7 +42,7 @@ namespace GalteVan.Communicator.Platforms.Windows.Extensions
 			SetCursor(uiElement, m_handCursor);
 		}
 
-		public static Boolean IsHandCursor(InputCursor cursor)
+		public static Boolean IsHandCursor(this InputCursor cursor)
 		{
 			// Reference comparison only: a hand cursor created elsewhere is not recognised.
 			return ((cursor != null) && (cursor == m_handCursor));

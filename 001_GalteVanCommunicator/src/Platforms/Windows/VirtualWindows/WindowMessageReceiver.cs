@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Platform;
 using Microsoft.UI.Xaml;
+using Window = Microsoft.UI.Xaml.Window;
 using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Helpers;
 using GalteVan.Communicator.BusinessLogic.Logging;
