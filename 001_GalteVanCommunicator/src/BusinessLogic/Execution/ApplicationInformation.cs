@@ -51,7 +51,6 @@ public class ApplicationInformation : IApplicationInformation
 			Name = "GalteVan 4 Communicator";
 			Version = "4.0";
 			Build = 0;
-			throw;
 		}
 		DeviceName = Microsoft.Maui.Devices.DeviceInfo.Name;
 		OsBuild = Microsoft.Maui.Devices.DeviceInfo.VersionString;
