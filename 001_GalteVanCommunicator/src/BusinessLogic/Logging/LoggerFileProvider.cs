@@ -70,6 +70,12 @@ public class LoggerFileProvider : ILoggerProvider
 	private DateTime m_lastTime;
 	private DateTime m_lastWriteTime;
 	private bool m_isStopped = false;
+	private Task? m_writerTask;
+
+	/// <summary>
+	/// End of the last reservation whose slots are filled and released, kept in the range 0 to 999.
+	/// </summary>
+	private int m_publishedLineIndex = 0;
 
 	private enum LineStatus : byte
 	{
@@ -117,7 +123,7 @@ public class LoggerFileProvider : ILoggerProvider
 
 		// The writer starts only here, so lines queued earlier wait in the ring until Initialize
 		// is called.
-		Task.Run(WriterAsync);
+		m_writerTask = Task.Run(WriterAsync);
 	}
 
 	public ILogger CreateLogger(string categoryName)
@@ -130,7 +136,8 @@ public class LoggerFileProvider : ILoggerProvider
 
 		// Blocks until the writer has drained the ring and flushed its buffer, and only then
 		// closes the file.
-		SpinWait.SpinUntil(() => m_isStopped);
+		if (m_writerTask != null)
+			SpinWait.SpinUntil(() => m_isStopped);
 
 		m_logFileWriter.Close();
 	}
@@ -181,8 +188,11 @@ public class LoggerFileProvider : ILoggerProvider
 			index++;
 		}
 
-		// Released only after the slots are filled, so the writer never reads a slot before it is
-		// stored.
+		// Released only after the slots are filled and in reservation order, so the writer never
+		// reads a slot before it is stored. The wait is bounded: once the ring wraps, a later
+		// reservation can start at the index of a stalled earlier one, and the release is then unordered.
+		SpinWait.SpinUntil(() => Volatile.Read(ref m_publishedLineIndex) == toIndex - count, 100);
+		Volatile.Write(ref m_publishedLineIndex, toIndex % LINES_BUFFER_LENGTH);
 		m_writingSemaphore.Release(count);
 	}
 
@@ -263,7 +273,14 @@ public class LoggerFileProvider : ILoggerProvider
 		finally
 		{
 			// Runs on every exit, so buffered bytes reach the file before Dispose goes on.
-			await StoreBufferAsync();
+			try
+			{
+				await StoreBufferAsync();
+			}
+			catch
+			{
+				// If logging failed, ignore it.
+			}
 
 			m_isStopped = true;
 		}
