@@ -38,6 +38,7 @@ public abstract class BaseCall : IAsyncDisposable
     private CancellationTokenSource? m_delayCancellationTokenSource;
     private CallRecorder? m_callRecorder;
     private bool m_isStopped;
+    private readonly TaskCompletionSource m_finishCompletion = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public BaseCall(
         ApplicationTokens applicationTokens,
@@ -574,6 +575,8 @@ public abstract class BaseCall : IAsyncDisposable
         {
             m_logger?.LogError(ex, "Call {Call}: Error finishing with delay: {Message}", CallInfo, ex.Message);
         }
+
+        m_finishCompletion.TrySetResult();
     }
 
     /// <summary>
@@ -811,6 +814,7 @@ public abstract class BaseCall : IAsyncDisposable
             // Disposal first forces the finish, skipping any pending delay, and only then releases
             // the delay source and the semaphore that the finish still uses.
             await FinishCallAsync(ignoreDelay: true).ConfigureAwait(false);
+            await m_finishCompletion.Task.ConfigureAwait(false);
             m_delayCancellationTokenSource?.Dispose();
             m_soundSemaphore.Dispose();
         }
@@ -949,12 +953,9 @@ public abstract class BaseCall : IAsyncDisposable
 
                 var started = await m_callSoundProcessor!.StartAsync(devices, remoteIds).ConfigureAwait(false);
                 if (!started)
-                {
                     shouldFinish = true;
-                    return;
-                }
-
-                m_logger?.LogDebug("Call {0}: Call activated", CallInfo);
+                else
+                    m_logger?.LogDebug("Call {0}: Call activated", CallInfo);
             }
             catch (Exception ex)
             {
@@ -1291,6 +1292,8 @@ public abstract class BaseCall : IAsyncDisposable
         {
             m_logger?.LogError(ex, "Call {Call}: Error finishing with delay: {Message}", CallInfo, ex.Message);
         }
+
+        m_finishCompletion.TrySetResult();
     }
 
     /// <summary>
