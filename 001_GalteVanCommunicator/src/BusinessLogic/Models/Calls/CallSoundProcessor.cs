@@ -360,9 +360,10 @@ public class CallSoundProcessor : IDisposable
     {
       try
       {
-        // Cancelling stops the recording loop before the sound manager it reads from is disposed
-        // below.
+        // Cancelling stops the recording loop, and waiting lets it exit before the sound manager it
+        // reads from is disposed below.
         stopRecordingToken?.Cancel();
+        m_recordingTask?.Wait();
         stopRecordingToken?.Dispose();
 
         m_logger?.LogDebug("Call {0}: Recording token disposed in call sound processor", m_callInfo);
@@ -523,7 +524,8 @@ public class CallSoundProcessor : IDisposable
       var soundManager = m_soundManager;
       var frameSize = (int)m_soundOptions.FrameSize;
 
-      m_jobs.Add("ProcessRecording", Task.Run(() => ProcessRecording(soundManager, frameSize, token)));
+      m_recordingTask = Task.Run(() => ProcessRecording(soundManager, frameSize, token));
+      m_jobs.Add("ProcessRecording", m_recordingTask);
       return true;
     }
   }
@@ -721,5 +723,6 @@ public class CallSoundProcessor : IDisposable
   private          SoundOptions             m_soundOptions;
   private          SoundManager             m_soundManager;
   private CancellationTokenSource           m_stopRecordingToken;
+  private Task                              m_recordingTask;
   private readonly VolumeService            m_volumeService;
 }
