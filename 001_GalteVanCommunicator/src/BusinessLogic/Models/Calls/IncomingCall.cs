@@ -190,6 +190,7 @@ public class IncomingCall : BaseCall
                 return;
             }
 
+            m_callNetworkService.IsConnectedChanged -= OnIsConnectedChanged;
             IsConnecting = false;
             ActivatedAt = DateTime.Now;
             TriggerCallStateChanged();
