@@ -178,6 +178,7 @@ public class MainCallActionsViewModel : INotifyPropertyChanged, IDisposable
                 IsNoUserImgeVisible = true;
                 IsUserPhotoVisible = false;
                 NoUserImage = callAvatarViewModel.NoUserImage;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NoUserImage)));
                 m_jobs.Add(nameof(MainCallActionsViewModel) + "." + nameof(OnSetSelectedCallForTransferCommand), UserPhotoViewModel.InitializeAsync());
             }
         }
