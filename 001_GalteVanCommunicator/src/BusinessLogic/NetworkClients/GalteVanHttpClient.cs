@@ -100,7 +100,7 @@ public class GalteVanHttpClient
                 return ActionResult<LoginResult>.Error("Incorrect host name");
             }
 
-            var httpClient = GetHttpClient().Item1;
+            var (httpClient, httpClientHandler, _) = GetHttpClient();
             HttpResponseMessage response;
             try
             {
@@ -148,7 +148,7 @@ public class GalteVanHttpClient
                 loginResult.StatusCode = response.StatusCode;
                 if (response.IsSuccessStatusCode)
                 {
-                    loginResult.Cookies = m_httpClientHandler.CookieContainer.GetCookies(new Uri(m_baseUrl)).Cast<Cookie>().ToArray();
+                    loginResult.Cookies = httpClientHandler.CookieContainer.GetCookies(new Uri(m_baseUrl)).Cast<Cookie>().ToArray();
                 }
 
                 m_logger?.LogTrace($"Finish POST request '{requestId}' to '{fullUrl}'.");
@@ -215,7 +215,8 @@ public class GalteVanHttpClient
 
     public void SetAuthenticationCookie(string cookieName, string cookieValue)
     {
-        m_httpClientHandler?.CookieContainer.Add(new Cookie(cookieName, cookieValue, null, new Uri(m_baseUrl).Host));
+        var (_, httpClientHandler, _) = GetHttpClient();
+        httpClientHandler?.CookieContainer.Add(new Cookie(cookieName, cookieValue, null, new Uri(m_baseUrl).Host));
     }
 
     /// <summary>
