@@ -96,7 +96,7 @@ public class TextSearch
                     
                     (bool isLineSeparatorFound, int offset) = GetLine(pos, end, lastLineChunk, ref line);
                     // A separator found at the end of the buffer is treated as a partial last
-                    // line: it is kept as a chunk and the loop ends without matching it.
+                    // line: it is kept as a chunk, matched, and the loop ends.
                     if (isLineSeparatorFound)
                     {
                         if (!lastLineChunk.IsEmpty)
@@ -104,6 +104,7 @@ public class TextSearch
                             lineStartPos = pos - begin;
                         }
                         lastLineChunk = line;
+                        PerformLine(line, bm, lineStartPos);
                         break;
                     }
                     
