@@ -235,12 +235,12 @@ public class MemorySearchBM
                 {
                     long offset;
                     // The needle is already lowercased, so only the haystack byte is folded here.
-                    for (offset = needleLength - 1; pNeedle[offset] == Element(haystack + offset + j); offset--)
+                    for (offset = needleLength - 1; pNeedle[offset] == ElementAt(haystack, offset + j); offset--)
                     {
                         if (offset == 0)
                             return haystack + j;
                     }
-                    j += Max(pSkip[offset], (int)offset - pOcc[Element(haystack + offset + j)]);
+                    j += Max(pSkip[offset], (int)offset - pOcc[ElementAt(haystack, offset + j)]);
                 }
             }
         }
@@ -269,5 +269,22 @@ public class MemorySearchBM
         }
 
         return sym;
+    }
+
+    /// <summary>
+    /// Element at <paramref name="index"/> of <paramref name="haystack"/>; the first byte has no
+    /// preceding byte and is folded as if preceded by an ASCII byte.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    [SecurityCritical]
+    private unsafe byte ElementAt(byte* haystack, long index)
+    {
+        if (index == 0)
+        {
+            byte sym = *haystack;
+            return sym > 64 && sym < 91 ? (byte)(sym + 32) : sym;
+        }
+
+        return Element(haystack + index);
     }
 }
