@@ -85,10 +85,11 @@ public class ChatJobTests(AppFixture app)
         var content = new MultipartFormDataContent { { new StringContent(chat.Id.ToString()), "dialog_id" }, { new StringContent("0"), "last_tid" },
             { new ByteArrayContent(Png) { Headers = { ContentType = new("image/png") } }, "attachments", "photo.png" } };
         (await clara.Http.PostAsync("chat/send", content)).EnsureSuccessStatusCode();
+        var photoId = (await clara.Get($"chat/receive?dialog_tid={chat.Id}_0"))[0].GetProperty("messages").EnumerateArray().Last()[8][0].GetProperty("id").GetInt64();
         await app.WaitFor(() => Attachments().Any(a => a.FileName == "photo.png" && a.PreviewImageSource != null));
         await app.OnMainThread(() => Attachments().First(a => a.FileName == "photo.png").DownloadCommand.Execute(null));
-        await app.WaitFor(() => HostEssentials.Opened.Contains(Path.Combine(downloads, "photo.png")));
-        Assert.Equal(Png, File.ReadAllBytes(Path.Combine(downloads, "photo.png")));
+        await app.WaitFor(() => HostEssentials.Opened.Contains(Path.Combine(downloads, photoId.ToString(), "photo.png")));
+        Assert.Equal(Png, File.ReadAllBytes(Path.Combine(downloads, photoId.ToString(), "photo.png")));
         await app.LogOutAsync();
     }
 

@@ -386,6 +386,7 @@ public class AttachmentService
         if (!Directory.Exists(baseDownloadFolder))
             Directory.CreateDirectory(baseDownloadFolder);
 
+        baseDownloadFolder = Path.Combine(baseDownloadFolder, attachmentId.ToString());
         string attachmentPath = Path.Combine(baseDownloadFolder, safeFileName);
         if (!File.Exists(attachmentPath))
             return attachmentPath;
