@@ -16,12 +16,12 @@ public class CallRecordService
     {
         string fileName;
 
-        // File names have minute resolution, for example "2024-05-01 14-30 - Title.wav". The title
-        // is used as it stands, so characters that are invalid in paths make recorder start fail.
+        // File names have minute resolution, for example "2024-05-01 14-30 - Title.wav". Characters
+        // of the title that are invalid in file names are replaced with underscores.
         if (string.IsNullOrEmpty(callTitle))
             fileName = DateTime.Now.ToString("yyyy-MM-dd HH-mm") + ".wav";
         else
-            fileName = DateTime.Now.ToString("yyyy-MM-dd HH-mm") + " - " + callTitle + ".wav";
+            fileName = DateTime.Now.ToString("yyyy-MM-dd HH-mm") + " - " + string.Join("_", callTitle.Split(Path.GetInvalidFileNameChars())) + ".wav";
 
         string recordsDirectory = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, "Records");
 
@@ -35,8 +35,13 @@ public class CallRecordService
 
     public string[] GetRecords()
     {
-        // Throws DirectoryNotFoundException if no recorder has been created yet, because only
+        // Returns an empty list if no recorder has been created yet, because only
         // CreateRecorder creates the Records folder.
-        return Directory.GetFiles(Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, "Records"), "*.wav");
+        string recordsDirectory = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, "Records");
+
+        if (!Directory.Exists(recordsDirectory))
+            return Array.Empty<string>();
+
+        return Directory.GetFiles(recordsDirectory, "*.wav");
     }
 }
