@@ -333,13 +333,16 @@ public class CallsService
     
     public BaseCall? GetCall(CallInfo callInfo)
     {
-        m_calls.TryGetValue(callInfo, out var call);
-        return call;
+        lock (m_callsLock)
+        {
+            m_calls.TryGetValue(callInfo, out var call);
+            return call;
+        }
     }
 
     public BaseCall? GetCall(long callId)
     {
-        lock (m_calls)
+        lock (m_callsLock)
         {
             return m_calls.Values.FirstOrDefault(c => c.CallInfo.CallId == callId);
         }
