@@ -226,7 +226,7 @@ public class ChatStorageService
 		bool requested = false;
 		lock (m_lock)
 		{
-			requested = m_chatStorage.LastTidMap.TryRemove(chatId, out long lastTid);
+			requested = m_chatStorage?.LastTidMap.TryRemove(chatId, out long lastTid) ?? false;
 		}
 
 		if (requested)
