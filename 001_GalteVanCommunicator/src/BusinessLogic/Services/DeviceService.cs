@@ -368,7 +368,7 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 
 				// Starting the handset runs after settings are written because it reads PhoneId
 				// back from settings.
-				await TryStartUsbPhoneAsync().ConfigureAwait(false);
+				m_jobs.Add("DeviceService.TryStartUsbPhoneAsync", TryStartUsbPhoneAsync());
 
 				m_logger?.LogDebug("Audio settings after updating selected devices in device service: {0}", m_settingsService.AudioSettings);
 			}
@@ -863,7 +863,7 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 				SetUsbDeviceAvailability(isConnected);
 				// A handset that connects after login has a blank screen, so the login sequence is
 				// replayed to set it online and show the home screen.
-				if (isConnected && m_isLoginShown)
+				if (isConnected && m_isLoginShown && !m_hasActiveCall)
 				{
 					m_jobs.Add("DeviceService.TryStartUsbPhoneAsync", OnLoginAsync());
 				}
