@@ -85,6 +85,7 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 			// setting m_isFirstLoad means the next login's first batch is compacted again.
 			m_historyService.HistoryUpdated -= OnHistoryUpdated;
 			m_isFirstLoad = true;
+			m_lastTid = 0;
 			m_eventItemsDictionary.Clear();
 		}
 
@@ -338,12 +339,12 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 		/// <summary>
 		/// Keeps the last usable item per record id and drops a record when its reset follows it. A
 		/// reset for an unseen id falls into the else branch and is kept only when it has a title
-		/// and URL. Ids are compared without the module, so equal ids from different modules
-		/// collide.
+		/// and URL. Ids are compared together with the module, so equal ids from different modules
+		/// stay separate.
 		/// </summary>
 		private HistoryItem[] ClearHistoryItems(IEnumerable<HistoryItem> historyItems)
 		{
-			Dictionary<long, HistoryItem> clearedHistoryItems = [];
+			Dictionary<(int, long), HistoryItem> clearedHistoryItems = [];
 
 			foreach (HistoryItem historyItem in historyItems)
 			{
@@ -351,13 +352,13 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 					continue;
 
 				if ((historyItem.Flags & EventFlags.Reset) == EventFlags.Reset &&
-					clearedHistoryItems.TryGetValue(recordId, out _))
+					clearedHistoryItems.TryGetValue((historyItem.ModuleId, recordId), out _))
 				{
-					clearedHistoryItems.Remove(recordId);
+					clearedHistoryItems.Remove((historyItem.ModuleId, recordId));
 				}
 				else if (!string.IsNullOrEmpty(historyItem.Data?.Title) && !string.IsNullOrEmpty(historyItem.Data?.Url))
 				{
-					clearedHistoryItems[recordId] = historyItem;
+					clearedHistoryItems[(historyItem.ModuleId, recordId)] = historyItem;
 				}
 			}
 
