@@ -85,8 +85,8 @@ namespace GalteVan.Communicator.BusinessLogic.Services
             try
             {
                 string host=m_settingsService.AuthenticationSettings.GaltevanHost;
-                // The phone number is inserted as given, with no URL encoding.
-                return $@"https://{host.Trim('/')}/contacts/contact/new/0?phone={phone}";
+                // The phone number is URL encoded before it is inserted.
+                return $@"https://{host.Trim('/')}/contacts/contact/new/0?phone={Uri.EscapeDataString(phone ?? string.Empty)}";
             }
             catch(Exception ex)
             {
@@ -100,7 +100,7 @@ namespace GalteVan.Communicator.BusinessLogic.Services
             try
             {
                 string host=m_settingsService.AuthenticationSettings.GaltevanHost;
-                return $@"https://{host.Trim('/')}/clients/client/new/0?phone={phone}";
+                return $@"https://{host.Trim('/')}/clients/client/new/0?phone={Uri.EscapeDataString(phone ?? string.Empty)}";
             }
             catch(Exception ex)
             {
