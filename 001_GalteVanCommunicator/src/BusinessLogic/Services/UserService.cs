@@ -396,10 +396,18 @@ public class UserService
 
 				// Update cache
 				changedUser = user;
-				// The index is taken from the list captured above, so the list and the dictionary
-				// both point to the same new object.
-				users[index] = user;
-				m_mapIdToUser[user.Id] = user;
+				// The index is taken from the list captured above; a copy of that list is edited and
+				// swapped in, so the list and the dictionary both point to the same new object.
+				var updatedUsers = new List<User>(users);
+				updatedUsers[index] = user;
+				lock (m_initializationSync)
+				{
+					if (ReferenceEquals(m_users, users))
+					{
+						m_users = updatedUsers;
+						m_mapIdToUser[user.Id] = user;
+					}
+				}
 			}
 		}
 		finally
