@@ -113,8 +113,8 @@ namespace GalteVan.Communicator.BusinessLogic.Storages
 
             if (IsValid)
             {
-                // A negative size is not rejected here and reaches Slice.
-                if (Index + size > m_bytes.Length)
+                // A negative size or one past the remaining bytes marks the deserializer invalid.
+                if (size < 0 || size > m_bytes.Length - Index)
                 {
                     IsValid = false;
                     return null;
