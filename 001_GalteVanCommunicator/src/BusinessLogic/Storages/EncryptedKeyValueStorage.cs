@@ -168,9 +168,8 @@ public partial class EncryptedKeyValueStorage<TKey> : IDisposable where TKey : u
 			if (m_fileStream != null)
 				TryContinuousSave();
 
-			// Returns true even when creation failed and m_fileStream stayed null; GetAsync then
-			// yields null through ReadEntryAsync.
-			return true;
+			// Returns false when creation failed and m_fileStream stayed null.
+			return m_fileStream != null;
 		}
 		finally
 		{
@@ -314,6 +313,9 @@ public partial class EncryptedKeyValueStorage<TKey> : IDisposable where TKey : u
 			var blobOffset = (long)(decryptedPrefixReadCount + headerReadCount);
 			var blobIndex = 0;
 			var blob = new EncryptedKeyValueStorageBlob();
+			var nextBlob = new EncryptedKeyValueStorageBlob();
+			// Offset of the last blob read whole; that blob becomes the current one.
+			var currentBlobOffset = blobOffset;
 			var lastBlobOffset = 0L;
 			while (true)
 			{
@@ -333,16 +335,19 @@ public partial class EncryptedKeyValueStorage<TKey> : IDisposable where TKey : u
 					return false;
 				}
 
-				if (!ToBlob(ref blob, ref m_header, arrayBuffer.AsSpan(0, 8192)))
+				if (!ToBlob(ref nextBlob, ref m_header, arrayBuffer.AsSpan(0, 8192)))
 				{
 					m_logger.LogError($"Failed to read {m_nameToLog} blob #{blobIndex} from {m_filePath}. Incorrect signature");
-					await fileStream.DisposeAsync().ConfigureAwait(false);
 					// A bad signature on a later blob keeps the blobs already loaded; only a bad
 					// first blob fails the open.
 					if (blobIndex != 0)
 						break;
+					await fileStream.DisposeAsync().ConfigureAwait(false);
 					return false;
 				}
+
+				blob = nextBlob;
+				currentBlobOffset = blobOffset;
 
 				// IVs are stored in blob order, so an entry's IvIndex equals the index of the blob
 				// that holds it.
@@ -365,7 +370,7 @@ public partial class EncryptedKeyValueStorage<TKey> : IDisposable where TKey : u
 
 			// The last blob in the chain becomes current, and new entries are appended to it.
 			m_currentBlob = blob;
-			m_currentBlobOffset = blobOffset;
+			m_currentBlobOffset = currentBlobOffset;
 		}
 		catch (Exception e)
 		{
@@ -486,11 +491,16 @@ public partial class EncryptedKeyValueStorage<TKey> : IDisposable where TKey : u
 				{
 					await SaveEntryAsync(fileStream, newEntry, bufferArray).ConfigureAwait(false);
 				}
-				catch (Exception)
+				catch (Exception e)
 				{
-					// Any save failure ends the loop for good; later entries stay queued and are
-					// not written.
-					return;
+					// A stopped or disposed storage ends the loop; other save failures are logged
+					// and later entries are still written.
+					if (e is ObjectDisposedException or OperationCanceledException)
+					{
+						m_logger.LogInformation($"Stopped saving {m_nameToLog}");
+						return;
+					}
+					m_logger.LogError(e, $"Failed to save an entry in {m_nameToLog}");
 				}
 				finally
 				{
