@@ -133,7 +133,17 @@ namespace GalteVan.Communicator.BusinessLogic.Streams
 
         public override long Seek(long offset, SeekOrigin origin)
         {
-            throw new NotSupportedException();
+            switch (origin)
+            {
+                case SeekOrigin.Current:
+                    offset += m_position;
+                    break;
+                case SeekOrigin.End:
+                    offset += m_length;
+                    break;
+            }
+            Position = offset;
+            return Position;
         }
 
         public override void SetLength(long value)
