@@ -66,6 +66,7 @@ public class UsbPhonesManager
 			// Watchers already started earlier
 			if (null != m_hidDeviceWatcher)
 			{
+				IsStarted = m_isEnumerationCompleted;
 				return false;
 			}
 
