@@ -19,6 +19,7 @@ public class ClickableLayout : ContentView
     private Jobs m_jobs;
     private bool m_isAnimated;
     private bool m_isHiding;
+    private int m_showCount;
     private uint m_animationDuration;
 
     public ClickableLayout(GridWithClickableLayout parent)
@@ -48,7 +49,11 @@ public class ClickableLayout : ContentView
         if (m_currentSourceView != null)
         {
             Hide();
+            this.CancelAnimations();
+            HideInternal();
         }
+
+        m_showCount++;
 
         // Spans every row and column of the parent grid so the overlay covers it all; an empty
         // definition list still counts as one.
@@ -98,7 +103,9 @@ public class ClickableLayout : ContentView
         {
             // The click callback runs on every hide, including one caused by a resize or a new
             // Show.
-            m_layoutClicked?.Invoke();
+            var layoutClicked = m_layoutClicked;
+            m_layoutClicked = null;
+            layoutClicked?.Invoke();
 
             if (m_isAnimated)
             {
@@ -125,11 +132,15 @@ public class ClickableLayout : ContentView
         // return until the finally block clears the flag.
         if (Interlocked.Exchange(ref m_isHiding, true)) { return; }
 
+        var showCount = m_showCount;
         try
         {
             this.CancelAnimations();
             await this.OpacityTo(0, m_animationDuration);
-            HideInternal();
+            if (showCount == m_showCount)
+            {
+                HideInternal();
+            }
         }
         catch (Exception ex)
         {
