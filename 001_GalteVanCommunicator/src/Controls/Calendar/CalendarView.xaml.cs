@@ -18,12 +18,14 @@ namespace GalteVan.Communicator.Controls.Calendar
             nameof(DateSelectedCommand), typeof(Command<DateOnly>), typeof(CalendarView), default(Command),
             BindingMode.TwoWay, propertyChanged: SelectDateCommandChanged);
 
+        private readonly CalendarViewModel m_viewModel = new CalendarViewModel();
+
         public CalendarView()
         {
             InitializeComponent();
-            // The view creates its own view model, so a host BindingContext does not reach the
-            // inner views.
-            BindingContext = new CalendarViewModel();
+            // The view creates its own view model for the inner views only, so bindings a host
+            // sets on this control still resolve against the host's BindingContext.
+            Content.BindingContext = m_viewModel;
         }
 
         public DateOnly SelectedDate
@@ -40,21 +42,20 @@ namespace GalteVan.Communicator.Controls.Calendar
 
         private static void SelectedDateChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            // Values set before the view model exists are ignored; the constructor sets it, so
-            // this only guards a replaced context.
-            if (bindable.BindingContext is CalendarViewModel model && newValue is DateOnly date)
+            // The view model is created with the view, so values set by the host reach it.
+            if (bindable is CalendarView view && newValue is DateOnly date)
             {
-                model.SelectedDate = date;
+                view.m_viewModel.SelectedDate = date;
             }
         }
 
         private static void SelectDateCommandChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            if (bindable.BindingContext is CalendarViewModel model)
+            if (bindable is CalendarView view)
             {
                 if (newValue is Command<DateOnly> command)
                 {
-                    model.SetDateSelectedCommand(command);
+                    view.m_viewModel.SetDateSelectedCommand(command);
                 }
             }
         }
