@@ -49,8 +49,8 @@ public class CalendarYearViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Builds up to twelve month cells for the view date's year, keeping only months whose first
-    /// day lies within the min and max dates. Row is i / 3 and column is i % 3, so April (i = 3)
+    /// Builds up to twelve month cells for the view date's year, keeping only months that contain
+    /// a day within the min and max dates. Row is i / 3 and column is i % 3, so April (i = 3)
     /// lands at row 1, column 0 of the 3x4 grid.
     /// </summary>
     private void Update()
@@ -68,9 +68,9 @@ public class CalendarYearViewModel : INotifyPropertyChanged
 
         for (int i = 0; i < 12; i++)
         {
-            // Only the first day of each month is compared, so a minDate of March 15 drops March,
-            // while a maxDate of March 15 keeps it.
-            if (year >= m_minDate && year <= m_maxDate)
+            // The month's first day is compared against the first of minDate's month, so a minDate
+            // of March 15 keeps March, and a maxDate of March 15 keeps it too.
+            if (year >= new System.DateOnly(m_minDate.Year, m_minDate.Month, 1) && year <= m_maxDate)
             {
                 var cellModel = new CalendarCellViewModel(year, BusinessLogic.Helpers.CalendarHelper.GetShortMonth(year.Month),
                     year.Month == m_today.Month && year.Year == m_today.Year,
