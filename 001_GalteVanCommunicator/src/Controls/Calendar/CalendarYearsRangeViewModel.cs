@@ -97,9 +97,9 @@ public class CalendarYearsRangeViewModel : INotifyPropertyChanged
         for (int i = 0; i < 12; i++)
         {
 
-            // Years whose first of January falls outside the min and max dates get no cell,
+            // Years outside the years of the min and max dates get no cell,
             // leaving that grid slot empty.
-            if (dt >= m_minDate && dt <= m_maxDate)
+            if (dt.Year >= m_minDate.Year && dt.Year <= m_maxDate.Year)
             {
                 // The first and last cells are passed false so they can be styled as edge years;
                 // row is i / 4 and column is i % 4, so i = 5 lands at row 1, column 1.
