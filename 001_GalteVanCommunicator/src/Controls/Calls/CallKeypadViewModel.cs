@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Windows.Input;
 using Microsoft.Extensions.Logging;
+using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using GalteVan.Communicator.BusinessLogic.Helpers;
 using GalteVan.Communicator.BusinessLogic.Services;
@@ -221,29 +222,35 @@ public class CallKeypadViewModel : INotifyPropertyChanged, IDisposable
 
   private void OnExternalDeviceBackspacePressed()
   {
-    var number = this.Number;
-    if (!string.IsNullOrEmpty(number))
+    MainThread.BeginInvokeOnMainThread(() =>
     {
-      this.Number = number[..^1];
-    }
+      var number = this.Number;
+      if (!string.IsNullOrEmpty(number))
+      {
+        this.Number = number[..^1];
+      }
+    });
   }
 
   private void OnExternalDeviceSymbolPressed(char ch)
   {
-    // '*' pressed on an empty number enters '+', which leaves the device a way to start an
-    // international number.
-    if(ch == '*' && string.IsNullOrEmpty(this.Number))
-      this.Number = "+";
-    else
-      this.Number += ch;
+    MainThread.BeginInvokeOnMainThread(() =>
+    {
+      // '*' pressed on an empty number enters '+', which leaves the device a way to start an
+      // international number.
+      if(ch == '*' && string.IsNullOrEmpty(this.Number))
+        this.Number = "+";
+      else
+        this.Number += ch;
 
-    // Any device symbol opens the keypad so the typed input is visible.
-    IsOpened = true;
+      // Any device symbol opens the keypad so the typed input is visible.
+      IsOpened = true;
+    });
   }
 
   private void OnExternalDeviceDial()
   {
-    CallCommand.Execute(null);
+    MainThread.BeginInvokeOnMainThread(() => CallCommand.Execute(null));
   }
 
   private readonly Action<string?> m_onCall;
