@@ -166,6 +166,18 @@ public class CallJobTests(AppFixture app)
         await app.WaitFor(() => !journal.IsCalendarOpened && journal.CallsJournalGroups.Count == 0);
         await app.OnMainThread(() => journal.DateSelectedCommand.Execute(DateOnly.FromDateTime(DateTime.Now)));
         await app.WaitFor(() => Journal(journal).StartsWith($"{DateTime.Now:dd.MM.yyyy}: Boris Lind IncomingRejected, Boris Lind OutgoingTimeout"));
+
+        // Its menu's "Call mobile" dials the contact's mobile number.
+        BusinessLogic.Models.Calls.CallParticipant[]? dialled = null;
+        await app.OnMainThread(() =>
+        {
+            journal.CallsJournalGroups[0][0].OpenContextMenu(null);
+            journal.ContextMenuViewModel.MenuItemViewModels.First(i => i.Text == "Call mobile" && i.IsVisible).ClickedCommand.Execute(null);
+            dialled = app.Get<CallsService>().MainCall?.GetParticipants();
+        });
+        Assert.Equal("+15550002", Assert.Single(dialled!).PhoneNumber);
+        await app.OnMainThread(() => main.CallsContainerViewModel.MainCallViewModel.FinishCallCommand.Execute(null));
+        await app.WaitFor(() => app.Get<CallsService>().GetCalls().Count == 0);
         await app.OnMainThread(() => tabs.ContactsViewModel.TabsClickedCommand.Execute(tabs.ContactsViewModel));
         await app.LogOutAsync();
     }

@@ -5,6 +5,7 @@ using GalteVan.Communicator.Controls.Menu;
 using GalteVan.Communicator.BusinessLogic.Services;
 using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Extensions;
+using GalteVan.Communicator.BusinessLogic.Helpers;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using System;
@@ -198,8 +199,9 @@ public class CallsJournalContextMenuViewModel : MenuViewModel
     /// </summary>
     private void OnCallMobileCommand()
     {
+        User user = m_userService.GetUser(m_itemViewModel.ParticipantId);
         m_jobs.Add(nameof(CallsJournalContextMenuViewModel) + '.' + nameof(OnCallCommand),
-                m_callsService.StartCallAsync(m_itemViewModel.ParticipantIds));
+                m_callsService.StartCallAsync(PhoneNormalizer.NormalizePhone(user.MobileNumber)));
     }
 
     private void OnChatCommand()
@@ -268,7 +270,7 @@ public class CallsJournalContextMenuViewModel : MenuViewModel
             }
 
             // Unknown ids are skipped, so the name list can be shorter than ParticipantIds.
-            foreach (long id in m_itemViewModel.ParticipantIds)
+            foreach (long id in m_itemViewModel.ParticipantIds ?? Enumerable.Empty<long>())
             {
                 User user = m_userService.GetUser(id);
                 if (user is not null)
