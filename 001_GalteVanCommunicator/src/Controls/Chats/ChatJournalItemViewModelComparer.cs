@@ -5,8 +5,8 @@ class ChatJournalItemViewModelComparer : IComparer<ChatJournalItemViewModel>
 {
     public int Compare(ChatJournalItemViewModel x, ChatJournalItemViewModel y)
     {
-        // Same chat always compares equal, so sorted sets treat it as one entry.
-        if (x.ChatId == y.ChatId)
+        // Same chat with the same sort date compares equal.
+        if (x.ChatId == y.ChatId && x.SortDate.CompareTo(y.SortDate) == 0)
         {
             return 0;
         }
