@@ -737,7 +737,7 @@ namespace GalteVan.Communicator.Controls.Chats
                 Date = date;
                 // With a date, loading starts from the last tick of that day; otherwise it starts
                 // from the current UTC time.
-                To = date?.ToDateTime(new TimeOnly(23, 59, 59, 999, 999)) ?? DateTime.UtcNow;
+                To = date?.ToDateTime(new TimeOnly(23, 59, 59, 999, 999), DateTimeKind.Local).ToUniversalTime() ?? DateTime.UtcNow;
             }
 
             public string Text { get; }
