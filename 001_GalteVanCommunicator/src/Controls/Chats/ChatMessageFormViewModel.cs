@@ -208,7 +208,8 @@ public class ChatMessageFormViewModel: INotifyPropertyChanged, IDisposable
 			if (sendStatus)
 			{
 				m_chatIdToNotSentMessageMap.TryRemove(chatId.Value, out var _);
-				this.MessageText = string.Empty;
+				if (this.m_activeChat?.Id == chatId.Value)
+					this.MessageText = string.Empty;
 				this.AlertMessageViewModel.Hide();
 			}
 			else
