@@ -285,7 +285,7 @@ public partial class ChatMessagesView : Grid
 
   private void UpdateScroll()
   {
-    if (m_legacyScrollView == null)
+    if (m_legacyScrollView == null || m_chatMessagesViewModel == null)
     {
       return;
     }
