@@ -84,8 +84,7 @@ public class OpenedChatListView : Grid
                         // while it has keyboard focus.
                         KeyboardAccelerator = new KeyboardAccelerator
                         {
-                            Key = "v",
-                            Modifiers = KeyboardAcceleratorModifiers.Ctrl
+                            Key = "Escape"
                         },
                         Command = OpenedChatListViewModel.ClearTextCommand
                     },
