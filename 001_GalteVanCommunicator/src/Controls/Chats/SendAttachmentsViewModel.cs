@@ -249,8 +249,8 @@ namespace GalteVan.Communicator.Controls.Chats
 				// through the same queue that Cancel uses.
 				var sent = await m_chatService.SendFilesAsync(chatInfo.Id, chatInfo.LastTid, sendFiles).ConfigureAwait(false);
 
-				// IsSending is reset before the result is checked, but an exception from the send
-				// skips this line, so IsSending stays true and the failure is only logged.
+				// IsSending is reset before the result is checked; an exception from the send
+				// resets it in the catch block and shows the error alert.
 				sendFilesViewModel.IsSending = false;
 				if (sent)
 					RemoveAttachment(sendFilesViewModel);
@@ -260,6 +260,8 @@ namespace GalteVan.Communicator.Controls.Chats
 			catch (Exception ex)
 			{
 				m_logger?.LogError(ex, "Error processing send files command in SendAttachmentsViewModel: {Message}", ex.Message);
+				sendFilesViewModel.IsSending = false;
+				sendFilesViewModel.AlertMessageViewModel.Show(AlertMessageType.Error, "Can't send files");
 			}
 		}
 
@@ -282,6 +284,8 @@ namespace GalteVan.Communicator.Controls.Chats
 			catch (Exception ex)
 			{
 				m_logger?.LogError(ex, "Error processing send bitmap command in SendAttachmentsViewModel: {Message}", ex.Message);
+				sendBitmapViewModel.IsSending = false;
+				sendBitmapViewModel.AlertMessageViewModel.Show(AlertMessageType.Error, "Can't send bitmap");
 			}
 		}
 
