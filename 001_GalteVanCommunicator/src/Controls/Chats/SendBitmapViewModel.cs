@@ -75,9 +75,15 @@ namespace GalteVan.Communicator.Controls.Chats
 				// The rented array can be longer than requested, so BitmapBufferLength, not
 				// BitmapBuffer.Length, marks the valid data.
 				byte[] buffer = ArrayPool<byte>.Shared.Rent(bufferLength);
-				// A single Read may return fewer bytes than the stream length; only that count is
-				// treated as image data.
-				m_bitmapBufferLength = stream.Read(buffer, 0, bufferLength);
+				// Read is repeated until the stream length is reached or the stream ends; the
+				// total count is treated as image data.
+				int totalRead = 0;
+				int read;
+				while (totalRead < bufferLength && (read = stream.Read(buffer, totalRead, bufferLength - totalRead)) > 0)
+				{
+					totalRead += read;
+				}
+				m_bitmapBufferLength = totalRead;
 				UpdateBitmapBuffer(buffer);
 
 				if (m_bitmapBufferLength == 0)
