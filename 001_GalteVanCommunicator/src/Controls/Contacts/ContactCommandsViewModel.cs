@@ -4,6 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
+using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Helpers;
@@ -309,13 +310,16 @@ public class ContactCommandsViewModel : IDisposable
 
 			// The local set is replaced only when the saved favourites differ from it, so Changed
 			// is not raised for a reload that changed nothing.
-			if (!FavoriteUserIds.SetEquals(m_settingsService.ContactListSettings.FavoriteUserIds))
+			await MainThread.InvokeOnMainThreadAsync(() =>
 			{
-				FavoriteUserIds.Clear();
-				foreach (long userId in m_settingsService.ContactListSettings.FavoriteUserIds)
-					FavoriteUserIds.Add(userId);
-				Changed?.Invoke();
-			}
+				if (!FavoriteUserIds.SetEquals(m_settingsService.ContactListSettings.FavoriteUserIds))
+				{
+					FavoriteUserIds.Clear();
+					foreach (long userId in m_settingsService.ContactListSettings.FavoriteUserIds)
+						FavoriteUserIds.Add(userId);
+					Changed?.Invoke();
+				}
+			}).ConfigureAwait(false);
 		}
 		catch (Exception exception)
 		{
