@@ -303,6 +303,7 @@ public class ContactGroupView : Grid
         var pointerGestureRecognizer = new PointerGestureRecognizer();
         pointerGestureRecognizer.PointerEntered += OnTransferCallButtonPointerEntered;
         pointerGestureRecognizer.PointerExited += OnTransferCallButtonPointerExited;
+        transferCallButton.GestureRecognizers.Add(pointerGestureRecognizer);
 
 
         // This is the third button placed in column 4.
@@ -314,7 +315,7 @@ public class ContactGroupView : Grid
     {
         if (BindingContext is ContactGroupViewModel viewModel)
         {
-            viewModel.MainCallActionsViewModel.SetSelectedContactForTransferCommand.Execute(null);
+            viewModel.MainCallActionsViewModel.UnsetSelectedContactForTransferCommand.Execute(null);
         }
     }
 
