@@ -8,14 +8,13 @@ namespace GalteVan.Communicator.Controls.Contacts
 
         /// <summary>
         /// Favourites always sort first and the catch-all group last; the rest sort by name. Two
-        /// groups with the same special id would each compare as smaller (or larger) than the
-        /// other.
+        /// groups with the same special id compare as equal.
         /// </summary>
         public int Compare(ContactGroupViewModel x, ContactGroupViewModel y)
         {
             if (x.GroupId == ContactGroupViewModel.DEPARTMENT_ID_FOR_FAVORITES)
             {
-                return -1;
+                return y.GroupId == ContactGroupViewModel.DEPARTMENT_ID_FOR_FAVORITES ? 0 : -1;
             }
 
             if (y.GroupId == ContactGroupViewModel.DEPARTMENT_ID_FOR_FAVORITES)
@@ -25,7 +24,7 @@ namespace GalteVan.Communicator.Controls.Contacts
 
             if (x.GroupId == ContactGroupViewModel.DEPARTMENT_ID_ETC)
             {
-                return 1;
+                return y.GroupId == ContactGroupViewModel.DEPARTMENT_ID_ETC ? 0 : 1;
             }
 
             if (y.GroupId == ContactGroupViewModel.DEPARTMENT_ID_ETC)
