@@ -103,6 +103,14 @@ public class MiscJobTests(AppFixture app)
             new() { ["title"] = "Check the new price list", ["url"] = "tasks/view/205" });
         await app.WaitFor(() => Directory.Exists(speaker) && AppFixture.Played(speaker, "hold.wav"));
 
+        // A task changed twice at once is listed once, as it is now.
+        var state = app.Server.Services.GetRequiredService<ServerState>();
+        state.AddHistory([2], 4, "1", "206", new() { ["title"] = "Draft the offer", ["url"] = "tasks/view/206" });
+        state.AddHistory([2], 4, "1", "206", new() { ["title"] = "Send the offer", ["url"] = "tasks/view/206" });
+        var items = main.EventsViewModel.EventItems.First();
+        await app.WaitFor(() => items.Any(i => i.Title == "Send the offer"));
+        Assert.Single(items, i => i.EventItem.RecordId == 206);
+
         await SaveSettingsAsync(await OpenSettingsAsync(main), s => s.EventsSettingsViewModel.EventRingtoneSettingsViewModel.RingtoneType = (int)WaveFileType.Event);
         await app.LogOutAsync();
     }

@@ -205,6 +205,9 @@ public class EventsViewModel : INotifyPropertyChanged, IDisposable
 						EventItems.First().Remove(existingItem);
 					}
 
+					newItemsToAdd.RemoveAll(i =>
+						i.EventItem.ModuleId == eventItem.ModuleId && i.EventItem.RecordId == eventItem.RecordId);
+
 					// If this is not a deleted event, and the event matches the filter - add it to the list as a new event.
 					if (!eventItem.IsDeleted && IsItemFiltered(eventItem, FilterPanelViewModel.Text))
 					{
