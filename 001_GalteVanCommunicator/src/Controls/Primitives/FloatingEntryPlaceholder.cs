@@ -169,30 +169,36 @@ internal class FloatingEntryPlaceholder : Grid
         // Stops any half-finished reverse animation so the two sets do not fight over translation,
         // color and scale.
         m_label.CancelAnimations();
+        var translateTask = m_label.TranslateToAsync(ShiftedPosition.X, ShiftedPosition.Y, ANIMATION_DURATION_MS);
         Jobs?.Add(
             $"{nameof(FloatingEntryPlaceholder)}.{nameof(Shift)}.TranslateToAsync",
-            m_label.TranslateToAsync(ShiftedPosition.X, ShiftedPosition.Y, ANIMATION_DURATION_MS));
+            translateTask);
+        var colorTask = m_label.ColorToAsync(PlaceholderColor, ShiftedPlaceholderColor, c => m_label.TextColor = c, length: ANIMATION_DURATION_MS);
         Jobs?.Add(
             $"{nameof(FloatingEntryPlaceholder)}.{nameof(Shift)}.ColorToAsync",
-            m_label.ColorToAsync(PlaceholderColor, ShiftedPlaceholderColor, c => m_label.TextColor = c, length: ANIMATION_DURATION_MS));
+            colorTask);
+        var scaleTask = m_label.ScaleToAsync(ShiftedPlaceholderScale, ANIMATION_DURATION_MS);
         Jobs?.Add(
             $"{nameof(FloatingEntryPlaceholder)}.{nameof(Shift)}.ScaleToAsync",
-            m_label.ScaleToAsync(ShiftedPlaceholderScale, ANIMATION_DURATION_MS));
+            scaleTask);
     }
 
     private void ResetShift()
     {
         m_isShifted = false;
         m_label.CancelAnimations();
+        var translateTask = m_label.TranslateToAsync(m_entry?.Padding.Left ?? 0, m_labelDownY, ANIMATION_DURATION_MS);
         Jobs?.Add(
             $"{nameof(FloatingEntryPlaceholder)}.{nameof(ResetShift)}.TranslateToAsync",
-            m_label.TranslateToAsync(m_entry?.Padding.Left ?? 0, m_labelDownY, ANIMATION_DURATION_MS));
+            translateTask);
+        var colorTask = m_label.ColorToAsync(ShiftedPlaceholderColor, PlaceholderColor, c => m_label.TextColor = c, length: ANIMATION_DURATION_MS);
         Jobs?.Add(
             $"{nameof(FloatingEntryPlaceholder)}.{nameof(ResetShift)}.ColorToAsync",
-            m_label.ColorToAsync(ShiftedPlaceholderColor, PlaceholderColor, c => m_label.TextColor = c, length: ANIMATION_DURATION_MS));
+            colorTask);
+        var scaleTask = m_label.ScaleToAsync(1, ANIMATION_DURATION_MS);
         Jobs?.Add(
             $"{nameof(FloatingEntryPlaceholder)}.{nameof(ResetShift)}.ScaleToAsync",
-            m_label.ScaleToAsync(1, ANIMATION_DURATION_MS));
+            scaleTask);
     }
 
     private void OnSizeChanged(object sender, EventArgs e)
