@@ -83,6 +83,8 @@ namespace GalteVan.Communicator.Controls.Primitives.GaltevanCollection
 						RefreshListAccessor();
 
 						SubscribeItemsSourceChanges(m_itemSource, GetListAccessor());
+						if (m_itemSource != null)
+							m_mapGroupToCounts[m_itemSource] = m_itemSource.Count;
 						m_renderCoordinator.UpdateViewport(m_viewService.GetScrolledTo(),
 							CaptureRenderInput());
 					}
@@ -181,6 +183,9 @@ namespace GalteVan.Communicator.Controls.Primitives.GaltevanCollection
 						if (item is IList groupItems)
 							m_mapGroupToCounts[item] = groupItems.Count;
 					}
+					// In flat mode the source itself goes through the group handler, so its
+					// size is cached too.
+					m_mapGroupToCounts[m_itemSource] = m_itemSource.Count;
 
 					RefreshListAccessor();
 					SubscribeItemsSourceChanges(m_itemSource, GetListAccessor());
