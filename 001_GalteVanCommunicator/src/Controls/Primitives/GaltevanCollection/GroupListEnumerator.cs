@@ -15,7 +15,7 @@ public class GroupListEnumerator : IEnumerator<GroupListItem?>
     /// </summary>
     public GroupListEnumerator(IList? list)
     {
-        m_list = list ?? Enumerable.Empty<object>() as IList;
+        m_list = list ?? Array.Empty<object>();
     }
 
     /// <summary>
