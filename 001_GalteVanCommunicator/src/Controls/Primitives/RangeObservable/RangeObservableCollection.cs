@@ -91,6 +91,8 @@ public class RangeObservableCollection<T>
         Items.Insert(currentIndex, item);
         ++currentIndex;
       }
+      OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs(nameof(Count)));
+      OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs("Item[]"));
       OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, (System.Collections.IList)items, index));
     }
   }
@@ -110,6 +112,8 @@ public class RangeObservableCollection<T>
         list.Add(Items[index]);
         Items.RemoveAt(index);
       }
+      OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs(nameof(Count)));
+      OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs("Item[]"));
       OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, list, index));
     }
   }
@@ -231,7 +235,7 @@ public class RangeObservableCollection<T>
     }
     else
     {
-      InsertRange(changeModel.StartIndex, changeModel.Items);
+      InsertRange(changeModel.StartIndex, changeModel.Items.ToList());
       lastProcessedItemIndex += changeModel.Items.Count;
     }
 
