@@ -100,6 +100,8 @@ namespace GalteVan.Communicator.Controls.RichText
 				if (Paragraph is not null)
 					RichTextControl?.RichTextBlock?.Blocks.Remove(Paragraph);
 
+				m_avatarImageBlock?.RemoveInternal();
+
 				ClearInternal();
 			}
 			catch (Exception exc)
