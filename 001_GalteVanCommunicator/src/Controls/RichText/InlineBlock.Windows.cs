@@ -105,7 +105,7 @@ namespace GalteVan.Communicator.Controls.RichText
 					FontIcon fontIcon = new FontIcon
 					{
 						Glyph = Text,
-						Foreground = TextColor.ToPlatform(),
+						Foreground = TextColor?.ToPlatform(),
 						FontSize = FontSize,
 						VerticalAlignment = ToVerticalAlignment(VerticalAlignment),
 						HorizontalAlignment = ToHorizontalAlignment(HorizontalAlignment),
