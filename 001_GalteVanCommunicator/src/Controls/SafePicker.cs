@@ -121,6 +121,8 @@ namespace GalteVan.Communicator.Controls.Settings
                 this.m_items = [];
                 this.m_items.CollectionChanged += OnItemsCollectionChanged;
                 this.m_effectiveItems = [];
+                this.Loaded += OnLoaded;
+                this.Unloaded += OnUnloaded;
 
                 this.m_nativePicker = new Picker
                 {
@@ -289,6 +291,36 @@ namespace GalteVan.Communicator.Controls.Settings
             }
         }
 
+        private void OnLoaded(object? sender, EventArgs e)
+        {
+            try
+            {
+                // Watching resumes only when it was stopped on unload; the items are read again
+                // because changes made meanwhile were not seen.
+                if (this.m_observableItemsSource is null && ItemsSource is INotifyCollectionChanged observableItemsSource)
+                {
+                    AttachItemsSourceCollectionChanged(observableItemsSource);
+                    RefreshItems();
+                }
+            }
+            catch (Exception ex)
+            {
+                UILogger.LogError(ex, "Failed on loaded of SafePicker.");
+            }
+        }
+
+        private void OnUnloaded(object? sender, EventArgs e)
+        {
+            try
+            {
+                DetachItemsSourceCollectionChanged();
+            }
+            catch (Exception ex)
+            {
+                UILogger.LogError(ex, "Failed on unloaded of SafePicker.");
+            }
+        }
+
         #endregion
 
         #region Platform and ItemsSource Members
@@ -378,13 +410,17 @@ namespace GalteVan.Communicator.Controls.Settings
                 safePicker.ApplySelectionToNativePicker();
                 safePicker.UpdateButtonVisuals();
 
-                // When the index changed as well, SelectionChanged is left to the index path; it
-                // fires here only when the index stayed the same, for example on replacing an item
-                // with an equal-indexed one or choosing an item not in the list while already at
-                // -1. The index path is itself suppressed during syncing, so in the changed-index
-                // case no event is raised here.
-                if (!isSyncingSelection && safePicker.SelectedIndex == oldSelectedIndex)
-                    safePicker.SelectionChanged?.Invoke(safePicker, EventArgs.Empty);
+                // When the index stayed the same, only SelectionChanged fires here, for example on
+                // replacing an item with an equal-indexed one or choosing an item not in the list
+                // while already at -1. The index path is suppressed during syncing, so when the
+                // index changed as well both events are raised from here.
+                if (!isSyncingSelection)
+                {
+                    if (safePicker.SelectedIndex == oldSelectedIndex)
+                        safePicker.SelectionChanged?.Invoke(safePicker, EventArgs.Empty);
+                    else
+                        safePicker.DispatchSelectionChanged(safePicker.SelectedIndex);
+                }
             }
             catch (Exception ex)
             {
@@ -952,8 +988,8 @@ namespace GalteVan.Communicator.Controls.Settings
 
         /// <summary>
         /// With index memory on, an index still in range is kept and its item taken from the new
-        /// list; in every other case, including after the item was set directly, the selection is
-        /// cleared.
+        /// list; after the item was set directly, it is kept when the new list still contains it;
+        /// in every other case the selection is cleared.
         /// </summary>
         private void ApplySelectionAfterItemsChanged()
         {
@@ -969,6 +1005,15 @@ namespace GalteVan.Communicator.Controls.Settings
                 if (requestedIndex >= 0)
                 {
                     SetSelection(requestedIndex, this.m_effectiveItems[requestedIndex]);
+                    return;
+                }
+            }
+            else if (SelectedItem is not null)
+            {
+                int itemIndex = IndexOfItem(SelectedItem);
+                if (itemIndex >= 0)
+                {
+                    SetSelection(itemIndex, SelectedItem);
                     return;
                 }
             }
@@ -1145,7 +1190,10 @@ namespace GalteVan.Communicator.Controls.Settings
 
             textSource.SetBinding(Label.TextProperty, displayBinding);
 
-            return textSource.Text ?? string.Empty;
+            string displayText = textSource.Text ?? string.Empty;
+            textSource.RemoveBinding(Label.TextProperty);
+
+            return displayText;
         }
 
         #endregion
