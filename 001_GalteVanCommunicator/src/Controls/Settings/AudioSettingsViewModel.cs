@@ -286,23 +286,24 @@ public class AudioSettingsViewModel
                     {
                         IsCommunicationDevicePanelVisible = false;
                         IsMicrophoneAndSpeakerPanelVisible = false;
-                        return; // nothing else to load
                     }
+                    else
+                    {
+                        var selectedDevicesInfo = await m_deviceService.GetSelectedDevicesAsync().ConfigureAwait(false);
+                        IsMicrophoneAndSpeakerPanelVisible = true;
+                        IsCommunicationDevicePanelVisible = false;
 
-                    var selectedDevicesInfo = await m_deviceService.GetSelectedDevicesAsync().ConfigureAwait(false);
-                    IsMicrophoneAndSpeakerPanelVisible = true;
-                    IsCommunicationDevicePanelVisible = false;
+                        speakers = await deviceManager.GetSpeakersAsync().ConfigureAwait(false);
+                        selectedSpeaker = speakers.FirstOrDefault(s => s.Id == selectedDevicesInfo.SpeakerId);
 
-                    speakers = await deviceManager.GetSpeakersAsync().ConfigureAwait(false);
-                    selectedSpeaker = speakers.FirstOrDefault(s => s.Id == selectedDevicesInfo.SpeakerId);
+                        // The ringing device picker offers the same output devices as the speaker
+                        // picker.
+                        ringingDevices = speakers;
+                        selectedRinging = ringingDevices.FirstOrDefault(s => s.Id == selectedDevicesInfo.RingingId);
 
-                    // The ringing device picker offers the same output devices as the speaker
-                    // picker.
-                    ringingDevices = speakers;
-                    selectedRinging = ringingDevices.FirstOrDefault(s => s.Id == selectedDevicesInfo.RingingId);
-
-                    microphones = await deviceManager.GetMicrophonesAsync().ConfigureAwait(false);
-                    selectedMicrophone = microphones.FirstOrDefault(m => m.Id == selectedDevicesInfo.MicrophoneId);
+                        microphones = await deviceManager.GetMicrophonesAsync().ConfigureAwait(false);
+                        selectedMicrophone = microphones.FirstOrDefault(m => m.Id == selectedDevicesInfo.MicrophoneId);
+                    }
 
                     // These two options are read from the settings service, not from the
                     // audioSettings argument. Only UseWasapi comes from the argument.
