@@ -124,7 +124,7 @@ public class DownloadFolderViewModel : INotifyPropertyChanged
 		{
 			// A null or empty result is treated as a cancelled pick, and the list is left
 			// unchanged.
-			string folderPath = await m_folderPickerService.PickFolderAsync( string.Empty ).ConfigureAwait( false );
+			string folderPath = await m_folderPickerService.PickFolderAsync( string.Empty ).ConfigureAwait( true );
             if ( !string.IsNullOrEmpty( folderPath ) )
 			{
                 m_customFolder = folderPath;
