@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.IO;
+using System.Threading;
 using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Models.Calls;
 using Microsoft.Extensions.Logging;
@@ -22,6 +23,7 @@ public class UserPhotoViewModel : INotifyPropertyChanged
     private ParticipantType? m_participantType;
     private bool m_isExternalUser;
     private bool m_isInitialized;
+    private int m_loadVersion;
 
     public event PropertyChangedEventHandler PropertyChanged;
 
@@ -108,6 +110,8 @@ public class UserPhotoViewModel : INotifyPropertyChanged
 
     private async Task UpdateImageAsync()
     {
+        int version = Interlocked.Increment(ref m_loadVersion);
+        long userId = m_userId;
         if (m_participantType == BusinessLogic.Models.Calls.ParticipantType.Unknown)
         {
             // Unknown participant type - just display external user icon
@@ -116,11 +120,13 @@ public class UserPhotoViewModel : INotifyPropertyChanged
         else
         {
             // Known user - try to load photo
-            if (m_userId > 0)
+            if (userId > 0)
             {
                 // Try to load from cache first
-                byte[] photoData = await m_photoService.GetCachedUserPhotoAsync(m_userId)
+                byte[] photoData = await m_photoService.GetCachedUserPhotoAsync(userId)
                     .ConfigureAwait(continueOnCapturedContext: false);
+                if (version != Volatile.Read(ref m_loadVersion))
+                    return;
                 
                 // If no cached photo, download it
                 if (photoData == null)
@@ -129,8 +135,10 @@ public class UserPhotoViewModel : INotifyPropertyChanged
                     // earlier user is not left on screen.
                     SetNoProfilePhoto();
                     
-                    photoData = await m_photoService.DownloadUserPhotoAsync(m_userId)
+                    photoData = await m_photoService.DownloadUserPhotoAsync(userId)
                         .ConfigureAwait(continueOnCapturedContext: false);
+                    if (version != Volatile.Read(ref m_loadVersion))
+                        return;
                 }
 
                 // The stream factory makes a new read-only stream over the same bytes on each
