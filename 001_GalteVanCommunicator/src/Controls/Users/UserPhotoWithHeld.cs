@@ -46,6 +46,8 @@ internal class UserPhotoWithHeld : Microsoft.Maui.Controls.Grid
 
         if (m_viewModel != null)
             m_viewModel.PropertyChanged += OnViewModelChanged;
+
+        UpdateHeldImageIsVisible();
     }
 
     private void OnViewModelChanged(object sender, PropertyChangedEventArgs e)
