@@ -37,12 +37,9 @@ public class ChatWindowPage : WindowPage
         AddMainGridWithClickableLayout();
         AddChildrenViews();
 
-        // Routes typing to the message editor. A second redirect instance is kept in
+        // Routes typing to the message editor. The redirect instance is kept in
         // m_typingFocusBehavior and retargeted between the editor and the participant filter.
-        Behaviors.Add(new TypingFocusBehavior
-        {
-            TargetEditor = m_chatView.ChatMessageFormView.MessageEditor
-        });
+        m_typingFocusBehavior.TargetEditor = m_chatView.ChatMessageFormView.MessageEditor;
 
         // Drives the show and hide of the add-participants panel from the view model's visibility
         // state.
