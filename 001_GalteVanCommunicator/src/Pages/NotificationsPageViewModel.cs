@@ -81,7 +81,7 @@ public class NotificationsPageViewModel : INotifyPropertyChanged, IDisposable
 
     private bool m_isVisible;
 
-    private Point m_windowPosition;
+    private WindowPosition m_windowPosition;
 
     private bool m_isSubscribedOnEvents;
 
@@ -313,6 +313,10 @@ public class NotificationsPageViewModel : INotifyPropertyChanged, IDisposable
             {
                 break;
             }
+            catch (ObjectDisposedException)
+            {
+                break;
+            }
             catch (Exception exception)
             {
                 m_logger?.LogError(exception, "Failed waiting semaphore for events queue in notification page view model");
@@ -371,6 +375,10 @@ public class NotificationsPageViewModel : INotifyPropertyChanged, IDisposable
                 await m_callJournalItemsQueueSemaphore.WaitAsync(stopToken).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
+            {
+                break;
+            }
+            catch (ObjectDisposedException)
             {
                 break;
             }
