@@ -31,8 +31,14 @@ internal class NetParticipantAddResponseSerializer : INetMessageSerializer<NetPa
             header.RequestId = deserializer.GetLong();
             header.Code = (NetResult)deserializer.GetByte();
             header.CloseResult = (EnTelephonyCloseResult)deserializer.GetInt();
-            // Unlike the other readers, IsValid is not consulted and index is left at 0 even on
-            // success.
+            // As in the other readers, IsValid is consulted and index reports the consumed length
+            // on success.
+            if (!deserializer.IsValid)
+            {
+                return null;
+            }
+
+            index = deserializer.Index;
             return header;
         }
         catch (Exception ex)
