@@ -50,6 +50,11 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
                 for (int i = 0; i < message.Participants.Length; i++)
                 {
                     message.Participants[i] = m_participantSerializer.Deserialize(buffer.Slice(index), out var participantInviteSize);
+                    if (message.Participants[i] == null)
+                    {
+                        index = 0;
+                        return null;
+                    }
                     index += participantInviteSize;
                 }
                 // check valid read
