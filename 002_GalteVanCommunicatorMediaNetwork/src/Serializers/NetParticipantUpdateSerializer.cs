@@ -46,7 +46,7 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
                 // at the deserializer's current position.
                 message.Participant = m_participantSerializer.Deserialize(buffer.Slice(deserializer.Index), out var participantSize);
                 // check valid read
-                if (deserializer.IsValid)
+                if (deserializer.IsValid && message.Participant != null)
                 {
                     index = deserializer.Index + participantSize;
                     return message;
