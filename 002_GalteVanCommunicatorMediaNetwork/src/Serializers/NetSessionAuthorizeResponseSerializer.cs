@@ -49,6 +49,7 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
                     message.IpAddresses.Add(ip);
                 }
 
+                index = deserializer.Index;
                 return message;
             }
             catch (Exception ex)
