@@ -85,7 +85,8 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony
 			if (!m_isConnectionReady)
 				return 0;
 
-			var localCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, m_cancellationTokenSource.Token).Token;
+			using var linkedCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, m_cancellationTokenSource.Token);
+			var localCancellationToken = linkedCancellation.Token;
 
 			try
 			{
@@ -544,11 +545,13 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony
 				var remoteHost = remoteAddress is { AddressFamily: AddressFamily.InterNetworkV6, IsIPv4MappedToIPv6: true }
 					? remoteAddress.MapToIPv4().ToString()
 					: remoteAddress?.ToString();
+#if DEBUG
 				if (remoteHost == "test-server.example" ||
 					remoteHost == "192.168.19.124")
 				{
 					return true;
 				}
+#endif
 			}
 			catch (Exception exception)
 			{
