@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using GalteVan.Communicator.Sound;
+using GalteVan.Communicator.Sound.Buffers;
 using GalteVan.Communicator.Sound.Codecs;
 using GalteVan.Communicator.Sound.Codecs.Abstractions;
 using GalteVan.Communicator.Sound.Media;
@@ -17,6 +18,17 @@ namespace GalteVan.Communicator.Tests;
 /// </summary>
 public class SoundManagerTests
 {
+    [Fact]
+    public void ABufferOutrunByTheMicrophoneKeepsItsNewestBytesInOrder()
+    {
+        using var buffer = new CircularBuffer(8);
+        buffer.Append([1, 2, 3, 4, 5, 6]);
+        buffer.Append([7, 8, 9, 10]);
+        var read = new byte[8];
+        Assert.Equal(8, buffer.Read(read));
+        Assert.Equal(new byte[] { 3, 4, 5, 6, 7, 8, 9, 10 }, read);
+    }
+
     [Fact]
     public async Task ToneRecordedFromMicrophoneFileIsPlayedToSpeakerFileThroughSpeex()
     {

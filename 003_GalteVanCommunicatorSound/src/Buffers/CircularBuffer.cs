@@ -113,7 +113,11 @@ namespace GalteVan.Communicator.Sound.Buffers
                 }
 
                 // When appends outrun reads, the count saturates at capacity, and the read index
-                // is not moved past overwritten data.
+                // is moved to the oldest byte that was not overwritten.
+                if (m_count + data.Length > Capacity)
+                {
+                    m_firstIndex = m_lastIndex % Capacity;
+                }
                 m_count = Math.Min(Capacity, m_count + data.Length);
             }
         }
