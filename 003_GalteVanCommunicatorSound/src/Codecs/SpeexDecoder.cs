@@ -115,6 +115,11 @@ namespace GalteVan.Communicator.Sound.Codecs
                 throw new ObjectDisposedException(nameof(SpeexEncoder));
             }
 
+            if (decodedData.Length < m_frameSizeBytes)
+            {
+                return 0;
+            }
+
             // The encoded bytes are handed to the bits without a copy, so encodedData must stay
             // pinned until decoding finishes.
             fixed (byte* pin = &encodedData.GetPinnableReference(), pout = &decodedData.GetPinnableReference())
@@ -142,6 +147,11 @@ namespace GalteVan.Communicator.Sound.Codecs
         {
             // The bits are destroyed unconditionally, so Dispose relies on Initialize having
             // called speex_bits_init.
+            if (m_disposed)
+            {
+                return;
+            }
+
             m_disposed = true;
             SpeexWrapper.speex_bits_destroy(ref m_bits);
             m_decoder?.Dispose();
