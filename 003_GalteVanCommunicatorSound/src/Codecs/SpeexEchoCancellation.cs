@@ -70,7 +70,11 @@ public class SpeexEchoCancellation : IDisposable
         try
         {
             // Destroy the echo state.
-            SpeexDspWrapper.speex_echo_state_destroy(m_state);
+            if (m_state != IntPtr.Zero)
+            {
+                SpeexDspWrapper.speex_echo_state_destroy(m_state);
+                m_state = IntPtr.Zero;
+            }
         }
         catch (Exception exc)
         {
