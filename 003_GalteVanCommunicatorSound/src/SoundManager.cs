@@ -403,9 +403,9 @@ namespace GalteVan.Communicator.Sound
 				
 				if (m_codecEncoder!.Aec)
 				{
-					// The decoded far-end audio is given to the encoder as the echo reference. The
-					// whole buffer is passed, not just the decoded bytes.
-					m_codecEncoder.AddEcho(pcmDataBuffer);
+					// The decoded far-end audio is given to the encoder as the echo reference. Only
+					// the decoded bytes are passed.
+					m_codecEncoder.AddEcho(pcmDataBuffer.Slice(0, bytesRead));
 				}
 
 				input.Append(pcmDataBuffer.Slice(0, bytesRead));
