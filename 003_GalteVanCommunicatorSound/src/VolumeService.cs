@@ -28,6 +28,7 @@ public class VolumeService
             mmDevices.GetCount(out int deviceCount);
 
             string id = "";
+            bool found = false;
             for (int i = 0; i < deviceCount; i++)
             {
                 mmDevices.Item(i, out mmDevice);
@@ -36,13 +37,14 @@ public class VolumeService
                 // string still matches.
                 if (deviceId.Contains(id))
                 {
+                    found = true;
                     break;
                 }
             }
 
-            // If no id matched, mmDevice holds the last enumerated endpoint, so its volume is
-            // returned; with zero endpoints it stays null.
-            if (mmDevice != null)
+            // If no id matched, mmDevice holds the last enumerated endpoint, but no volume is
+            // read and null is returned.
+            if (found && mmDevice != null)
             {
                 mmDevice.Activate(typeof(IAudioEndpointVolume).GUID, 0, IntPtr.Zero,
                     out var endpointVolumeObj);
