@@ -43,6 +43,11 @@ namespace GalteVan.Communicator.Sound
         /// start only one graph.
         /// </summary>
         private int m_playing;
+        /// <summary>
+        /// Incremented under m_stateLock on every AudioGraph stop, so an initialization that was
+        /// stopped while in progress does not start or keep its graph.
+        /// </summary>
+        private int m_playGeneration;
         private readonly WaveHeader m_header;
         private WavePlayType m_playType;
         private WasapiRenderStream m_renderStream;
@@ -107,6 +112,7 @@ namespace GalteVan.Communicator.Sound
             AudioGraph graph = null;
             AudioDeviceOutputNode deviceOutputNode = null;
             AudioFrameInputNode frameInputNode = null;
+            var generation = m_playGeneration;
             // Each AudioGraph initialization restarts from the beginning of the sound.
             m_dataCurrentPosition = 0;
             DeviceInformation outputDevice = null;
@@ -169,9 +175,20 @@ namespace GalteVan.Communicator.Sound
                 return false;
             }
 
-            m_graph = graph;
-            m_deviceOutputNode = deviceOutputNode;
-            m_frameInputNode = frameInputNode;
+            lock (m_stateLock)
+            {
+                if (generation != m_playGeneration)
+                {
+                    frameInputNode.Dispose();
+                    deviceOutputNode.Dispose();
+                    graph.Dispose();
+                    return false;
+                }
+
+                m_graph = graph;
+                m_deviceOutputNode = deviceOutputNode;
+                m_frameInputNode = frameInputNode;
+            }
 
             // A graph that fails to start is logged but still counts as initialized; the frame
             // node start follows regardless.
@@ -446,14 +463,29 @@ namespace GalteVan.Communicator.Sound
                 return;
             }
 
+            var generation = m_playGeneration;
             if (!await InitializeAsync().ConfigureAwait(false))
             {
-                m_playing = 0;
+                lock (m_stateLock)
+                {
+                    if (generation == m_playGeneration)
+                    {
+                        m_playing = 0;
+                    }
+                }
                 return;
             }
 
-            m_shouldResetPosition = true;
-            m_frameInputNode?.Start();
+            lock (m_stateLock)
+            {
+                if (generation != m_playGeneration)
+                {
+                    return;
+                }
+
+                m_shouldResetPosition = true;
+                m_frameInputNode?.Start();
+            }
         }
 
         private void StopOnPlatform()
@@ -464,9 +496,13 @@ namespace GalteVan.Communicator.Sound
                 return;
             }
 
-            m_frameInputNode?.Stop();
-            DisposePartial();
-            m_playing = 0;
+            lock (m_stateLock)
+            {
+                m_playGeneration++;
+                m_frameInputNode?.Stop();
+                DisposePartial();
+                m_playing = 0;
+            }
         }
 
         private void Dispose(bool disposing)
