@@ -991,10 +991,12 @@ public class GalteVanHttpClient
             {
                 m_httpClient.DefaultRequestHeaders.Host = m_host;
             }
+#if DEBUG
             if (m_httpClientHandler is not null && m_httpClientHandler.ServerCertificateCustomValidationCallback is null)
             {
                 m_httpClientHandler.ServerCertificateCustomValidationCallback = IgnoreServerCertificateValidation;
             }
+#endif
         }
     }
 
