@@ -20,8 +20,7 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
         }
 
         /// <summary>
-        /// On success, index is left at 0, so callers cannot use it to tell how many bytes were
-        /// consumed.
+        /// On success, index is the number of bytes read; a cut-short message gives null.
         /// </summary>
         public NetTransferResponse Deserialize(Span<byte> buffer, out int index)
         {
@@ -37,6 +36,12 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
                 // before being cast to its enum.
                 message.Code = (NetResult)deserializer.GetByte();
                 message.CloseResult = (EnTelephonyCloseResult)deserializer.GetInt();
+                if (!deserializer.IsValid)
+                {
+                    return null;
+                }
+
+                index = deserializer.Index;
                 return message;
             }
             catch (Exception ex)
