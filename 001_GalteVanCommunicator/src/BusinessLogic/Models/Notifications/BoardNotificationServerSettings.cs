@@ -5,5 +5,8 @@ namespace GalteVan.Communicator.BusinessLogic.Models.Notifications;
 /// </summary>
 public struct BoardNotificationServerSettings
 {
+	/// <summary>
+	/// A struct, so settings are copied by value; a missing field reads false.
+	/// </summary>
 	public bool All { get; init; }
 }
