@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace GalteVan.Communicator.BusinessLogic.Converters.Json;
 
 /// <summary>
-/// The options of the GalteVan and Formatted instances (AppJsonSerializerContext.40.cs), taken from
+/// The options of the GalteVan and Formatted instances (AppJsonSerializerContext.Instances.cs), taken from
 /// AppJsonSerializerContext1.cs, whose hand copies of generated code stay out of the build.
 /// </summary>
 partial class AppJsonSerializerContext
