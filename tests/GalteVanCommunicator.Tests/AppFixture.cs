@@ -134,7 +134,7 @@ public sealed class AppFixture : IDisposable
     /// </summary>
     public static bool Played(string speakerFolder, string name, [CallerFilePath] string file = "")
     {
-        var sound = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(file)!, "..", "..", "001_GalteVanCommunicator", "src", "Resources", "Raw", name))[44..];
+        var sound = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(file)!, "..", "..", "GalteVanCommunicator", "src", "Resources", "Raw", name))[44..];
         var played = new DirectoryInfo(speakerFolder).GetFiles("wave-*.wav").MaxBy(f => f.Name);
         using var stream = new FileStream(played!.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         var data = new byte[44 + sound.Length];
