@@ -11,7 +11,7 @@ using GalteVan.Communicator.Pages;
 
 namespace GalteVan.Communicator.Tests;
 
-/// <summary>The chat jobs of issue 8, as a user does them in the app, with a second user as a plain client of the server.</summary>
+/// <summary>The chat jobs, as a user does them in the app, with a second user as a plain client of the server.</summary>
 [Collection("App")]
 public class ChatJobTests(AppFixture app)
 {
