@@ -121,9 +121,9 @@ internal class SoundRecorder : BaseSoundRecorder
 
 			// Communications asks the device for voice-call processing; if that node cannot be
 			// created, MediaCategory.Other is tried before giving up.
-			var meediaProperty = Options.UseDeepNoiseSuppression ? MediaCategory.Communications : MediaCategory.Speech;
+			var mediaCategory = Options.UseDeepNoiseSuppression ? MediaCategory.Communications : MediaCategory.Speech;
 
-			var result = await AddInputDeviceAsync(device, meediaProperty)
+			var result = await AddInputDeviceAsync(device, mediaCategory)
 				.ConfigureAwait(false);
 			if (result is null || result.Status != AudioDeviceNodeCreationStatus.Success)
 			{
@@ -190,13 +190,13 @@ internal class SoundRecorder : BaseSoundRecorder
 		try
 		{
 			using var frame = m_frameOutputNode?.GetFrame();
-			using var buffer2 = frame?.LockBuffer(AudioBufferAccessMode.Read);
-			if (buffer2 == null || buffer2.Length == 0)
+			using var audioBuffer = frame?.LockBuffer(AudioBufferAccessMode.Read);
+			if (audioBuffer == null || audioBuffer.Length == 0)
 			{
 				return;
 			}
 
-			using var reference = buffer2.CreateReference();
+			using var reference = audioBuffer.CreateReference();
 			reference.As<IMemoryBufferByteAccess>().GetBuffer(out byte* dataInBytes, out uint capacityInBytes);
 
 			// This check runs after the buffer is locked, so every frame is still pulled from the

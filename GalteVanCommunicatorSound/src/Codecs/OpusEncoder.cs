@@ -96,23 +96,23 @@ namespace GalteVan.Communicator.Sound.Codecs
             // stereo input is 1920 / 4 = 480 samples.
             int frame_size = this.FrameCount(inputPcmSamples.Length);
 
-            int num;
+            int encodedLength;
 
             // Both spans are pinned so the native code sees stable addresses for the whole call.
             fixed (byte* pinput_pcm = &inputPcmSamples.GetPinnableReference(), pencoded = &encoded.GetPinnableReference())
             {
-                num = OpusWrapper.opus_encode(m_encoder!, (short*)pinput_pcm, frame_size, pencoded, encoded.Length);
+                encodedLength = OpusWrapper.opus_encode(m_encoder!, (short*)pinput_pcm, frame_size, pencoded, encoded.Length);
             }
 
             // A negative result is a native error code, and it is cast to Errors only for the
             // message.
-            if (num < 0)
+            if (encodedLength < 0)
             {
-                throw new Exception("Encoding failed - " + ((Errors)num).ToString());
+                throw new Exception("Encoding failed - " + ((Errors)encodedLength).ToString());
             }
 
             // On success this is the number of bytes written to the encoded span.
-            return num;
+            return encodedLength;
         }
 
         /// <summary>
