@@ -331,8 +331,8 @@ namespace GalteVan.Communicator.Sound
 			{
 				// This blocks until exactly rawDataLength bytes are available; a false result, for
 				// example after cancellation, yields zero bytes and no callback.
-				var bytesRead = m_soundRecorder.ReadExactly(rentedBuffer, rawDataLength, cancellationToken);
-				if (!bytesRead)
+				var isRead = m_soundRecorder.ReadExactly(rentedBuffer, rawDataLength, cancellationToken);
+				if (!isRead)
 				{
 					return 0;
 				}
@@ -433,8 +433,8 @@ namespace GalteVan.Communicator.Sound
 			var bytesRequested = m_soundPlayer?.GetInput(inputId)?.Count ?? 0;
 			// SampleRate times SampleSize is used as bytes per second. For example, 48000 × 2 =
 			// 96000, so 9600 buffered bytes gives 100 ms.
-			var bitrate = (long)m_options.SampleRate * (long)m_options.SampleSize;
-			return bitrate == 0 ? 0 : (int)(bytesRequested * 1000L / bitrate);
+			var bytesPerSecond = (long)m_options.SampleRate * (long)m_options.SampleSize;
+			return bytesPerSecond == 0 ? 0 : (int)(bytesRequested * 1000L / bytesPerSecond);
 		}
 
 		/// <summary>

@@ -126,9 +126,9 @@ namespace GalteVan.Communicator.Sound.Codecs
             }
 
             // Set encoder characteristics
-            int bVBREnabled = 1;
+            int requestVAD = 1;
             // A failure here is only logged, and initialisation carries on.
-            if (SpeexWrapper.speex_encoder_ctl(m_encoder.Ptr, 30, new IntPtr(&bVBREnabled)) != 0)
+            if (SpeexWrapper.speex_encoder_ctl(m_encoder.Ptr, 30, new IntPtr(&requestVAD)) != 0)
             {
                 m_logger.LogError("Failed to turn on voice activity detection for Speex");
             }

@@ -222,7 +222,7 @@ internal abstract class BaseSoundPlayer<TAudioInput> : ISoundPlayer
         {
             // Bytes per second of audio at the configured format; for example 32000 Hz with 2-byte
             // mono samples gives 64000, so 1280 bytes is 20 ms.
-            long samplesPerSecond = (long)Options.SampleRate * Options.SampleSize;
+            long bytesPerSecond = (long)Options.SampleRate * Options.SampleSize;
             foreach (var (inputId, input) in GetAllInputs())
             {
                 int clearedBytes = input.Buffer?.Count ?? 0;
@@ -232,7 +232,7 @@ internal abstract class BaseSoundPlayer<TAudioInput> : ISoundPlayer
                     GetType().Name,
                     inputId,
                     clearedBytes,
-                    samplesPerSecond > 0 ? clearedBytes * 1000d / samplesPerSecond : 0);
+                    bytesPerSecond > 0 ? clearedBytes * 1000d / bytesPerSecond : 0);
             }
         }
         catch (Exception e)
