@@ -189,7 +189,7 @@ namespace GalteVan.Communicator.Sound
 				}
 
 				// Each input gets its own 131072-byte ring buffer, which is 128 KiB.
-				var result = (ActionResult)(m_soundPlayer?.AddInput(id, new CircularBuffer(131072)) ?? ActionResult.NotInitialized);
+				var result = m_soundPlayer?.AddInput(id, new CircularBuffer(131072)) ?? ActionResult.NotInitialized;
 				if (result != ActionResult.Ok)
 				{
 					return result;

@@ -229,7 +229,7 @@ namespace GalteVan.Communicator.Sound
                 var sampleLengthInBytes = m_header.SampleLengthInBytes;
                 int numSamples = args.RequiredSamples;
                 // For example, 480 required samples at 4 bytes per sample gives a 1920-byte frame.
-                int requiredByteLength = (int)(sampleLengthInBytes * numSamples);
+                int requiredByteLength = sampleLengthInBytes * numSamples;
 
                 AudioFrame audioFrame = new((uint)requiredByteLength);
 
