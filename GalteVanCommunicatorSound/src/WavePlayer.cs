@@ -66,7 +66,7 @@ namespace GalteVan.Communicator.Sound
 
             // Data of 44 bytes or fewer leaves m_data null, and then PlayAsync and Stop do
             // nothing.
-            if (data != null && data.Length > 44)
+            if (data != null && data.Length > WaveHeader.Size)
             {
                 fixed (byte* pBHdr = data)
                 {
@@ -74,7 +74,7 @@ namespace GalteVan.Communicator.Sound
                 }
 
                 m_data = data;
-                m_dataOffset = 44;
+                m_dataOffset = WaveHeader.Size;
                 m_dataLength = data.Length - m_dataOffset;
             }
         }
