@@ -4,6 +4,7 @@ using GalteVan.Communicator.BusinessLogic.Services;
 using GalteVan.Communicator.Controls.Events;
 using GalteVan.Communicator.Host;
 using GalteVan.Communicator.Pages;
+using GalteVan.Communicator.Sound;
 using GalteVan.Server;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -134,11 +135,11 @@ public sealed class AppFixture : IDisposable
     /// </summary>
     public static bool Played(string speakerFolder, string name, [CallerFilePath] string file = "")
     {
-        var sound = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(file)!, "..", "..", "GalteVanCommunicator", "src", "Resources", "Raw", name))[44..];
+        var sound = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(file)!, "..", "..", "GalteVanCommunicator", "src", "Resources", "Raw", name))[WaveHeader.Size..];
         var played = new DirectoryInfo(speakerFolder).GetFiles("wave-*.wav").MaxBy(f => f.Name);
         using var stream = new FileStream(played!.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        var data = new byte[44 + sound.Length];
-        return stream.ReadAtLeast(data, data.Length, false) == data.Length && data.AsSpan(44).SequenceEqual(sound);
+        var data = new byte[WaveHeader.Size + sound.Length];
+        return stream.ReadAtLeast(data, data.Length, false) == data.Length && data.AsSpan(WaveHeader.Size).SequenceEqual(sound);
     }
 
     public void Dispose()

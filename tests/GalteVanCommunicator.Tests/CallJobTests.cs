@@ -66,7 +66,7 @@ public class CallJobTests(AppFixture app)
         await boris.Manager.RejectCallAsync(call.CallId, call.ConnectionId, EnTelephonyCloseResult.ByUser, 0);
         await app.WaitFor(() => !mainCall.IsVisible && app.Get<CallsService>().GetCalls().Count == 0);
         var speaker = new DirectoryInfo(Path.Combine(app.Root, "sound", "speakers", "speaker")).GetFiles("call-*.wav").MaxBy(f => f.LastWriteTimeUtc)!;
-        AssertTone(File.ReadAllBytes(speaker.FullName)[44..]);
+        AssertTone(File.ReadAllBytes(speaker.FullName)[WaveHeader.Size..]);
         await app.LogOutAsync();
     }
 

@@ -74,11 +74,11 @@ public class SoundManagerTests
 
             // The speaker's file is complete once the manager is disposed.
             var output = await File.ReadAllBytesAsync(Assert.Single(Directory.GetFiles(Path.Combine(folder, "speaker"), "*.wav")));
-            Assert.Equal((uint)(output.Length - 44), BinaryPrimitives.ReadUInt32LittleEndian(output.AsSpan(40)));
-            var samples = new double[(output.Length - 44) / 2];
+            Assert.Equal((uint)(output.Length - WaveHeader.Size), BinaryPrimitives.ReadUInt32LittleEndian(output.AsSpan(40)));
+            var samples = new double[(output.Length - WaveHeader.Size) / 2];
             for (int i = 0; i < samples.Length; i++)
             {
-                samples[i] = BinaryPrimitives.ReadInt16LittleEndian(output.AsSpan(44 + i * 2));
+                samples[i] = BinaryPrimitives.ReadInt16LittleEndian(output.AsSpan(WaveHeader.Size + i * 2));
             }
 
             Assert.True(samples.Length >= tone.Length / 2, $"{samples.Length} samples played");
