@@ -108,10 +108,9 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony
 						break;
 					}
 
-					var chunkLengthString = chunkHeader;
-					if (!int.TryParse(chunkLengthString, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int chunkLength))
+					if (!int.TryParse(chunkHeader, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int chunkLength))
 					{
-						m_logger?.LogError($"Chunk length can't be parsed: {chunkLengthString}, (socket #{SocketId})");
+						m_logger?.LogError($"Chunk length can't be parsed: {chunkHeader}, (socket #{SocketId})");
 						break;
 					}
 

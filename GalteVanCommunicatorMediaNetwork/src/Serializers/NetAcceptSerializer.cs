@@ -28,9 +28,7 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
 			try
 			{
 				var serializer = new Serializer(buffer);
-				var sizeInfo = serializer.Write(message.ConnectionInfo);
-				var sizeRes = sizeInfo.Write(message.Reserved);
-				return sizeRes.Index;
+				return serializer.Write(message.ConnectionInfo).Write(message.Reserved).Index;
 			}
 			catch (Exception ex)
 			{

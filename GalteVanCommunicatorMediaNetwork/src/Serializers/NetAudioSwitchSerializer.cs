@@ -28,10 +28,7 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
 			try
 			{
 				var serializer = new Serializer(buffer);
-				var sizeInfo = serializer.Write(message.ConnectionInfo);
-				var sizeRes = sizeInfo.Write(message.Reserved);
-				var sizePing = sizeRes.Write(message.IsAudioOff);
-				return sizePing.Index;
+				return serializer.Write(message.ConnectionInfo).Write(message.Reserved).Write(message.IsAudioOff).Index;
 			}
 			catch (Exception ex)
 			{

@@ -28,10 +28,7 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
 			try
 			{
 				var serializer = new Serializer(buffer);
-				var sizeInfo = serializer.Write(message.ConnectionInfo);
-				var sizeRes = sizeInfo.Write(message.Reserved);
-				var sizePing = sizeRes.Write(message.IsP2PMode);
-				return sizePing.Index;
+				return serializer.Write(message.ConnectionInfo).Write(message.Reserved).Write(message.IsP2PMode).Index;
 			}
 			catch (Exception ex)
 			{
