@@ -28,9 +28,9 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
 			}
 			else if (IsValid)
 			{
-				var re = BitConverter.ToInt64(m_bytes.Slice(Index, length));
+				var result = BitConverter.ToInt64(m_bytes.Slice(Index, length));
 				Index += length;
-				return re;
+				return result;
 			}
 
 			return default;
@@ -45,9 +45,9 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
 			}
 			else if (IsValid)
 			{
-				var re = BitConverter.ToInt32(m_bytes.Slice(Index, length));
+				var result = BitConverter.ToInt32(m_bytes.Slice(Index, length));
 				Index += length;
-				return re;
+				return result;
 			}
 
 			return default;
@@ -94,9 +94,9 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
 			}
 			else if (IsValid)
 			{
-				var re = BitConverter.ToUInt16(m_bytes.Slice(Index, length));
+				var result = BitConverter.ToUInt16(m_bytes.Slice(Index, length));
 				Index += length;
-				return re;
+				return result;
 			}
 
 			return default;
@@ -111,9 +111,9 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
 			}
 			else if (IsValid)
 			{
-				var re = BitConverter.ToUInt32(m_bytes.Slice(Index, length));
+				var result = BitConverter.ToUInt32(m_bytes.Slice(Index, length));
 				Index += length;
-				return re;
+				return result;
 			}
 
 			return default;
@@ -128,9 +128,9 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
 			}
 			else if (IsValid)
 			{
-				var re = m_bytes[Index];
+				var result = m_bytes[Index];
 				Index += length;
-				return re;
+				return result;
 			}
 
 			return default;
@@ -145,9 +145,9 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
 			}
 			else if (IsValid)
 			{
-				var re = m_bytes[Index] != 0;
+				var result = m_bytes[Index] != 0;
 				Index += length;
-				return re;
+				return result;
 			}
 
 			return default;
