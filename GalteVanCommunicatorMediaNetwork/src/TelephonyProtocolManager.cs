@@ -1188,10 +1188,10 @@ public class TelephonyProtocolManager
             var marker = $"Call #{message?.CallId}";
             m_logger?.LogInformation($"{marker}: received command 'HISTORY UPDATE'");
 
-            var messageHandler = m_telephonyCallHandler;
-            if (messageHandler != null)
+            var callHandler = m_telephonyCallHandler;
+            if (callHandler != null)
             {
-                await messageHandler.HandleNetHistoryUpdateAsync(message).ConfigureAwait(false);
+                await callHandler.HandleNetHistoryUpdateAsync(message).ConfigureAwait(false);
             }
         }
         catch (Exception e)

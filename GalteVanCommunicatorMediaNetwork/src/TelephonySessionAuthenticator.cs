@@ -31,7 +31,7 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony
 
 		#region Client related
 
-		public async Task<NetSessionAuthorize> GetNetSessionAuthorize(long currentUserId, ushort communicationVersion, CancellationToken cancellationToken)
+		public async Task<NetSessionAuthorize> GetNetSessionAuthorize(long currentUserId, ushort communicatorVersion, CancellationToken cancellationToken)
 		{
 			try
 			{
@@ -46,7 +46,7 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony
 				var sessionAuthorize = new NetSessionAuthorize();
 				sessionAuthorize.ProtocolVersion = m_options.ProtocolVersion;
 				sessionAuthorize.UserId = currentUserId;
-				sessionAuthorize.CommunicatorVersion = communicationVersion;
+				sessionAuthorize.CommunicatorVersion = communicatorVersion;
 				sessionAuthorize.OperationSystem = GetOperationSystemId();
 				RandomNumberGenerator.Fill(m_testData);
 				m_testData.CopyTo(sessionAuthorize.Test, 0);

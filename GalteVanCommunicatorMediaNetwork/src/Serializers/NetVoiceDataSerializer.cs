@@ -29,21 +29,21 @@ internal class NetVoiceDataSerializer(ILogger<NetVoiceDataSerializer> logger) : 
         {
             NetVoiceData netVoiceData = new();
 
-            Deserializer buf = new(buffer);
+            Deserializer deserializer = new(buffer);
 
             // The header is read before the payload, so the payload's slice starts wherever the
             // header read stopped.
-            netVoiceData.ConnectionInfo = buf.GetConnectionInfo();
+            netVoiceData.ConnectionInfo = deserializer.GetConnectionInfo();
             // Everything after the header is taken as payload, because the frame carries no length
             // field for it. The Data setter copies these bytes into a pooled array, so the message
             // does not keep a reference to the caller's buffer.
-            netVoiceData.Data = buffer[buf.Index..];
+            netVoiceData.Data = buffer[deserializer.Index..];
 
             // The message is returned only when the reader reports its reads as valid; otherwise
             // the method falls through and returns null.
-            if (buf.IsValid)
+            if (deserializer.IsValid)
             {
-                index = buf.Index;
+                index = deserializer.Index;
                 return netVoiceData;
             }
         }
