@@ -921,7 +921,7 @@ public class TelephonyProtocolManager
             var result = false;
             // The authenticator builds the answer to the server's authorize request from the
             // version and host.
-            var sessionAuthorizeResponse = m_sessionAuthenticator.ProcessSessionAuthorize(netSessionAuthorize, m_communicatorVersion!, m_host);
+            var sessionAuthorizeResponse = m_sessionAuthenticator.ProcessSessionAuthorize(netSessionAuthorize, m_communicatorVersion, m_host);
             if (sessionAuthorizeResponse != null)
             {
                 result = await SendMessageAsync(sessionAuthorizeResponse).ConfigureAwait(false);
@@ -1405,7 +1405,7 @@ public class TelephonyProtocolManager
             var connectResult = await m_networkClient.ConnectAsync(m_host!, cancellationToken).ConfigureAwait(false);
             if (connectResult)
             {
-                var netSessionAuthorize = await m_sessionAuthenticator.GetNetSessionAuthorize(m_userId, m_communicatorVersion!, cancellationToken).ConfigureAwait(false);
+                var netSessionAuthorize = await m_sessionAuthenticator.GetNetSessionAuthorize(m_userId, m_communicatorVersion, cancellationToken).ConfigureAwait(false);
                 // With no authorize request available, the state becomes AccessDenied and the
                 // retry loop keeps going.
                 if (netSessionAuthorize == null)
