@@ -1,10 +1,4 @@
 using System.ComponentModel;
-using std = System;
-using shared = System.Collections.Specialized;
-using jobject = System.Text.Json.Nodes.JsonObject;
-using enc = System.Text.Encoding;
-using Convert = System.Convert;
-using inote = System.ComponentModel.INotifyPropertyChanged;
 using System;
 using System.IO;
 using System.Windows.Input;
@@ -27,7 +21,7 @@ using Microsoft.Maui.Controls;
 
 namespace GalteVan.Communicator.Pages
 {
-    public class LoginPageViewModel : inote
+    public class LoginPageViewModel : INotifyPropertyChanged
     {
         private const string DEFAULT_OTP_LABEL = "One-time password";
         private const double OtpQrCodeTargetSize = 150;

@@ -10,7 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
-using Diagnostics = System.Diagnostics.Process;
+using Process = System.Diagnostics.Process;
 
 namespace GalteVan.Communicator.Pages
 {
@@ -148,7 +148,7 @@ namespace GalteVan.Communicator.Pages
 
 		public void OpenJournal()
 		{
-			Diagnostics.Start("explorer.exe", m_logReader.Directory);
+			Process.Start("explorer.exe", m_logReader.Directory);
 		}
 
 		public MainPageViewModel GetMainPageViewModel()
