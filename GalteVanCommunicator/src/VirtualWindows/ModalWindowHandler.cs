@@ -1,5 +1,4 @@
 #if WINDOWS
-using CoreHandler = Microsoft.UI.Xaml.Window;
 using CoreWindowsWindow = Microsoft.UI.Xaml.Window;
 using GalteVan.Communicator.Platforms.Windows;
 using GalteVan.Communicator.Platforms.Windows.WinApi;
@@ -17,7 +16,7 @@ namespace GalteVan.Communicator.VirtualWindows
         private nint m_parentWindowHandler;
         private bool m_restoreActivationAfterOpen;
 
-        protected override CoreHandler CreatePlatformElement()
+        protected override CoreWindowsWindow CreatePlatformElement()
         {
             var windowsWindow = base.CreatePlatformElement();
             var windowHandle = WinRT.Interop.WindowNative.GetWindowHandle(windowsWindow);

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using Platform = Microsoft.Maui.Controls.Application;
 using GalteVan.Communicator.BusinessLogic.Models.Settings;
 using GalteVan.Communicator.BusinessLogic.Services;
 
@@ -20,7 +19,7 @@ namespace GalteVan.Communicator.VirtualWindows
         /// Each call builds a new MainWindow on an empty ContentPage; app and activationState are
         /// not used.
         /// </summary>
-        public Microsoft.Maui.Controls.Window CreateWindow(Platform app, Microsoft.Maui.IActivationState activationState)
+        public Microsoft.Maui.Controls.Window CreateWindow(Microsoft.Maui.Controls.Application app, Microsoft.Maui.IActivationState activationState)
         {
             // Each window gets a logger named after the MainWindow type.
             return new MainWindow(new ContentPage(), m_settingsService, m_loggerFactory.CreateLogger<MainWindow>());
