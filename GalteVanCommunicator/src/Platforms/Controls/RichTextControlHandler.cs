@@ -7,7 +7,6 @@ using Brush = Microsoft.UI.Xaml.Media.Brush;
 using TextBlock = Microsoft.UI.Xaml.Controls.TextBlock;
 using TextBox = Microsoft.UI.Xaml.Controls.TextBox;
 using GalteVan.Communicator.Controls.RichText;
-using Text = Microsoft.UI.Xaml.Documents.Run;
 
 namespace GalteVan.Communicator.Platforms.Controls
 {
