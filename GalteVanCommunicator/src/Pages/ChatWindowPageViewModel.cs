@@ -318,19 +318,19 @@ public class ChatWindowPageViewModel : INotifyPropertyChanged, IDisposable
 			// Walks the flattened list backwards, so the entry after the active chat in reversed
 			// order is the one shown before it; with no active chat or no match, the fallback
 			// below wraps to the last item.
-			var nextChatItem = OpenedChatListViewModel.ChatListGroups
+			var previousChatItem = OpenedChatListViewModel.ChatListGroups
 				.SelectMany(g => g)
 				.Reverse()
 				.SkipWhile(c => c.ChatId != m_activeChat?.Id)
 				.Skip(1)
 				.FirstOrDefault();
 
-			nextChatItem ??= OpenedChatListViewModel.ChatListGroups
+			previousChatItem ??= OpenedChatListViewModel.ChatListGroups
 				.SelectMany(g => g)
 				.LastOrDefault();
 
-			if (nextChatItem != null && nextChatItem.ActiveChat != m_activeChat)
-				OpenChat(nextChatItem.ActiveChat);
+			if (previousChatItem != null && previousChatItem.ActiveChat != m_activeChat)
+				OpenChat(previousChatItem.ActiveChat);
 		}
 		catch (Exception ex)
 		{

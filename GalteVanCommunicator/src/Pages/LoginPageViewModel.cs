@@ -252,13 +252,13 @@ namespace GalteVan.Communicator.Pages
             get => m_otp;
             set
             {
-                var value2 = OtpCode.Normalize(value);
+                var normalizedOtp = OtpCode.Normalize(value);
                 // The property is raised even when the normalized value equals the stored one, as
                 // long as the raw input differed. This rewrites the bound entry with the
                 // normalized text instead of leaving the typed form on screen.
-                if (m_otp != value2 || value != value2)
+                if (m_otp != normalizedOtp || value != normalizedOtp)
                 {
-                    m_otp = value2;
+                    m_otp = normalizedOtp;
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Otp)));
                     ConnectCommand.ChangeCanExecute();
                 }
