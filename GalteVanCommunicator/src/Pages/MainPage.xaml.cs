@@ -25,19 +25,19 @@ public class MainPage : ContentPage
 	/// <summary>
 	/// Конструктор.
 	/// </summary>
-	/// <param name="ApplicationLifetime"></param>
+	/// <param name="applicationLifetime"></param>
 	/// <param name="jobs"></param>
 	/// <param name="logger"></param>
 	/// <param name="mainPageViewModel"></param>
 	public MainPage(
-		ApplicationLifetime ApplicationLifetime,
+		ApplicationLifetime applicationLifetime,
 		Jobs jobs,
 		ILogger<MainPage> logger,
 		MainPageViewModel mainPageViewModel)
 	{
 		logger.LogDebug($"MainPage ctr (from start: {GlobalStopwatch.Stopwatch.ElapsedMilliseconds})");
 
-		m_applicationLifetime = ApplicationLifetime;
+		m_applicationLifetime = applicationLifetime;
 		m_jobs = jobs;
 		m_logger = logger;
 		m_mainPageViewModel = mainPageViewModel;
@@ -263,7 +263,7 @@ public class MainPage : ContentPage
 
 		lock (m_initialTailSync)
 		{
-			m_isFirstDispatchHandled = true;
+			m_hasPositiveSize = true;
 		}
 
 		TryStartInitialTail();
@@ -312,7 +312,7 @@ public class MainPage : ContentPage
 			// positive size and the first real contacts data has arrived. These can come in either
 			// order and from different threads, so both flags and the started flag are read and
 			// set under one lock. Only one caller can pass this check.
-			if (!m_isFirstDispatchHandled || !m_isInitialContactsDataUpdated || m_isInitialTailStarted)
+			if (!m_hasPositiveSize || !m_isInitialContactsDataUpdated || m_isInitialTailStarted)
 				return;
 
 			m_isInitialTailStarted = true;
@@ -328,7 +328,7 @@ public class MainPage : ContentPage
 		Loaded -= OnLoaded;
 	}
 
-	private bool m_isFirstDispatchHandled;
+	private bool m_hasPositiveSize;
 	private bool m_isInitialContactsDataUpdated;
 	private bool m_isInitialTailStarted;
 	private readonly object m_initialTailSync = new object();
