@@ -107,18 +107,18 @@ namespace GalteVan.Communicator.Platforms.Windows.VirtualWindows
 				}
 				else if(args.MessageId is 0x24/*36*/)	// WM_GETMINMAXINFO
 				{
-					var window2 = window?.GetWindow() as BaseWindow;
-					if(window2 != null) {
+					var baseWindow = window?.GetWindow() as BaseWindow;
+					if(baseWindow != null) {
 						var info = Marshal.PtrToStructure<MINMAXINFO>(args.LParam);
 
-						var dpi = window2.DisplayDensity;
+						var dpi = baseWindow.DisplayDensity;
 						
 						// Minimum sizes only grow the system values and maximum sizes are limited
 						// to 0..system maximum, so the window stays within what the system allows.
-						var minX = Math.Max(window2.MinimumSize.GetWidth(dpi), info.ptMinTrackSize.X);
-						var minY = Math.Max(window2.MinimumSize.GetHeight(dpi), info.ptMinTrackSize.Y);
-						var maxX = Math.Clamp(window2.MaximumSize.GetWidth(dpi), 0, info.ptMaxTrackSize.X);
-						var maxY = Math.Clamp(window2.MaximumSize.GetHeight(dpi), 0, info.ptMaxTrackSize.Y);
+						var minX = Math.Max(baseWindow.MinimumSize.GetWidth(dpi), info.ptMinTrackSize.X);
+						var minY = Math.Max(baseWindow.MinimumSize.GetHeight(dpi), info.ptMinTrackSize.Y);
+						var maxX = Math.Clamp(baseWindow.MaximumSize.GetWidth(dpi), 0, info.ptMaxTrackSize.X);
+						var maxY = Math.Clamp(baseWindow.MaximumSize.GetHeight(dpi), 0, info.ptMaxTrackSize.Y);
 						
 						info.ptMinTrackSize.X = minX;
 						info.ptMinTrackSize.Y = minY;
