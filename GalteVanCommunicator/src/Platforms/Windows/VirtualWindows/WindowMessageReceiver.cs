@@ -161,7 +161,7 @@ namespace GalteVan.Communicator.Platforms.Windows.VirtualWindows
 					var copyData = Marshal.PtrToStructure<COPYDATASTRUCT>(args.LParam); 
 					// Only data tagged 256 is treated as an ANSI start link; other WM_COPYDATA
 					// payloads are ignored.
-					if(copyData.dwData == 256)
+					if(copyData.dwData == WindowMessageHelper.DATA_ARGUMENT)
 					{
 						var startLink = Marshal.PtrToStringAnsi(copyData.lpData);
 						if(!string.IsNullOrEmpty(startLink))
