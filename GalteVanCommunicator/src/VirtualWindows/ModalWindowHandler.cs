@@ -13,7 +13,7 @@ namespace GalteVan.Communicator.VirtualWindows
 {
     public class ModalWindowHandler : BaseWindowHandler
     {
-        private nint m_parentWindowHandler;
+        private nint m_parentWindowHandle;
         private bool m_restoreActivationAfterOpen;
 
         protected override CoreWindowsWindow CreatePlatformElement()
@@ -30,7 +30,7 @@ namespace GalteVan.Communicator.VirtualWindows
             }
 
             // Zero marks that no parent was disabled, so OnWindowClosed leaves every window alone.
-            m_parentWindowHandler = IntPtr.Zero;
+            m_parentWindowHandle = IntPtr.Zero;
 
             if (window.IsModal && windowHandle != IntPtr.Zero)
             {
@@ -50,7 +50,7 @@ namespace GalteVan.Communicator.VirtualWindows
                     {
                     }
                 }
-                m_parentWindowHandler = parent;
+                m_parentWindowHandle = parent;
                 // The parent stays disabled until this window closes, and OnWindowClosed
                 // re-enables it.
                 User32.EnableWindow(parent, false);
@@ -129,11 +129,11 @@ namespace GalteVan.Communicator.VirtualWindows
         {
             try
             {
-                if (m_parentWindowHandler != IntPtr.Zero)
+                if (m_parentWindowHandle != IntPtr.Zero)
                 {
                     // Undoes the EnableWindow(false) from CreatePlatformElement so the parent
                     // accepts input again.
-                    User32.EnableWindow(m_parentWindowHandler, true);
+                    User32.EnableWindow(m_parentWindowHandle, true);
                 }
             }
             catch (Exception ex)
