@@ -18,7 +18,7 @@ public static class Program
     }
 
     private static char[] m_windowTitleBuffer;
-    private static nint m_openWindowHandler;
+    private static nint m_openWindowHandle;
 
     [DllImport("Microsoft.ui.xaml.dll")]
     [DefaultDllImportSearchPaths(DllImportSearchPath.SafeDirectories)]
@@ -32,7 +32,7 @@ public static class Program
         if (CheckRunProcess())
         {
             if (args.Length > 0 && !string.IsNullOrWhiteSpace(args[0]))
-                WindowMessageHelper.SendArgument(m_openWindowHandler, args[0]);
+                WindowMessageHelper.SendArgument(m_openWindowHandle, args[0]);
 
             return;
         }
@@ -107,7 +107,7 @@ public static class Program
                 return true; //  Не наше окно - продолжаем
         }
 
-        m_openWindowHandler = hwnd;
+        m_openWindowHandle = hwnd;
 
         User32.ShowWindow(hwnd, User32.SW_NORMAL);
         // Returning false stops enumeration once the window is found.
