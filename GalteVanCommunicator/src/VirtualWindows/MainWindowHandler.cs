@@ -372,13 +372,13 @@ internal class MainWindowHandler : BaseWindowHandler
             // or maximized never replace the user's normal bounds.
             if (presenter is not null && presenter.State == OverlappedPresenterState.Restored)
             {
-                var eMov = appWindow.Position;
+                var position = appWindow.Position;
                 var eApsize = appWindow.Size;
                 var dPI = platformView.GetDisplayDensity();
 
-                if (mainWindow.Position.X != eMov.X || mainWindow.Position.Y != eMov.Y)
+                if (mainWindow.Position.X != position.X || mainWindow.Position.Y != position.Y)
                 {
-                    mainWindow.Position = new BusinessLogic.Models.Settings.WindowPosition(eMov.X, eMov.Y);
+                    mainWindow.Position = new BusinessLogic.Models.Settings.WindowPosition(position.X, position.Y);
                 }
             }
 
@@ -600,9 +600,9 @@ internal class MainWindowHandler : BaseWindowHandler
             return;
         }
 
-        var eMov = appWindow.Position;
-        var x = eMov.X;
-        var y = eMov.Y;
+        var position = appWindow.Position;
+        var x = position.X;
+        var y = position.Y;
 
         var appSettings = m_settingService.ApplicationSettings;
 
