@@ -66,7 +66,7 @@ public static class Program
                             EnumWindowsParams enumWindowsParams = new EnumWindowsParams() { ProcessId = process.Id };
                             // The result of enumeration is ignored; an instance is reported as
                             // running even if no window matched.
-                            bool result = User32.EnumWindows(EnumWindows, &enumWindowsParams);
+                            User32.EnumWindows(EnumWindows, &enumWindowsParams);
                             return true;
                         }
                     }
