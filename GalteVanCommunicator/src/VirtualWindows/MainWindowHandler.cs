@@ -373,8 +373,6 @@ internal class MainWindowHandler : BaseWindowHandler
             if (presenter is not null && presenter.State == OverlappedPresenterState.Restored)
             {
                 var position = appWindow.Position;
-                var eApsize = appWindow.Size;
-                var dPI = platformView.GetDisplayDensity();
 
                 if (mainWindow.Position.X != position.X || mainWindow.Position.Y != position.Y)
                 {
@@ -613,7 +611,6 @@ internal class MainWindowHandler : BaseWindowHandler
             if (!appSettings.MainWindowPosition.HasValue ||
                 (appSettings.MainWindowPosition.Value.X != x || appSettings.MainWindowPosition.Value.Y != y))
             {
-                var dpi = platformView.GetDisplayDensity();
                 mainWindow.Logger?.LogInformation($"Save main window position to settings: ({x}, {y}), Default: ({mainWindow.DefaultPosition.ToString()}");
 
                 m_settingService.UpdateCommonSettings(settings =>
