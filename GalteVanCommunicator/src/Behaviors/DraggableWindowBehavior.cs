@@ -134,8 +134,6 @@ internal class DraggableWindowBehavior : Behavior<WindowPage>
 			{
 				m_positionWasChanged = false;
 
-				Microsoft.UI.Windowing.AppWindow appWindow = m_platformWindow.GetAppWindow();
-
 				DraggingFinished?.Invoke(m_page, System.EventArgs.Empty);
 			}
 		}
