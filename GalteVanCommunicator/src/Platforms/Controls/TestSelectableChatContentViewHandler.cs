@@ -38,14 +38,14 @@ class TestSelectableChatContentViewHandler : ViewHandler<TestSelectableChatConte
 
     protected override RichTextBlock CreatePlatformView()
     {
-        RichTextBlock richTextBlock1 = new RichTextBlock()
+        RichTextBlock richTextBlock = new RichTextBlock()
         {
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
         // Every resize recomputes header bar widths and the measured run, since both depend on
         // where text wraps.
-        richTextBlock1.SizeChanged += OnPlatformViewSizeChanged;
-        return richTextBlock1;
+        richTextBlock.SizeChanged += OnPlatformViewSizeChanged;
+        return richTextBlock;
     }
 
     protected override void ConnectHandler(RichTextBlock platformView)
