@@ -151,7 +151,7 @@ namespace GalteVan.Communicator.BusinessLogic.UsbPhones
                     m_logger.LogError(exc, "Failed to log pressed button in Plantronics usb phone");
                 }
 
-				var troubleButtonWithHook = args.Report.ActivatedBooleanControls.Any(control => control.UsageId == HID_USAGE_HOOK_SWITCH);
+				var hookState = args.Report.ActivatedBooleanControls.Any(control => control.UsageId == HID_USAGE_HOOK_SWITCH);
 				UsbPhoneButton button = UsbPhoneButton.Unknown;
                 // The first report after an unknown initial state only records the hook state and
                 // raises no Receiver/NoReceiver button, so plugging in a headset already off-hook
@@ -161,18 +161,18 @@ namespace GalteVan.Communicator.BusinessLogic.UsbPhones
                     m_logger?.LogInformation(
                         "[USB phone '{Phone}'] hook state synchronized from input: hookOn={HookOn}, callAction=false",
                         Info.Name,
-                        troubleButtonWithHook);
+                        hookState);
                 }
-                else if (troubleButtonWithHook != IsHookOn)
+                else if (hookState != IsHookOn)
                 {
-                    button = troubleButtonWithHook
+                    button = hookState
                         ? UsbPhoneButton.Receiver
                         : UsbPhoneButton.NoReceiver;
                 }
                 // Hook state follows whether the hook-switch usage is among the activated
                 // controls, so a report with no hook usage means hook off, even when it only
                 // carries a keypad press.
-                IsHookOn = troubleButtonWithHook;
+                IsHookOn = hookState;
                 m_hookStateKnown = true;
 
                 var currentButton = UsbPhoneButton.Unknown;
@@ -242,7 +242,7 @@ namespace GalteVan.Communicator.BusinessLogic.UsbPhones
 					currentButton = button;
 				}
 
-				m_logger.LogInformation("Parsed button: {Button}, key={Key:x}, hookOn={HookOn}", currentButton, usbActionCode, troubleButtonWithHook);
+				m_logger.LogInformation("Parsed button: {Button}, key={Key:x}, hookOn={HookOn}", currentButton, usbActionCode, hookState);
 
 				if (currentButton != UsbPhoneButton.Unknown)
 				{

@@ -372,7 +372,7 @@ namespace GalteVan.Communicator.BusinessLogic.UsbPhones
 		protected static byte GetUsageIndex(DisplayField field)
 		{
 			byte index = 0;
-			for (ushort tmpField = (ushort)field; tmpField > 0; tmpField >>= 1)
+			for (ushort value = (ushort)field; value > 0; value >>= 1)
 				index++;
 			return index;
 		}
@@ -631,20 +631,20 @@ namespace GalteVan.Communicator.BusinessLogic.UsbPhones
 				{
 					m_logger?.LogTrace($"[USB phone '{Info.Name}'] set text '{text}'");
 					byte[] textSrc = System.Text.Encoding.Unicode.GetBytes(text); // сюда конвертнули нашу Unicode строчку
-					int m = 0; // текущая позиция
-					int num = textSrc.Length;
-					bool flag = false;
-					while (!flag)
+					int position = 0; // текущая позиция
+					int length = textSrc.Length;
+					bool isLast = false;
+					while (!isLast)
 					{
-						flag = (m + TextBlockSize) > num;
+						isLast = (position + TextBlockSize) > length;
 						var data = CreateOutputReport(ReportId.TextSet);
 						if (data is null)
 							return false;
 
-						data[1] = (byte)(flag ? 0x80 : 0x00);	// EndOfText
-						Array.Copy(textSrc, m, data, 2, flag ? (num - m) : TextBlockSize);
+						data[1] = (byte)(isLast ? 0x80 : 0x00);	// EndOfText
+						Array.Copy(textSrc, position, data, 2, isLast ? (length - position) : TextBlockSize);
 						m_commands.Enqueue(new HidCommand() { CommandType = HidCommandType.Output, Data = data });
-						m += TextBlockSize;
+						position += TextBlockSize;
 					}
 
 					return true;
