@@ -6,8 +6,8 @@ using System.Threading.Tasks;
 using Windows.Devices.HumanInterfaceDevice;
 using Windows.Storage.Streams;
 using Microsoft.Extensions.Logging;
-using CD = GalteVan.Communicator.BusinessLogic;
-using SD = GalteVan.Communicator.Platforms.Windows;
+using GalteVan.Communicator.BusinessLogic.Execution;
+using GalteVan.Communicator.Platforms.Windows.UsbPhones.Devices;
 
 namespace GalteVan.Communicator.BusinessLogic.UsbPhones
 {
@@ -37,7 +37,7 @@ namespace GalteVan.Communicator.BusinessLogic.UsbPhones
         /// </summary>
         private DateTime m_timeScreenRefreshDatetime = DateTime.UtcNow;
 
-		public UsbPhonePlantronicsShared(SD::UsbPhones.Devices.HidHandleCommandService hidHandleCommandService, CD::Execution.Jobs jobs, ILogger logger)
+		public UsbPhonePlantronicsShared(HidHandleCommandService hidHandleCommandService, Jobs jobs, ILogger logger)
 			: base(hidHandleCommandService, jobs, logger)
 		{
 		}
@@ -46,7 +46,7 @@ namespace GalteVan.Communicator.BusinessLogic.UsbPhones
 		/// Two independent timers: the display refresh uses the base class period, and status, date
 		/// and time are rewritten every 2000 ms.
 		/// </summary>
-		protected override async System.Threading.Tasks.Task ProcessTimeoutsAsync()
+		protected override async Task ProcessTimeoutsAsync()
         {
             // Если настало время обновить дисплей - обновляем
             if (DateTime.UtcNow - m_timeScreenRefresh > TimeSpan.FromMilliseconds(TIMEOUT_SCREEN_REFRESH))
@@ -63,7 +63,7 @@ namespace GalteVan.Communicator.BusinessLogic.UsbPhones
             }
         }
 
-		protected override async System.Threading.Tasks.Task InitializeInputStateAsync(HidDevice hidDevice)
+		protected override async Task InitializeInputStateAsync(HidDevice hidDevice)
 		{
 			// Cleared before reading so a failed or skipped read leaves the state unknown and the
 			// next input report synchronizes it.
