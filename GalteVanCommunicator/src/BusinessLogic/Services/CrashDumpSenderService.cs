@@ -419,7 +419,7 @@ public class CrashDumpSenderService
 
 		// ArrayPool may return a larger array than asked for, so only the first bytesWritten bytes
 		// are hashed.
-		var objArray = ArrayPool<byte>.Shared.Rent(sizeValue);
+		var hashInput = ArrayPool<byte>.Shared.Rent(sizeValue);
 		// An MD5 digest is 16 bytes, so hashLength is 16 and the result is 32 upper-case hex
 		// characters.
 		var rented = ArrayPool<byte>.Shared.Rent(16);
@@ -427,27 +427,27 @@ public class CrashDumpSenderService
 		try
 		{
 			int bytesWritten = 0;
-			bytesWritten += Encoding.UTF8.GetBytes(crashModel.AppVersion, 0, crashModel.AppVersion.Length, objArray, bytesWritten);
-			bytesWritten += Encoding.UTF8.GetBytes(crashModel.OsVersion, 0, crashModel.OsVersion.Length, objArray, bytesWritten);
-			bytesWritten += Encoding.UTF8.GetBytes(crashModel.ExceptionType, 0, crashModel.ExceptionType.Length, objArray, bytesWritten);
-			bytesWritten += Encoding.UTF8.GetBytes(exceptionText, 0, exceptionText.Length, objArray, bytesWritten);
+			bytesWritten += Encoding.UTF8.GetBytes(crashModel.AppVersion, 0, crashModel.AppVersion.Length, hashInput, bytesWritten);
+			bytesWritten += Encoding.UTF8.GetBytes(crashModel.OsVersion, 0, crashModel.OsVersion.Length, hashInput, bytesWritten);
+			bytesWritten += Encoding.UTF8.GetBytes(crashModel.ExceptionType, 0, crashModel.ExceptionType.Length, hashInput, bytesWritten);
+			bytesWritten += Encoding.UTF8.GetBytes(exceptionText, 0, exceptionText.Length, hashInput, bytesWritten);
 			if (crashModel.HashKey?.Length > 0)
 			{
-				bytesWritten += Encoding.UTF8.GetBytes(crashModel.HashKey, 0, crashModel.HashKey.Length, objArray, bytesWritten);
+				bytesWritten += Encoding.UTF8.GetBytes(crashModel.HashKey, 0, crashModel.HashKey.Length, hashInput, bytesWritten);
 			}
 
 			// BitConverter writes the build in machine byte order, so the hash depends on the
 			// endianness of the host.
-			System.BitConverter.TryWriteBytes(objArray.AsSpan(bytesWritten, 4), crashModel.AppBuild);
+			System.BitConverter.TryWriteBytes(hashInput.AsSpan(bytesWritten, 4), crashModel.AppBuild);
 			bytesWritten += 4;
 
-			md5.TryComputeHash(objArray.AsSpan(0, bytesWritten), rented.AsSpan(), out int hashLength);
+			md5.TryComputeHash(hashInput.AsSpan(0, bytesWritten), rented.AsSpan(), out int hashLength);
 
 			result = Convert.ToHexString(rented, 0, hashLength);
 		}
 		finally
 		{
-			ArrayPool<byte>.Shared.Return(objArray);
+			ArrayPool<byte>.Shared.Return(hashInput);
 			ArrayPool<byte>.Shared.Return(rented);
 		}
 

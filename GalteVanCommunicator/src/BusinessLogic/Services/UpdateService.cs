@@ -587,8 +587,8 @@ public class UpdateService
 
     private bool IsOldSdk()
     {
-        string sdkVersion = Path.Combine(DirectoryHelper.BinaryDirectory, "Microsoft.Windows.SDK.NET.dll");
-        FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(sdkVersion);
+        string sdkPath = Path.Combine(DirectoryHelper.BinaryDirectory, "Microsoft.Windows.SDK.NET.dll");
+        FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(sdkPath);
         if (versionInfo.FileMajorPart == 10 && versionInfo.FileMinorPart == 0 &&
             versionInfo.FileBuildPart == 19041 && versionInfo.FilePrivatePart < 43)
         {
