@@ -60,7 +60,7 @@ public class GalteVanHttpClient
 
         m_host = host;
         m_baseUrl = "https://" + host;
-        CheckTextServerHost();
+        CheckTestServerHost();
     }
 
     public void SetBuild(int build)
@@ -790,7 +790,7 @@ public class GalteVanHttpClient
             m_logoutTokenSource = logoutCancellationTokenSource;
             m_httpClientHandler = httpClientHandler;
             m_httpClient = httpClient;
-            CheckTextServerHost();
+            CheckTestServerHost();
 
             return (httpClient, httpClientHandler, m_logoutTokenSource.Token);
         }
@@ -982,7 +982,7 @@ public class GalteVanHttpClient
         return true;
     }
 
-    private void CheckTextServerHost()
+    private void CheckTestServerHost()
     {
         if (m_host == "testhost.example")
         {
