@@ -58,9 +58,7 @@ public class CollectionLayoutMetricsService
 		double macCatalystValue,
 		double scale)
 	{
-		double value = defaultValue;
-
-		return value;
+		return defaultValue;
 	}
 
 	private static double GetTextScale()

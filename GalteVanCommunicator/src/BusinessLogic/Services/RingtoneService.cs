@@ -212,7 +212,7 @@ public class RingtoneService : IAsyncDisposable
     {
         try
         {
-            if (waveType == WaveFileType.None || deviceId == null!)
+            if (waveType == WaveFileType.None || deviceId == null)
                 return null;
 
             if (m_waveTypeToWavePlayerMap.TryGetValue(waveType, out var player))
@@ -245,7 +245,7 @@ public class RingtoneService : IAsyncDisposable
     {
         try
         {
-            if (waveType == WaveFileType.None || deviceId == null!)
+            if (waveType == WaveFileType.None || deviceId == null)
                 return null;
 
             byte[] ringtoneBytes;

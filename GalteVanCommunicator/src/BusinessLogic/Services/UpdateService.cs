@@ -516,14 +516,13 @@ public class UpdateService
                 continue;
             }
 
-            string packagesText = packageListPath;
             try
             {
-                string text = File.ReadAllText(packagesText);
+                string text = File.ReadAllText(packageListPath);
                 IReadOnlyList<UpdatePackageInfo> packages = ParsePackages(text);
                 if (packages == null || packages.Count == 0)
                 {
-                    m_logger?.LogError($"Failed to updated. Failed to parse packages from '{packagesText}'");
+                    m_logger?.LogError($"Failed to updated. Failed to parse packages from '{packageListPath}'");
                     Directory.Delete(directory, true);
                     continue;
                 }
@@ -537,7 +536,7 @@ public class UpdateService
             }
             catch (Exception ex)
             {
-                m_logger?.LogError(ex, "Failed to read " + packagesText);
+                m_logger?.LogError(ex, "Failed to read " + packageListPath);
                 try
                 {
                     Directory.Delete(directory, true);
