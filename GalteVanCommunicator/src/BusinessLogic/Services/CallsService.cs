@@ -425,7 +425,7 @@ public class CallsService
                 string title = "";
                 // Only module 1 is resolved through the user directory; other modules use only the
                 // names carried on the participant.
-                if (callParticipant.ModuleId == 1)
+                if (callParticipant.ModuleId == Modules.SERVER)
                 {
                     var user2 = m_userService.GetUser(callParticipant.ParticipantId);
                     if (!String.IsNullOrEmpty(user2?.Name))

@@ -824,7 +824,7 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 						}
 					}
 					// Process history items for chat-related events
-					var chatHistoryItems = historyResult.History.Where(i => i.ModuleId == 19);
+					var chatHistoryItems = historyResult.History.Where(i => i.ModuleId == Modules.CHAT);
 					foreach (var chatItem in chatHistoryItems)
 					{
 						try

@@ -11,6 +11,7 @@ using System.Text;
 using System.Threading.Tasks;
 using GalteVan.Communicator.BusinessLogic.Execution;
 using GalteVan.Communicator.BusinessLogic.Helpers;
+using GalteVan.Communicator.BusinessLogic.Models;
 using GalteVan.Communicator.BusinessLogic.Models.Events;
 using GalteVan.Communicator.BusinessLogic.Models.History;
 using GalteVan.Communicator.BusinessLogic.Storages;
@@ -166,7 +167,7 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 						return;
 
 					// Modules 27 and 19 never appear in the feed.
-					if (historyItem.ModuleId == 27 || historyItem.ModuleId == 19)
+					if (historyItem.ModuleId == Modules.TELEPHONY || historyItem.ModuleId == Modules.CHAT)
 						continue;
 
 					if (!long.TryParse(historyItem.RecordId, out long recordId))

@@ -1,4 +1,5 @@
 using GalteVan.Communicator.BusinessLogic.Execution;
+using GalteVan.Communicator.BusinessLogic.Models;
 using GalteVan.Communicator.BusinessLogic.Models.History;
 using GalteVan.Communicator.BusinessLogic.Models.Notifications;
 using GalteVan.Communicator.BusinessLogic.NetworkClients;
@@ -47,7 +48,7 @@ public class NotificationService
                     return;
                 }
 
-                if (historyItem.ModuleId == 1)
+                if (historyItem.ModuleId == Modules.SERVER)
                 {
                     ProcessServerModuleNotification(historyItem);
                 }
@@ -63,10 +64,10 @@ public class NotificationService
     {
         try
         {
-            if (historyItem.ModuleId == 1 && 
+            if (historyItem.ModuleId == Modules.SERVER && 
                 int.TryParse(historyItem.TypeId, out int serverModuleEventType) &&
                 Enum.IsDefined(typeof(ServerChangeTypes), serverModuleEventType) &&
-                serverModuleEventType == 2)
+                serverModuleEventType == (int)ServerChangeTypes.UserChanged)
             {
                 m_jobs.Add("UpdateUserAsync", UpdateUserAsync(historyItem));
             }

@@ -51,7 +51,7 @@ public class CallsJournalItem
 
         // With an Extended first participant in module 1 carrying the current user's id, the call
         // is incoming only if the current user also appears later as a User.
-        if (first.Type == ParticipantType.Extended && first.ModuleId == 1 && first.Id == currentUserId)
+        if (first.Type == ParticipantType.Extended && first.ModuleId == Modules.SERVER && first.Id == currentUserId)
         {
             for (int i = 1; i < Parts.Length; i++)
             {
