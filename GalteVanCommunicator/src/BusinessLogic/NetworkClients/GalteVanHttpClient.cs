@@ -796,7 +796,7 @@ public class GalteVanHttpClient
         }
     }
 
-    private Task<ActionResult<T>> GetAsync<T>(string url, CancellationToken cancellationToken, int timeout = 20)
+    private Task<ActionResult<T>> GetAsync<T>(string url, CancellationToken cancellationToken, int timeout = DEFAULT_REQUEST_TIMEOUT_SECONDS)
     {
         return SendAsync<T>(HttpMethod.Get, url, null, cancellationToken, null, timeout, true);
     }
@@ -806,7 +806,7 @@ public class GalteVanHttpClient
         IEnumerable<KeyValuePair<string, string>> postData,
         CancellationToken cancellationToken,
         IEnumerable<KeyValuePair<string, string>> headers = null,
-        int timeout = 20,
+        int timeout = DEFAULT_REQUEST_TIMEOUT_SECONDS,
         bool logTimeoutError = true)
     {
         return SendAsync<T>(HttpMethod.Post, url, postData, cancellationToken, headers, timeout, logTimeoutError);
