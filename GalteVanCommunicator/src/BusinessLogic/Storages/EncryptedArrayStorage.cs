@@ -101,7 +101,7 @@ public partial class EncryptedArrayStorage
 
                 // The 16 spare bytes leave room for encryption to pad the data to a block
                 // boundary, since Encrypt works in place on this buffer.
-                buffer = ArrayPool<byte>.Shared.Rent(totalLength + 16);
+                buffer = ArrayPool<byte>.Shared.Rent(totalLength + CryptoService.BLOCK_SIZE);
 
                 for (int i = 0; i < items.Count; i++)
                 {

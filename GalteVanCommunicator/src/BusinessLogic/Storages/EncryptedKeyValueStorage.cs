@@ -73,8 +73,8 @@ public partial class EncryptedKeyValueStorage<TKey> : IDisposable where TKey : u
 
 		// Keys above 48 bytes are rejected here, so the rest of the storage can rely on this fixed
 		// upper bound.
-		if (m_keyLength > 48)
-			throw new NotSupportedException($"Incorrect key type {typeof(TKey).FullName}. Length is {m_keyLength} bytes but must not exceed {48}");
+		if (m_keyLength > EncryptedKeyValueStorageBlob.KeySize)
+			throw new NotSupportedException($"Incorrect key type {typeof(TKey).FullName}. Length is {m_keyLength} bytes but must not exceed {EncryptedKeyValueStorageBlob.KeySize}");
 
 		m_isDisposed = 0;
 	}
@@ -408,7 +408,7 @@ public partial class EncryptedKeyValueStorage<TKey> : IDisposable where TKey : u
 
 			m_header = new EncryptedKeyValueStorageHeader
 			{
-				MagicNumber = 11728185637297358967ul,
+				MagicNumber = HeaderMagicNumber,
 				Version = m_version
 			};
 			// The header is filled with the user hash and IV before it is encrypted and written.
@@ -578,7 +578,7 @@ public partial class EncryptedKeyValueStorage<TKey> : IDisposable where TKey : u
 		{
 			// A blob holds at most 127 entries; reaching that count chains a new blob before
 			// writing.
-			if (m_currentBlob.Count >= 127)
+			if (m_currentBlob.Count >= EncryptedKeyValueStorageBlob.MaxCount)
 			{
 				if (!await CreateNewBlobAsync(fileStream, bufferArray).ConfigureAwait(false))
 					return;
@@ -690,7 +690,7 @@ public partial class EncryptedKeyValueStorage<TKey> : IDisposable where TKey : u
 
 		var newBlob = new EncryptedKeyValueStorageBlob
 		{
-			MagicNumber = 1885667171979197067ul,
+			MagicNumber = BlobMagicNumber,
 			NextOffset = 0,
 			Count = 0
 		};
