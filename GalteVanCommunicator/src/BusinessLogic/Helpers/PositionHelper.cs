@@ -63,10 +63,10 @@ public static class PositionHelper
 			WindowPosition position = newPosition.Value;
 			WindowSize size = newSize.Value;
 			Rect totalBound = info.TotalBound;
-			if (!(position.X < totalBound.Left - 10.0)
-				&& !(position.X + size.GetWidth(info.GetDensity(newPosition.Value)) > totalBound.Right + 10.0)
-				&& !(position.Y < totalBound.Top - 10.0)
-				&& !(position.Y + size.GetHeight(info.GetDensity(newPosition.Value)) > totalBound.Bottom + 10.0))
+			if (!(position.X < totalBound.Left - ALLOWABLE_POSITION_OFFSET)
+				&& !(position.X + size.GetWidth(info.GetDensity(newPosition.Value)) > totalBound.Right + ALLOWABLE_POSITION_OFFSET)
+				&& !(position.Y < totalBound.Top - ALLOWABLE_POSITION_OFFSET)
+				&& !(position.Y + size.GetHeight(info.GetDensity(newPosition.Value)) > totalBound.Bottom + ALLOWABLE_POSITION_OFFSET))
 			{
 				return (newSize.Value, newPosition.Value);
 			}
