@@ -154,9 +154,9 @@ public static class PositionHelper
 		Rect bounds = GetBounds(element);
 		WinApi.User32.GetCursorPos(out var point);
 		Double density = DisplayHelper.GetInfo().GetDensity(new Point(bounds.X, bounds.Y));
-		if ((Double)point.X >= bounds.X && (Double)point.Y >= bounds.Y && (Double)point.X < bounds.X + (Double)bounds.Width * density)
+		if ((Double)point.X >= bounds.X && (Double)point.Y >= bounds.Y && (Double)point.X < bounds.X + bounds.Width * density)
 		{
-			return (Double)point.Y < bounds.Y + (Double)bounds.Height * density;
+			return (Double)point.Y < bounds.Y + bounds.Height * density;
 		}
 		return false;
 #else

@@ -53,7 +53,7 @@ namespace GalteVan.Communicator.BusinessLogic.Images
                 width = Max(0, width - padding.Left - padding.Right);
                 height = Max(0, height - padding.Top - padding.Bottom);
 
-                var source = SvgConverter.Get(fileImageSource.File!, (double)width, (double)height, scale);
+                var source = SvgConverter.Get(fileImageSource.File!, width, height, scale);
                 return base.GetImageSourceAsync((Microsoft.Maui.IImageSource)source, scale, cancellationToken);
             }
             catch (Exception ex)
