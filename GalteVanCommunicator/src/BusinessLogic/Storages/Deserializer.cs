@@ -238,8 +238,7 @@ namespace GalteVan.Communicator.BusinessLogic.Storages
         {
             // The value is a Windows file time in UTC; an invalid read returns 0, which gives 1
             // January 1601 UTC.
-            var result = DateTime.FromFileTimeUtc(GetLong());
-            return result;
+            return DateTime.FromFileTimeUtc(GetLong());
         }
 
         /// <summary>

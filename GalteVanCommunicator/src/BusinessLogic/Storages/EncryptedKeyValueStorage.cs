@@ -275,8 +275,7 @@ public partial class EncryptedKeyValueStorage<TKey> : IDisposable where TKey : u
 					return false;
 				}
 
-				var read = await fileStream.ReadAsync(arrayBuffer, 0, m_decryptedPrefix.Length, cancellationToken).ConfigureAwait(false);
-				decryptedPrefixReadCount = read;
+				decryptedPrefixReadCount = await fileStream.ReadAsync(arrayBuffer, 0, m_decryptedPrefix.Length, cancellationToken).ConfigureAwait(false);
 				if (decryptedPrefixReadCount != m_decryptedPrefix.Length)
 				{
 					m_logger.LogError($"Failed to read {m_nameToLog} header from {m_filePath}. Failed to read the decrypted prefix");
@@ -636,9 +635,7 @@ public partial class EncryptedKeyValueStorage<TKey> : IDisposable where TKey : u
 				// reads back.
 				var ptr = new ReadOnlySpan<byte>(pHeader, 64);
 
-				var encryptedSize = m_cryptoService.Encrypt(ptr, buffer, PaddingMode.Zeros);
-
-				return encryptedSize;
+				return m_cryptoService.Encrypt(ptr, buffer, PaddingMode.Zeros);
 			}
 		}
 	}
