@@ -352,11 +352,11 @@ public partial class EncryptedArrayStorage
 
             // The stream is now positioned just past the prefix, or at the start when there is no
             // prefix.
-            int bytesNeeded = await fileStream.ReadAsync(buffer, 0, HeaderSize, cancellationToken).ConfigureAwait(false);
+            int headerReadCount = await fileStream.ReadAsync(buffer, 0, HeaderSize, cancellationToken).ConfigureAwait(false);
 
-            if (bytesNeeded != HeaderSize)
+            if (headerReadCount != HeaderSize)
             {
-                m_logger.LogError($"Failed to read {m_nameToLog} header from {m_filePath}. Read only {bytesNeeded} bites");
+                m_logger.LogError($"Failed to read {m_nameToLog} header from {m_filePath}. Read only {headerReadCount} bites");
                 await fileStream.DisposeAsync().ConfigureAwait(false);
                 return false;
             }

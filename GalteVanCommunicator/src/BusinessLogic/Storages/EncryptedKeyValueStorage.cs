@@ -681,9 +681,9 @@ public partial class EncryptedKeyValueStorage<TKey> : IDisposable where TKey : u
 	/// </summary>
 	private async ValueTask<bool> CreateNewBlobAsync(FileStream fileStream, byte[] arrayBuffer)
 	{
-		bool ifFirstBlob;
+		bool isFirstBlob;
 		lock (m_blobIV)
-			ifFirstBlob = m_blobIV.Count <= 0;
+			isFirstBlob = m_blobIV.Count <= 0;
 
 		var newBlob = new EncryptedKeyValueStorageBlob
 		{
@@ -707,7 +707,7 @@ public partial class EncryptedKeyValueStorage<TKey> : IDisposable where TKey : u
 
 		// The previous blob is linked to the new one only after the new blob is on disk, so the
 		// chain never points to missing bytes.
-		if (!ifFirstBlob)
+		if (!isFirstBlob)
 		{
 			m_currentBlob.NextOffset = newBlobOffset;
 			if (!await SaveCurrentBlobAsync(arrayBuffer).ConfigureAwait(false))
