@@ -30,10 +30,10 @@ namespace GalteVan.Communicator.BusinessLogic.Images
 #if WINDOWS
         public override Task<IImageSourceServiceResult<Microsoft.UI.Xaml.Media.ImageSource>?> GetImageSourceAsync(Microsoft.Maui.IImageSource imageSource, float scale = 1, CancellationToken cancellationToken = default)
         {
-            if (imageSource is Microsoft.Maui.Controls.FileImageSource fileImageSourceService)
+            if (imageSource is Microsoft.Maui.Controls.FileImageSource fileImageSource)
             {
                 // The match is case-sensitive, so ".SVG" goes to the bitmap loader.
-                if (fileImageSourceService.File?.EndsWith(".svg") == true)
+                if (fileImageSource.File?.EndsWith(".svg") == true)
                 {
                     return m_svgSourceService.GetImageSourceAsync(imageSource, scale, cancellationToken);
                 }

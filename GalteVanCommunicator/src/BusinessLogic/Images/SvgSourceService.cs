@@ -43,9 +43,9 @@ namespace GalteVan.Communicator.BusinessLogic.Images
             {
                 // Without an IView parent, width and height are 0, and that is what the converter
                 // receives.
-                var maxSize = fileImageSource.Parent as Microsoft.Maui.IView;
-                double width = maxSize?.Width ?? 0;
-                double height = maxSize?.Height ?? 0;
+                var parentView = fileImageSource.Parent as Microsoft.Maui.IView;
+                double width = parentView?.Width ?? 0;
+                double height = parentView?.Height ?? 0;
 
                 var padding = (fileImageSource.Parent as IPaddingElement)?.Padding ?? Thickness.Zero;
                 // Padding is subtracted and clamped at zero. For example, a width of 100 with left
