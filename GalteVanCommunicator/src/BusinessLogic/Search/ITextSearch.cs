@@ -94,10 +94,10 @@ public class TextSearch
                         pos += 3;
                     }
                     
-                    (bool isLineSeparatorFound, int offset) = GetLine(pos, end, lastLineChunk, ref line);
+                    (bool isLastLine, int offset) = GetLine(pos, end, lastLineChunk, ref line);
                     // A separator found at the end of the buffer is treated as a partial last
                     // line: it is kept as a chunk, matched, and the loop ends.
-                    if (isLineSeparatorFound)
+                    if (isLastLine)
                     {
                         if (!lastLineChunk.IsEmpty)
                         {
@@ -117,8 +117,8 @@ public class TextSearch
                         lineStartPos = pos - begin;
                     }
                     
-                    (_, bool isFound) = PerformLine(line, bm, lineStartPos);
-                    if (isFound)
+                    (_, bool isSearchComplete) = PerformLine(line, bm, lineStartPos);
+                    if (isSearchComplete)
                     {
                         return new TextSearchResult(m_resultBuilder.ToString());
                     }
@@ -137,7 +137,7 @@ public class TextSearch
     }
     
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    private unsafe (bool isLineSeparatorFound, int length) GetLine(byte* pos, byte* end, ReadOnlySpan<byte> startLineChunk, ref ReadOnlySpan<byte> line)
+    private unsafe (bool isLastLine, int length) GetLine(byte* pos, byte* end, ReadOnlySpan<byte> startLineChunk, ref ReadOnlySpan<byte> line)
     {
         byte* lineEnd = pos;
         // Stops before the last separator-length bytes, so a separator is never read past end.
@@ -152,7 +152,7 @@ public class TextSearch
         lineEnd += Math.Min(m_lineSeparator.Length, end - lineEnd);
         int length = (int)(lineEnd - pos);
         line = new ReadOnlySpan<byte>(pos, (int)(lineEnd - pos));
-        bool isWholeLine = lineEnd == end;
+        bool isLastLine = lineEnd == end;
         // A line ending at the buffer end is copied into an array, so the span outlives the pinned
         // input.
         if (lineEnd == end)
@@ -168,13 +168,13 @@ public class TextSearch
             line = fullLine;
         }
 
-        return (isWholeLine, length);
+        return (isLastLine, length);
     }
     
     /// <summary>
     /// Performs the search in the passed string using the search string
     /// </summary>
-    private unsafe (bool isSearchComplete, bool isFound) PerformLine(ReadOnlySpan<byte> line, MemorySearchBM? search, long startLinePosition)
+    private unsafe (bool isFound, bool isSearchComplete) PerformLine(ReadOnlySpan<byte> line, MemorySearchBM? search, long startLinePosition)
     {
         fixed (byte* lineFixedPointer = &line.GetPinnableReference())
         {
