@@ -327,7 +327,7 @@ public class ChatHeaderViewModel : INotifyPropertyChanged, IDisposable
           Topic = m_activeChat.Topic;
           // Chats with GroupId 1 are handled as personal chats, so adding participants is disabled
           // for them as well as for closed chats.
-          IsEnabled = !m_activeChat.IsClosed && m_activeChat.GroupId != 1;
+          IsEnabled = !m_activeChat.IsClosed && m_activeChat.GroupId != ChatConstants.CHAT_GROUP_PERSONAL;
           ChatLinkText = $"#{m_activeChat.Id}";
           UsersString = m_chatService.GetParticipantString(m_activeChat);
           DateString = CalendarHelper.GetTimeString(m_activeChat.Date);
@@ -383,7 +383,7 @@ public class ChatHeaderViewModel : INotifyPropertyChanged, IDisposable
 
       // Personal chat: the participant string becomes the title and the subtitle shows online or
       // last-seen status.
-      if (activeChat.GroupId == 1)
+      if (activeChat.GroupId == ChatConstants.CHAT_GROUP_PERSONAL)
       {
         MobileTitle = UsersString;
         MobileParticipantsSubtitle = null;
@@ -425,7 +425,7 @@ public class ChatHeaderViewModel : INotifyPropertyChanged, IDisposable
     private long GetPersonalParticipantId()
     {
       var activeChat = m_activeChat;
-      if (activeChat?.GroupId != 1)
+      if (activeChat?.GroupId != ChatConstants.CHAT_GROUP_PERSONAL)
       {
         return 0;
       }
@@ -441,7 +441,7 @@ public class ChatHeaderViewModel : INotifyPropertyChanged, IDisposable
 
     private void OnOnlineUsersChanged()
     {
-      if (m_activeChat?.GroupId != 1)
+      if (m_activeChat?.GroupId != ChatConstants.CHAT_GROUP_PERSONAL)
       {
         return;
       }
