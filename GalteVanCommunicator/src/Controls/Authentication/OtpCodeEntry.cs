@@ -30,8 +30,8 @@ public class OtpCodeEntry : ContentView
     public OtpEntry Input { get; }
 
     private const int CELL_SPACING = 16;
-    private readonly Border[] m_cells = new Border[6];
-    private readonly Label[] m_digits = new Label[6];
+    private readonly Border[] m_cells = new Border[OtpCode.LENGTH];
+    private readonly Label[] m_digits = new Label[OtpCode.LENGTH];
 
     /// <summary>
     /// One transparent entry spans all six columns and receives the actual input; the bordered
@@ -63,12 +63,12 @@ public class OtpCodeEntry : ContentView
 
         var overlayGrid = new Grid { ColumnSpacing = CELL_SPACING };
         overlayGrid.Add(Input);
-        Grid.SetColumnSpan(Input, 6);
+        Grid.SetColumnSpan(Input, OtpCode.LENGTH);
 
         var cellFont = Application.Current.Resources.TryGetOrDefault<string>("TextMediumFontFamily");
         var textColor = Application.Current.Resources.TryGetOrDefault<Color>("MainBlack");
 
-        for (var digitIndex = 0; digitIndex < 6; digitIndex++)
+        for (var digitIndex = 0; digitIndex < OtpCode.LENGTH; digitIndex++)
         {
             overlayGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
 
@@ -138,7 +138,7 @@ public class OtpCodeEntry : ContentView
         var lightGrayBrush = new SolidColorBrush(lightGrayColor);
         var blueBrush = new SolidColorBrush(mainBlue);
 
-        for (var index = 0; index < 6; index++)
+        for (var index = 0; index < OtpCode.LENGTH; index++)
         {
             // UpdateCells can run from the Text property default before the constructor has filled
             // the arrays, so unfilled cells are skipped.

@@ -286,9 +286,9 @@ public class CallAvatarViewModel : INotifyPropertyChanged, IDisposable
 
       // With more than six participants, one extra empty slot is appended when there is room, and
       // RestCount counts those beyond six. Example: 9 participants give RestCount 3.
-      if (participants.Length > 6)
+      if (participants.Length > MAX_PHOTOS_COUNT)
       {
-        RestCount = participants.Length - 6;
+        RestCount = participants.Length - MAX_PHOTOS_COUNT;
         IsRestVisible = true;
 
         if (UserPhotoViewModels.Count < 6)

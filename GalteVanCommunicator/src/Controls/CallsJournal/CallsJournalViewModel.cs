@@ -233,7 +233,7 @@ public class CallsJournalViewModel : INotifyPropertyChanged, IDisposable
 			// Pages hold at most 40 calls, counted back from lastCallTime; a page shorter than 40
 			// marks the end of the history.
 			var result = await m_callsJournalService.GetCallsAsync(DateTime.MinValue, lastCallTime!.Value,
-				40, filterText).ConfigureAwait(false);
+				CallsJournalService.CALLS_COUNT_IN_REQUEST, filterText).ConfigureAwait(false);
 
 			// A failed request schedules a retry through the rate limiter, which counts the
 			// failure and may wait before loading again.
@@ -263,7 +263,7 @@ public class CallsJournalViewModel : INotifyPropertyChanged, IDisposable
 					m_lastCallTime = result.Result.Min(c => c.TimeReg);
 				}
 
-				if (result.Result.Length < 40)
+				if (result.Result.Length < CallsJournalService.CALLS_COUNT_IN_REQUEST)
 				{
 					m_isAllLoaded = true;
 				}
@@ -473,7 +473,7 @@ public class CallsJournalViewModel : INotifyPropertyChanged, IDisposable
 			var calendarDate = m_calendarDate;
 
 			var result = await m_callsJournalService.GetCallsAsync(DateTime.MinValue, lastCallTime!.Value,
-				40, filterText).ConfigureAwait(false);
+				CallsJournalService.CALLS_COUNT_IN_REQUEST, filterText).ConfigureAwait(false);
 
 			if (filterText != FilterPanelViewModel.Text ||
 				m_calendarDate != calendarDate)
@@ -587,7 +587,7 @@ public class CallsJournalViewModel : INotifyPropertyChanged, IDisposable
 
 			// Asks for the newest 40 calls matching the search text, up to now.
 			var result = await m_callsJournalService.GetCallsAsync(DateTime.MinValue, DateTime.Now,
-				40, filterText).ConfigureAwait(false);
+				CallsJournalService.CALLS_COUNT_IN_REQUEST, filterText).ConfigureAwait(false);
 
 			if (filterText != FilterPanelViewModel.Text ||
 				m_calendarDate != calendarDate)
@@ -605,7 +605,7 @@ public class CallsJournalViewModel : INotifyPropertyChanged, IDisposable
 				m_lastCallTime = result.Result.Min(c => c.TimeReg);
 			}
 
-			if (result.Result.Length < 40)
+			if (result.Result.Length < CallsJournalService.CALLS_COUNT_IN_REQUEST)
 			{
 				m_isAllLoaded = true;
 			}

@@ -276,7 +276,7 @@ public class ContactCommandsViewModel : IDisposable
 			.ToList();
 		// -1 is collected along with the real department ids, so Collapse All also covers whatever
 		// group that id stands for in the list.
-		departmentIds.Add(-1L);
+		departmentIds.Add(ContactGroupViewModel.DEPARTMENT_ID_FOR_FAVORITES);
 		// Ids of departments that no longer have users are dropped first, so the saved set holds
 		// only current departments plus -1.
 		ToggledDepartmentIds.RemoveWhere(id => !departmentIds.Contains(id));

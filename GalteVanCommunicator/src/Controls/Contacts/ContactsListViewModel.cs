@@ -926,12 +926,12 @@ namespace GalteVan.Communicator.Controls.Contacts
         {
             // -1 is the group id used for the favorites group, so it shares the collapse state
             // with departments through ToggledDepartmentIds.
-            var isToggled = m_contactCommandsViewModel.ToggledDepartmentIds.Contains(-1);
+            var isToggled = m_contactCommandsViewModel.ToggledDepartmentIds.Contains(ContactGroupViewModel.DEPARTMENT_ID_FOR_FAVORITES);
             groupViewModels.Insert(
                 0,
                 new ContactGroupViewModel(
                     "Favorites",
-                    groupId: -1,
+                    groupId: ContactGroupViewModel.DEPARTMENT_ID_FOR_FAVORITES,
                     m_isChatModeEnabled,
                     m_switchParticipantCommand,
                     isToggled

@@ -62,7 +62,7 @@ public class CurrentUserView : Grid
 		{
 			HeightRequest = Application.Current.Resources.TryGetOrDefault<double>("UserPhotoBigSize"),
 			WidthRequest = Application.Current.Resources.TryGetOrDefault<double>("UserPhotoBigSize"),
-			Margin = new Thickness(0, 0, 8, 0)
+			Margin = new Thickness(0, 0, PADDING, 0)
 
 		};
 		// The photo gets its own view model instead of the header's.

@@ -13,7 +13,7 @@ namespace GalteVan.Communicator.Controls.Settings
 		/// Initialize runs.
 		/// </summary>
 		public static readonly BindableProperty NotificationsProperty =
-			BindableProperty.Create(nameof(Notifications), typeof(int), typeof(EventsSettingsViewModel), 1, BindingMode.TwoWay);
+			BindableProperty.Create(nameof(Notifications), typeof(int), typeof(EventsSettingsViewModel), (int)NotificationsType.All, BindingMode.TwoWay);
 
 		public static readonly BindableProperty SoundsEnabledProperty =
 			BindableProperty.Create(nameof(SoundsEnabled), typeof(bool), typeof(EventsSettingsViewModel), true, BindingMode.TwoWay,
