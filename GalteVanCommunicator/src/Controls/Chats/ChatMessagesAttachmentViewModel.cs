@@ -182,8 +182,7 @@ public class ChatMessagesAttachmentViewModel : INotifyPropertyChanged
 			// Get and show image preview.
 			if (m_chatMessageAttachment.Preview != null)
 			{
-				byte[] previewByResult = await m_attachmentService.GetPreviewAsync(m_chatMessageAttachment.Id).ConfigureAwait(false);
-				m_previewBytes = previewByResult;
+				m_previewBytes = await m_attachmentService.GetPreviewAsync(m_chatMessageAttachment.Id).ConfigureAwait(false);
 				if (m_previewBytes != null)
 				{
 					// A factory is used so each image load gets a fresh read-only stream over the

@@ -646,7 +646,7 @@ internal class ChatMessagesGroupView : IDisposable
     {
         try
         {
-            ((Command)m_groupViewModel.TranslateCommand).Execute(!m_groupViewModel.IsTranslated);
+            m_groupViewModel.TranslateCommand.Execute(!m_groupViewModel.IsTranslated);
         }
         catch (Exception ex)
         {

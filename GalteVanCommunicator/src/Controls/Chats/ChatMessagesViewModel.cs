@@ -414,7 +414,7 @@ public class ChatMessagesViewModel : IDisposable
         var messageText = chatMessage.Message.Trim('\r', '\n', ' ');
         var userId = GetMessageUserId(chatMessage);
 
-        var chatMessageItemViewModel = new ChatMessagesItemViewModel(ParseText(chatMessage.Index, messageText, isSystemMessage))
+        return new ChatMessagesItemViewModel(ParseText(chatMessage.Index, messageText, isSystemMessage))
         {
             Attachments = chatMessage.Attachments?.Select(a => new ChatMessagesAttachmentViewModel(m_attachmentService, a, m_jobs, m_logger)).ToArray() ?? [],
             CreatedAt = chatMessage.CreatedAt,
@@ -429,8 +429,6 @@ public class ChatMessagesViewModel : IDisposable
             }).ToArray(),
             UserId = userId
         };
-
-        return chatMessageItemViewModel;
     }
 
     /// <summary>

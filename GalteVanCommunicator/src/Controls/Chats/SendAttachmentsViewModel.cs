@@ -322,8 +322,7 @@ namespace GalteVan.Communicator.Controls.Chats
 				// pass.
 				if (IsVisible && UserPhotoViewModel.ParticipantId == 0)
 				{
-					var userPhotoViewModel = UserPhotoViewModel;
-					m_jobs.Add($"{nameof(SendAttachmentsViewModel)}.{nameof(UserPhotoViewModel)}.{nameof(UserPhotoViewModel.InitializeAsync)}", userPhotoViewModel.InitializeAsync(UserId));
+					m_jobs.Add($"{nameof(SendAttachmentsViewModel)}.{nameof(UserPhotoViewModel)}.{nameof(UserPhotoViewModel.InitializeAsync)}", UserPhotoViewModel.InitializeAsync(UserId));
 				}
 			}
 			catch (Exception ex)

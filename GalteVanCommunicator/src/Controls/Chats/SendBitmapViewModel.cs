@@ -102,9 +102,8 @@ namespace GalteVan.Communicator.Controls.Chats
 					// Dispose hands back to the pool; the copy is exactly the bytes read, without
 					// the pool's extra capacity.
 					var previewBytes = m_bitmapBuffer.AsSpan(0, m_bitmapBufferLength).ToArray();
-					var stm = ImageSource.FromStream(() => new MemoryStream(previewBytes, false));
 
-					PreviewViewModel.Preview = stm;
+					PreviewViewModel.Preview = ImageSource.FromStream(() => new MemoryStream(previewBytes, false));
 					PreviewViewModel.SetImageSize(size);
 					PreviewViewModel.IsVisible = true;
 
