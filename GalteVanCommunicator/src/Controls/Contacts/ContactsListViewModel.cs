@@ -444,7 +444,7 @@ namespace GalteVan.Communicator.Controls.Contacts
                     })
                     .Select(g =>
                     {
-                        var groupViewModel = new ContactGroupViewModel(
+                        return new ContactGroupViewModel(
                             g.Key.DepartmentName,
                             g.Key.DepartmentId,
                             m_isChatModeEnabled,
@@ -463,7 +463,6 @@ namespace GalteVan.Communicator.Controls.Contacts
                         {
                             IsChecked = m_checked?.Contains(g.Key.DepartmentId) ?? false
                         };
-                        return groupViewModel;
                     })
                     .OrderBy(g => g, m_groupViewModelComparer)
                     .ToList();

@@ -8,7 +8,6 @@ using GalteVan.Communicator.BusinessLogic.Logging;
 #if WINDOWS
 using GalteVan.Communicator.Platforms.Windows.Extensions;
 using Windows.Foundation;
-using Block = Microsoft.UI.Xaml.Documents.Block;
 using FontFamily = Microsoft.UI.Xaml.Media.FontFamily;
 using Run = Microsoft.UI.Xaml.Documents.Run;
 using Thickness = Microsoft.UI.Xaml.Thickness;
@@ -197,7 +196,7 @@ public class TextFragment : IBaseInlineFragment, IDisposable
             // starts at the right edge of the previous element's content.
             double leftX = m_previousTextElement == null ? m_rectangle.ActualOffset.X : m_previousTextElement.ContentEnd.GetCharacterRect(LogicalDirection.Forward).Right;
             double runWidth = ParentBlock.RichTextControl!.CalculateWidth(m_run);
-            Thickness thickness = ((Block)ParentBlock.Paragraph).Margin;
+            Thickness thickness = ParentBlock.Paragraph.Margin;
             // Gap = view width − left edge − run width − paragraph right margin − 2. Example: 400
             // − 120 − 80 − 10 − 2 = 188. A negative result clamps to 0.
             double rectangleWidth = richTextBlockWidth - leftX - runWidth - thickness.Right - 2;

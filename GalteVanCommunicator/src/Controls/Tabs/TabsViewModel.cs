@@ -120,13 +120,13 @@ namespace GalteVan.Communicator.Controls.Tabs
         public void OpenEventsTab()
         {
             SelectTab(EventsViewModel);
-            Application.Current!.ActivateWindow((Window)Application.Current!.GetMainWindow()!);
+            Application.Current!.ActivateWindow(Application.Current!.GetMainWindow()!);
         }
 
         public void OpenCallsTab()
         {
             SelectTab(CallsViewModel);
-            Application.Current!.ActivateWindow((Window)Application.Current!.GetMainWindow()!);
+            Application.Current!.ActivateWindow(Application.Current!.GetMainWindow()!);
         }
 
         private TabsButtonViewModel? GetSelected()

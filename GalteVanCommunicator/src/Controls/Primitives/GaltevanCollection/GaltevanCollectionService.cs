@@ -350,8 +350,7 @@ namespace GalteVan.Communicator.Controls.Primitives.GaltevanCollection
 						}
 						// Each removed group takes its header row plus one row per child. Example:
 						// groups of 2 and 0 items remove 3 + 1 = 4 rows.
-						int removingItemsCount = e.OldItems.Cast<object>().Sum(g => 1 + (g is IList list ? list.Count : 0));
-						length = removingItemsCount;
+						length = e.OldItems.Cast<object>().Sum(g => 1 + (g is IList list ? list.Count : 0));
 						foreach (object item in e.OldItems)
 						{
 							UnsubscribeGroupChanges(item);
@@ -367,8 +366,7 @@ namespace GalteVan.Communicator.Controls.Primitives.GaltevanCollection
 						// Found in the refreshed accessor, so the added groups must already be in
 						// it. The length counts headers plus children, as on removal.
 						pos = listAccessorNew.IndexOf(e.NewItems[0]);
-						int insertingItemsCount = e.NewItems.Cast<object>().Sum(g => 1 + (g is IList list ? list.Count : 0));
-						length = insertingItemsCount;
+						length = e.NewItems.Cast<object>().Sum(g => 1 + (g is IList list ? list.Count : 0));
 						foreach (object item in e.NewItems)
 						{
 							SubscribeGroupChanges(item);
