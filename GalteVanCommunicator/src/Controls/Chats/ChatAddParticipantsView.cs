@@ -42,7 +42,7 @@ public class ChatAddParticipantsView : Grid
             });
             
             AddSearchTextEntry();
-            AddChatAddParticipantsView();
+            AddParticipantListView();
         }
         catch (Exception e)
         {
@@ -242,7 +242,7 @@ public class ChatAddParticipantsView : Grid
         }
     }
 
-    private void AddChatAddParticipantsView()
+    private void AddParticipantListView()
     {
         ChatParticipantListView chatParticipantListView = new ChatParticipantListView();
         chatParticipantListView.Margin = new Thickness(8, 0, 6, 6);

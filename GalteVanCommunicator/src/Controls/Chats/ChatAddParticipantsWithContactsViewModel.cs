@@ -107,10 +107,10 @@ public class ChatAddParticipantsWithContactsViewModel : INotifyPropertyChanged
         }
     }
 
-    private void OnParticipantsChanged(long[] participantIs)
+    private void OnParticipantsChanged(long[] participantIds)
     {
         // Check-state updates run as tracked jobs and are not awaited, so rapid toggles can
         // overlap.
-        m_jobs.Add(nameof(ChatAddParticipantsWithContactsViewModel) + "." + nameof(OnParticipantsChanged), ContactsListViewModel.UpdateCheckedAsync(participantIs));
+        m_jobs.Add(nameof(ChatAddParticipantsWithContactsViewModel) + "." + nameof(OnParticipantsChanged), ContactsListViewModel.UpdateCheckedAsync(participantIds));
     }
 }

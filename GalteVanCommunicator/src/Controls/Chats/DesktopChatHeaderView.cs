@@ -196,7 +196,7 @@ namespace GalteVan.Communicator.Controls.Chats
 			Grid.SetColumn(imageCompleted, 2);
 			grid.Add(imageCompleted);
 
-			var commandCompleted = new Label
+			var labelCompleted = new Label
 			{
 				FontFamily = Application.Current.Resources.TryGetOrDefault<string>("TextNormalFontfamily"),
 				FontSize = Application.Current.Resources.TryGetOrDefault<double>("TextNormalSize"),
@@ -207,7 +207,7 @@ namespace GalteVan.Communicator.Controls.Chats
 				VerticalOptions = LayoutOptions.Center
 			};
 
-			commandCompleted.SetBinding(
+			labelCompleted.SetBinding(
 				IsVisibleProperty,
 				static (ChatHeaderViewModel viewModel) => viewModel.IsEnabled,
 				BindingMode.OneWay);
@@ -217,10 +217,10 @@ namespace GalteVan.Communicator.Controls.Chats
 				TapGestureRecognizer.CommandProperty,
 				static (ChatHeaderViewModel viewModel) => viewModel.CompleteChatCommand,
 				BindingMode.OneTime);
-			commandCompleted.GestureRecognizers.Add(completeTapGestureRecognizer);
+			labelCompleted.GestureRecognizers.Add(completeTapGestureRecognizer);
 
-			Grid.SetColumn(commandCompleted, 3);
-			grid.Add(commandCompleted);
+			Grid.SetColumn(labelCompleted, 3);
+			grid.Add(labelCompleted);
 
 			var imageShowChatMenu = new GaltevanImageButton
 			{

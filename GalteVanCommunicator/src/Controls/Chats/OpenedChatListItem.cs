@@ -257,7 +257,7 @@ public class OpenedChatListItem : Grid
 
     private void AddCloseImageButton()
     {
-        GaltevanImageButton todayDigestHideButton = new()
+        GaltevanImageButton closeChatButton = new()
         {
             Source = "chat_close.svg",
             Style = Application.Current!.Resources.TryGetOrDefault<Style>("GaltevanImageButton_Base"),
@@ -267,14 +267,14 @@ public class OpenedChatListItem : Grid
         };
         // The close button only shows while the pointer is over the row; IsHovered is set by the
         // view model through the pointer commands below.
-        todayDigestHideButton.SetBinding(IsVisibleProperty, static (OpenedChatListItemViewModel viewModel) => viewModel.IsHovered);
-        todayDigestHideButton.SetBinding(GaltevanImageButton.CommandProperty, static (OpenedChatListItemViewModel viewModel) => viewModel.CloseChatCommand);
+        closeChatButton.SetBinding(IsVisibleProperty, static (OpenedChatListItemViewModel viewModel) => viewModel.IsHovered);
+        closeChatButton.SetBinding(GaltevanImageButton.CommandProperty, static (OpenedChatListItemViewModel viewModel) => viewModel.CloseChatCommand);
         // The current ActiveChat is passed so the command knows which conversation to close.
-        todayDigestHideButton.SetBinding(GaltevanImageButton.CommandParameterProperty, static (OpenedChatListItemViewModel viewModel) => viewModel.ActiveChat);
+        closeChatButton.SetBinding(GaltevanImageButton.CommandParameterProperty, static (OpenedChatListItemViewModel viewModel) => viewModel.ActiveChat);
 
         // Column 1 of the top grid is auto-sized, so the title grid in column 0 gets whatever
         // width the button leaves.
-        m_topGrid.Add(todayDigestHideButton, column: 1);
+        m_topGrid.Add(closeChatButton, column: 1);
     }
 
     private void AddLastMessageLabel()

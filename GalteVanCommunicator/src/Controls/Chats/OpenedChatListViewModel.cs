@@ -90,9 +90,9 @@ namespace GalteVan.Communicator.Controls.Chats
 
                 // Only the items inside each group are disposed here, because the
                 // CollectionChanged handler was just detached and would no longer do it.
-                foreach (var group in ChatListGroups
+                foreach (var chat in ChatListGroups
                     .SelectMany(g => g))
-                    group.Dispose();
+                    chat.Dispose();
             }
             catch (Exception exc)
             {
@@ -138,7 +138,7 @@ namespace GalteVan.Communicator.Controls.Chats
                 // difference raises ActiveChatId, so a listener is notified even when the same
                 // chat only moves, e.g. from flat index 3 to 2 after a chat above it leaves.
                 var prevActiveChatId = ActiveChatId;
-                int prevActiveId = GetActiveChatIndex();
+                int prevActiveChatIndex = GetActiveChatIndex();
 
                 m_activeChat = activeChat;
 
@@ -207,7 +207,7 @@ namespace GalteVan.Communicator.Controls.Chats
                     chat.SetActive(chat.ChatId == activeChat?.Id);
                 }
 
-                if ((prevActiveChatId != ActiveChatId) || (prevActiveId != GetActiveChatIndex()))
+                if ((prevActiveChatId != ActiveChatId) || (prevActiveChatIndex != GetActiveChatIndex()))
                     PropertyChanged?.Invoke(this, new(nameof(ActiveChatId)));
             }
             catch (Exception exc)
@@ -278,14 +278,14 @@ namespace GalteVan.Communicator.Controls.Chats
             if (ActiveChatId == 0)
                 return -1;
 
-            int ii = 0;
+            int index = 0;
 
             foreach (var item in ChatListGroups.SelectMany(g => g))
             {
                 if (item.ChatId == ActiveChatId)
-                    return ii;
+                    return index;
 
-                ii++;
+                index++;
             }
 
             return -1;

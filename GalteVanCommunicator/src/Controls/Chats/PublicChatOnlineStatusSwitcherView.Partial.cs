@@ -93,11 +93,11 @@ public class PublicChatOnlineStatusSwitcherViewModel
 			// The request is stored even when it changes nothing, so a later InitializeAsync can
 			// apply it.
 			m_isExternalVisible = isVisible;
-			bool isEnabled = m_isEnabled && m_isExternalVisible;
+			bool visible = m_isEnabled && m_isExternalVisible;
 
-			if (m_isVisible != isEnabled)
+			if (m_isVisible != visible)
 			{
-				m_isVisible = isEnabled;
+				m_isVisible = visible;
 				PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsVisible)));
 			}
 		}

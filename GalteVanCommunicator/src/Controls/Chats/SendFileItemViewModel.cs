@@ -60,11 +60,11 @@ namespace GalteVan.Communicator.Controls.Chats
 					// title still shows.
 					if (realSize != default(Size))
 					{
-						ImageSource stm = ClipboardFile.Content != null
+						ImageSource previewSource = ClipboardFile.Content != null
 							? ImageSource.FromStream(() => new MemoryStream(ClipboardFile.Content, false))
 							: ImageSource.FromFile(fileInfo.FullName);
 
-						PreviewViewModel.Preview = stm;
+						PreviewViewModel.Preview = previewSource;
 						PreviewViewModel.SetImageSize(realSize);
 						PreviewViewModel.IsVisible = true;
 					}
