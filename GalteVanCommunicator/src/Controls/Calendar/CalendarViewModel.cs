@@ -191,24 +191,24 @@ namespace GalteVan.Communicator.Controls.Calendar
             CalendarYearsRangeViewModel = CreateCalendarYearsRangeViewModel();
         }
 
-        private void OnMonthSelectedCommand(DateOnly only)
+        private void OnMonthSelectedCommand(DateOnly date)
         {
             CalendarYearsRangeViewModel = null;
             CalendarYearViewModel = null;
 
             // ViewDate is set while the other views are null, so only the month view built next
             // picks up the chosen month.
-            ViewDate = only;
+            ViewDate = date;
 
             CalendarMonthViewModel = CreateCalendarMonthViewModel();
         }
 
-        private void OnYearSelectedCommand(DateOnly only)
+        private void OnYearSelectedCommand(DateOnly date)
         {
             CalendarYearsRangeViewModel = null;
             CalendarMonthViewModel = null;
 
-            ViewDate = only;
+            ViewDate = date;
 
             CalendarYearViewModel = CreateCalendarYearViewModel();
         }

@@ -16,12 +16,12 @@ public class CalendarYearViewModel : INotifyPropertyChanged
     private System.DateOnly m_minDate;
 
     public CalendarYearViewModel(System.DateOnly selectedDate, System.DateOnly monthFirstDay, System.DateOnly today,
-        Command<DateOnly> mouthSelectedCommand, Command changeViewCommand, System.DateOnly minDate, System.DateOnly maxDate)
+        Command<DateOnly> monthSelectedCommand, Command changeViewCommand, System.DateOnly minDate, System.DateOnly maxDate)
     {
         m_selectedDate = selectedDate;
         m_viewDate = monthFirstDay;
         m_today = today;
-        m_monthSelectedCommand = mouthSelectedCommand;
+        m_monthSelectedCommand = monthSelectedCommand;
         m_maxDate = maxDate;
         m_minDate = minDate;
         m_changeViewCommand = changeViewCommand;

@@ -23,12 +23,12 @@ public class CalendarYearsRangeViewModel : INotifyPropertyChanged
 
     #region ctor
 
-    public CalendarYearsRangeViewModel(DateOnly selectedDate, DateOnly monthFirstDay, DateOnly today, Command<DateOnly> mouthSelectedCommand, Command changeViewCommand, DateOnly minDate, DateOnly maxDate)
+    public CalendarYearsRangeViewModel(DateOnly selectedDate, DateOnly monthFirstDay, DateOnly today, Command<DateOnly> monthSelectedCommand, Command changeViewCommand, DateOnly minDate, DateOnly maxDate)
     {
         m_selectedDate = selectedDate;
         m_viewDate = monthFirstDay;
         m_today = today;
-        m_monthSelectedCommand = mouthSelectedCommand;
+        m_monthSelectedCommand = monthSelectedCommand;
         m_maxDate = maxDate;
         m_minDate = minDate;
         m_changeViewCommand = changeViewCommand;

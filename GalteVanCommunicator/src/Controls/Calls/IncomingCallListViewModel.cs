@@ -6,7 +6,7 @@ using GalteVan.Communicator.BusinessLogic.Helpers;
 using GalteVan.Communicator.BusinessLogic.Models.Calls;
 using GalteVan.Communicator.BusinessLogic.Models.Settings;
 using GalteVan.Communicator.BusinessLogic.Services;
-using IncomingCall = GalteVan.Communicator.Controls.Calls.IncomingCalls.IncomingCallViewModel;
+using GalteVan.Communicator.Controls.Calls.IncomingCalls;
 
 namespace GalteVan.Communicator.Controls.Calls;
 
@@ -50,7 +50,7 @@ public class IncomingCallListViewModel : INotifyPropertyChanged, IDisposable
 		WindowPosition = PositionHelper.GetTopWindowPosition(InitialWindowSize, m_settingsService.ApplicationSettings.IncomingCallsWindowPosition);
 	}
 
-	public IncomingCall[] IncomingCalls { get; set; } = [];
+	public IncomingCallViewModel[] IncomingCalls { get; set; } = [];
 
 	public bool IsVisible
 	{
@@ -110,7 +110,7 @@ public class IncomingCallListViewModel : INotifyPropertyChanged, IDisposable
 			IncomingCalls = [.. m_callsService.GetCalls().Where(c => c is BusinessLogic.Models.Calls.IncomingCall
 			{
 				State: CallState.Dialing
-			}).Select(c => new IncomingCall(
+			}).Select(c => new IncomingCallViewModel(
 				(BusinessLogic.Models.Calls.IncomingCall)c,
 				m_jobs,
 				m_logger,

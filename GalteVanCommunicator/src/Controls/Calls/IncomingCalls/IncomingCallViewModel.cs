@@ -13,7 +13,7 @@ public class IncomingCallViewModel : INotifyPropertyChanged, IDisposable
     private readonly IncomingCall m_incomingCall;
     private readonly Jobs m_jobs;
     private readonly ILogger m_logger;
-    private bool m_isFirst;
+    private bool m_isNotFirst;
 
     public IncomingCallViewModel(IncomingCall incomingCall, Jobs jobs, ILogger logger, PhotoService photoService, CallsService callsService, UserService userService)
     {
@@ -30,12 +30,12 @@ public class IncomingCallViewModel : INotifyPropertyChanged, IDisposable
 
     public bool IsNotFirst
     {
-        get => m_isFirst;
+        get => m_isNotFirst;
         set
         {
-            if (m_isFirst != value)
+            if (m_isNotFirst != value)
             {
-                m_isFirst = value;
+                m_isNotFirst = value;
                 // Raised only on an actual change, so repeated assignments don't re-evaluate the
                 // separator binding.
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsNotFirst)));
