@@ -213,7 +213,6 @@ public class ContactGroupView : Grid
                 new DataTrigger(typeof(Label))
                 {
                     // The normal font is used when collapsed and the medium font when expanded.
-                    // The local variable names are swapped relative to this.
                     Binding = new Binding(nameof(ContactGroupViewModel.IsCollapsed)),
                     Value = true,
                     Setters =
@@ -221,7 +220,7 @@ public class ContactGroupView : Grid
                         new Setter
                         {
                             Property = Label.FontFamilyProperty,
-                            Value = Application.Current.Resources.TryGetValue("TextNormalFontfamily", out object? expandedFontFamily) ? expandedFontFamily : null
+                            Value = Application.Current.Resources.TryGetValue("TextNormalFontfamily", out object? collapsedFontFamily) ? collapsedFontFamily : null
                         }
                     }
                 },
@@ -234,7 +233,7 @@ public class ContactGroupView : Grid
                         new Setter
                         {
                             Property = Label.FontFamilyProperty,
-                            Value = Application.Current.Resources.TryGetValue("TextMediumFontFamily", out object? collapsedFontFamily) ? collapsedFontFamily : null
+                            Value = Application.Current.Resources.TryGetValue("TextMediumFontFamily", out object? expandedFontFamily) ? expandedFontFamily : null
                         }
                     }
                 }

@@ -425,7 +425,7 @@ namespace GalteVan.Communicator.Controls.Contacts
                 // Favorites are taken before hidden contacts are filtered out, so a hidden user
                 // still appears in the favorites group. The online-only filter, applied above,
                 // does affect favorites.
-                var favoriteUserVms = users
+                var favoriteUsers = users
                     .Where(u => m_contactCommandsViewModel.FavoriteUserIds.Contains(u.Id))
                     .ToArray();
 
@@ -467,9 +467,9 @@ namespace GalteVan.Communicator.Controls.Contacts
                     .OrderBy(g => g, m_groupViewModelComparer)
                     .ToList();
 
-                if (favoriteUserVms.Any())
+                if (favoriteUsers.Any())
                 {
-                    InsertFavoriteGroup(favoriteUserVms, groupViewModels);
+                    InsertFavoriteGroup(favoriteUsers, groupViewModels);
                 }
 
                 lock (ContactGroupViewModels.SynchronizationRoot)
@@ -627,10 +627,10 @@ namespace GalteVan.Communicator.Controls.Contacts
             return Parallel.ForEachAsync(
                 contacts,
                 parallelOptions,
-                InintializeContactAsync);
+                InitializeContactAsync);
         }
 
-        private async ValueTask InintializeContactAsync(
+        private async ValueTask InitializeContactAsync(
             ContactViewModel contact,
             CancellationToken cancellationToken)
         {
@@ -707,9 +707,9 @@ namespace GalteVan.Communicator.Controls.Contacts
                 // through the same name and contact checks as any department.
                 if (m_contactCommandsViewModel.FavoriteUserIds.Any())
                 {
-                    var favoriteUserVms = requiredUsers
+                    var favoriteUsers = requiredUsers
                         .Where(u => m_contactCommandsViewModel.FavoriteUserIds.Contains(u.Id));
-                    InsertFavoriteGroup(favoriteUserVms, groupViewModels);
+                    InsertFavoriteGroup(favoriteUsers, groupViewModels);
                 }
 
                 var groupsToRemove = new List<ContactGroupViewModel>();
