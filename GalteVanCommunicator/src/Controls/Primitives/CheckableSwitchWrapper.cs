@@ -20,9 +20,9 @@ namespace GalteVan.Communicator.Controls.Primitives
         /// </summary>
         private static void OnIsCheckedChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            if (bindable is CheckableSwitchWrapper viewModel && newValue is bool value)
+            if (bindable is CheckableSwitchWrapper wrapper && newValue is bool value)
             {
-                viewModel.m_checkBoxImage.IsVisible = value;
+                wrapper.m_checkBoxImage.IsVisible = value;
             }
         }
 

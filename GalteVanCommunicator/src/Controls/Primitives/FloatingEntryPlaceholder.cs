@@ -44,17 +44,17 @@ internal class FloatingEntryPlaceholder : Grid
 
     private static void OnPlaceholderPropertyChanged(BindableObject bindable, object oldValue, object newValue)
     {
-        if (bindable is FloatingEntryPlaceholder viewModel && newValue is string value)
+        if (bindable is FloatingEntryPlaceholder placeholder && newValue is string value)
         {
-            viewModel.m_label.Text = value;
+            placeholder.m_label.Text = value;
         }
     }
 
     private static void OnPropertyChanged(BindableObject bindable, object oldValue, object newValue)
     {
-        if (bindable is FloatingEntryPlaceholder viewModel)
+        if (bindable is FloatingEntryPlaceholder placeholder)
         {
-            viewModel.UpdateView();
+            placeholder.UpdateView();
         }
     }
 

@@ -269,9 +269,9 @@ public class GaltevanCollectionView : ContentView
             view.SetAdditionalViewCount(count);
     }
 
-    private void SetAdditionalViewCount(int height)
+    private void SetAdditionalViewCount(int additionalViewCount)
     {
-        m_galtevanCollectionService.SetAdditionalViewCount(height);
+        m_galtevanCollectionService.SetAdditionalViewCount(additionalViewCount);
     }
 
     private void SetHeaderHeight(int height)

@@ -104,7 +104,7 @@ public partial class AudioSettingsView
 	/// </summary>
 	private void AddPhoneSharedModeCheckbox()
 	{
-		var useSharedPhoneModeSuppressionLayout = new HorizontalStackLayout
+		var phoneSharedModeLayout = new HorizontalStackLayout
 		{
 			Margin = new Thickness(0, 20, 0, 0)
 		};
@@ -118,7 +118,7 @@ public partial class AudioSettingsView
 				viewModel.UsePhoneSharedMode = !viewModel.UsePhoneSharedMode;
 			}
 		};
-		useSharedPhoneModeSuppressionLayout.GestureRecognizers.Add(tapGestureRecognizer);
+		phoneSharedModeLayout.GestureRecognizers.Add(tapGestureRecognizer);
 
 		var usePhoneSharedModeCheckbox = new CheckBox
 		{
@@ -126,7 +126,7 @@ public partial class AudioSettingsView
 		};
 		usePhoneSharedModeCheckbox.SetBinding(CheckBox.IsCheckedProperty, static (AudioSettingsViewModel viewModel) => viewModel.UsePhoneSharedMode, BindingMode.OneWay);
 
-		useSharedPhoneModeSuppressionLayout.Add(usePhoneSharedModeCheckbox);
+		phoneSharedModeLayout.Add(usePhoneSharedModeCheckbox);
 
 		var phoneSharedModeLabel = new Label
 		{
@@ -135,9 +135,9 @@ public partial class AudioSettingsView
 			Margin = new Thickness(8, 0, 0, 0)
 		};
 
-		useSharedPhoneModeSuppressionLayout.Add(phoneSharedModeLabel);
+		phoneSharedModeLayout.Add(phoneSharedModeLabel);
 
-		Add(useSharedPhoneModeSuppressionLayout);
+		Add(phoneSharedModeLayout);
 	}
 
 	/// <summary>

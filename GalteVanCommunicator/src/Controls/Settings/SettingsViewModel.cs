@@ -28,7 +28,7 @@ public class SettingsViewModel
 		 SoundDeviceManager soundDeviceManager,
 		 AuthenticationSettingsViewModel authenticationSettingsViewModel,
 		 AudioSettingsViewModel audioSettingsViewModel,
-		 EventsSettingsViewModel eventsSettingsView,
+		 EventsSettingsViewModel eventsSettingsViewModel,
 		 ILogger<SettingsViewModel> logger)
 	{
 		m_applicationAutoStartService = applicationAutoStartService;
@@ -46,7 +46,7 @@ public class SettingsViewModel
 
 		AuthenticationSettingsViewModel = authenticationSettingsViewModel;
 		AudioSettingsViewModel = audioSettingsViewModel;
-		EventsSettingsViewModel = eventsSettingsView;
+		EventsSettingsViewModel = eventsSettingsViewModel;
 	}
 
 	public TabsButtonViewModel CommonTab { get; }

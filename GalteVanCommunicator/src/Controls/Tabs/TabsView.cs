@@ -60,7 +60,7 @@ namespace GalteVan.Communicator.Controls.Tabs
         {
             // Transparent, not null, background, so the gap receives pointer and tap input across
             // its whole area.
-            var stackLayout = new ContentView
+            var spanView = new ContentView
             {
                 BackgroundColor = Colors.Transparent,
                 HorizontalOptions = LayoutOptions.Fill,
@@ -77,13 +77,13 @@ namespace GalteVan.Communicator.Controls.Tabs
             pointerGestureRecognizer.SetBinding(PointerGestureRecognizer.PointerExitedCommandProperty,
                 new Binding(nameof(TabsViewModel.PointerExitedCommand), BindingMode.OneTime));
             pointerGestureRecognizer.PointerExitedCommandParameter = column;
-            stackLayout.GestureRecognizers.Add(pointerGestureRecognizer);
+            spanView.GestureRecognizers.Add(pointerGestureRecognizer);
             var tapGestureRecognizer = new TapGestureRecognizer();
             tapGestureRecognizer.SetBinding(TapGestureRecognizer.CommandProperty,
                 new Binding(nameof(TabsViewModel.SpanClickCommand), BindingMode.OneTime));
             tapGestureRecognizer.CommandParameter = column;
-            stackLayout.GestureRecognizers.Add(tapGestureRecognizer);
-            this.Add(stackLayout, column);
+            spanView.GestureRecognizers.Add(tapGestureRecognizer);
+            this.Add(spanView, column);
         }
     }
 }

@@ -82,9 +82,9 @@ internal sealed class GaltevanCollectionRenderCoordinator<TView> where TView : I
             // An anchor is kept only from an unconsumed request made in the generation just before
             // the current one. This lets repeated collection changes between renders accumulate
             // their index shifts instead of losing them.
-            long expectedInitialVersion = Volatile.Read(ref m_renderGeneration);
+            long currentGeneration = Volatile.Read(ref m_renderGeneration);
             int? preservedAnchor = m_requestedRenderRequest.Version > 0L
-                                   && m_requestedRenderRequest.Generation == expectedInitialVersion - 1L
+                                   && m_requestedRenderRequest.Generation == currentGeneration - 1L
                 ? m_requestedRenderRequest.AnchoredFirstVisibleIndex
                 : null;
             int preservedFirstVisibleIndex = preservedAnchor ?? m_lastAppliedRenderPlan?.FirstVisibleIndex ?? 0;
