@@ -28,6 +28,8 @@ public sealed class AppFixture : IDisposable
     internal static void UseFreshFolders()
     {
         s_root = Directory.CreateTempSubdirectory("galtevan-app-").FullName;
+        // HOME is the user profile whose Downloads folder the app's FolderPickerService names.
+        Environment.SetEnvironmentVariable("HOME", s_root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(s_root, "config")).FullName);
         Environment.SetEnvironmentVariable("GALTEVAN_SOUND_DIR", Path.Combine(s_root, "sound"));
         Environment.SetEnvironmentVariable("GALTEVAN_HOST_DIR", Path.Combine(s_root, "host"));
@@ -38,6 +40,12 @@ public sealed class AppFixture : IDisposable
         BindingDiagnostics.BindingFailed += (_, e) => BindingErrors.Add(e.Message);
         Port = int.TryParse(Environment.GetEnvironmentVariable("GALTEVAN_TEST_SERVER_PORT"), out var port) ? port : 443;
         Server = ServerHost.Start(Port, Path.Combine(ServerDirectory(), "certs"), Path.Combine(ServerDirectory(), "seed.json"));
+        var state = Server.Services.GetRequiredService<ServerState>();
+        var david = state.Seed.Users.First(u => u.Id == 4);
+        var chat = state.Chats.Start(david, [1], forceNew: true);
+        EarlierDownload = state.Chats.AddAttachment(chat.Id, "report.txt", "text/plain", "report"u8.ToArray());
+        state.Chats.Post(chat, david, "", [EarlierDownload]);
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(s_root, "Downloads", EarlierDownload.Id.ToString())).FullName, "report.txt"), "report");
         App.Start();
     }
 
@@ -50,6 +58,9 @@ public sealed class AppFixture : IDisposable
     public string Host => Port == 443 ? "localhost" : $"localhost:{Port}";
 
     public WebApplication Server { get; }
+
+    /// <summary>An attachment of david's chat with anna that an earlier run downloaded to Downloads/&lt;id&gt;/ before the app starts.</summary>
+    public StoredAttachment EarlierDownload { get; }
 
     public HostedApp App { get; } = new();
 

@@ -94,6 +94,19 @@ public class ChatJobTests(AppFixture app)
     }
 
     [Fact]
+    public async Task AnAttachmentThatAnEarlierRunDownloadedIsDownloadedAtTheStartAndNotCopiedAgain()
+    {
+        var main = await LogIn();
+        await OpenChatWith(main, 4);
+        ChatMessagesAttachmentViewModel? Report() => Attachments().FirstOrDefault(a => a.FileName == "report.txt");
+        await app.WaitFor(() => Report() is { IsDownloaded: true });
+        await app.OnMainThread(() => Report()!.DownloadCommand.Execute(null));
+        await app.WaitFor(() => !Report()!.IsDownloading);
+        Assert.Equal(["report.txt"], Directory.GetFiles(Path.Combine(app.Root, "Downloads", app.EarlierDownload.Id.ToString())).Select(Path.GetFileName));
+        await app.LogOutAsync();
+    }
+
+    [Fact]
     public async Task AnOnlineOperatorGetsAVisitorsPublicChatWithItsOrganizationEmailAndPhone()
     {
         await LogIn();

@@ -227,6 +227,7 @@ namespace GalteVan.Communicator.BusinessLogic.Execution
             m_authenticationService.Initialize(this);
             m_ringtoneService.Initialize();
             m_jobs.Add("LogFilesCleaner.DeleteOldFiles", Task.Run(m_logFilesCleaner.DeleteOldFiles));
+            m_jobs.Add("AttachmentService.InitializeAsync", m_attachmentService.InitializeAsync());
 
             m_logger.LogInformation($"Application initialized");
         }

@@ -275,7 +275,7 @@ public class AttachmentService
                         // Age is taken from the folder's creation time, not from the last access.
                         // For example, a folder created 8 days ago is deleted even if it was
                         // opened yesterday.
-                        if (folder.CreationTime.AddDays(DOWNLOAD_CACHE_DURATION_DAYS) < DateTime.Now)
+                        if (long.TryParse(folder.Name, out _) && folder.CreationTime.AddDays(DOWNLOAD_CACHE_DURATION_DAYS) < DateTime.Now)
                         {
                             folder.Delete(recursive: true);
                             // This is the only logger call in the file without a null check.
