@@ -8,6 +8,8 @@ using GalteVan.Communicator.BusinessLogic.Services;
 using GalteVan.Communicator.Controls.Chats;
 using GalteVan.Communicator.Host;
 using GalteVan.Communicator.Pages;
+using GalteVan.Server;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace GalteVan.Communicator.Tests;
 
@@ -116,6 +118,12 @@ public class ChatJobTests(AppFixture app)
         await app.OnMainThread(() => header.EmailClickedCommand.Execute(null));
         await app.WaitFor(() => HostEssentials.Opened.Any(o => o.Contains("eva@client.example")));
         Assert.Contains("15559999", await CallStartedBy(() => header.PhoneClickedCommand.Execute(null)));
+        await SwitchOnline(false);
+
+        // Two status items that reach the app together still switch it, though the second repeats the first.
+        for (int i = 0; i < 2; i++)
+            app.Server.Services.GetRequiredService<ServerState>().AddHistory([1], ChatStore.ChatModule, ChatStore.HistoryOnline, "1", []);
+        await app.WaitFor(() => app.Get<PublicChatOnlineStatusSwitcherViewModel>().IsOnline);
         await SwitchOnline(false);
         await app.LogOutAsync();
     }

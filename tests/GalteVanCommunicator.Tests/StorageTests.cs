@@ -63,6 +63,21 @@ public sealed class StorageTests : IDisposable
     }
 
     [Fact]
+    public async Task EventsSavedWhileTheSameStorageReadsThemStayReadable()
+    {
+        await WriteEventsAsync();
+        var storage = Events("ann");
+        var items = (await storage.ReadAllAsync<StorageEventItem>(default)).ToArray();
+
+        var reads = Enumerable.Range(0, 50).Select(_ => Task.Run(async () => await storage.ReadAllAsync<StorageEventItem>(default))).ToArray();
+        var updates = Enumerable.Range(0, 50).Select(_ => Task.Run(async () => await storage.UpdateAsync(items, default))).ToArray();
+
+        Assert.All(await Task.WhenAll(updates), Assert.True);
+        Assert.All(await Task.WhenAll(reads), read => Assert.Equal(3, read?.Count));
+        Assert.Equal(3, (await Events("ann").ReadAllAsync<StorageEventItem>(default)).Count);
+    }
+
+    [Fact]
     public async Task PhotosSavedAcrossSeveralBlobsAreReadAfterReopening()
     {
         using (var storage = Photos("ann"))

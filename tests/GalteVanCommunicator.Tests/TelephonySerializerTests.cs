@@ -69,4 +69,15 @@ public class TelephonySerializerTests
         Assert.Equal(5, participant.Id);
         Assert.Equal("Anna", participant.Name);
     }
+
+    [Fact]
+    public void AuthorizeResponsesCutShortAreNotRead()
+    {
+        // The server's answer is 41 bytes; the client's ends with a count of 2 addresses but holds one.
+        Assert.Null(m_factory.Get<NetSessionAuthorizeServerResponse>().Deserialize(new byte[20], out var index));
+        Assert.Equal(0, index);
+        var response = new byte[34 + 8];
+        response[33] = 2;
+        Assert.Null(m_factory.Get<NetSessionAuthorizeResponse>().Deserialize(response, out _));
+    }
 }

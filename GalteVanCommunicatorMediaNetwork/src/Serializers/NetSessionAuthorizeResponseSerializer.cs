@@ -49,8 +49,13 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
                     message.IpAddresses.Add(ip);
                 }
 
-                index = deserializer.Index;
-                return message;
+                // check valid read
+                if (deserializer.IsValid)
+                {
+                    index = deserializer.Index;
+                    return message;
+                }
+                return null;
             }
             catch (Exception ex)
             {

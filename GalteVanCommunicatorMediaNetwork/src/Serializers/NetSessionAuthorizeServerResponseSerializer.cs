@@ -21,8 +21,8 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
         }
 
         /// <summary>
-        /// Null is returned only when an exception is thrown, and index is set only when the read
-        /// passes validation.
+        /// Null is returned when the read fails validation or an exception is thrown, and index is
+        /// set only when the read passes validation.
         /// </summary>
         public NetSessionAuthorizeServerResponse Deserialize(Span<byte> buffer, out int index)
         {
@@ -45,7 +45,7 @@ namespace GalteVan.Communicator.MediaNetwork.Telephony.Serializers
                     index = deserializer.Index;
                     return message;
                 }
-                return message;
+                return null;
             }
             catch (Exception ex)
             {

@@ -849,9 +849,9 @@ namespace GalteVan.Communicator.BusinessLogic.Services
 								// Any flag except Reset means online, so Delete also counts as
 								// online here.
 								var isPublicChatOnline = chatItem.Flags != EventFlags.Reset;
-								// The value is overwritten for each Online item, so only the
-								// change from the last one is reported.
-								isPublicChatOnlineUpdated = m_isPublicChatOnline != isPublicChatOnline;
+								// A change made by any Online item of the drain is reported once
+								// after it, with the last value.
+								isPublicChatOnlineUpdated |= m_isPublicChatOnline != isPublicChatOnline;
 								m_isPublicChatOnline = isPublicChatOnline;
 								m_logger?.LogDebug($"Public chat online status set: {m_isPublicChatOnline}, (changed: {isPublicChatOnlineUpdated})");
 							}

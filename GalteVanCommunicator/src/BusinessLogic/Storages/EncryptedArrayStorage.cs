@@ -62,6 +62,18 @@ public partial class EncryptedArrayStorage
             return false;
         }
 
+        try
+        {
+            // The semaphore is taken before m_header is rebuilt, since a read and every update
+            // use that one field.
+            await m_fileAccessSemaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            m_logger.LogError("Failed to update " + m_nameToLog + ". " + ex.Message);
+            return false;
+        }
+
         // The header is rebuilt on every update. DataLength stays 0 when there are no items, and
         // the reader treats that as an empty list.
         m_header = new EncryptedArrayStorageHeader
@@ -120,10 +132,9 @@ public partial class EncryptedArrayStorage
                         return false;
                     }
 
-                    // For a zero-length item the slot is not written here. Pooled arrays are not
-                    // cleared, so whatever bytes were already there stay in that slot.
-                    if (itemLength > 0)
-                        BitConverter.TryWriteBytes(buffer.AsSpan(index), itemLength);
+                    // The slot is written for a zero-length item too, since pooled arrays are not
+                    // cleared.
+                    BitConverter.TryWriteBytes(buffer.AsSpan(index), itemLength);
 
                     index += 4 + itemLength;
                 }
@@ -132,18 +143,6 @@ public partial class EncryptedArrayStorage
                 // after the last record.
                 m_header.DataLength = index;
                 bufferLength = Encrypt(buffer, index);
-            }
-
-            try
-            {
-                // Serialization and encryption happen before the semaphore is taken, so only the
-                // file write is serialized.
-                await m_fileAccessSemaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
-            }
-            catch (Exception ex)
-            {
-                m_logger.LogError("Failed to update " + m_nameToLog + ". " + ex.Message);
-                return false;
             }
 
             try
@@ -167,15 +166,12 @@ public partial class EncryptedArrayStorage
                 m_logger.LogError(exception, "Failed to update " + m_nameToLog);
                 return false;
             }
-            finally
-            {
-                m_fileAccessSemaphore.Release();
-            }
         }
         finally
         {
             if (buffer != null)
                 ArrayPool<byte>.Shared.Return(buffer);
+            m_fileAccessSemaphore.Release();
         }
     }
 
