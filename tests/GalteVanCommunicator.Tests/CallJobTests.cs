@@ -98,6 +98,10 @@ public class CallJobTests(AppFixture app)
         await app.OnMainThread(() => Contact(main, 2)!.CallCommand.Execute(2L));
         var ringing = (await boris.Next<NetParticipantInvite>()).ConnectionInfo;
         await app.WaitFor(() => mainCall.IsVisible);
+        // While it rings, the call view's mode buttons stay off, also in the conference mode that a contact's "add to call" starts.
+        await app.OnMainThread(() => mainCall.MainCallActionsViewModel.SwitchMainCallActionModeCommand.Execute(MainCallViewType.Conference));
+        Assert.All(app.MainWindowPage!.GetVisualTreeDescendants().OfType<MainCallView>().Single().GetVisualTreeDescendants().OfType<Button>()
+            .Where(b => b.Text is "Conference" or "Transfer"), b => Assert.Null(b.Command));
         await app.OnMainThread(() => mainCall.FinishCallCommand.Execute(null));
         Assert.Equal(ringing.CallId, (await boris.Next<NetCancel>()).ConnectionInfo.CallId);
         await app.WaitFor(() => !mainCall.IsVisible && app.Get<CallsService>().GetCalls().Count == 0);

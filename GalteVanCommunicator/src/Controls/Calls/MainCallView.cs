@@ -288,8 +288,8 @@ namespace GalteVan.Communicator.Controls.Calls
 		{
 			var button = new Button { Text = text, CommandParameter = viewType, Style = style };
 
-			// This trigger does not check the view type, so it overrides the mode triggers only by
-			// being declared first when conditions overlap.
+			// This trigger does not check the view type; the idle and mode triggers apply only while
+			// actions are enabled, so their conditions never overlap with it.
 			var disabledTrigger = new DataTrigger(typeof(Button)) { Binding = new Binding("IsActionsEnabled"), Value = false };
 			disabledTrigger.Setters.Add(CreateBackgroundSetter("MainGray"));
 			disabledTrigger.Setters.Add(new Setter { Property = Button.CommandProperty, Value = null });
@@ -316,9 +316,11 @@ namespace GalteVan.Communicator.Controls.Calls
 			return button;
 		}
 
-		private DataTrigger CreateModeTrigger(MainCallViewType viewType, string colorKey)
+		private MultiTrigger CreateModeTrigger(MainCallViewType viewType, string colorKey)
 		{
-			var trigger = new DataTrigger(typeof(Button)) { Binding = new Binding(ViewTypePath), Value = viewType };
+			var trigger = new MultiTrigger(typeof(Button));
+			trigger.Conditions.Add(new BindingCondition { Binding = new Binding("IsActionsEnabled"), Value = true });
+			trigger.Conditions.Add(new BindingCondition { Binding = new Binding(ViewTypePath), Value = viewType });
 			trigger.Setters.Add(CreateBackgroundSetter(colorKey));
 			trigger.Setters.Add(CreateModeCommandSetter());
 			return trigger;

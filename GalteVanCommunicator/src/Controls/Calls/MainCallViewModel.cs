@@ -156,7 +156,7 @@ public class MainCallViewModel : INotifyPropertyChanged, IDisposable
 			baseCall.CallStateChanged += OnCallStateChanged;
 			// Set here as well because no state event arrives for a state the call already had
 			// when it was bound.
-			IsActionsEnabled = baseCall.State == CallState.Active;
+			OnCallStateChanged(baseCall);
 		}
 
 		CallAvatarViewModel.SetCall(m_baseCall);
