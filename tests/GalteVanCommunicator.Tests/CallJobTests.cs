@@ -4,6 +4,7 @@ using GalteVan.Communicator.Behaviors;
 using GalteVan.Communicator.BusinessLogic.Models;
 using GalteVan.Communicator.BusinessLogic.Models.Chats;
 using GalteVan.Communicator.BusinessLogic.Services;
+using GalteVan.Communicator.Controls.Calendar;
 using GalteVan.Communicator.Controls.Calls;
 using GalteVan.Communicator.Controls.CallsJournal;
 using GalteVan.Communicator.Controls.Contacts;
@@ -184,6 +185,22 @@ public class CallJobTests(AppFixture app)
         await app.WaitFor(() => app.Get<CallsService>().GetCalls().Count == 0);
         await app.OnMainThread(() => tabs.ContactsViewModel.TabsClickedCommand.Execute(tabs.ContactsViewModel));
         await app.LogOutAsync();
+    }
+
+    [Fact]
+    public void TheJournalsCalendarPagedBackAYearAndADecadeOpensThatYearAndThatDecade()
+    {
+        var calendar = new CalendarViewModel();
+        for (int i = 0; i < calendar.Today.Month; i++)
+            calendar.CalendarMonthViewModel.NavigationViewModel.MoveLeftCommand.Execute(null);
+        calendar.CalendarMonthViewModel.NavigationViewModel.ChangeViewCommand.Execute(null);
+        Assert.Equal($"{calendar.Today.Year - 1}", calendar.CalendarYearViewModel.NavigationViewModel.ViewDateString);
+
+        for (int i = 0; i < 10; i++)
+            calendar.CalendarYearViewModel.NavigationViewModel.MoveLeftCommand.Execute(null);
+        calendar.CalendarYearViewModel.NavigationViewModel.ChangeViewCommand.Execute(null);
+        var decade = (calendar.Today.Year - 11) / 10 * 10;
+        Assert.Equal($"{decade}-{decade + 9}", calendar.CalendarYearsRangeViewModel.NavigationViewModel.ViewDateString);
     }
 
     [Fact]

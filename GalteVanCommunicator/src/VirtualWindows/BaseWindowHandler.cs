@@ -64,17 +64,17 @@ namespace GalteVan.Communicator.VirtualWindows
                     appWindow.Resize(new(view.Size.GetWidth(view.Size.Density), view.Size.GetHeight(view.Size.Density)));
                     appWindow.Move(new(left, top));
                 }
-
-                // Activated is attached even when no saved placement was applied, so IsActive is
-                // still reported for every window.
-                platformView.Activated += OnPlatformWindowActivated;
-
-                base.ConnectHandler(platformView);
             }
             catch (Exception ex)
             {
                 UILogger.LogError(ex, "Failed to connect handler in BaseWindowHandler");
             }
+
+            // Activated is attached even when no saved placement was applied, or applying it
+            // failed, so IsActive is still reported for every window.
+            platformView.Activated += OnPlatformWindowActivated;
+
+            base.ConnectHandler(platformView);
         }
 
         protected override void DisconnectHandler(Window platformView)

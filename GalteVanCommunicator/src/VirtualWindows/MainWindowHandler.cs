@@ -368,8 +368,8 @@ internal class MainWindowHandler : BaseWindowHandler
         if (appWindow.IsVisible)
         {
             var presenter = appWindow?.Presenter as OverlappedPresenter;
-            // Only the restored state updates the model, so coordinates reported while minimized
-            // or maximized never replace the user's normal bounds.
+            // Only the restored state updates the model and the settings, so coordinates reported
+            // while minimized or maximized never replace the user's normal bounds.
             if (presenter is not null && presenter.State == OverlappedPresenterState.Restored)
             {
                 var position = appWindow.Position;
@@ -378,9 +378,9 @@ internal class MainWindowHandler : BaseWindowHandler
                 {
                     mainWindow.Position = new BusinessLogic.Models.Settings.WindowPosition(position.X, position.Y);
                 }
-            }
 
-            SavePosition();
+                SavePosition();
+            }
         }
     }
 
@@ -408,9 +408,9 @@ internal class MainWindowHandler : BaseWindowHandler
                     mainWindow.Size = new BusinessLogic.Models.Settings.WindowSize(
                         apSize.Width, apSize.Height, dpi, appWindow.Position.X, appWindow.Position.Y);
                 }
-            }
 
-            SaveSize();
+                SaveSize();
+            }
         }
     }
 

@@ -18,12 +18,8 @@ namespace GalteVan.Communicator.BusinessLogic.Models
         [JsonPropertyName("use_photo")]
         public bool UsePhoto { get; init; }
         public string Email { get; init; }
-        /// <summary>
-        /// Typed as ushort here, whereas User uses long, so larger photo ids will not fit in this
-        /// model.
-        /// </summary>
         [JsonPropertyName("photo_id")]
-        public ushort PhotoId { get; init; }
+        public long PhotoId { get; init; }
         public string Photo { get; init; }
     }
 }

@@ -977,9 +977,11 @@ public class GalteVanHttpClient
         }
     }
 
-    private static bool IgnoreServerCertificateValidation(HttpRequestMessage message, System.Security.Cryptography.X509Certificates.X509Certificate2 certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
+    private bool ValidateTestServerCertificate(HttpRequestMessage message, System.Security.Cryptography.X509Certificates.X509Certificate2 certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
     {
-        return true;
+        // The test server is dialled by its address, so its certificate is checked against the host name.
+        return errors == System.Net.Security.SslPolicyErrors.None
+            || (errors == System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch && certificate?.MatchesHostname(m_host) == true);
     }
 
     private void CheckTestServerHost()
@@ -994,7 +996,7 @@ public class GalteVanHttpClient
 #if DEBUG
             if (m_httpClientHandler is not null && m_httpClientHandler.ServerCertificateCustomValidationCallback is null)
             {
-                m_httpClientHandler.ServerCertificateCustomValidationCallback = IgnoreServerCertificateValidation;
+                m_httpClientHandler.ServerCertificateCustomValidationCallback = ValidateTestServerCertificate;
             }
 #endif
         }

@@ -134,6 +134,8 @@ public class CalendarMonthViewModel : INotifyPropertyChanged
 
     public CalendarMonthNavigationViewModel NavigationViewModel { get; private init; }
 
+    public DateOnly ViewDate => m_viewDate;
+
     public DayTitle[] DayTitles => m_dayTitles;
 
     public Command<DateOnly> DaySelectedCommand { get; private init; }

@@ -179,6 +179,8 @@ namespace GalteVan.Communicator.Controls.Calendar
 
         private void OnChangeToYearViewCommand(object obj)
         {
+            // The month view pages on its own, so the year shown is taken from it.
+            ViewDate = CalendarMonthViewModel?.ViewDate ?? ViewDate;
             CalendarMonthViewModel = null;
             CalendarYearViewModel = CreateCalendarYearViewModel();
             CalendarYearsRangeViewModel = null;
@@ -186,6 +188,7 @@ namespace GalteVan.Communicator.Controls.Calendar
 
         private void OnChangeToYearsRangeViewCommand(object obj)
         {
+            ViewDate = CalendarYearViewModel?.ViewDate ?? ViewDate;
             CalendarMonthViewModel = null;
             CalendarYearViewModel = null;
             CalendarYearsRangeViewModel = CreateCalendarYearsRangeViewModel();

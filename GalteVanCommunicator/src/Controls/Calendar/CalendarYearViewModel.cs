@@ -40,6 +40,7 @@ public class CalendarYearViewModel : INotifyPropertyChanged
         }
     }
     public CalendarYearNavigationViewModel NavigationViewModel { get; private init; }
+    public System.DateOnly ViewDate => m_viewDate;
     public Command<System.DateOnly> MonthSelectedCommand => m_monthSelectedCommand;
 
     public void SetViewDate(System.DateOnly date)

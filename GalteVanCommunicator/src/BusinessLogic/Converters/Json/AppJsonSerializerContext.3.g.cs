@@ -188,7 +188,7 @@ namespace GalteVan.Communicator.BusinessLogic.Converters.Json
             };
             info[8] = System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<string?>(options, email);
 
-            var photoId = new JsonPropertyInfoValues<ushort>()
+            var photoId = new JsonPropertyInfoValues<long>()
             {
                 IsProperty = true,
                 IsPublic = true,
@@ -203,9 +203,9 @@ namespace GalteVan.Communicator.BusinessLogic.Converters.Json
                 NumberHandling = null,
                 PropertyName = "PhotoId",
                 JsonPropertyName = "photo_id",
-                AttributeProviderFactory = static () => typeof(global::GalteVan.Communicator.BusinessLogic.Models.UserShort).GetProperty("PhotoId", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, typeof(ushort), System.Array.Empty<global::System.Type>(), null)
+                AttributeProviderFactory = static () => typeof(global::GalteVan.Communicator.BusinessLogic.Models.UserShort).GetProperty("PhotoId", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, typeof(long), System.Array.Empty<global::System.Type>(), null)
             };
-            info[9] = System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<ushort>(options, photoId);
+            info[9] = System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<long>(options, photoId);
 
             var photo = new JsonPropertyInfoValues<string?>()
             {
@@ -247,7 +247,7 @@ namespace GalteVan.Communicator.BusinessLogic.Converters.Json
             writer.WriteBoolean(PropName_Sex, value.Sex);
             writer.WriteBoolean(PropName_use_photo, value.UsePhoto);
             writer.WriteString(PropName_Email, value.Email);
-            writer.WriteNumber(PropName_photo_id, (uint)value.PhotoId);
+            writer.WriteNumber(PropName_photo_id, value.PhotoId);
             writer.WriteString(PropName_Photo, value.Photo);
             writer.WriteEndObject();
         }
@@ -329,7 +329,7 @@ namespace GalteVan.Communicator.BusinessLogic.Converters.Json
             new JsonParameterInfoValues
             {
                 Name = "PhotoId",
-                ParameterType = typeof(ushort),
+                ParameterType = typeof(long),
                 Position = 9,
                 IsNullable = false,
                 IsMemberInitializer = true,
